@@ -1,0 +1,10 @@
+namespace ComponentAnalysisEditor
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    class SimpleDataWriter : IDataWriter
+    {
+
+    }
+}

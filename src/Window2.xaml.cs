@@ -1,0 +1,999 @@
+using System;
+using System.Collections.Generic;
+using System.Dynamic;
+using System.Globalization;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+
+using SpreadsheetGear;
+using SpreadsheetGear.Windows.Controls;
+
+using System.Windows.Forms;
+
+namespace ComponentAnalysisEditor
+{
+    /// <summary>
+    /// Window2.xaml の相互作用ロジック
+    /// </summary>
+    public partial class Window2 : Window
+    {
+        private AiInspectorWindow aiInspectorWindow;
+        /// <summary>
+        /// Tracks every open editor so a comment2 change made elsewhere can be pushed into each
+        /// open sheet; a window removes itself when it closes.
+        /// </summary>
+        private static readonly List<Window2> ActiveWindows = new List<Window2>();
+
+        public Window2()
+        {
+            InitializeComponent();
+            ActiveWindows.Add(this);
+            wiz2.RangeSelectionChanged += Wiz2_RangeSelectionChanged;
+            this.Closed += (sender, args) =>
+            {
+                ActiveWindows.Remove(this);
+                CopilotService.ShowSpreadsheetMessage("edit_spread_sheet_closed", System.Windows.Application.Current == null ? null : System.Windows.Application.Current.MainWindow);
+            };
+            this.Loaded += (sender, args) =>
+            {
+                CopilotService.ShowSpreadsheetMessage("edit_spread_sheet", this);
+                RefreshIsCheckedToolsVisibility();
+            };
+
+            AppConfig.Load();
+            RefreshAiButtonAvailability();
+            RefreshAutoPickButtonAvailability();
+            RefreshAutoPickRangeDisplay();
+
+            // Samples are sorted by name so each sample lands in a fixed column. The bulk
+            // IsChecked tools, the comment2 update and the reflect button all depend on this same
+            // ordering.
+            var SampleAll = from data in DataManager.Instance.Samples
+                            orderby data.Name ascending
+                            select data;
+
+            // データを書き出す 
+            this.wiz2.GetLock();
+
+            try
+            {
+                // シートを取得する 
+
+                IWorkbook book = this.wiz2.ActiveWorkbook;
+                IRange cells0 = book.Worksheets["Compound name"].Cells;
+                IWorksheet worksheet2 = book.Worksheets["comment"];
+                IRange cells2 = worksheet2.Cells;
+                IWorksheetWindowInfo InfoWin2 = worksheet2.WindowInfo;
+                IWorksheet worksheet3 = book.Worksheets["comment2"];
+                IRange cells3 = worksheet3.Cells;
+                IWorksheetWindowInfo InfoWin3 = worksheet3.WindowInfo;
+                IWorksheet worksheet4 = book.Worksheets["Alignment"];
+                IRange cells4 = worksheet4.Cells;
+                IWorksheetWindowInfo InfoWin4 = worksheet4.WindowInfo;
+                IWorksheet worksheet5 = book.Worksheets["Range Start - End"];
+                IRange cells5 = worksheet5.Cells;
+                IWorksheetWindowInfo InfoWin5 = worksheet5.WindowInfo;
+                IWorksheet worksheet6 = book.Worksheets["ISTD"];
+                IRange cells6 = worksheet6.Cells;
+                IWorksheetWindowInfo InfoWin6 = worksheet6.WindowInfo;
+                IWorksheet worksheet7 = book.Worksheets["Calibration"];
+                IRange cells7 = worksheet7.Cells;
+                IWorksheetWindowInfo InfoWin7 = worksheet7.WindowInfo;
+                IWorksheet worksheet8 = book.Worksheets["Area_value"];
+                IRange cells8 = worksheet8.Cells;
+                IWorksheetWindowInfo InfoWin8 = worksheet8.WindowInfo;
+                IRange cells9 = book.Worksheets["Intensity_threshold"].Cells;
+                IWorksheetWindowInfo infoWin9 = worksheet8.WindowInfo;
+                IRange cells10 = book.Worksheets["IsChecked"].Cells;
+                IWorksheetWindowInfo infoWin10 = worksheet8.WindowInfo;
+
+
+
+                // Precision passed to FormatAreaRanges; the reflect button passes the same 3 when
+                // it rewrites the range cells.
+                int k = Convert.ToInt32("3");
+
+
+
+                // Column 0 of "Compound name" holds the ID, so samples start at column 1. The
+                // other sheets add 1 or 2 to i for their leading ID, name and comment columns.
+                int i = 1;
+                cells0[0, 0].Value = "ID";
+                foreach (var SampleName in SampleAll)
+                {
+                    cells0[0, i].Value = SampleName.Name;
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        cells0[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        cells0[j + 1, i].Formula = SampleName.Data[j].Compound.Name;
+
+
+                        // Highlights a compound name that matches the same row of the column to
+                        // its left. For the first sample that column is ID, so the check compares
+                        // against the ID text.
+                        if (cells0[j + 1, i].Formula == cells0[j + 1, i - 1].Formula)
+                        {
+                            cells0[j + 1, i].Interior.Color = SpreadsheetGear.Color.FromArgb(220, 255, 255);
+                        }
+                    }
+
+                    //Area
+                    cells5[0, 0].Value = "ID";
+                    cells5[0, 1].Value = "Compund name";
+                    cells5[0, 2].Value = "comment";
+                    //Area
+                    cells5[0, i + 2].Value = SampleName.Name;
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        cells5[j + 1, i + 2].Value = FormatAreaRanges(SampleName.Data[j], k);
+                        cells5[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        cells5[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        cells5[j + 1, 2].Formula = SampleName.Data[j].Comment.Trim();
+                        // The range cell is colored by the worst state among that compound's
+                        // areas; the reflect button colors it again after reading the ranges back.
+                        SetRangeCellColor(cells5[j + 1, i + 2], GetWorstJaState(SampleName.Data[j]));
+                    }
+
+
+
+                    //Comment
+                    cells2[0, i + 1].Value = SampleName.Name;
+                    cells2[0, 0].Value = "ID";
+                    cells2[0, 1].Value = "Compound name";
+                    //Comment2
+                    cells3[0, i + 1].Value = SampleName.Name;
+                    cells3[0, 0].Value = "ID";
+                    cells3[0, 1].Value = "Compound name";
+
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        cells2[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        cells2[j + 1, i + 1].Value = SampleName.Data[j].Comment.Trim();
+                        cells2[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        cells3[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        cells3[j + 1, i + 1].Value = SampleName.Data[j].Comment2;
+                        cells3[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+
+                    }
+
+                    //Alignment
+                    cells4[0, i + 2].Value = SampleName.Name;
+                    cells4[0, 0].Value = "ID";
+                    cells4[0, 1].Value = "Compound name";
+                    cells4[0, 2].Value = "comment";
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        cells4[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        cells4[j + 1, i + 2].Value = SampleName.Data[j].Alignment;
+                        cells4[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        cells4[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                    }
+
+                    //ISTD
+                    cells6[0, i + 2].Value = SampleName.Name;
+                    cells6[0, 0].Value = "ID";
+                    cells6[0, 1].Value = "Compound name";
+                    cells6[0, 2].Value = "comment";
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        cells6[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        cells6[j + 1, i + 2].Value = SampleName.Data[j].ISTD;
+                        cells6[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        cells6[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                    }
+
+                    //area definition
+                    cells8[0, i + 2].Value = SampleName.Name;
+                    cells8[0, 0].Value = "ID";
+                    cells8[0, 1].Value = "Compound name";
+                    cells8[0, 2].Value = "comment";
+
+
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        cells8[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        cells8[j + 1, i + 2].Value = FormatAreaStrings(SampleName.Data[j], a => a.Area_value);
+                        cells8[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        cells8[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                    }
+
+                    //intensity threshold
+                    cells9[0, i + 2].Value = SampleName.Name;
+                    cells9[0, 0].Value = "ID";
+                    cells9[0, 1].Value = "Compound name";
+                    cells9[0, 2].Value = "comment";
+
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        cells9[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        cells9[j + 1, i + 2].Value = FormatAreaStrings(SampleName.Data[j], a => a.Intensity_threshold);
+                        cells9[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        cells9[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                    }
+
+
+
+
+
+                    //IsChecked
+                    cells10[0, i + 2].Value = SampleName.Name;
+                    cells10[0, 0].Value = "ID";
+                    cells10[0, 1].Value = "Compound name";
+                    cells10[0, 2].Value = "comment";
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        cells10[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        cells10[j + 1, i + 2].Value = SampleName.Data[j].IsChecked;
+                        cells10[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        cells10[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                    }
+
+
+                    //Calibration
+                    cells7[0, i + 2].Value = SampleName.Name;
+                    cells7[0, 0].Value = "ID";
+                    cells7[0, 1].Value = "Compound name";
+                    cells7[0, 2].Value = "comment";
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        cells7[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        cells7[j + 1, i + 2].Value = SampleName.Data[j].Calib;
+                        cells7[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        cells7[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                    }
+
+                    //これで固定出来るのですが、ソートやデータ型の変更は出来ないです。単にスクロール時に時に列名が上にへばって表示するだけです。　
+
+                    InfoWin2.ScrollRow = 0;
+                    InfoWin2.ScrollColumn = 0;
+                    InfoWin2.SplitRows = 1;
+                    InfoWin2.SplitColumns = 2;
+                    InfoWin2.FreezePanes = true;
+
+                    InfoWin3.ScrollRow = 0;
+                    InfoWin3.ScrollColumn = 0;
+                    InfoWin3.SplitRows = 1;
+                    InfoWin3.SplitColumns = 2;
+                    InfoWin3.FreezePanes = true;
+
+                    InfoWin4.ScrollRow = 0;
+                    InfoWin4.ScrollColumn = 0;
+                    InfoWin4.SplitRows = 1;
+                    InfoWin4.SplitColumns = 3;
+                    InfoWin4.FreezePanes = true;
+
+                    InfoWin5.ScrollRow = 0;
+                    InfoWin5.ScrollColumn = 0;
+                    InfoWin5.SplitRows = 1;
+                    InfoWin5.SplitColumns = 3;
+                    InfoWin5.FreezePanes = true;
+
+                    InfoWin6.ScrollRow = 0;
+                    InfoWin6.ScrollColumn = 0;
+                    InfoWin6.SplitRows = 1;
+                    InfoWin6.SplitColumns = 3;
+                    InfoWin6.FreezePanes = true;
+
+                    InfoWin8.ScrollRow = 0;
+                    InfoWin8.ScrollColumn = 0;
+                    InfoWin8.SplitRows = 1;
+                    InfoWin8.SplitColumns = 3;
+                    InfoWin8.FreezePanes = true;
+
+                    InfoWin7.ScrollRow = 0;
+                    InfoWin7.ScrollColumn = 0;
+                    InfoWin7.SplitRows = 1;
+                    InfoWin7.SplitColumns = 3;
+                    InfoWin7.FreezePanes = true;
+
+                    i++;
+                }
+
+            }
+            finally
+            {
+                //ここで、SpreadsheetGearのロックを解除する 
+                this.wiz2.ReleaseLock();
+            }
+
+        }
+
+        private void Wiz2_RangeSelectionChanged(object sender, RangeSelectionChangedEventArgs e)
+        {
+            RefreshIsCheckedToolsVisibility();
+        }
+
+        /// <summary>
+        /// The bulk IsChecked buttons are shown only while the IsChecked sheet is active. Any
+        /// failure while reading the active sheet counts as not active, so the tools are hidden
+        /// rather than an error being raised.
+        /// </summary>
+        private void RefreshIsCheckedToolsVisibility()
+        {
+            var isCheckedSheetActive = false;
+            try
+            {
+                isCheckedSheetActive = wiz2 != null
+                    && wiz2.ActiveWorksheet != null
+                    && string.Equals(wiz2.ActiveWorksheet.Name, "IsChecked", StringComparison.OrdinalIgnoreCase);
+            }
+            catch
+            {
+                isCheckedSheetActive = false;
+            }
+
+            if (IsCheckedTools != null)
+            {
+                IsCheckedTools.Visibility = isCheckedSheetActive
+                    ? Visibility.Visible
+                    : Visibility.Collapsed;
+            }
+
+            if (wiz2 != null)
+            {
+                var currentMargin = wiz2.Margin;
+                // The spreadsheet moves down 30 units while the IsChecked tool bar is shown. The
+                // margin is set only when it differs, so a selection change that keeps the same
+                // sheet does not reassign it.
+                var desiredTop = isCheckedSheetActive ? 88d : 58d;
+                if (Math.Abs(currentMargin.Top - desiredTop) > 0.1)
+                {
+                    wiz2.Margin = new Thickness(
+                        currentMargin.Left,
+                        desiredTop,
+                        currentMargin.Right,
+                        currentMargin.Bottom);
+                }
+            }
+        }
+
+        private void IsCheckedAllOn_Click(object sender, RoutedEventArgs e)
+        {
+            SetIsCheckedBulkValue(IsCheckedBulkScope.All, true);
+        }
+
+        private void IsCheckedAllOff_Click(object sender, RoutedEventArgs e)
+        {
+            SetIsCheckedBulkValue(IsCheckedBulkScope.All, false);
+        }
+
+        private void IsCheckedRowOn_Click(object sender, RoutedEventArgs e)
+        {
+            SetIsCheckedBulkValue(IsCheckedBulkScope.Rows, true);
+        }
+
+        private void IsCheckedRowOff_Click(object sender, RoutedEventArgs e)
+        {
+            SetIsCheckedBulkValue(IsCheckedBulkScope.Rows, false);
+        }
+
+        private void IsCheckedColumnOn_Click(object sender, RoutedEventArgs e)
+        {
+            SetIsCheckedBulkValue(IsCheckedBulkScope.Columns, true);
+        }
+
+        private void IsCheckedColumnOff_Click(object sender, RoutedEventArgs e)
+        {
+            SetIsCheckedBulkValue(IsCheckedBulkScope.Columns, false);
+        }
+
+        /// <summary>
+        /// Only changes sheet cells; sample data is untouched until the reflect button reads the
+        /// sheet back. The status message is always shown, including on early return or failure,
+        /// and the lock is released only if it was taken.
+        /// </summary>
+        private void SetIsCheckedBulkValue(IsCheckedBulkScope scope, bool value)
+        {
+            // Any in-progress cell edit is committed before the bulk write, so an open edit cannot
+            // later overwrite the new values.
+            CommitPendingSpreadsheetEdit();
+            var message = "IsChecked values were not changed.";
+            var lockTaken = false;
+
+            try
+            {
+                wiz2.GetLock();
+                lockTaken = true;
+
+                var worksheet = wiz2.ActiveWorksheet;
+                if (worksheet == null || !string.Equals(worksheet.Name, "IsChecked", StringComparison.OrdinalIgnoreCase))
+                {
+                    message = "IsChecked tools are available only on the IsChecked sheet.";
+                    return;
+                }
+
+                // Ordered by name, the same order used to write the sheet, so each sample order
+                // maps to the column it was written to. A null sample list is treated as empty.
+                var samples = (DataManager.Instance.Samples ?? new List<Sample>())
+                    .Where(sample => sample != null)
+                    .OrderBy(sample => sample.Name)
+                    .ToList();
+                if (samples.Count == 0)
+                {
+                    message = "IsChecked: no samples are available.";
+                    return;
+                }
+
+                // With no range selected, the active cell serves as a one-cell selection.
+                var selection = wiz2.RangeSelection ?? wiz2.ActiveCell;
+                int changedCells;
+                switch (scope)
+                {
+                    case IsCheckedBulkScope.Rows:
+                        changedCells = SetIsCheckedForSelectedRows(worksheet, samples, selection, value);
+                        if (changedCells == 0)
+                        {
+                            message = "IsChecked: select one or more compound rows.";
+                            return;
+                        }
+                        break;
+                    case IsCheckedBulkScope.Columns:
+                        changedCells = SetIsCheckedForSelectedColumns(worksheet, samples, selection, value);
+                        if (changedCells == 0)
+                        {
+                            message = "IsChecked: select one or more sample columns.";
+                            return;
+                        }
+                        break;
+                    default:
+                        changedCells = SetIsCheckedForAllSamples(worksheet, samples, value);
+                        break;
+                }
+
+                var scopeLabel = scope == IsCheckedBulkScope.Rows
+                    ? "selected rows"
+                    : scope == IsCheckedBulkScope.All
+                        ? "all cells"
+                        : "selected columns";
+                message = string.Format(
+                    CultureInfo.InvariantCulture,
+                    "IsChecked: {0} {1} set to {2}. Click reflect to apply.",
+                    changedCells,
+                    scopeLabel,
+                    value ? "TRUE" : "FALSE");
+            }
+            catch (Exception ex)
+            {
+                message = "IsChecked update failed: " + ex.Message;
+            }
+            finally
+            {
+                if (lockTaken)
+                {
+                    wiz2.ReleaseLock();
+                }
+
+                TextboxUpdate.Text = message;
+            }
+        }
+
+        private static int SetIsCheckedForAllSamples(IWorksheet worksheet, IList<Sample> samples, bool value)
+        {
+            var changedCells = 0;
+            for (var sampleOrder = 0; sampleOrder < samples.Count; sampleOrder++)
+            {
+                var peakCount = samples[sampleOrder].Data == null ? 0 : samples[sampleOrder].Data.Count;
+                if (peakCount <= 0)
+                {
+                    continue;
+                }
+
+                // Sample columns begin at 3, after the ID, compound name and comment columns, and
+                // follow the same name order as the sheet built in the constructor.
+                var column = sampleOrder + 3;
+                worksheet.Cells[1, column, peakCount, column].Formula = value ? "TRUE" : "FALSE";
+                changedCells += peakCount;
+            }
+
+            return changedCells;
+        }
+
+        private static int SetIsCheckedForSelectedRows(IWorksheet worksheet, IList<Sample> samples, IRange selection, bool value)
+        {
+            var maxPeakCount = samples
+                .Select(sample => sample.Data == null ? 0 : sample.Data.Count)
+                .DefaultIfEmpty(0)
+                .Max();
+            // Rows are clipped to 1..the largest peak count, so the header row 0 is never written.
+            // A sample with fewer peaks gets a shorter range further down.
+            var rowRanges = GetSelectedIndexRanges(selection, true, 1, maxPeakCount);
+            if (rowRanges.Count == 0)
+            {
+                return 0;
+            }
+
+            var changedCells = 0;
+            for (var sampleOrder = 0; sampleOrder < samples.Count; sampleOrder++)
+            {
+                var peakCount = samples[sampleOrder].Data == null ? 0 : samples[sampleOrder].Data.Count;
+                var column = sampleOrder + 3;
+                foreach (var rowRange in rowRanges)
+                {
+                    // Each sample has its own peak count. With rows 5-8 selected and a sample
+                    // holding 6 peaks, only rows 5-6 are written in that sample's column and 2
+                    // cells are counted.
+                    var lastRow = Math.Min(rowRange.Item2, peakCount);
+                    if (lastRow < rowRange.Item1)
+                    {
+                        continue;
+                    }
+
+                    worksheet.Cells[rowRange.Item1, column, lastRow, column].Formula = value ? "TRUE" : "FALSE";
+                    changedCells += lastRow - rowRange.Item1 + 1;
+                }
+            }
+
+            return changedCells;
+        }
+
+        private static int SetIsCheckedForSelectedColumns(IWorksheet worksheet, IList<Sample> samples, IRange selection, bool value)
+        {
+            // Must stay 3 to match the IsChecked layout written in the constructor. With 4
+            // samples, columns 3..6 can be selected, and selecting columns 0-2 changes nothing.
+            const int firstSampleColumn = 3;
+            var lastSampleColumn = firstSampleColumn + samples.Count - 1;
+            var columnRanges = GetSelectedIndexRanges(selection, false, firstSampleColumn, lastSampleColumn);
+            if (columnRanges.Count == 0)
+            {
+                return 0;
+            }
+
+            var changedCells = 0;
+            foreach (var columnRange in columnRanges)
+            {
+                for (var column = columnRange.Item1; column <= columnRange.Item2; column++)
+                {
+                    // The column is already clipped to firstSampleColumn..lastSampleColumn, so
+                    // sampleOrder always falls inside the samples list.
+                    var sampleOrder = column - firstSampleColumn;
+                    var peakCount = samples[sampleOrder].Data == null ? 0 : samples[sampleOrder].Data.Count;
+                    if (peakCount <= 0)
+                    {
+                        continue;
+                    }
+
+                    worksheet.Cells[1, column, peakCount, column].Formula = value ? "TRUE" : "FALSE";
+                    changedCells += peakCount;
+                }
+            }
+
+            return changedCells;
+        }
+
+        /// <summary>
+        /// Turns each area of a multi-area selection into an inclusive index range, on rows or on
+        /// columns, clipped to minimum..maximum. Areas lying wholly outside that window are
+        /// dropped, so an empty list means nothing usable was selected.
+        /// </summary>
+        private static List<Tuple<int, int>> GetSelectedIndexRanges(IRange selection, bool useRows, int minimum, int maximum)
+        {
+            var result = new List<Tuple<int, int>>();
+            if (selection == null || maximum < minimum)
+            {
+                return result;
+            }
+
+            // A selection reporting no areas is still handled as a single block, using the
+            // selection itself in place of GetArea.
+            var areaCount = Math.Max(1, selection.AreaCount);
+            for (var areaIndex = 0; areaIndex < areaCount; areaIndex++)
+            {
+                var area = selection.AreaCount > 0 ? selection.GetArea(areaIndex) : selection;
+                var first = useRows ? area.Row : area.Column;
+                var count = useRows ? area.RowCount : area.ColumnCount;
+                // Widened to long so a selection reaching the sheet's last row or column cannot
+                // overflow; it is clipped back to the int maximum on the next lines. An area with
+                // a reported count of zero is still treated as one index wide.
+                var last = (long)first + Math.Max(1, count) - 1;
+                var clippedFirst = Math.Max(minimum, first);
+                var clippedLast = (int)Math.Min(maximum, last);
+                if (clippedLast >= clippedFirst)
+                {
+                    result.Add(Tuple.Create(clippedFirst, clippedLast));
+                }
+            }
+
+            return MergeIndexRanges(result);
+        }
+
+        /// <summary>
+        /// Returns non-overlapping ranges in ascending order, so no cell is set or counted twice
+        /// when several selected areas cover the same rows or columns.
+        /// </summary>
+        private static List<Tuple<int, int>> MergeIndexRanges(IEnumerable<Tuple<int, int>> ranges)
+        {
+            var merged = new List<Tuple<int, int>>();
+            foreach (var range in ranges.OrderBy(item => item.Item1).ThenBy(item => item.Item2))
+            {
+                // Ranges are merged when they overlap or touch: 1-3 and 4-6 become 1-6, while 1-3
+                // and 5-6 stay apart. Sorting first makes one pass enough.
+                if (merged.Count == 0 || range.Item1 > merged[merged.Count - 1].Item2 + 1)
+                {
+                    merged.Add(Tuple.Create(range.Item1, range.Item2));
+                    continue;
+                }
+
+                var previous = merged[merged.Count - 1];
+                merged[merged.Count - 1] = Tuple.Create(previous.Item1, Math.Max(previous.Item2, range.Item2));
+            }
+
+            return merged;
+        }
+
+        /// <summary>
+        /// Pushes a single comment2 edit into every open editor. A failure in one window is ignored
+        /// so the rest are still updated; the copy in ActiveWindows.ToArray() lets a window close
+        /// during the loop.
+        /// </summary>
+        public static void UpdateOpenComment2Cells(Sample sample, int compoundIndex, string comment2)
+        {
+            if (sample == null || compoundIndex < 0 || ActiveWindows.Count == 0)
+            {
+                return;
+            }
+
+            foreach (var window in ActiveWindows.ToArray())
+            {
+                try
+                {
+                    window.UpdateComment2Cell(sample, compoundIndex, comment2);
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        private void UpdateComment2Cell(Sample sample, int compoundIndex, string comment2)
+        {
+            var samples = DataManager.Instance.Samples;
+            if (samples == null || sample.Data == null || compoundIndex >= sample.Data.Count)
+            {
+                return;
+            }
+
+            var book = wiz2.ActiveWorkbook;
+            if (book == null)
+            {
+                return;
+            }
+
+            this.wiz2.GetLock();
+
+            try
+            {
+                var worksheet3 = book.Worksheets["comment2"];
+                var cells3 = worksheet3.Cells;
+                // Columns 0 and 1 hold ID and name, so the first sample sits in column 2 and each
+                // sample named before the target adds one, matching the constructor's i + 1
+                // layout.
+                var sampleColumn = 2;
+                foreach (var existingSample in samples.OrderBy(sampleData => sampleData.Name))
+                {
+                    // The sample is matched either by reference or by an exact ordinal name, so a
+                    // distinct object with the same name still finds its column.
+                    if (existingSample == sample || string.Equals(existingSample.Name, sample.Name, StringComparison.Ordinal))
+                    {
+                        var compoundData = sample.Data[compoundIndex];
+                        cells3[0, sampleColumn].Value = sample.Name;
+                        cells3[compoundIndex + 1, 0].Formula = Convert.ToString(compoundData.Compound.Id);
+                        cells3[compoundIndex + 1, 1].Formula = compoundData.Compound.Name;
+                        cells3[compoundIndex + 1, sampleColumn].Value = comment2 ?? "";
+                        break;
+                    }
+
+                    sampleColumn++;
+                }
+            }
+            finally
+            {
+                //ここで、SpreadsheetGearのロックを解除する 
+                this.wiz2.ReleaseLock();
+            }
+        }
+
+        /// <summary>
+        /// The workbook is written in OpenXML (xlsx) format whatever extension is picked in the
+        /// dialog. Cancelling the dialog leaves everything unchanged.
+        /// </summary>
+        private void Button_save_Click(object sender, RoutedEventArgs e)
+        {
+            // ブックを取得する 
+            var book = this.wiz2.ActiveWorkbook;
+            var saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
+
+            saveFileDialog1.FileName = "New file.xlsx";
+            // initialDirectoryプロパティに起動ディレクトリを指定する
+            saveFileDialog1.InitialDirectory = @"C:\";
+
+            // FilterプロパティとFilterIndexプロパティの設定
+            saveFileDialog1.Filter = "HTML files (*.xlsx;*.htm)|*.html;*.htm|All files (*.*)|*.*";
+            saveFileDialog1.FilterIndex = 2;
+
+            // タイトルを設定する
+            saveFileDialog1.Title = "Select the destination file";
+
+            // ダイアログボックスを閉じる前に現在のディレクトリを復元するようにする
+            saveFileDialog1.RestoreDirectory = true;
+
+            // 既に存在する場合、上書きの警告
+            saveFileDialog1.OverwritePrompt = true;
+
+            // 存在しないパスが指定されたとき警告を表示する
+            saveFileDialog1.CheckPathExists = true;
+
+            if (saveFileDialog1.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+            {
+                return;
+            }
+
+            TextboxUpdate.Text = "Save file " + saveFileDialog1.FileName.ToString();
+
+
+
+            // データを書き出す 
+            this.wiz2.GetLock();
+
+            try
+            {
+                book.SaveAs(saveFileDialog1.FileName, SpreadsheetGear.FileFormat.OpenXMLWorkbook);
+            }
+            finally
+            {
+                //ここで、SpreadsheetGearのロックを解除する 
+                this.wiz2.ReleaseLock();
+            }
+        }
+        //保存ボタン////////////////////////////////////////////////////////////////////////////////////////
+
+        private void Button1_Click(object sender, RoutedEventArgs e)
+        {
+            // Commits any in-progress cell edit so the value just typed is included in what is
+            // read back.
+            CommitPendingSpreadsheetEdit();
+            TextboxUpdate.Text = "Update " + DateTime.Now.ToString();
+            // ブックを取得する 
+            var book = this.wiz2.ActiveWorkbook;
+
+            // 追加したシートのファイル名を読み出し・書込が可能になるように並び替える
+
+            var SampleAll = from data in DataManager.Instance.Samples
+                            orderby data.Name ascending
+                            select data;
+
+
+
+            // ロックを取得して、ロック中に処理するようにする 
+            this.wiz2.GetLock();
+
+            try
+            {
+                //シート名に従ってデータを格納する
+
+                IRange ccells = book.Worksheets["Range Start - End"].Cells;
+                IRange comcells = book.Worksheets["comment"].Cells;
+                IRange com2cells = book.Worksheets["comment2"].Cells;
+                IRange aligncells = book.Worksheets["Alignment"].Cells;
+                IRange sacells = book.Worksheets["Compound name"].Cells;
+                IRange istcells = book.Worksheets["ISTD"].Cells;
+                IRange acells = book.Worksheets["Area_value"].Cells;
+
+
+
+                IRange fghj = book.Worksheets["Intensity_threshold"].Cells;
+
+
+
+                IRange cc = book.Worksheets["Calibration"].Cells;
+
+
+                IRange cccc = book.Worksheets["Ischecked"].Cells;
+
+
+
+
+                // Read Alignment////////////
+
+                int numbers_sample = 1;
+
+                foreach (var SampleName in SampleAll)
+                {
+
+                    sacells[0, numbers_sample].Value = SampleName.Name;
+
+
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+
+                        // A non-numeric alignment is stored as 0, written back into the cell, and
+                        // reported through a message box, one box per bad cell.
+                        if (double.TryParse(aligncells[j + 1, numbers_sample + 2].Text, out double dTest))
+                        {
+                            SampleName.Data[j].Alignment = Convert.ToDouble(aligncells[j + 1, numbers_sample + 2].Text);
+                        }
+                        else
+                        {
+                            SampleName.Data[j].Alignment = 0;
+                            aligncells[j + 1, numbers_sample + 2].Value = 0;
+                            System.Windows.Forms.MessageBox.Show("A non-numeric string is detected, so the value of the corresponding cell is changed to 0.>>>tab:" + "alignment" + "," + aligncells[j + 1, numbers_sample + 2].Address);
+                        }
+
+                        sacells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        sacells[j + 1, numbers_sample].Formula = SampleName.Data[j].Compound.Name;
+                    }//End read Alignment
+
+                    //Area_value
+                    acells[0, numbers_sample + 2].Value = SampleName.Name;
+
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        acells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        acells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        // An area value that cannot be read keeps the compound's current value as
+                        // its fallback before it is normalized.
+                        SampleName.Data[j].Area_value = CompoundData.NormalizeAreaValueForUse(
+                            GetIndexedText(acells[j + 1, numbers_sample + 2].Text, 0, SampleName.Data[j].Area_value));
+
+
+                    }//End read Area_value ////////////
+
+                    //intensity_threshold
+                    fghj[0, numbers_sample + 2].Value = SampleName.Name;
+
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+
+                        fghj[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        fghj[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        SampleName.Data[j].Intensity_threshold = NormalizeThreshold(
+                            GetIndexedText(fghj[j + 1, numbers_sample + 2].Text, 0, SampleName.Data[j].Intensity_threshold));
+
+                    }//End read Threshold ////////////
+
+
+                    //IsChecked
+                    cccc[0, numbers_sample + 2].Value = SampleName.Name;
+
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+
+
+                        cccc[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        cccc[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        // An empty cell reads as false. Only the exact text "TRUE" reads as true,
+                        // and any other content is reset in the sheet to "FALSE".
+                        var ischeckedValue = cccc[j + 1, numbers_sample + 2].Value;
+                        if (ischeckedValue == null)
+                        {
+                            SampleName.Data[j].IsChecked = false;
+                        }
+                        else if (cccc[j + 1, numbers_sample + 2].Text == "TRUE")
+                        {
+                            SampleName.Data[j].IsChecked = true;
+                        }
+                        else
+                        {
+                            SampleName.Data[j].IsChecked = false;
+                            cccc[j + 1, numbers_sample + 2].Value = "FALSE";
+                        }
+
+
+                    }//End read IsChecked ////////////
+
+                    //Area
+                    ccells[0, numbers_sample + 2].Value = SampleName.Name;
+
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        CompoundData targetCompound = SampleName.Data[j];
+                        // The area value and threshold texts are read from the cells before this
+                        // loop rewrites them from the rebuilt area list further down.
+                        string latestAreaValues = acells[j + 1, numbers_sample + 2].Text;
+                        string latestThresholds = fghj[j + 1, numbers_sample + 2].Text;
+                        var psblRanges = ParseAreaRanges(ccells[j + 1, numbers_sample + 2].Text);
+                        // The areas are rebuilt from the range text. With no ranges, ClearAreas
+                        // falls back to the first threshold and first area value; otherwise at
+                        // most the configured maximum number of areas is kept.
+                        targetCompound.Areas.Clear();
+                        if (psblRanges.Count == 0)
+                        {
+                            var thresholdForNoRange = NormalizeThreshold(
+                                GetIndexedText(latestThresholds, 0, targetCompound.Intensity_threshold));
+                            var valueForNoRange = GetIndexedText(latestAreaValues, 0, targetCompound.Area_value);
+                            targetCompound.ClearAreas(thresholdForNoRange, valueForNoRange);
+                        }
+                        else
+                        {
+                            var maxAreas = CompoundData.GetConfiguredMaxAreaCount();
+                            for (var kkk = 0; kkk < psblRanges.Count && kkk < maxAreas; ++kkk)
+                            {
+                                // Each area takes the value at its own position in the list,
+                                // falling back to the first value and then to the compound's
+                                // current one. With three ranges and the values "5,7", the third
+                                // range gets 5.
+                                var areaValue = GetIndexedText(latestAreaValues, kkk,
+                                    GetIndexedText(latestAreaValues, 0, targetCompound.Area_value));
+                                var threshold = NormalizeThreshold(GetIndexedText(latestThresholds, kkk,
+                                    GetIndexedText(latestThresholds, 0, targetCompound.Intensity_threshold)));
+                                targetCompound.AddArea(psblRanges[kkk].Item1, psblRanges[kkk].Item2,
+                                    threshold, areaValue);
+                            }
+
+                            targetCompound.ApplyAreasToSummary();
+                        }
+                        ccells[j + 1, 1].Formula = targetCompound.Compound.Name;
+                        ccells[j + 1, 2].Formula = targetCompound.Comment;
+
+                        // The range, area and threshold cells are rewritten from the normalized
+                        // areas, so dropped or clamped entries show up in the sheet.
+                        ccells[j + 1, numbers_sample + 2].Formula = FormatAreaRanges(targetCompound, 3);
+                        acells[j + 1, numbers_sample + 2].Formula = FormatAreaStrings(targetCompound, a => a.Area_value);
+                        fghj[j + 1, numbers_sample + 2].Formula = FormatAreaStrings(targetCompound, a => a.Intensity_threshold);
+
+
+
+                        SetRangeCellColor(ccells[j + 1, numbers_sample + 2], GetWorstJaState(targetCompound));
+
+                    }//End read Area////////////
+
+
+
+
+                    comcells[0, numbers_sample + 1].Value = SampleName.Name;
+                    com2cells[0, numbers_sample + 1].Value = SampleName.Name;
+
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        // Comments are read after the area step, so the comment cells written
+                        // earlier in this pass still show the previous comment text.
+                        SampleName.Data[j].Comment = comcells[j + 1, numbers_sample + 1].Text;
+                        comcells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        SampleName.Data[j].Comment2 = ReadCellValueText(com2cells[j + 1, numbers_sample + 1]);
+                        com2cells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        SetRangeCellColor(ccells[j + 1, numbers_sample + 2], GetWorstJaState(SampleName.Data[j]));
+
+
+                    }//End read Comment////////////
+
+                    //Read ISTD////////////
+                    istcells[0, numbers_sample + 2].Value = SampleName.Name;
+
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        istcells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        istcells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        // ISTD and Calib are read from the cell's Formula, so formulas are kept as
+                        // typed rather than as evaluated values.
+                        SampleName.Data[j].ISTD = istcells[j + 1, numbers_sample + 2].Formula;
+                    }//End read ISTD////////////
+
+
+                    //Read Calibration////////////
+                    cc[0, numbers_sample + 2].Value = SampleName.Name;
+
+                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    {
+                        cc[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        cc[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        SampleName.Data[j].Calib = cc[j + 1, numbers_sample + 2].Formula;
+                    }//End read Calibration////////////
+
+                    numbers_sample++;
+                }
+
+
+            }
+            finally
+            {
+                //ここで、SpreadsheetGearのロックを解除する 
+                this.wiz2.ReleaseLock();
+            }
+
+            // The compound list and chart are refreshed only after the lock is released.
+            UIManager.Instance.UpdateCompoundListParam();
+            // チャートにピークを反映
+            UIManager.Instance.UpdateChartSingle();
+        }
+    }
+}

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
+using System.Windows.Media;
 using Arction.Wpf.Charting;
 using Arction.Wpf.Charting.SeriesXY;
+using Arction.Wpf.Charting.Views.ViewXY;
 
 namespace ComponentAnalysisEditor
 {
@@ -68,6 +70,98 @@ namespace ComponentAnalysisEditor
         /// </summary>
         public void UpdateChartSingle()
         {
+            if (ChartSingle == null || CompoundView == null)
+                return;
+            CompoundData selected = CompoundView.SelectedCompound;
+            bool processed = AppConfig.GetUseProcessedChromatogramForQuantitation();
+            byte fillAlpha = (byte)Math.Round(AppConfig.config_AreaFillOpacity * 255.0 / 100.0);
+            ViewXY view = ChartSingle.ViewXY;
+
+            ChartSingle.BeginUpdate();
+            try
+            {
+                view.PointLineSeries.Clear();
+                if (selected == null || selected.Compound == null)
+                    return;
+                foreach (Sample sample in CurrentSelectedSamples ?? new List<Sample>())
+                {
+                    CompoundData data = sample.GetCompoundData(selected.Compound.Id);
+                    if (data == null || data.SeriesPoints == null)
+                        continue;
+                    Color color = ParseColor(data.Chromato_color);
+                    if (processed)
+                        AddSeries(view, Shift(data.SeriesPoints, data.Alignment), Color.FromArgb(AppConfig.GetRawChromatogramLineAlpha(), color.R, color.G, color.B));
+                    SeriesPoint[] trace = Shift(processed ? data.GetProcessedChromatogramPoints() : data.SeriesPoints, data.Alignment);
+                    PointLineSeries series = AddSeries(view, trace, color);
+                    series.Title.Text = sample.Name;
+                    if (LineSeriesSingle == null)
+                        LineSeriesSingle = series;
+
+                    List<AreaData> areas = data.Areas != null && data.Areas.Count > 0
+                        ? data.Areas
+                        : new List<AreaData> { new AreaData { RT_From = data.RT_From, RT_To = data.RT_To, RT_From_y = data.RT_From_y, RT_To_y = data.RT_To_y } };
+                    foreach (AreaData area in areas.Where(a => a != null && a.RT_To > a.RT_From))
+                        AddSeries(view, AreaOutline(trace, area, data.Alignment), Color.FromArgb(fillAlpha, color.R, color.G, color.B));
+                }
+                MarkAlignmentApplied(CurrentSelectedSamples, selected.Compound.Id);
+            }
+            finally
+            {
+                ChartSingle.EndUpdate();
+            }
+        }
+
+        // Records the shift each drawn trace now carries.
+        private static void MarkAlignmentApplied(List<Sample> samples, int compoundId)
+        {
+            foreach (Sample sample in samples ?? new List<Sample>())
+            {
+                CompoundData data = sample.GetCompoundData(compoundId);
+                if (data != null)
+                    data.Alignmentt = data.Alignment;
+            }
+        }
+
+        private static PointLineSeries AddSeries(ViewXY view, SeriesPoint[] points, Color color)
+        {
+            var series = new PointLineSeries(view, view.XAxes[0], view.YAxes[0]);
+            series.LineVisible = true;
+            series.LineStyle.Color = color;
+            series.Points = points;
+            view.PointLineSeries.Add(series);
+            return series;
+        }
+
+        // The trace moved left by the alignment offset, so aligned peaks sit together.
+        private static SeriesPoint[] Shift(SeriesPoint[] points, double offset)
+        {
+            return points.Select(p => new SeriesPoint(p.X - offset, p.Y)).ToArray();
+        }
+
+        // The integrated area: the trace from the peak start to the peak end, closed along the
+        // baseline from the end height back to the start height.
+        private static SeriesPoint[] AreaOutline(SeriesPoint[] trace, AreaData area, double offset)
+        {
+            double from = area.RT_From - offset;
+            double to = area.RT_To - offset;
+            var outline = trace.Where(p => p.X >= from && p.X <= to).ToList();
+            outline.Add(new SeriesPoint(to, area.RT_To_y));
+            outline.Add(new SeriesPoint(from, area.RT_From_y));
+            if (outline.Count > 2)
+                outline.Add(outline[0]);
+            return outline.ToArray();
+        }
+
+        private static Color ParseColor(string name)
+        {
+            try
+            {
+                return (Color)ColorConverter.ConvertFromString(string.IsNullOrWhiteSpace(name) ? "Yellow" : name);
+            }
+            catch (FormatException)
+            {
+                return Colors.Yellow;
+            }
         }
     }
 }

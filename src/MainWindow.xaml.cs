@@ -16,7 +16,6 @@ using Microsoft.Win32;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
-using RDKit;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using SpreadsheetGear;
@@ -244,11 +243,12 @@ namespace ComponentAnalysisEditor
                 return result;
             }
 
-            // Files are ordered case-insensitively by path, so when several models match the
-            // compound, the first in that order is used. The "unet1d_" prefix is stripped before
-            // name matching.
+            // The file named exactly after the compound comes first, then the others
+            // case-insensitively by path, so when several models match the compound, the first in
+            // that order is used. The "unet1d_" prefix is stripped before name matching.
             string modelPath = Directory.GetFiles(onnxDir, "unet1d_*.onnx", SearchOption.TopDirectoryOnly)
-                .OrderBy(path => path, StringComparer.OrdinalIgnoreCase)
+                .OrderBy(path => string.Equals(Path.GetFileNameWithoutExtension(path), "unet1d_" + SafeNameFromCompound(compoundName), StringComparison.OrdinalIgnoreCase) ? 0 : 1)
+                .ThenBy(path => path, StringComparer.OrdinalIgnoreCase)
                 .FirstOrDefault(path =>
                 {
                     string name = Path.GetFileNameWithoutExtension(path);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using Microsoft.ML.OnnxRuntime;
@@ -190,6 +191,23 @@ namespace ComponentAnalysisEditor
             return filteredPeakCount;
         }
 
+        /// <summary>
+        /// The intensity test of an AI range against thresholdText (text that does not parse
+        /// counts as 0), with the baseline of the compound's Area_value. The compound is not
+        /// changed, so the inspector can use it too.
+        /// </summary>
+        private static bool PassesAiPickIntensityThreshold(CompoundData data, AiPredictionRange range, string thresholdText)
+        {
+            double threshold;
+            if (!TryParseDoubleFlexible(thresholdText, out threshold))
+            {
+                threshold = 0;
+            }
+
+            double baseline = data.CalculateBaseline(range.TimeFrom, range.TimeTo, data.Area_value);
+            return data.PassesIntensityThreshold(range.TimeFrom, range.TimeTo, threshold, baseline);
+        }
+
         private static bool IsMetadataOnlyOnnx(InferenceSession session)
         {
             try
@@ -347,6 +365,188 @@ namespace ComponentAnalysisEditor
 
                 return ranges.Count > 0;
             }
+        }
+
+        /// <summary>
+        /// Runs on a worker thread and touches no control. Each model file is matched to a compound
+        /// name by its name without "unet1d_", and its predicted ranges that pass the S/N test
+        /// replace the areas of every target with that name; the main intensity threshold then
+        /// filters them. No passing range leaves the compound with no range (0 _ 0). A
+        /// metadata-only model is used only with Meta pick. A model that fails is reported and
+        /// skipped. Returns the number of compounds updated.
+        /// </summary>
+        private static int ApplyOnnxPredictions(List<CompoundData> targets, string[] modelFiles, IProgress<string> progress, bool useMetaPick, string intensityThresholdText)
+        {
+            List<string> compoundNames = targets.Select(d => d.Compound.Name ?? "").Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var updated = new HashSet<CompoundData>();
+            double minimumConfidence = AppConfig.config_AiMinConfidence;
+            double minimumSnr = AppConfig.config_AiMinSnr;
+            bool useTrainedPeakWidth = AppConfig.config_AiUseTrainedPeakWidth != 0;
+
+            for (int m = 0; m < modelFiles.Length; m++)
+            {
+                string baseName = Path.GetFileNameWithoutExtension(modelFiles[m]);
+                if (baseName.StartsWith("unet1d_", StringComparison.OrdinalIgnoreCase))
+                {
+                    baseName = baseName.Substring("unet1d_".Length);
+                }
+
+                string compoundName = FindMatchingCompoundName(baseName, compoundNames);
+                if (string.IsNullOrEmpty(compoundName))
+                {
+                    continue;
+                }
+
+                List<CompoundData> matches = targets.Where(d => string.Equals(d.Compound.Name ?? "", compoundName, StringComparison.OrdinalIgnoreCase)).ToList();
+                try
+                {
+                    using (var session = new InferenceSession(modelFiles[m]))
+                    {
+                        IReadOnlyDictionary<string, string> metadata = GetOnnxMetadata(session);
+                        if (IsMetadataOnlyOnnx(session))
+                        {
+                            if (!useMetaPick)
+                            {
+                                continue;
+                            }
+
+                            foreach (CompoundData d in matches)
+                            {
+                                ApplyOnnxTextMetadata(d, metadata, true);
+                                updated.Add(d);
+                            }
+                        }
+                        else
+                        {
+                            string inputName = session.InputMetadata.Keys.First();
+                            int targetLen = GetOnnxTargetLength(session, inputName);
+                            int lenRef = GetOnnxMetadataInt(session, "len_ref", 0);
+                            int lenP95 = GetOnnxMetadataInt(session, "len_p95", lenRef);
+                            int desiredPeakCount = Math.Min(GetOnnxPeakCount(session), CompoundData.GetConfiguredMaxAreaCount());
+                            int peakWidthPoints = GetOnnxMetadataInt(session, "peak_width_points_median", 0);
+                            double peakWidthMinutes = GetOnnxMetadataDouble(session, "peak_width_minutes_median", 0.0);
+                            bool robustInput = string.Equals(GetOnnxMetadataString(session, "input_normalization", ""), "robust_p10_p99_v1", StringComparison.OrdinalIgnoreCase);
+                            bool hasConfidenceSelection = GetOnnxMetadataInt(session, "postprocess_version", 0) >= 2;
+
+                            // Chromatograms too short for the model are left as they are.
+                            foreach (CompoundData d in matches.Where(d => d.SeriesPoints.Length >= 10))
+                            {
+                                List<AiPredictionRange> ranges;
+                                PredictRangesWithOnnx(session, inputName, d, targetLen, lenRef, lenP95, desiredPeakCount, peakWidthPoints, peakWidthMinutes,
+                                    robustInput, hasConfidenceSelection, minimumConfidence, useTrainedPeakWidth, out ranges);
+
+                                // The S/N rule of the inspector: a minimum of zero or below turns it off.
+                                List<AiPredictionRange> accepted = ranges.Where(range =>
+                                {
+                                    double baseline;
+                                    double noise;
+                                    double peakHeight;
+                                    double snr = CalculateAiSignalToNoise(d, range, out baseline, out noise, out peakHeight);
+                                    return minimumSnr <= 0 || (!double.IsNaN(snr) && snr >= minimumSnr);
+                                }).ToList();
+
+                                if (accepted.Count == 0)
+                                {
+                                    // No peak: the range collapses to 0 to 0, as in AutoPick.
+                                    d.TimeFrom = 0;
+                                    d.TimeTo = 0;
+                                    RecalculateCompound(d);
+                                }
+                                else
+                                {
+                                    d.ClearAreas(d.Intensity_threshold, d.Area_value);
+                                    foreach (AiPredictionRange range in accepted)
+                                    {
+                                        d.AddArea(range.TimeFrom, range.TimeTo, d.Intensity_threshold, d.Area_value);
+                                    }
+                                    d.ApplyAreasToSummary();
+                                }
+
+                                ApplyMainIntensityThresholdToAreas(d, intensityThresholdText);
+                                if (useMetaPick)
+                                {
+                                    ApplyOnnxTextMetadata(d, metadata, false);
+                                }
+                                updated.Add(d);
+                            }
+                        }
+                    }
+
+                    if (progress != null)
+                    {
+                        progress.Report("AI prediction: " + (m + 1) + "/" + modelFiles.Length + ", compound=" + compoundName + ", updated=" + updated.Count);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    if (progress != null)
+                    {
+                        progress.Report("AI prediction: " + (m + 1) + "/" + modelFiles.Length + ", compound=" + compoundName + ", skipped: " + ex.Message);
+                    }
+                }
+            }
+
+            return updated.Count;
+        }
+
+        /// <summary>
+        /// Meta pick: the text metadata and stored ranges of each model file go to every target
+        /// with the matching compound name. A main intensity threshold above zero then filters the
+        /// areas; zero keeps the thresholds the metadata stored. A model that cannot be read is
+        /// reported and skipped. Returns the number of compounds updated.
+        /// </summary>
+        private static int ApplyOnnxMetadataOnly(List<CompoundData> targets, string[] modelFiles, IProgress<string> progress, string intensityThresholdText)
+        {
+            List<string> compoundNames = targets.Select(d => d.Compound.Name ?? "").Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var updated = new HashSet<CompoundData>();
+            double mainThreshold;
+            bool applyMainThreshold = TryParseDoubleFlexible(intensityThresholdText, out mainThreshold) && mainThreshold > 0;
+
+            for (int m = 0; m < modelFiles.Length; m++)
+            {
+                string baseName = Path.GetFileNameWithoutExtension(modelFiles[m]);
+                if (baseName.StartsWith("unet1d_", StringComparison.OrdinalIgnoreCase))
+                {
+                    baseName = baseName.Substring("unet1d_".Length);
+                }
+
+                string compoundName = FindMatchingCompoundName(baseName, compoundNames);
+                if (string.IsNullOrEmpty(compoundName))
+                {
+                    continue;
+                }
+
+                try
+                {
+                    using (var session = new InferenceSession(modelFiles[m]))
+                    {
+                        IReadOnlyDictionary<string, string> metadata = GetOnnxMetadata(session);
+                        foreach (CompoundData d in targets.Where(d => string.Equals(d.Compound.Name ?? "", compoundName, StringComparison.OrdinalIgnoreCase)))
+                        {
+                            ApplyOnnxTextMetadata(d, metadata, true);
+                            if (applyMainThreshold)
+                            {
+                                ApplyMainIntensityThresholdToAreas(d, intensityThresholdText);
+                            }
+                            updated.Add(d);
+                        }
+                    }
+
+                    if (progress != null)
+                    {
+                        progress.Report("Metadata pick: " + (m + 1) + "/" + modelFiles.Length + ", compound=" + compoundName + ", updated=" + updated.Count);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    if (progress != null)
+                    {
+                        progress.Report("Metadata pick: " + (m + 1) + "/" + modelFiles.Length + ", compound=" + compoundName + ", skipped: " + ex.Message);
+                    }
+                }
+            }
+
+            return updated.Count;
         }
 
         private static void ResampleChromatogram(CompoundData data, int targetLen, bool useRobustNormalization, out float[] signal, out double[] xAxis)

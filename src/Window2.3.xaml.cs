@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Security.Cryptography;
-using Reifycs.Hive.Reader;
 using SpreadsheetGear;
 using System.Windows.Threading;
 using System.Dynamic;
@@ -21,7 +20,19 @@ namespace ComponentAnalysisEditor
     /// </summary>
     public partial class Window2 : Window
     {
-        private static readonly List<Window2> ActiveWindows = new List<Window2>();
+        // The controls InitializeComponent builds in code (there is no Window2.xaml).
+        private SpreadsheetGear.Windows.Controls.WorkbookView wiz2;
+        private Button Button1;
+        private Button Button2;
+        private Button ButtonAI;
+        private Button ButtonAIInspector;
+        private Button ButtonAITrain;
+        private Border IsCheckedTools;
+        private TextBlock TextBlockAIStatus;
+        private TextBlock TextBlockAutoPickRange;
+        private TextBox TextboxUpdate;
+        private bool _contentLoaded;
+
         /// <summary>
         /// These are the text metadata keys that the ONNX metadata updates read and write.
         /// </summary>
@@ -113,11 +124,11 @@ namespace ComponentAnalysisEditor
             StackPanel toolBar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4) };
             DockPanel.SetDock(toolBar, Dock.Top);
 
-            Button1 = new Button { Content = "Button1", Margin = new Thickness(2) };
+            Button1 = new Button { Content = "Reflect", Margin = new Thickness(2) };
             Button1.Click += Button1_Click;
             toolBar.Children.Add(Button1);
 
-            Button2 = new Button { Content = "Button2", Margin = new Thickness(2) };
+            Button2 = new Button { Content = "AutoPick", Margin = new Thickness(2) };
             Button2.Click += Button2_Click;
             toolBar.Children.Add(Button2);
 
@@ -135,6 +146,10 @@ namespace ComponentAnalysisEditor
             ButtonAIInspector = new Button { Content = "AI Inspector", Margin = new Thickness(2) };
             ButtonAIInspector.Click += ButtonAIInspector_Click;
             toolBar.Children.Add(ButtonAIInspector);
+
+            Button buttonSave = new Button { Content = "Save", Margin = new Thickness(2) };
+            buttonSave.Click += Button_save_Click;
+            toolBar.Children.Add(buttonSave);
 
             TextboxUpdate = new TextBox { MinWidth = 80, Margin = new Thickness(2) };
             toolBar.Children.Add(TextboxUpdate);

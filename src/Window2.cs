@@ -281,6 +281,13 @@ namespace ComponentAnalysisEditor
 
                     for (int i = 0; i < item3.Data.Count; i++)
                     {
+                        // A compound with several areas that is not marked for auto pick keeps
+                        // them; the recalculation below would leave only its first area.
+                        if (item3.Data[i].Areas != null && item3.Data[i].Areas.Count > 1
+                            && !(item3.Data[i].TimeFrom == autoPickFromMin && item3.Data[i].TimeTo == autoPickToMin))
+                        {
+                            continue;
+                        }
                         item3.Data[i].Baseline = item3.Data[i].CalculateBaseline(
                             item3.Data[i].TimeFrom,
                             item3.Data[i].TimeTo,
@@ -289,9 +296,9 @@ namespace ComponentAnalysisEditor
                         // height before baseline, 2 = integral, 3 = RT from, 5 = RT to, 7 = peak
                         // width. It stays all zero when the intensity threshold is not passed.
                         double[] rt_fr_to_width = new double[11];
-                        // Intensity_threshold is parsed with the current culture; non-numeric text
-                        // throws here.
-                        double intensityThresholdPercent = double.Parse(item3.Data[i].Intensity_threshold);
+                        // Intensity_threshold is parsed with the invariant culture it is stored in;
+                        // non-numeric text throws here.
+                        double intensityThresholdPercent = double.Parse(item3.Data[i].Intensity_threshold, CultureInfo.InvariantCulture);
                         if (item3.Data[i].PassesIntensityThreshold(
                             item3.Data[i].TimeFrom,
                             item3.Data[i].TimeTo,
@@ -381,7 +388,7 @@ namespace ComponentAnalysisEditor
                         worksheet3[n + 1, num + 2].Formula = FormatAreaRanges(item3.Data[n], 3);
                         SetRangeCellColor(worksheet3[n + 1, num + 2], GetWorstJaState(item3.Data[n]));
                     }
-                    worksheet8[0, num + 1].Value = item3.Name;
+                    worksheet8[0, num + 2].Value = item3.Name;
                     for (int q = 0; q < item3.Data.Count; q++)
                     {
                         worksheet8[q + 1, 2].Formula = item3.Data[q].Comment;
@@ -392,7 +399,7 @@ namespace ComponentAnalysisEditor
                         item3.Data[q].ISTD = worksheet8[q + 1, num + 2].Formula;
 
                     }
-                    worksheet6_Calb171[0, num + 1].Value = item3.Name;
+                    worksheet6_Calb171[0, num + 2].Value = item3.Name;
                     for (int a = 0; a < item3.Data.Count; a++)
                     {
                         worksheet6_Calb171[a + 1, 2].Formula = item3.Data[a].Comment;
@@ -940,6 +947,34 @@ namespace ComponentAnalysisEditor
             if (ButtonAITrain != null)
             {
                 ButtonAITrain.IsEnabled = enabled && AppConfig.GetAiTrainMode() != 0;
+            }
+        }
+
+        /// <summary>
+        /// The status line of the AI jobs; also the Progress&lt;string&gt; callback of the workers.
+        /// </summary>
+        private void SetAiStatus(string message)
+        {
+            if (TextBlockAIStatus != null)
+            {
+                TextBlockAIStatus.Text = message ?? "";
+            }
+        }
+
+        private void SetTaskbarIndeterminate()
+        {
+            if (TaskbarItemInfo == null)
+            {
+                TaskbarItemInfo = new System.Windows.Shell.TaskbarItemInfo();
+            }
+            TaskbarItemInfo.ProgressState = System.Windows.Shell.TaskbarItemProgressState.Indeterminate;
+        }
+
+        private void ClearTaskbarProgress()
+        {
+            if (TaskbarItemInfo != null)
+            {
+                TaskbarItemInfo.ProgressState = System.Windows.Shell.TaskbarItemProgressState.None;
             }
         }
 

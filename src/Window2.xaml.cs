@@ -61,6 +61,9 @@ namespace ComponentAnalysisEditor
                 // シートを取得する 
 
                 IWorkbook book = this.wiz2.ActiveWorkbook;
+                // The ten sheets every reader and writer uses are created here, in this order.
+                foreach (string sheetName in new[] { "Compound name", "comment", "comment2", "Alignment", "Range Start - End", "ISTD", "Calibration", "Area_value", "Intensity_threshold", "IsChecked" })
+                    Window4.GetOrCreateWorksheet(book, sheetName);
                 IRange cells0 = book.Worksheets["Compound name"].Cells;
                 IWorksheet worksheet2 = book.Worksheets["comment"];
                 IRange cells2 = worksheet2.Cells;
@@ -120,7 +123,7 @@ namespace ComponentAnalysisEditor
 
                     //Area
                     cells5[0, 0].Value = "ID";
-                    cells5[0, 1].Value = "Compund name";
+                    cells5[0, 1].Value = "Compound name";
                     cells5[0, 2].Value = "comment";
                     //Area
                     cells5[0, i + 2].Value = SampleName.Name;
@@ -333,10 +336,10 @@ namespace ComponentAnalysisEditor
             if (wiz2 != null)
             {
                 var currentMargin = wiz2.Margin;
-                // The spreadsheet moves down 30 units while the IsChecked tool bar is shown. The
+                // Both tool bars are docked above the spreadsheet, so it needs no top margin. The
                 // margin is set only when it differs, so a selection change that keeps the same
                 // sheet does not reassign it.
-                var desiredTop = isCheckedSheetActive ? 88d : 58d;
+                var desiredTop = 0d;
                 if (Math.Abs(currentMargin.Top - desiredTop) > 0.1)
                 {
                     wiz2.Margin = new Thickness(
@@ -708,7 +711,7 @@ namespace ComponentAnalysisEditor
             saveFileDialog1.InitialDirectory = @"C:\";
 
             // FilterプロパティとFilterIndexプロパティの設定
-            saveFileDialog1.Filter = "HTML files (*.xlsx;*.htm)|*.html;*.htm|All files (*.*)|*.*";
+            saveFileDialog1.Filter = "Excel files (*.xlsx)|*.xlsx|All files (*.*)|*.*";
             saveFileDialog1.FilterIndex = 2;
 
             // タイトルを設定する

@@ -2446,7 +2446,7 @@ namespace ComponentAnalysisEditor
             }
         }
 
-        private static IWorksheet GetOrCreateWorksheet(IWorkbook workbook, string sheetName)
+        internal static IWorksheet GetOrCreateWorksheet(IWorkbook workbook, string sheetName)
         {
             for (int i = 0; i < workbook.Worksheets.Count; i++)
             {

@@ -309,7 +309,7 @@ namespace ComponentAnalysisEditor
                 // ai_onnx_directory:<path>
                 // the entry of empty string is also accepted.
 
-                var area_unit_match = Regex.Match(text, @"(?im)^\s*area[\s_]*unit[\s_]*base\s*:\s*([01])\s*$");
+                var area_unit_match = Regex.Match(text, @"(?im)^\s*area[\s_]*unit[\s_]*base\s*:[ \t]*([01])\s*$");
                 if (area_unit_match.Success)
                 {
                     config_Area_unit = area_unit_match.Groups[1].Value == "1" ? 1 : 0;
@@ -317,13 +317,13 @@ namespace ComponentAnalysisEditor
 
                 // Only 0, 1 or 2 matches, so an out-of-range digit is ignored rather than clamped,
                 // and int.Parse cannot fail here.
-                var mode_match = Regex.Match(text, @"(?im)^\s*legend[\s_]*mode\s*:\s*([0-2])\s*$");
+                var mode_match = Regex.Match(text, @"(?im)^\s*legend[\s_]*mode\s*:[ \t]*([0-2])\s*$");
                 if (mode_match.Success)
                 {
                     config_Legend_mode = int.Parse(mode_match.Groups[1].Value);
                 }
 
-                var data_cursor_match = Regex.Match(text, @"(?im)^\s*data[\s_]*cursor[\s_]*mode\s*:\s*([0-2])\s*$");
+                var data_cursor_match = Regex.Match(text, @"(?im)^\s*data[\s_]*cursor[\s_]*mode\s*:[ \t]*([0-2])\s*$");
                 if (data_cursor_match.Success)
                 {
                     config_DataCursor_mode = int.Parse(data_cursor_match.Groups[1].Value);
@@ -1050,7 +1050,7 @@ namespace ComponentAnalysisEditor
             // raw_chromatogram_line_opacity:40
             var match = Regex.Match(
                 text,
-                @"(?im)^\s*" + keyPattern + @"\s*:\s*(?<value>[-+]?\d+)\s*$");
+                @"(?im)^\s*" + keyPattern + @"\s*:[ \t]*(?<value>[-+]?\d+)\s*$");
 
             if (!match.Success)
                 return defaultValue;
@@ -1072,7 +1072,7 @@ namespace ComponentAnalysisEditor
             // The value can be a number or a word. Quotes are removed, numbers are clamped to 0–2,
             // and words are matched by prefix: "metapick" gives 2, "ai" gives 1, and "off", "none"
             // or "disabled" give 0.
-            var match = Regex.Match(text ?? "", @"(?im)^\s*ai[\s_]*train[\s_]*mode\s*:\s*(?<value>.+?)\s*$");
+            var match = Regex.Match(text ?? "", @"(?im)^\s*ai[\s_]*train[\s_]*mode\s*:[ \t]*(?<value>.+?)\s*$");
             if (!match.Success)
                 return defaultValue;
 
@@ -1111,7 +1111,7 @@ namespace ComponentAnalysisEditor
             // saturation_level:0.0
             var match = Regex.Match(
                 text,
-                @"(?im)^\s*" + keyPattern + @"\s*:\s*(?<value>[-+]?\d+(?:\.\d+)?(?:[eE][-+]?\d+)?)\s*$");
+                @"(?im)^\s*" + keyPattern + @"\s*:[ \t]*(?<value>[-+]?\d+(?:\.\d+)?(?:[eE][-+]?\d+)?)\s*$");
 
             if (!match.Success)
                 return defaultValue;
@@ -1140,7 +1140,7 @@ namespace ComponentAnalysisEditor
             // ai_onnx_directory:C:\models\
             var match = Regex.Match(
                 text,
-                @"(?im)^\s*" + keyPattern + @"\s*:\s*(?<value>.*?)\s*$");
+                @"(?im)^\s*" + keyPattern + @"\s*:[ \t]*(?<value>.*?)\s*$");
 
             if (!match.Success)
                 return defaultValue;

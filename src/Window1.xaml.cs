@@ -248,8 +248,8 @@ namespace ComponentAnalysisEditor
                 }
 
                 string text = File.ReadAllText(licensePath, Encoding.UTF8);
-                Match sm = Regex.Match(text, @"(?i)^\s*serial\s*:\s*(\S+)\s*$", RegexOptions.Multiline);
-                Match pm = Regex.Match(text, @"(?i)^\s*passcode\s*:\s*(.+?)\s*$", RegexOptions.Multiline);
+                Match sm = Regex.Match(text, @"(?i)^\s*serial\s*:[ \t]*(\S+)\s*$", RegexOptions.Multiline);
+                Match pm = Regex.Match(text, @"(?i)^\s*passcode\s*:[ \t]*(.+?)\s*$", RegexOptions.Multiline);
 
                 serialBox.Text = sm.Success ? sm.Groups[1].Value.Trim() : "";
                 passcodeBox.Text = pm.Success ? pm.Groups[1].Value.Trim() : "";
@@ -318,7 +318,7 @@ namespace ComponentAnalysisEditor
                 string text = File.ReadAllText(path, Encoding.UTF8);
 
                 // Parse area_unit_base (area_unit_base: Min | area_unit_base: Sec)
-                Match m = Regex.Match(text, @"(?i)^\s*area[\s_]*unit[\s_]*base\s*:\s*(.+?)\s*$", RegexOptions.Multiline);
+                Match m = Regex.Match(text, @"(?i)^\s*area[\s_]*unit[\s_]*base\s*:[ \t]*(.+?)\s*$", RegexOptions.Multiline);
                 int areaIdx = DefaultAreaUnitBase;
                 if (m.Success)
                 {
@@ -328,12 +328,12 @@ namespace ComponentAnalysisEditor
 
                 // Group 2 is the value because group 1 is the optional "mode" word, so "legend:
                 // sample" and "legend_mode: 1" both match.
-                Match lm = Regex.Match(text, @"(?i)^\s*legend[\s_]*(mode)?\s*:\s*(.+?)\s*$", RegexOptions.Multiline);
+                Match lm = Regex.Match(text, @"(?i)^\s*legend[\s_]*(mode)?\s*:[ \t]*(.+?)\s*$", RegexOptions.Multiline);
                 int legendIdx = DefaultLegendMode;
                 if (lm.Success)
                     legendIdx = ParseLegendModeFromText(lm.Groups[2].Value.Trim());
 
-                Match cursorMatch = Regex.Match(text, @"(?i)^\s*data[\s_]*cursor[\s_]*(mode)?\s*:\s*(.+?)\s*$", RegexOptions.Multiline);
+                Match cursorMatch = Regex.Match(text, @"(?i)^\s*data[\s_]*cursor[\s_]*(mode)?\s*:[ \t]*(.+?)\s*$", RegexOptions.Multiline);
                 int dataCursorIdx = DefaultDataCursorMode;
                 if (cursorMatch.Success)
                     dataCursorIdx = ParseDataCursorModeFromText(cursorMatch.Groups[2].Value.Trim());
@@ -519,7 +519,7 @@ namespace ComponentAnalysisEditor
         private static int ReadAiTrainMode(string text, int defaultValue)
         {
             defaultValue = NormalizeAiTrainMode(defaultValue);
-            Match m = Regex.Match(text ?? "", @"(?im)^\s*ai[\s_]*train[\s_]*mode\s*:\s*(?<value>.+?)\s*$");
+            Match m = Regex.Match(text ?? "", @"(?im)^\s*ai[\s_]*train[\s_]*mode\s*:[ \t]*(?<value>.+?)\s*$");
             if (!m.Success)
                 return defaultValue;
 
@@ -1972,7 +1972,7 @@ namespace ComponentAnalysisEditor
         // replace area_unit_base line (or append)
         private static string UpsertAreaUnitBaseLine(string original, int aub, string newline)
         {
-            Regex re = new Regex(@"(?im)^\s*(area[\s_]*unit[\s_]*base)\s*:\s*.*?$");
+            Regex re = new Regex(@"(?im)^[ \t]*(area[\s_]*unit[\s_]*base)\s*:[ \t]*[^\r\n]*");
 
             if (re.IsMatch(original))
             {
@@ -2007,7 +2007,7 @@ namespace ComponentAnalysisEditor
         {
             // This matches "legend:" as well as "legend_mode:", and rewrites either one as the
             // canonical legend_mode key.
-            Regex re = new Regex(@"(?im)^\s*legend[\s_]*(mode)?\s*:\s*.*?$");
+            Regex re = new Regex(@"(?im)^[ \t]*legend[\s_]*(mode)?\s*:[ \t]*[^\r\n]*");
 
             if (re.IsMatch(original))
             {
@@ -2033,7 +2033,7 @@ namespace ComponentAnalysisEditor
 
         private static string UpsertDataCursorModeLine(string original, int dataCursorMode, string newline)
         {
-            Regex re = new Regex(@"(?im)^\s*data[\s_]*cursor[\s_]*(mode)?\s*:\s*.*?$");
+            Regex re = new Regex(@"(?im)^[ \t]*data[\s_]*cursor[\s_]*(mode)?\s*:[ \t]*[^\r\n]*");
 
             if (re.IsMatch(original))
             {
@@ -2064,7 +2064,7 @@ namespace ComponentAnalysisEditor
         private static string UpsertSimpleConfigLine(string original, string key, string value, string newline)
         {
             string keyPattern = Regex.Escape(key).Replace("_", @"[\s_]*");
-            Regex re = new Regex(@"(?im)^\s*" + keyPattern + @"\s*:\s*.*?$");
+            Regex re = new Regex(@"(?im)^[ \t]*" + keyPattern + @"\s*:[ \t]*[^\r\n]*");
             if (re.IsMatch(original))
             {
                 bool replaced = false;
@@ -2095,7 +2095,7 @@ namespace ComponentAnalysisEditor
         private static string UpsertCacheMaxMbLine(string original, int value, string newline)
         {
             string keyPattern = @"(?:sample[\s_]*cache[\s_]*max[\s_]*mb|cache[\s_]*max[\s_]*mb|sample[\s_]*cache[\s_]*size[\s_]*mb)";
-            Regex re = new Regex(@"(?im)^\s*" + keyPattern + @"\s*:\s*.*?$");
+            Regex re = new Regex(@"(?im)^[ \t]*" + keyPattern + @"\s*:[ \t]*[^\r\n]*");
             string textValue = value.ToString(CultureInfo.InvariantCulture);
             if (re.IsMatch(original))
             {
@@ -2118,7 +2118,7 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private static int ReadConfigInt(string text, string keyPattern, int defaultValue, int min, int max)
         {
-            Match m = Regex.Match(text, @"(?im)^\s*" + keyPattern + @"\s*:\s*(?<value>[-+]?\d+)\s*$");
+            Match m = Regex.Match(text, @"(?im)^\s*" + keyPattern + @"\s*:[ \t]*(?<value>[-+]?\d+)\s*$");
             if (!m.Success)
                 return defaultValue;
 
@@ -2226,7 +2226,7 @@ namespace ComponentAnalysisEditor
         {
             // The pattern accepts only a dot as the decimal point, with an optional exponent, such
             // as "1e-3". A comma decimal never reaches TryParse and gives the default.
-            Match m = Regex.Match(text, @"(?im)^\s*" + keyPattern + @"\s*:\s*(?<value>[-+]?\d+(?:\.\d+)?(?:[eE][-+]?\d+)?)\s*$");
+            Match m = Regex.Match(text, @"(?im)^\s*" + keyPattern + @"\s*:[ \t]*(?<value>[-+]?\d+(?:\.\d+)?(?:[eE][-+]?\d+)?)\s*$");
             if (!m.Success)
                 return defaultValue;
 
@@ -2244,7 +2244,7 @@ namespace ComponentAnalysisEditor
 
         private static string ReadConfigString(string text, string keyPattern, string defaultValue)
         {
-            Match m = Regex.Match(text, @"(?im)^\s*" + keyPattern + @"\s*:\s*(?<value>.*?)\s*$");
+            Match m = Regex.Match(text, @"(?im)^\s*" + keyPattern + @"\s*:[ \t]*(?<value>.*?)\s*$");
             if (!m.Success)
                 return defaultValue;
             // A quoted value such as "C:\My Dir" is returned without its quotes. An empty value

@@ -97,6 +97,16 @@ namespace ComponentAnalysisEditor.Tests
         }
 
         [Fact]
+        public void EmptyConfigValueDoesNotReadTheNextLine()
+        {
+            using (new TestConfig("ai_onnx_directory:", "max_peak_count:3"))
+            {
+                Assert.Equal(AppConfig.GetDefaultAiOnnxDirectory(), AppConfig.GetAiOnnxDirectory());
+                Assert.Equal(3, AppConfig.GetMaxPeakCount());
+            }
+        }
+
+        [Fact]
         public void SampleGroupsAndCalibrationConcentrationFollowTheirRules()
         {
             var legacy = new Sample("Std##2.5", new List<CompoundData>());

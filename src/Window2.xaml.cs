@@ -61,7 +61,9 @@ namespace ComponentAnalysisEditor
                 // シートを取得する 
 
                 IWorkbook book = this.wiz2.ActiveWorkbook;
-                // The ten sheets every reader and writer uses are created here, in this order.
+                // The ten sheets every reader and writer uses are created here, in this order; the
+                // blank first sheet of the new workbook becomes the first of them.
+                book.Worksheets[0].Name = "Compound name";
                 foreach (string sheetName in new[] { "Compound name", "comment", "comment2", "Alignment", "Range Start - End", "ISTD", "Calibration", "Area_value", "Intensity_threshold", "IsChecked" })
                     Window4.GetOrCreateWorksheet(book, sheetName);
                 IRange cells0 = book.Worksheets["Compound name"].Cells;

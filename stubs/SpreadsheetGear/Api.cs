@@ -145,7 +145,6 @@ namespace SpreadsheetGear
 
     public interface IWorkbook
     {
-        IWorkbookSet WorkbookSet { get; }
         IWorksheets Worksheets { get; }
         void SaveAs(string filename, FileFormat fileFormat);
     }
@@ -160,7 +159,6 @@ namespace SpreadsheetGear
 
     public interface IWorksheet
     {
-        IWorkbook Workbook { get; }
         string Name { get; set; }
         IRange Cells { get; }
         IWorksheetWindowInfo WindowInfo { get; }
@@ -218,8 +216,6 @@ namespace SpreadsheetGear
 
     public interface IFormatConditions
     {
-        int Count { get; }
-        IFormatCondition this[int index] { get; }
         IFormatCondition Add(FormatConditionType type, FormatConditionOperator op, string formula1, string formula2);
         IFormatCondition AddDatabar();
         void Delete();
@@ -227,7 +223,6 @@ namespace SpreadsheetGear
 
     public interface IFormatCondition
     {
-        FormatConditionType Type { get; }
         IInterior Interior { get; }
         bool StopIfTrue { get; set; }
         IDatabar Databar { get; }
@@ -253,8 +248,6 @@ namespace SpreadsheetGear
 
     public interface IConditionValue
     {
-        ConditionValueTypes Type { get; }
-        object Value { get; }
         void Modify(ConditionValueTypes type, object value);
     }
 }

@@ -26,21 +26,6 @@ namespace SpreadsheetGear
             this.areas = areas;
         }
 
-        private List<FormatCondition> Matching
-        {
-            get { return sheet.Conditions.Where(condition => condition.Touches(areas)).ToList(); }
-        }
-
-        public int Count
-        {
-            get { return Matching.Count; }
-        }
-
-        public IFormatCondition this[int index]
-        {
-            get { return Matching[index]; }
-        }
-
         public IFormatCondition Add(FormatConditionType type, FormatConditionOperator op, string formula1, string formula2)
         {
             FormatCondition condition = new FormatCondition(areas, type, op, formula1, formula2);
@@ -78,7 +63,7 @@ namespace SpreadsheetGear
             databar = type == FormatConditionType.DataBar ? new Databar() : null;
         }
 
-        public FormatConditionType Type { get; private set; }
+        internal FormatConditionType Type { get; private set; }
 
         public IInterior Interior
         {
@@ -161,8 +146,8 @@ namespace SpreadsheetGear
 
                     XSSFConditionalFormattingRule dataBarRule = target.CreateConditionalFormattingRule(color);
                     IDataBarFormatting bar = dataBarRule.DataBarFormatting;
-                    WriteThreshold(bar.MinThreshold, condition.databar.MinPoint);
-                    WriteThreshold(bar.MaxThreshold, condition.databar.MaxPoint);
+                    WriteThreshold(bar.MinThreshold, condition.databar.Min);
+                    WriteThreshold(bar.MaxThreshold, condition.databar.Max);
                     rule = dataBarRule;
                 }
                 else
@@ -192,7 +177,7 @@ namespace SpreadsheetGear
             }
         }
 
-        private static void WriteThreshold(IConditionalFormattingThreshold threshold, IConditionValue point)
+        private static void WriteThreshold(IConditionalFormattingThreshold threshold, ConditionValue point)
         {
             if (point.Type == ConditionValueTypes.Number)
             {
@@ -271,6 +256,16 @@ namespace SpreadsheetGear
             get { return max; }
         }
 
+        internal ConditionValue Min
+        {
+            get { return min; }
+        }
+
+        internal ConditionValue Max
+        {
+            get { return max; }
+        }
+
         internal DataBarBorder Border
         {
             get { return border; }
@@ -322,9 +317,9 @@ namespace SpreadsheetGear
             Type = type;
         }
 
-        public ConditionValueTypes Type { get; private set; }
+        internal ConditionValueTypes Type { get; private set; }
 
-        public object Value { get; private set; }
+        internal object Value { get; private set; }
 
         public void Modify(ConditionValueTypes type, object value)
         {

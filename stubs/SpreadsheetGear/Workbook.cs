@@ -20,7 +20,7 @@ namespace SpreadsheetGear
 
         internal Workbook AddWorkbook()
         {
-            Workbook book = new Workbook(this);
+            Workbook book = new Workbook();
             books.Add(book);
             return book;
         }
@@ -47,7 +47,6 @@ namespace SpreadsheetGear
     {
         internal readonly XSSFWorkbook Book;
         internal readonly XSSFEvaluationWorkbook ParsingBook;
-        private readonly WorkbookSet set;
         private readonly Worksheets sheets;
         private readonly XSSFFormulaEvaluator evaluator;
         private readonly DataFormatter formatter = new DataFormatter(CultureInfo.CurrentCulture);
@@ -58,20 +57,14 @@ namespace SpreadsheetGear
         // Raised after cell contents change, with the changed cells.
         internal event Action<Worksheet, Area> Changed;
 
-        internal Workbook(WorkbookSet set)
+        internal Workbook()
         {
             FormulaSupport.EnsureInstalled();
-            this.set = set;
             Book = new XSSFWorkbook();
             ParsingBook = XSSFEvaluationWorkbook.Create(Book);
             evaluator = new XSSFFormulaEvaluator(Book);
             sheets = new Worksheets(this);
             sheets.Add();
-        }
-
-        public IWorkbookSet WorkbookSet
-        {
-            get { return set; }
         }
 
         public IWorksheets Worksheets
@@ -515,11 +508,6 @@ namespace SpreadsheetGear
         {
             Owner = owner;
             Sheet = sheet;
-        }
-
-        public IWorkbook Workbook
-        {
-            get { return Owner; }
         }
 
         public string Name

@@ -38,10 +38,11 @@ namespace SpreadsheetGear.Windows.Controls
     {
         private readonly WorkbookSet workbookSet;
         private readonly Workbook workbook;
-        private readonly Dictionary<Worksheet, Area> selections = new Dictionary<Worksheet, Area>();
+        private readonly Dictionary<Worksheet, Area[]> selections = new Dictionary<Worksheet, Area[]>();
         private readonly Dictionary<Worksheet, Area> pendingChanges = new Dictionary<Worksheet, Area>();
         private readonly ListBox tabs = new ListBox();
         private readonly TextBlock status = new TextBlock();
+        private readonly TextBox goTo = new TextBox();
         private Worksheet activeSheet;
         private int lockDepth;
         private bool calculatePending;
@@ -63,9 +64,14 @@ namespace SpreadsheetGear.Windows.Controls
             tabs.ItemsPanel = new ItemsPanelTemplate(tabPanel);
             status.Margin = new Thickness(6);
             status.TextWrapping = TextWrapping.Wrap;
+            goTo.Margin = new Thickness(6, 0, 6, 0);
+            goTo.ToolTip = "Select cells by address (for example C5 or B2:D9) and press Enter";
+            goTo.KeyDown += OnGoToKeyDown;
             DockPanel panel = new DockPanel();
             DockPanel.SetDock(tabs, Dock.Bottom);
+            DockPanel.SetDock(goTo, Dock.Top);
             panel.Children.Add(tabs);
+            panel.Children.Add(goTo);
             panel.Children.Add(status);
             Content = panel;
             Loaded += (sender, args) => ScheduleRefresh();
@@ -116,8 +122,8 @@ namespace SpreadsheetGear.Windows.Controls
         {
             get
             {
-                Area selection = SelectionOf(activeSheet);
-                return new Range(activeSheet, new Area(selection.R1, selection.C1, selection.R1, selection.C1));
+                Area first = SelectionOf(activeSheet)[0];
+                return new Range(activeSheet, new Area(first.R1, first.C1, first.R1, first.C1));
             }
         }
 
@@ -159,10 +165,29 @@ namespace SpreadsheetGear.Windows.Controls
             }
         }
 
-        private Area SelectionOf(Worksheet sheet)
+        private Area[] SelectionOf(Worksheet sheet)
         {
-            Area selection;
-            return selections.TryGetValue(sheet, out selection) ? selection : new Area(0, 0, 0, 0);
+            Area[] selection;
+            return selections.TryGetValue(sheet, out selection) ? selection : new[] { new Area(0, 0, 0, 0) };
+        }
+
+        private void OnGoToKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key != System.Windows.Input.Key.Enter)
+            {
+                return;
+            }
+
+            try
+            {
+                selections[activeSheet] = Area.Parse(goTo.Text);
+                goTo.Background = null;
+                SelectionChanged();
+            }
+            catch (ArgumentException)
+            {
+                goTo.Background = System.Windows.Media.Brushes.MistyRose;
+            }
         }
 
         private void SelectionChanged()
@@ -264,12 +289,16 @@ namespace SpreadsheetGear.Windows.Controls
 
             int rows = activeSheet.RowNumbers().Count;
             int columns = activeSheet.LastUsedColumn() + 1;
+            IRange cell = ActiveCell;
             status.Text = string.Format(
                 CultureInfo.CurrentCulture,
-                "{0}: {1} rows and {2} columns hold data. This stand-in does not draw the grid.",
+                "{0}: {1} rows and {2} columns hold data. Selection {3}; {4} = {5}. This stand-in does not draw the grid.",
                 activeSheet.Name,
                 rows,
-                columns);
+                columns,
+                RangeSelection.Address,
+                cell.Address,
+                cell.Text);
         }
 
         private void OnTabSelected(object sender, SelectionChangedEventArgs e)

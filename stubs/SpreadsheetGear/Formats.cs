@@ -40,7 +40,7 @@ namespace SpreadsheetGear
 
         public void Delete()
         {
-            sheet.Conditions.RemoveAll(condition => condition.Touches(areas));
+            FormatCondition.RemoveFrom(sheet, areas);
         }
     }
 
@@ -77,14 +77,24 @@ namespace SpreadsheetGear
             get { return databar; }
         }
 
-        internal bool Touches(Area[] others)
+        // Takes the given cells out of every rule; a rule left with no cells is dropped.
+        internal static void RemoveFrom(Worksheet sheet, Area[] removed)
         {
-            return areas.Any(area => others.Any(other => area.Intersects(other)));
-        }
+            foreach (FormatCondition condition in sheet.Conditions.ToList())
+            {
+                List<Area> left = condition.areas.ToList();
+                foreach (Area cut in removed)
+                {
+                    left = left.SelectMany(area => area.Minus(cut)).ToList();
+                }
 
-        internal bool LiesWithin(Area other)
-        {
-            return areas.All(area => other.Contains(area));
+                condition.areas.Clear();
+                condition.areas.AddRange(left);
+                if (left.Count == 0)
+                {
+                    sheet.Conditions.Remove(condition);
+                }
+            }
         }
 
         // False when nothing of the rule's cells is left.

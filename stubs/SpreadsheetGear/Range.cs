@@ -46,9 +46,36 @@ namespace SpreadsheetGear
             return R1 <= other.R2 && other.R1 <= R2 && C1 <= other.C2 && other.C1 <= C2;
         }
 
-        internal bool Contains(Area other)
+        // The parts of this area outside another (up to four rectangles).
+        internal IEnumerable<Area> Minus(Area other)
         {
-            return R1 <= other.R1 && other.R2 <= R2 && C1 <= other.C1 && other.C2 <= C2;
+            if (!Intersects(other))
+            {
+                yield return this;
+                yield break;
+            }
+
+            if (R1 < other.R1)
+            {
+                yield return new Area(R1, C1, other.R1 - 1, C2);
+            }
+
+            if (other.R2 < R2)
+            {
+                yield return new Area(other.R2 + 1, C1, R2, C2);
+            }
+
+            int top = Math.Max(R1, other.R1);
+            int bottom = Math.Min(R2, other.R2);
+            if (C1 < other.C1)
+            {
+                yield return new Area(top, C1, bottom, other.C1 - 1);
+            }
+
+            if (other.C2 < C2)
+            {
+                yield return new Area(top, other.C2 + 1, bottom, C2);
+            }
         }
 
         internal Area Union(Area other)
@@ -564,8 +591,9 @@ namespace SpreadsheetGear
                     }
                 }
 
-                sheet.Conditions.RemoveAll(condition => condition.LiesWithin(area));
             }
+
+            FormatCondition.RemoveFrom(sheet, areas);
 
             Book.StructureChanged();
             foreach (Area area in areas)

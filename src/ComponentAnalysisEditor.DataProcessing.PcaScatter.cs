@@ -253,9 +253,9 @@ namespace ComponentAnalysisEditor
                 // it.
                 var min = hasValues ? values.First() : 0;
                 var max = hasValues ? values.Last() : 0;
-                var q1 = hasValues ? Quantile(values, 0.25) : 0;
-                var median = hasValues ? Quantile(values, 0.5) : 0;
-                var q3 = hasValues ? Quantile(values, 0.75) : 0;
+                var q1 = hasValues ? Window2.CalculatePercentile(values, 0.25) : 0;
+                var median = hasValues ? Window2.CalculatePercentile(values, 0.5) : 0;
+                var q3 = hasValues ? Window2.CalculatePercentile(values, 0.75) : 0;
                 var meanAbs = Math.Max(Math.Abs(min), Math.Abs(max));
                 var zeroVarianceThreshold = Math.Max(1, meanAbs) * 0.000000000001;
                 // A compound counts as zero variance when it has fewer than two values or its
@@ -464,7 +464,7 @@ namespace ComponentAnalysisEditor
                 double[] scaled;
                 // A compound that fails scaling is dropped from both compoundNames and scaledRows,
                 // so the two lists stay aligned by position.
-                if (TryScaleVariable(values, missing, missingValueMode, IsLogTransformEnabled(preprocessMode), IsAutoscaleEnabled(preprocessMode), out scaled))
+                if (Window4.TryScalePcaVariable(values, missing, missingValueMode, Window4.IsPcaLogTransformEnabled(preprocessMode), Window4.IsPcaAutoscaleEnabled(preprocessMode), out scaled))
                 {
                     compoundNames.Add(rawCompoundNames[compoundIndex]);
                     scaledRows.Add(scaled);
@@ -494,7 +494,7 @@ namespace ComponentAnalysisEditor
             }
 
             var sampleNames = rawSampleNames.Take(sampleCount).ToList();
-            var sampleGroups = Enumerable.Range(0, sampleCount).Select(GetRawSampleGroupName).ToList();
+            var sampleGroups = Enumerable.Range(0, sampleCount).Select(GetDendrogramGroupNameForLeaf).ToList();
             heatMapData = new DendrogramHeatMapData
             {
                 SampleNames = sampleNames,

@@ -604,8 +604,8 @@ namespace ComponentAnalysisEditor
                 StatisticsReportKind.Dendrogram,
                 "Dendrogram",
                 "Samples x Compounds",
-                GetStatisticsPreprocessDescription(preprocessMode, "compound"),
-                GetStatisticsMissingValueDescription(missingValueMode, "compound"),
+                Window4.GetPcaPreprocessDescription(preprocessMode, "compound"),
+                Window4.GetPcaMissingValueDescription(missingValueMode, "compound"),
                 data.SampleNames.Count,
                 data.CompoundNames.Count);
             report.DistanceMethod = "Euclidean";
@@ -881,7 +881,7 @@ namespace ComponentAnalysisEditor
             List<string> groups = new List<string>();
             for (int i = 0; i < rawSampleNames.Count; i++)
             {
-                string group = GetRawSampleGroupName(i);
+                string group = GetDendrogramGroupNameForLeaf(i);
                 // Duplicates are dropped ignoring case, keeping the first spelling seen.
                 if (!groups.Any(g => string.Equals(g, group, StringComparison.OrdinalIgnoreCase)))
                 {

@@ -45,6 +45,7 @@ namespace ComponentAnalysisEditor
                     Style = AnnotationStyle.Rectangle,
                     Sizing = AnnotationXYSizing.Automatic,
                     LocationCoordinateSystem = CoordinateSystem.RelativeCoordinatesToTarget,
+                    TargetCoordinateSystem = AnnotationTargetCoordinates.AxisValues,
                     LocationRelativeOffset = new PointDoubleXY(10, -8),
                     Anchor = new PointDoubleXY(0, 0.5),
                     AllowAnchorAdjust = false,
@@ -57,6 +58,7 @@ namespace ComponentAnalysisEditor
                     Visible = visible
                 };
                 label.LocationAxisValues = new PointDoubleXY(p.Log2FoldChange, p.NegLog10P);
+                label.TargetAxisValues = new PointDoubleXY(p.Log2FoldChange, p.NegLog10P);
                 label.Fill.Style = RectFillStyle.ColorOnly;
                 label.Fill.GradientFill = GradientFill.Solid;
                 // The fill has zero alpha, so only the coloured text shows and the marker under
@@ -445,9 +447,9 @@ namespace ComponentAnalysisEditor
             // or compounds the missing rate is 0% rather than a division by zero.
             var possibleCellCount = Math.Max(1, availableSampleCount * Math.Max(1, compoundCount));
             var unassignedSampleCount = Enumerable.Range(0, availableSampleCount)
-                .Count(index => IsUnassignedSampleGroupName(GetRawSampleGroupName(index)));
+                .Count(index => IsUnassignedSampleGroupName(GetDendrogramGroupNameForLeaf(index)));
             var smallGroupCount = Enumerable.Range(0, availableSampleCount)
-                .GroupBy(GetRawSampleGroupName)
+                .GroupBy(GetDendrogramGroupNameForLeaf)
                 .Count(group => !IsUnassignedSampleGroupName(group.Key) && group.Count() < 3);
             var zeroVarianceCount = boxPlotPoints.Count(point => point.IsZeroVariance);
             var outlierCount = boxPlotPoints.Sum(point => point.ExtremeOutlierCount);
@@ -485,7 +487,7 @@ namespace ComponentAnalysisEditor
             var possibleCellCount = Math.Max(1, sampleCount * Math.Max(1, compoundCount));
             var missingRate = (double)missingCount / possibleCellCount;
             var groupCounts = string.Join(", ", Enumerable.Range(0, sampleCount)
-                .GroupBy(GetRawSampleGroupName)
+                .GroupBy(GetDendrogramGroupNameForLeaf)
                 .OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase)
                 .Select(group => group.Key + "=" + group.Count().ToString(CultureInfo.InvariantCulture)));
             PrecheckGroupText.Text = string.Format(
@@ -503,7 +505,7 @@ namespace ComponentAnalysisEditor
             }
 
             var smallGroups = Enumerable.Range(0, sampleCount)
-                .GroupBy(GetRawSampleGroupName)
+                .GroupBy(GetDendrogramGroupNameForLeaf)
                 .Where(group => !IsUnassignedSampleGroupName(group.Key) && group.Count() < 3)
                 .Select(group => group.Key + " n=" + group.Count().ToString(CultureInfo.InvariantCulture))
                 .ToList();
@@ -512,7 +514,7 @@ namespace ComponentAnalysisEditor
                 warnings.Add("Insufficient samples in group(s): " + string.Join(", ", smallGroups));
             }
             var unassignedCount = Enumerable.Range(0, sampleCount)
-                .Count(index => IsUnassignedSampleGroupName(GetRawSampleGroupName(index)));
+                .Count(index => IsUnassignedSampleGroupName(GetDendrogramGroupNameForLeaf(index)));
             if (unassignedCount > 0)
             {
                 warnings.Add("Unassigned sample groups (All/blank): " + unassignedCount.ToString(CultureInfo.InvariantCulture));
@@ -521,7 +523,7 @@ namespace ComponentAnalysisEditor
             // Counts distinct assigned group names ignoring case, so "Ctrl" and "ctrl" count as
             // one group here, even though the grouping above is case-sensitive.
             var group2Count = Enumerable.Range(0, sampleCount)
-                .Select(GetRawSampleGroupName)
+                .Select(GetDendrogramGroupNameForLeaf)
                 .Where(groupName => !IsUnassignedSampleGroupName(groupName))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Count();

@@ -643,8 +643,8 @@ namespace ComponentAnalysisEditor
                 StatisticsReportKind.OplsDa,
                 "OPLS-DA",
                 "Samples",
-                GetStatisticsPreprocessDescription(preprocessMode, "compound"),
-                GetStatisticsMissingValueDescription(missingValueMode, "compound"),
+                Window4.GetPcaPreprocessDescription(preprocessMode, "compound"),
+                Window4.GetPcaMissingValueDescription(missingValueMode, "compound"),
                 result.Scores.Count,
                 result.VariableCount);
             currentOplsReport.Group1 = group1;
@@ -744,7 +744,7 @@ namespace ComponentAnalysisEditor
                 double[] transformed;
                 // Variables rejected by scaling are dropped, so the variable count passed on can
                 // be smaller than the number of selected compounds.
-                if (TryScaleVariable(variable, missing, missingValueMode, IsLogTransformEnabled(preprocessMode), IsAutoscaleEnabled(preprocessMode), out transformed))
+                if (Window4.TryScalePcaVariable(variable, missing, missingValueMode, Window4.IsPcaLogTransformEnabled(preprocessMode), Window4.IsPcaAutoscaleEnabled(preprocessMode), out transformed))
                 {
                     processedVariables.Add(transformed);
                 }

@@ -213,6 +213,7 @@ namespace ComponentAnalysisEditor
                     Style = AnnotationStyle.Rectangle,
                     Sizing = AnnotationXYSizing.Automatic,
                     LocationCoordinateSystem = CoordinateSystem.RelativeCoordinatesToTarget,
+                    TargetCoordinateSystem = AnnotationTargetCoordinates.AxisValues,
                     LocationRelativeOffset = new PointDoubleXY(12, -8),
                     Anchor = new PointDoubleXY(0, 0.5),
                     AllowAnchorAdjust = false,
@@ -225,6 +226,7 @@ namespace ComponentAnalysisEditor
                     Visible = visible
                 };
                 annotation.LocationAxisValues = new PointDoubleXY(point.PredictiveScore, point.OrthogonalScore);
+                annotation.TargetAxisValues = new PointDoubleXY(point.PredictiveScore, point.OrthogonalScore);
                 annotation.Fill.Style = RectFillStyle.ColorOnly;
                 annotation.Fill.GradientFill = GradientFill.Linear;
                 // A fully transparent fill leaves only the text visible over the plot.

@@ -533,7 +533,7 @@ namespace ComponentAnalysisEditor
             return CalculatePercentile(sorted, 0.5);
         }
 
-        private static double CalculatePercentile(IList<double> sortedValues, double fraction)
+        internal static double CalculatePercentile(IList<double> sortedValues, double fraction)
         {
             if (sortedValues == null || sortedValues.Count == 0)
             {

@@ -1835,7 +1835,7 @@ namespace ComponentAnalysisEditor
         /// column. It returns false when the standard deviation is at most 1e-12; the caller then
         /// drops the variable and counts it as zero-variance.
         /// </summary>
-        private static bool TryScalePcaVariable(double[] values, bool[] missingValues, int missingValueMode, bool useLogTransform, bool useAutoscale, out double[] scaledValues)
+        internal static bool TryScalePcaVariable(double[] values, bool[] missingValues, int missingValueMode, bool useLogTransform, bool useAutoscale, out double[] scaledValues)
         {
             scaledValues = null;
             if (values == null || values.Length == 0)
@@ -1936,17 +1936,17 @@ namespace ComponentAnalysisEditor
         /// Preprocess modes: 0 centre, 1 autoscale, 2 log, 3 log plus autoscale. Any other value
         /// behaves as centre only here, while its description text says autoscaled.
         /// </summary>
-        private static bool IsPcaLogTransformEnabled(int preprocessMode)
+        internal static bool IsPcaLogTransformEnabled(int preprocessMode)
         {
             return preprocessMode == 2 || preprocessMode == 3;
         }
 
-        private static bool IsPcaAutoscaleEnabled(int preprocessMode)
+        internal static bool IsPcaAutoscaleEnabled(int preprocessMode)
         {
             return preprocessMode == 1 || preprocessMode == 3;
         }
 
-        private static string GetPcaPreprocessDescription(int preprocessMode, string variableLabel)
+        internal static string GetPcaPreprocessDescription(int preprocessMode, string variableLabel)
         {
             if (string.IsNullOrWhiteSpace(variableLabel))
             {
@@ -1968,7 +1968,7 @@ namespace ComponentAnalysisEditor
             }
         }
 
-        private static string GetPcaMissingValueDescription(int missingValueMode, string variableLabel)
+        internal static string GetPcaMissingValueDescription(int missingValueMode, string variableLabel)
         {
             if (string.IsNullOrWhiteSpace(variableLabel))
             {

@@ -1421,8 +1421,9 @@ namespace ComponentAnalysisEditor
                     return true;
                 }
             }
-            catch (FormatException)
+            catch
             {
+                // An unreadable colour falls back to the caller's choice.
             }
 
             return false;
@@ -1463,7 +1464,7 @@ namespace ComponentAnalysisEditor
                 SourcePath = options.SourcePath ?? "",
                 QuantMode = quantMode,
                 PreprocessDescription = preprocessDescription,
-                PcaDistanceThreshold = options.DistanceThreshold,
+                PcaDistanceThreshold = options.PcaDistanceThreshold,
                 CompoundZThreshold = options.CompoundZThreshold
             };
 
@@ -1571,6 +1572,7 @@ namespace ComponentAnalysisEditor
                     .DefaultIfEmpty(0)
                     .Max();
 
+                var compoundIndexOf = new Dictionary<AutoPilotCompoundDifference, int>();
                 foreach (int compoundIndex in GetSelectedCompoundIndices())
                 {
                     List<double> referenceValues = GetRawValues(compoundIndex, referenceIndices);
@@ -1583,7 +1585,7 @@ namespace ComponentAnalysisEditor
                     double referenceMean = referenceValues.Average();
                     double evaluationMean = evaluationValues.Average();
                     double z = (evaluationMean - referenceMean) / Math.Max(StandardDeviation(referenceValues), 1e-12);
-                    report.CompoundDifferences.Add(new AutoPilotCompoundDifference
+                    var difference = new AutoPilotCompoundDifference
                     {
                         CompoundName = rawCompoundNames[compoundIndex],
                         ReferenceMean = referenceMean,
@@ -1591,18 +1593,20 @@ namespace ComponentAnalysisEditor
                         FoldChange = evaluationMean / referenceMean,
                         StandardizedDifference = z,
                         ExceedsThreshold = Math.Abs(z) >= options.CompoundZThreshold
-                    });
+                    };
+                    report.CompoundDifferences.Add(difference);
+                    compoundIndexOf[difference] = compoundIndex;
                 }
 
                 report.CompoundDifferences = report.CompoundDifferences
                     .OrderByDescending(d => Math.Abs(d.StandardizedDifference))
                     .ToList();
                 int focusedCount = Math.Min(Math.Max(2, Math.Min(500, options.FocusedCompoundCount)), report.CompoundDifferences.Count);
-                var focusedNames = new HashSet<string>();
+                var focusedIndices = new HashSet<int>();
                 foreach (AutoPilotCompoundDifference difference in report.CompoundDifferences.Take(focusedCount))
                 {
                     difference.SelectedForFocusedAnalysis = true;
-                    focusedNames.Add(difference.CompoundName);
+                    focusedIndices.Add(compoundIndexOf[difference]);
                 }
 
                 report.FocusedCompoundCount = focusedCount;
@@ -1618,7 +1622,7 @@ namespace ComponentAnalysisEditor
                 // Focused PCA and dendrogram on the compounds that differ most.
                 foreach (BoxPlotPoint point in boxPlotPoints)
                 {
-                    point.IsSelected = point.HasValues && !point.IsZeroVariance && focusedNames.Contains(point.CompoundName);
+                    point.IsSelected = point.HasValues && !point.IsZeroVariance && focusedIndices.Contains(point.CompoundIndex);
                 }
 
                 BoxStatsGrid.Items.Refresh();
@@ -1632,14 +1636,14 @@ namespace ComponentAnalysisEditor
                 }
 
                 report.DendrogramCompleted = currentDendrogramHeatMap != null;
-                report.IsAnomaly = report.MaximumPcaDistance >= options.DistanceThreshold;
+                report.IsAnomaly = report.MaximumPcaDistance >= options.PcaDistanceThreshold;
                 report.Success = true;
                 int exceedingCount = report.CompoundDifferences.Count(d => d.ExceedsThreshold);
                 report.StatusMessage = string.Format(CultureInfo.InvariantCulture,
                     "{0}: maximum PCA distance {1:0.00} (threshold {2:0.00}); {3} compound(s) at or above |z| {4:0.00}.",
                     report.IsAnomaly ? "Trend warning" : "No trend anomaly",
                     report.MaximumPcaDistance,
-                    options.DistanceThreshold,
+                    options.PcaDistanceThreshold,
                     exceedingCount,
                     options.CompoundZThreshold);
                 return report;

@@ -273,14 +273,14 @@ namespace ComponentAnalysisEditor
         public AutoPilotTrendOptions()
         {
             SourcePath = "";
-            DistanceThreshold = 3.0;
+            PcaDistanceThreshold = 3.0;
             CompoundZThreshold = 3.0;
             FocusedCompoundCount = 10;
             MinimumReferenceSamples = 2;
         }
 
         public string SourcePath { get; set; }
-        public double DistanceThreshold { get; set; }
+        public double PcaDistanceThreshold { get; set; }
         public double CompoundZThreshold { get; set; }
         public int FocusedCompoundCount { get; set; }
         public int MinimumReferenceSamples { get; set; }

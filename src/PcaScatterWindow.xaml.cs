@@ -1541,6 +1541,12 @@ namespace ComponentAnalysisEditor
 
                 // In sample mode the scores follow the raw sample order.
                 List<PcaScorePoint> referenceScores = referenceIndices.Where(i => i < scorePoints.Count).Select(i => scorePoints[i]).ToList();
+                if (referenceScores.Count < 2)
+                {
+                    report.StatusMessage = "AutoPilot trend analysis failed: PCA returned no scores for the G1 samples.";
+                    return report;
+                }
+
                 double meanPc1 = referenceScores.Average(p => p.PC1);
                 double meanPc2 = referenceScores.Average(p => p.PC2);
                 double sdPc1 = Math.Max(StandardDeviation(referenceScores.Select(p => p.PC1).ToList()), 1e-12);
@@ -1555,22 +1561,21 @@ namespace ComponentAnalysisEditor
                     PcaScorePoint score = scorePoints[sampleIndex];
                     double z1 = (score.PC1 - meanPc1) / sdPc1;
                     double z2 = (score.PC2 - meanPc2) / sdPc2;
+                    double distance = Math.Sqrt(z1 * z1 + z2 * z2);
                     report.SampleDistances.Add(new AutoPilotSampleDistance
                     {
                         SampleName = score.SampleName,
                         PC1 = score.PC1,
                         PC2 = score.PC2,
-                        StandardizedDistance = Math.Sqrt(z1 * z1 + z2 * z2)
+                        StandardizedDistance = distance
                     });
-                }
 
-                // The anomaly is judged on the new data only.
-                var evaluationNames = new HashSet<string>(report.EvaluationSampleNames);
-                report.MaximumPcaDistance = report.SampleDistances
-                    .Where(d => evaluationNames.Contains(d.SampleName))
-                    .Select(d => d.StandardizedDistance)
-                    .DefaultIfEmpty(0)
-                    .Max();
+                    // The anomaly is judged on the new data only.
+                    if (evaluationIndices.Contains(sampleIndex))
+                    {
+                        report.MaximumPcaDistance = Math.Max(report.MaximumPcaDistance, distance);
+                    }
+                }
 
                 var compoundIndexOf = new Dictionary<AutoPilotCompoundDifference, int>();
                 foreach (int compoundIndex in GetSelectedCompoundIndices())

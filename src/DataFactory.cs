@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -69,12 +70,9 @@ namespace ComponentAnalysisEditor
         /// </summary>
         public bool WriteArea(List<Sample> samples, string file)
         {
-            if (File.Exists(file))
-            {
-                File.Delete(file);
-            }
+            DateTime started = DateTime.UtcNow.AddSeconds(-2);
             areaWriter.WriteArea(samples, file);
-            return File.Exists(file);
+            return File.Exists(file) && File.GetLastWriteTimeUtc(file) >= started;
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 
 using SpreadsheetGear;
 using SpreadsheetGear.Windows.Controls;
+using SortKey = SpreadsheetGear.SortKey;
 using System.Globalization;
 using System.Reflection;
 using System.Threading;
@@ -143,7 +144,7 @@ namespace ComponentAnalysisEditor
         /// <summary>
         /// Fills the Area, RT, height and Peak_Width sheets with one column per sample, sorted by
         /// name, and one row per compound area. It also fills the Garuda sheet with samples as
-        /// rows. The workbook must already have these five sheets.
+        /// rows. These sheets, Summary and Calibration are created in the view's new workbook.
         /// </summary>
         public Window4()
         {
@@ -169,6 +170,11 @@ namespace ComponentAnalysisEditor
             this.wiz4.GetLock();
             try
             {
+                workbook.Worksheets[0].Name = "Area";
+                foreach (string sheetName in new[] { "RT", "height", "Peak_Width", "Garuda", "Summary", "Calibration" })
+                {
+                    GetOrCreateWorksheet(workbook, sheetName);
+                }
                 IWorksheet worksheetActArea = workbook.Worksheets["Area"];
                 IRange cellsActArea = worksheetActArea.Cells;
                 IWorksheetWindowInfo windowActArea = worksheetActArea.WindowInfo;
@@ -831,10 +837,10 @@ namespace ComponentAnalysisEditor
                 int sn = 10;
 
                 // Only the first sample is used, to copy the MRM, ISTD and calibration-target
-                // columns from Peak_Width. The break ends the loop after one pass.
+                // columns of every Peak_Width row. The break ends the loop after one pass.
                 foreach (Sample sample in DataList)
                 {
-                    for (int j = 0; j < sample.Data.Count; j++)
+                    for (int j = 0; cellsPeakWidth[j + 1, 0].Value != null; j++)
                     {
                         cellsS2[j + 1, 5].Formula = cellsPeakWidth[j + 1, 3].Text;
                         cellsS2[j + 1, 2].Formula = cellsPeakWidth[j + 1, 2].Text;
@@ -853,6 +859,7 @@ namespace ComponentAnalysisEditor
                     cellsS2[0, m + sn].Formula = cellsArea[0, m].Text;
                     m++;
                 }
+                int sampleColumnEnd = m;
                 //分析物のデータを記述
 
 
@@ -1042,7 +1049,7 @@ namespace ComponentAnalysisEditor
                                 {
 
                                 }
-                                else if (qualBefore * lowerRatio * 0.5 <= qualAfter && qualBefore * upperRatio >= qualAfter * 1.5)
+                                else if (qualBefore * lowerRatio * 0.5 <= qualAfter && qualBefore * upperRatio * 1.5 >= qualAfter)
                                 {
                                     cellsS2[n - 1, m + sn].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 80);
                                 }
@@ -1063,8 +1070,8 @@ namespace ComponentAnalysisEditor
                             cellsS2[n - 1, 6].Formula = cellsS2[n - 1, 6].Text + " , " + cellsS2[n, 5].Text;
                         }
 
-                        // Unlike the other branches, n is not decremented after this delete.
                         cellsS2[n, 1].EntireRow.Delete();
+                        n--;
                     }
                     else if (summaryComment.Contains("_qual"))
                     {
@@ -1292,7 +1299,8 @@ namespace ComponentAnalysisEditor
 
 
                 // The ISTD-normalised block starts m columns to the right of the raw block. Each
-                // of its headers is the sample name plus "_ISTD".
+                // of its headers is the sample name plus "_ISTD". m was reused as a counter above.
+                m = sampleColumnEnd;
                 for (int i = 1; i < m; i++)
                 {
                     if (cellsS2[0, sn + i].Text != "")
@@ -1325,7 +1333,7 @@ namespace ComponentAnalysisEditor
                         }
 
                         //ISTDの行を格納
-                        if (cellsS2[k, 0].Text.Trim() == row3[i] || cellsS2[k, 1].Text.Trim() == row3_1[i])
+                        if (cellsS2[k, 0].Text.Trim() == row3[i])
                         {
                             if (row1[i] != "")
                             {
@@ -1363,7 +1371,7 @@ namespace ComponentAnalysisEditor
                                             {
                                                 temp = temp * ratioMultiplier;
                                             }
-                                            cellsS2[k, snn + m + j2].Value = "=" + cellsS2[k, sn + j2].Address + "/" + cellsS2[row4[i] - 1, sn + j2].Address + "*" + ratioMultiplier.ToString();
+                                            cellsS2[k, snn + m + j2].Value = "=" + cellsS2[k, sn + j2].Address + "/" + cellsS2[row4[i] - 1, sn + j2].Address + "*" + ratioMultiplier.ToString(CultureInfo.InvariantCulture);
                                         }
                                         // A number here with a non-numeric ISTD gives "ISTD er".
                                         // ND here with a numeric ISTD gives "ND".
@@ -4578,11 +4586,11 @@ namespace ComponentAnalysisEditor
                     {
                         pointCell.Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 255);
                     }
-                    else if (backCalculated * 0.5 > concentration || backCalculated * 1.5 < concentration)
+                    else if (concentration * 0.5 > backCalculated || concentration * 1.5 < backCalculated)
                     {
                         pointCell.Interior.Color = SpreadsheetGear.Color.FromArgb(255, 108, 108);
                     }
-                    else if (backCalculated * 0.8 > concentration || backCalculated * 1.2 < concentration)
+                    else if (concentration * 0.8 > backCalculated || concentration * 1.2 < backCalculated)
                     {
                         pointCell.Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
                     }
@@ -5756,7 +5764,8 @@ namespace ComponentAnalysisEditor
                     double a2 = 0;
                     double b2 = 0;
                     // The column offsets from dz assume the Calibration layout after moving
-                    // unknowns. dz + 3 is read for the intercept choice, otherwise dz + 2.
+                    // unknowns. dz + 3 is read for the intercept choice, otherwise dz + 2 with
+                    // intercept 0.
                     object irv = cellsActArea[zc + 3, dz + 2].Value;
                     if (listbox_quan2.SelectedIndex == 0)
                     {
@@ -5766,7 +5775,7 @@ namespace ComponentAnalysisEditor
                     {
                         a2 = 0;
                     }
-                    irv = cellsActArea[zc + 3, dz + 4].Value;
+                    irv = listbox_quan2.SelectedIndex == 0 ? cellsActArea[zc + 3, dz + 4].Value : null;
                     if (irv == null || !double.TryParse(irv.ToString(), out b2))
                     {
                         b2 = 0;
@@ -5797,12 +5806,12 @@ namespace ComponentAnalysisEditor
 
                         // Same 50 to 150 % and 80 to 120 % bands as in the point recolouring, but
                         // cells within 80 to 120 % are set to white here.
-                        if ((temp1 - b2) / a2 * 0.5 > temp2 || (temp1 - b2) / a2 * 1.5 < temp2)
+                        if (temp2 * 0.5 > (temp1 - b2) / a2 || temp2 * 1.5 < (temp1 - b2) / a2)
                         {
                             cellsActArea[zc + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 108, 108);
 
                         }
-                        else if ((temp1 - b2) / a2 * 0.8 > temp2 || (temp1 - b2) / a2 * 1.2 < temp2)
+                        else if (temp2 * 0.8 > (temp1 - b2) / a2 || temp2 * 1.2 < (temp1 - b2) / a2)
                         {
                             cellsActArea[zc + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
 

@@ -968,7 +968,7 @@ namespace ComponentAnalysisEditor
             EnsureLoaded();
             string path = (config_AutopilotPath ?? "").Trim();
             if (path.Length == 0)
-                return "";
+                return GetDefaultAutopilotPath();
 
             try
             {
@@ -1219,7 +1219,7 @@ namespace ComponentAnalysisEditor
             return c.ToUpperInvariant();
         }
 
-        private static string StripConfigQuotes(string value)
+        internal static string StripConfigQuotes(string value)
         {
             if (value == null)
                 return "";

@@ -21,6 +21,12 @@ namespace ComponentAnalysisEditor
 
         public static event EventHandler Stopped;
 
+        /// <summary>True while the assistant window is open.</summary>
+        public static bool IsRunning
+        {
+            get { return window != null; }
+        }
+
         public static string AdvicePath
         {
             get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assistant.txt"); }

@@ -19,7 +19,6 @@ using System.Windows.Markup;
 using System.Globalization;
 using System.Threading;
 using System.Windows.Interop;
-using ComponentAnalysisEditor.Dialog;
 
 namespace ComponentAnalysisEditor
 {

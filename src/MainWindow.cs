@@ -401,6 +401,7 @@ namespace ComponentAnalysisEditor
             sampleView.SamplesLoaded += SampleView_SamplesLoaded;
             UIManager.Instance.SampleView = sampleView;
             UIManager.Instance.CompoundView = new WpfCompoundView(listViewCompound);
+            UIManager.Instance.threshold = TextBoxIntensityThreshold;
             // Widths must be captured before the visibility rules are applied, because hidden
             // columns are set to width 0.
             CaptureConfiguredColumnWidths();

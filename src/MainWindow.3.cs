@@ -761,7 +761,7 @@ namespace ComponentAnalysisEditor
                         var options = new AutoPilotTrendOptions
                         {
                             SourcePath = autoPilotLastLoadedPath ?? plan.ProjectPath ?? "",
-                            DistanceThreshold = plan.TrendDistanceThreshold,
+                            PcaDistanceThreshold = plan.TrendDistanceThreshold,
                             CompoundZThreshold = plan.TrendCompoundZThreshold,
                             FocusedCompoundCount = plan.TrendCompoundCount,
                             MinimumReferenceSamples = plan.TrendMinimumReferenceSamples

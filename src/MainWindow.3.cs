@@ -200,6 +200,21 @@ namespace ComponentAnalysisEditor
             }
         }
 
+        /// <summary>
+        /// A Comment2 edited in the compound list goes to the comment2 sheet of every open sheet
+        /// editor too.
+        /// </summary>
+        private void CompoundComment2Editor_LostFocus(object sender, RoutedEventArgs e)
+        {
+            var editor = (TextBox)sender;
+            var data = editor.DataContext as CompoundData;
+            Sample sample = data == null ? null : (DataManager.Instance.Samples ?? new List<Sample>()).FirstOrDefault(s => s != null && s.Data != null && s.Data.Contains(data));
+            if (sample != null)
+            {
+                Window2.UpdateOpenComment2Cells(sample, sample.Data.IndexOf(data), editor.Text);
+            }
+        }
+
         private void MenuItemOpenData_Click(object sender, RoutedEventArgs e)
         {
             foreach (string path in SelectOpenDataPaths())

@@ -42,6 +42,8 @@ namespace ComponentAnalysisEditor
         private int scenarioChartStyleIndex = -1;
         private FileSystemWatcher autoPilotFolderWatcher;
         private string autoPilotLastLoadedPath;
+        private CancellationTokenSource scenarioProjectOverwriteConfirmedRun;
+        private string scenarioProjectOverwriteConfirmedPath;
 
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int attrValue, int attrSize);
@@ -268,7 +270,8 @@ namespace ComponentAnalysisEditor
 
         /// <summary>
         /// Reads a project file and merges its samples into the loaded ones by name, after asking
-        /// before samples of the same name are overwritten.
+        /// before samples of the same name are overwritten. An AutoPilot run asks once for its
+        /// project, not again on each cycle.
         /// </summary>
         private async Task LoadScenarioProjectFileAsync(string path, CancellationToken cancellationToken)
         {
@@ -280,11 +283,18 @@ namespace ComponentAnalysisEditor
             cancellationToken.ThrowIfCancellationRequested();
 
             List<string> duplicateNames = FindProjectSampleNameCollisions(DataManager.Instance.Samples, projectSamples);
-            if (duplicateNames.Count > 0 &&
-                MessageBox.Show(BuildProjectOverwriteConfirmationMessage(duplicateNames), "Open project", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+            bool confirmedInThisRun = scenarioCancellationSource != null &&
+                ReferenceEquals(scenarioProjectOverwriteConfirmedRun, scenarioCancellationSource) &&
+                string.Equals(scenarioProjectOverwriteConfirmedPath, path, StringComparison.OrdinalIgnoreCase);
+            if (duplicateNames.Count > 0 && !confirmedInThisRun)
             {
-                SetOperationStatus("Project loading canceled.");
-                return;
+                if (MessageBox.Show(BuildProjectOverwriteConfirmationMessage(duplicateNames), "Open project", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                {
+                    SetOperationStatus("Project loading canceled.");
+                    return;
+                }
+                scenarioProjectOverwriteConfirmedRun = scenarioCancellationSource;
+                scenarioProjectOverwriteConfirmedPath = path;
             }
 
             ProjectSampleMergeResult result = MergeProjectSamples(DataManager.Instance.Samples, projectSamples);

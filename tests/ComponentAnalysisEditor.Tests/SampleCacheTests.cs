@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Xunit;
@@ -36,6 +37,27 @@ namespace ComponentAnalysisEditor.Tests
                 File.AppendAllText(source, "\n");
                 Assert.False(SampleCacheIO.TryLoad(source, out _));
             }
+        }
+
+        [Fact]
+        public void ProjectFileKeepsTheLoadedSamples()
+        {
+            Sample sample = new SimpleDataReader().ReadSample(FileAndSampleTests.WriteTemp("run3.txt", FileAndSampleTests.ChromatogramDump));
+            sample.CalibrationConcentrationText = "2.5";
+            sample.GroupName = "CC";
+            CompoundData data = sample.GetCompoundData(1);
+            data.AddArea(0.5, 1.5, "0", "above_zero");
+            data.AddArea(1.5, 2.5, "0", "above_zero");
+            string path = Path.Combine(Path.GetDirectoryName(FileAndSampleTests.WriteTemp("x", "")), "p.mcatproj");
+
+            ProjectIO.Save(ProjectIO.BuildFromApp(new List<Sample> { sample, null }, null, null), path);
+            var loaded = new List<Sample>();
+            ProjectIO.ApplyToApp(ProjectIO.Load(path), loaded, null, null);
+
+            Sample result = Assert.Single(loaded);
+            Assert.Equal("run3##2.5", result.GetReportSampleName());
+            Assert.Equal(2, result.GetCompoundData(1).Areas.Count);
+            AssertSameProperties(data.Areas[1], result.GetCompoundData(1).Areas[1]);
         }
 
         private static void AssertSameProperties(object expected, object actual)

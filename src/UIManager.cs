@@ -86,7 +86,11 @@ namespace ComponentAnalysisEditor
                 foreach (Sample sample in CurrentSelectedSamples ?? new List<Sample>())
                 {
                     CompoundData data = sample.GetCompoundData(selected.Compound.Id);
-                    if (data == null || data.SeriesPoints == null)
+                    if (data == null)
+                        continue;
+                    // Records the shift the drawn trace now carries.
+                    data.Alignmentt = data.Alignment;
+                    if (data.SeriesPoints == null)
                         continue;
                     Color color = ParseColor(data.Chromato_color);
                     if (processed)
@@ -103,22 +107,10 @@ namespace ComponentAnalysisEditor
                     foreach (AreaData area in areas.Where(a => a != null && a.RT_To > a.RT_From))
                         AddSeries(view, AreaOutline(trace, area, data.Alignment), Color.FromArgb(fillAlpha, color.R, color.G, color.B));
                 }
-                MarkAlignmentApplied(CurrentSelectedSamples, selected.Compound.Id);
             }
             finally
             {
                 ChartSingle.EndUpdate();
-            }
-        }
-
-        // Records the shift each drawn trace now carries.
-        private static void MarkAlignmentApplied(List<Sample> samples, int compoundId)
-        {
-            foreach (Sample sample in samples ?? new List<Sample>())
-            {
-                CompoundData data = sample.GetCompoundData(compoundId);
-                if (data != null)
-                    data.Alignmentt = data.Alignment;
             }
         }
 

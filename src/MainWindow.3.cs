@@ -199,6 +199,12 @@ namespace ComponentAnalysisEditor
                 ApplyConfiguredColumnVisibility();
                 ApplyDarkMode();
                 RefreshAutopilotMenuState();
+                // The lists read their numbers again with the saved decimal places.
+                foreach (Sample sample in (DataManager.Instance.Samples ?? new List<Sample>()).Where(s => s != null))
+                {
+                    sample.RefreshDisplayFormatting();
+                }
+                listViewCompound.Items.Refresh();
             }
         }
 
@@ -937,6 +943,21 @@ namespace ComponentAnalysisEditor
             if (TryGetScenarioChartBounds(double.MinValue, double.MaxValue, out minX, out maxX, out maxY))
             {
                 await AnimateScenarioAxesAsync(plan, minX, maxX, 0, Math.Max(1, maxY * 1.05), cancellationToken);
+            }
+        }
+
+        /// <summary>
+        /// Shows the whole of the drawn traces, the Y axis from 0 as the full_range step does.
+        /// </summary>
+        private void FitChartToTraces()
+        {
+            double minX, maxX, maxY;
+            if (TryGetScenarioChartBounds(double.MinValue, double.MaxValue, out minX, out maxX, out maxY))
+            {
+                chartSingle.BeginUpdate();
+                chartSingle.ViewXY.XAxes[0].SetRange(minX, maxX);
+                chartSingle.ViewXY.YAxes[0].SetRange(0, Math.Max(1, maxY * 1.05));
+                chartSingle.EndUpdate();
             }
         }
 

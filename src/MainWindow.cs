@@ -401,6 +401,8 @@ namespace ComponentAnalysisEditor
             sampleView.SamplesLoaded += SampleView_SamplesLoaded;
             UIManager.Instance.SampleView = sampleView;
             UIManager.Instance.CompoundView = new WpfCompoundView(listViewCompound);
+            // Added after the view's redraw handler, so the axes fit the traces just drawn.
+            listViewCompound.SelectionChanged += (sender, e) => FitChartToTraces();
             UIManager.Instance.threshold = TextBoxIntensityThreshold;
             // Widths must be captured before the visibility rules are applied, because hidden
             // columns are set to width 0.

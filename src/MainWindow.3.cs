@@ -276,8 +276,8 @@ namespace ComponentAnalysisEditor
 
         /// <summary>
         /// Reads a project file and merges its samples into the loaded ones by name, after asking
-        /// before samples of the same name are overwritten. An AutoPilot run asks once for its
-        /// project, not again on each cycle.
+        /// before samples of the same name are overwritten. Once an AutoPilot run has loaded its
+        /// project, its later cycles load it again without asking.
         /// </summary>
         private async Task LoadScenarioProjectFileAsync(string path, CancellationToken cancellationToken)
         {
@@ -299,11 +299,11 @@ namespace ComponentAnalysisEditor
                     SetOperationStatus("Project loading canceled.");
                     return;
                 }
-                scenarioProjectOverwriteConfirmedRun = scenarioCancellationSource;
-                scenarioProjectOverwriteConfirmedPath = path;
             }
 
             ProjectSampleMergeResult result = MergeProjectSamples(DataManager.Instance.Samples, projectSamples);
+            scenarioProjectOverwriteConfirmedRun = scenarioCancellationSource;
+            scenarioProjectOverwriteConfirmedPath = path;
             UIManager.Instance.UpdateSampleList();
             MarkCurrentProjectStateSaved();
             SetOperationStatus("Project loaded: " + Path.GetFileName(path) + " (" + result.AddedCount + " added, " + result.OverwrittenCount + " overwritten, " + CountProjectCompounds(project) + " compounds)");
@@ -1065,9 +1065,9 @@ namespace ComponentAnalysisEditor
 
         /// <summary>
         /// Watches plan.WatchFolder: each data path in it is loaded once, after it stayed unchanged
-        /// for WatchSettleMs. The data there at the start (or the first data, without a G1 sample)
-        /// become the reference G1, later data the evaluation G2; each new G2 runs the cycle and
-        /// saves the report in the folder's Result.
+        /// for WatchSettleMs. The data there at the start (and new data while fewer G1 samples than
+        /// the trend's minimum are loaded) become the reference G1, later data the evaluation G2;
+        /// each new G2 runs the cycle and saves the report in the folder's Result.
         /// </summary>
         private async Task RunAutoPilotFolderMonitoringAsync(ScenarioAutopilotPlan plan, CancellationToken cancellationToken)
         {
@@ -1232,7 +1232,7 @@ namespace ComponentAnalysisEditor
             WarnIfDeprecatedAboveBaselineConverted(samples);
 
             bool reference = autoPilotInitialDataPaths.Contains(path) ||
-                !DataManager.Instance.Samples.Any(s => s != null && string.Equals(s.GroupName, "G1", StringComparison.OrdinalIgnoreCase));
+                DataManager.Instance.Samples.Count(s => s != null && string.Equals(s.GroupName, "G1", StringComparison.OrdinalIgnoreCase)) < plan.TrendMinimumReferenceSamples;
             foreach (Sample sample in samples)
             {
                 sample.GroupName = reference ? "G1" : "G2";

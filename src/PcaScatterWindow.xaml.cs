@@ -1316,11 +1316,16 @@ namespace ComponentAnalysisEditor
         }
 
         /// <summary>
-        /// Half the smallest positive value in either group, or 1 when there is none, so the
-        /// pseudo-count stays small next to the data whatever its unit.
+        /// 0 when both group means are above 0, so the fold change is the plain ratio of the
+        /// means. Otherwise half the smallest positive value in either group, or 1 when there is
+        /// none, so the pseudo-count stays small next to the data whatever its unit.
         /// </summary>
         private static double CalculatePseudoCount(List<double> group1, List<double> group2)
         {
+            if (group1.Average() > 0 && group2.Average() > 0)
+            {
+                return 0;
+            }
             double smallest = group1.Concat(group2)
                 .Where(value => value > 0)
                 .DefaultIfEmpty(double.NaN)

@@ -445,6 +445,11 @@ namespace ComponentAnalysisEditor
                                     return minimumSnr <= 0 || (!double.IsNaN(snr) && snr >= minimumSnr);
                                 }).ToList();
 
+                                // Meta pick sets Area_value and the threshold before the areas are integrated.
+                                if (useMetaPick)
+                                {
+                                    ApplyOnnxTextMetadata(d, metadata, false);
+                                }
                                 if (accepted.Count == 0)
                                 {
                                     // No peak: the range collapses to 0 to 0, as in AutoPick.
@@ -463,10 +468,6 @@ namespace ComponentAnalysisEditor
                                 }
 
                                 ApplyMainIntensityThresholdToAreas(d, intensityThresholdText);
-                                if (useMetaPick)
-                                {
-                                    ApplyOnnxTextMetadata(d, metadata, false);
-                                }
                                 updated.Add(d);
                             }
                         }

@@ -446,7 +446,7 @@ namespace ComponentAnalysisEditor
         }
 
         // Invariant culture first, then the current culture; text that is neither counts as 0.
-        private static double ParseThreshold(string text)
+        internal static double ParseThreshold(string text)
         {
             double value;
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ||

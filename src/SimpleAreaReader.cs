@@ -31,7 +31,7 @@ namespace ComponentAnalysisEditor
         public bool ReadArea(ref List<Sample> samples, string filePath)
         {
             IWorkbook workbook;
-            string extension = Path.GetExtension(filePath);
+            string extension = Path.GetExtension(filePath).ToLowerInvariant();
             int areaValueMigrationCount = 0;
 
             try
@@ -143,8 +143,7 @@ namespace ComponentAnalysisEditor
                                     }
                                     else
                                     {
-                                        // The fallback must stay numeric, because it is passed to
-                                        // double.Parse below.
+                                        // A missing cell means a threshold of 0.
                                         compoundData.Intensity_threshold = "0";
                                     }
                                     string qs = cellName.StringCellValue;
@@ -212,8 +211,7 @@ namespace ComponentAnalysisEditor
 
 
                                     // Any cell type other than Numeric or String leaves Alignment
-                                    // at 0. A string without "#" still reads NumericCellValue,
-                                    // which throws in NPOI.
+                                    // at 0. A string without "#" is parsed as a number.
                                     switch (cellAlign.CellType)
                                     {
                                         case CellType.Numeric:
@@ -226,13 +224,13 @@ namespace ComponentAnalysisEditor
                                             }
                                             else
                                             {
-                                                compoundData.Alignment = cellAlign.NumericCellValue;
+                                                compoundData.Alignment = double.Parse(cellAlign.StringCellValue);
                                             }
                                             break;
                                     }
 
-                                    // Error text containing "#" maps to 0. Other cell types keep
-                                    // the previous TimeFrom.
+                                    // Error text containing "#" maps to 0, other text is parsed as
+                                    // a number. Other cell types keep the previous TimeFrom.
                                     switch (cellTimeFrom.CellType)
                                     {
                                         case CellType.Numeric:
@@ -245,7 +243,7 @@ namespace ComponentAnalysisEditor
                                             }
                                             else
                                             {
-                                                compoundData.TimeFrom = cellTimeFrom.NumericCellValue;
+                                                compoundData.TimeFrom = double.Parse(cellTimeFrom.StringCellValue);
                                             }
                                             break;
                                     }
@@ -261,7 +259,7 @@ namespace ComponentAnalysisEditor
                                             }
                                             else
                                             {
-                                                compoundData.TimeTo = cellTimeTo.NumericCellValue;
+                                                compoundData.TimeTo = double.Parse(cellTimeTo.StringCellValue);
                                             }
                                             break;
                                     }
@@ -284,9 +282,9 @@ namespace ComponentAnalysisEditor
                                     // The array stays all zeros when the intensity threshold is
                                     // not passed, so the peak results below become 0.
                                     double[] dblOutput = new double[11];
-                                    // Parsed with the current culture. A comma-decimal locale can
-                                    // misread or reject a value such as "0.5".
-                                    double filter = double.Parse(compoundData.Intensity_threshold);
+                                    // Parsed as the ranges parse it: invariant culture first, then
+                                    // the current culture; an empty text counts as 0.
+                                    double filter = CompoundData.ParseThreshold(compoundData.Intensity_threshold);
                                     if (compoundData.PassesIntensityThreshold(compoundData.TimeFrom, compoundData.TimeTo, filter, compoundData.Baseline))
                                     {
                                         compoundData.CalculateAll(

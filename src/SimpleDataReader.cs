@@ -93,8 +93,9 @@ namespace ComponentAnalysisEditor
 
 
         /// <summary>
-        /// Returns null at end of file. A chromatogram other than TIC or BPC ends after its
-        /// intensity array; a second "chromatogram" line after the first line also ends the block.
+        /// Returns null at end of file when no array was read. A chromatogram other than TIC or
+        /// BPC ends after its intensity array; a second "chromatogram" line after the first line,
+        /// or the end of file, also ends the block.
         /// </summary>
         private CompoundData ReadConpoundData(TextReader reader)
         {
@@ -110,7 +111,11 @@ namespace ComponentAnalysisEditor
                 string readLine = reader.ReadLine();
                 if (readLine == null)
                 {
-                    return null;
+                    if (points == null)
+                    {
+                        return null;
+                    }
+                    break;
                 }
 
                 string trimmedLine = readLine.Trim();

@@ -56,6 +56,9 @@ namespace ComponentAnalysisEditor.Tests
             Assert.Equal(new[] { 0.5, 1.5, 2.5 }, Array.ConvertAll(srm.SeriesPoints, p => p.X));
             Assert.Equal(20, srm.SeriesPoints[1].Y);
             Assert.Null(new SimpleDataReader().ReadSample(WriteTemp("bad.txt", "no chromatograms")));
+            // A TIC that ends the file is kept too.
+            string ticLast = ChromatogramDump.Substring(0, ChromatogramDump.LastIndexOf("    chromatogram:"));
+            Assert.Equal("TIC", Assert.Single(new SimpleDataReader().ReadSample(WriteTemp("run2.txt", ticLast)).Data).Compound.Name);
         }
 
         [Fact]
@@ -68,7 +71,12 @@ namespace ComponentAnalysisEditor.Tests
             data.IsChecked = true;
             string path = Path.Combine(Path.GetDirectoryName(WriteTemp("x", "")), "areas.xlsx");
 
-            new SimpleAreaWriter().WriteArea(new List<Sample> { new Sample("s1", new List<CompoundData> { data }) }, path);
+            var samples = new List<Sample> { new Sample("s1", new List<CompoundData> { data }) };
+            new SimpleAreaWriter().WriteArea(samples, path);
+            // An upper-case extension is written too; a failed write reaches the caller.
+            new SimpleAreaWriter().WriteArea(samples, Path.ChangeExtension(path, ".XLSX"));
+            Assert.True(File.Exists(Path.ChangeExtension(path, ".XLSX")));
+            Assert.Throws<DirectoryNotFoundException>(() => new SimpleAreaWriter().WriteArea(samples, Path.Combine(path + "-missing", "a.xlsx")));
 
             using (var stream = File.OpenRead(path))
             {

@@ -1482,46 +1482,47 @@ namespace ComponentAnalysisEditor
                 newText = UpsertLegendModeLine(newText, legendIdx, newline);
                 newText = UpsertDataCursorModeLine(newText, dataCursorIdx, newline);
                 newText = UpsertSimpleConfigLine(newText, "area_fill_opacity", areaFillOpacity.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "smooth_sigma", smoothSigma.ToString("G", CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "saturation_intensity", saturationIntensity.ToString("G", CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "use_processed_chromatogram_for_quantitation", useProcessedChromatogramForQuantitation.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "raw_line_opacity", rawLineOpacity.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "subtract_baseline_for_height_threshold", subtractBaselineForHeightThreshold.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "max_peak_count", maxPeakCount.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "load_sample_parallel_count", loadSampleParallelCount.ToString(CultureInfo.InvariantCulture), newline);
+                newText = UpsertSimpleConfigLine(newText, "smooth_sigma", smoothSigma.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:smooth[\s_]*sigma|smoothing[\s_]*sigma|chrom(?:atogram)?[\s_]*smooth[\s_]*sigma)");
+                newText = UpsertSimpleConfigLine(newText, "saturation_intensity", saturationIntensity.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:saturation[\s_]*(?:intensity|height|level)|chrom(?:atogram)?[\s_]*saturation)");
+                newText = UpsertSimpleConfigLine(newText, "use_processed_chromatogram_for_quantitation", useProcessedChromatogramForQuantitation.ToString(CultureInfo.InvariantCulture), newline, @"(?:use[\s_]*processed[\s_]*chrom(?:atogram)?[\s_]*for[\s_]*quantitation|process[\s_]*chrom(?:atogram)?[\s_]*for[\s_]*quantitation|smoothing[\s_]*saturation[\s_]*quantitation)");
+                newText = UpsertSimpleConfigLine(newText, "raw_line_opacity", rawLineOpacity.ToString(CultureInfo.InvariantCulture), newline, @"(?:raw[\s_]*(?:chrom(?:atogram)?[\s_]*)?line[\s_]*opacity|raw[\s_]*line[\s_]*alpha|raw[\s_]*opacity)");
+                newText = UpsertSimpleConfigLine(newText, "subtract_baseline_for_height_threshold", subtractBaselineForHeightThreshold.ToString(CultureInfo.InvariantCulture), newline, @"(?:subtract[\s_]*baseline[\s_]*for[\s_]*(?:height|threshold)[\s_]*(?:and[\s_]*)?(?:threshold|height)?|height[\s_]*threshold[\s_]*subtract[\s_]*baseline|baseline[\s_]*correct[\s_]*(?:height|threshold)[\s_]*(?:and[\s_]*)?(?:threshold|height)?)");
+                newText = UpsertSimpleConfigLine(newText, "max_peak_count", maxPeakCount.ToString(CultureInfo.InvariantCulture), newline, @"(?:max[\s_]*peak[\s_]*count|max[\s_]*peaks[\s_]*per[\s_]*chrom(?:atogram)?|max[\s_]*area[\s_]*count)");
+                newText = UpsertSimpleConfigLine(newText, "load_sample_parallel_count", loadSampleParallelCount.ToString(CultureInfo.InvariantCulture), newline, @"(?:load[\s_]*sample[\s_]*parallel[\s_]*count|sample[\s_]*load[\s_]*parallel[\s_]*count|lcd[\s_]*parallel[\s_]*load[\s_]*count)");
                 // The cache size goes through its own upsert so that any of its aliases is found
                 // and replaced by the canonical "cache_max_mb" line.
                 newText = UpsertCacheMaxMbLine(newText, sampleCacheMaxMb, newline);
-                newText = UpsertSimpleConfigLine(newText, "lcd_pump_pressure", lcdPumpPressure.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "lcd_tic", lcdTic.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "tic_rt_merge_width_min", ticRtMergeWidthMinutes.ToString("G", CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "wiff_sample_name_mode", wiffSampleNameMode.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "autopilot_enabled", autopilotEnabled.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "copilot_enabled", copilotEnabled.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "auto_pick_enabled", autoPickEnabled.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "auto_pick_from_min", autoPickFrom.ToString("G", CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "auto_pick_to_min", autoPickTo.ToString("G", CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "auto_pick_width_min", autoPickWidth.ToString("G", CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "ai_pick_enabled", aiPickUseAi.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "meta_pick_enabled", aiPickUseMeta.ToString(CultureInfo.InvariantCulture), newline);
+                newText = UpsertSimpleConfigLine(newText, "lcd_pump_pressure", lcdPumpPressure.ToString(CultureInfo.InvariantCulture), newline, @"(?:lcd[\s_]*pump[\s_]*pressure|show[\s_]*lcd[\s_]*pump[\s_]*pressure|pump[\s_]*pressure[\s_]*lcd|lcd[\s_]*pressure)");
+                newText = UpsertSimpleConfigLine(newText, "lcd_tic", lcdTic.ToString(CultureInfo.InvariantCulture), newline, @"(?:lcd[\s_]*tic|show[\s_]*lcd[\s_]*tic|tic[\s_]*lcd|total[\s_]*ion[\s_]*chrom(?:atogram)?)");
+                newText = UpsertSimpleConfigLine(newText, "tic_rt_merge_width_min", ticRtMergeWidthMinutes.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:tic[\s_]*rt[\s_]*merge[\s_]*width[\s_]*(?:min|minutes)|tic[\s_]*merge[\s_]*rt[\s_]*(?:min|minutes))");
+                newText = UpsertSimpleConfigLine(newText, "wiff_sample_name_mode", wiffSampleNameMode.ToString(CultureInfo.InvariantCulture), newline, @"(?:wiff[\s_]*sample[\s_]*name[\s_]*(?:mode|source)|wiff[\s_]*name[\s_]*mode)");
+                newText = UpsertSimpleConfigLine(newText, "autopilot_enabled", autopilotEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:autopilot[\s_]*enabled|enable[\s_]*autopilot|auto[\s_]*pilot[\s_]*enabled)");
+                newText = UpsertSimpleConfigLine(newText, "copilot_enabled", copilotEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:copilot[\s_]*enabled|enable[\s_]*copilot)");
+                newText = UpsertSimpleConfigLine(newText, "auto_pick_enabled", autoPickEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:auto[\s_]*pick[\s_]*enabled|enable[\s_]*auto[\s_]*pick)");
+                newText = UpsertSimpleConfigLine(newText, "auto_pick_from_min", autoPickFrom.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:auto[\s_]*pick[\s_]*from[\s_]*min|auto[\s_]*pick[\s_]*from)");
+                newText = UpsertSimpleConfigLine(newText, "auto_pick_to_min", autoPickTo.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:auto[\s_]*pick[\s_]*to[\s_]*min|auto[\s_]*pick[\s_]*to)");
+                newText = UpsertSimpleConfigLine(newText, "auto_pick_width_min", autoPickWidth.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:auto[\s_]*pick[\s_]*width[\s_]*min|auto[\s_]*pick[\s_]*width)");
+                newText = UpsertSimpleConfigLine(newText, "ai_pick_enabled", aiPickUseAi.ToString(CultureInfo.InvariantCulture), newline, @"(?:ai[\s_]*pick[\s_]*enabled|enable[\s_]*ai[\s_]*pick)");
+                newText = UpsertSimpleConfigLine(newText, "meta_pick_enabled", aiPickUseMeta.ToString(CultureInfo.InvariantCulture), newline, @"(?:meta[\s_]*pick[\s_]*enabled|enable[\s_]*meta[\s_]*pick)");
                 newText = UpsertSimpleConfigLine(newText, "ai_train_mode", aiTrainMode.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "ai_train_enabled", aiTrainEnabled.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "meta_train_enabled", metaTrainEnabled.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "pca_enabled", pcaEnabled.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "pca_score_mode", pcaScoreMode.ToString(CultureInfo.InvariantCulture), newline);
+                newText = UpsertSimpleConfigLine(newText, "ai_train_enabled", aiTrainEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:ai[\s_]*train[\s_]*enabled|enable[\s_]*ai[\s_]*train)");
+                newText = UpsertSimpleConfigLine(newText, "meta_train_enabled", metaTrainEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:meta[\s_]*train[\s_]*enabled|enable[\s_]*meta[\s_]*train)");
+                newText = UpsertSimpleConfigLine(newText, "pca_enabled", pcaEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:pca[\s_]*enabled|enable[\s_]*pca)");
+                newText = UpsertSimpleConfigLine(newText, "pca_score_mode", pcaScoreMode.ToString(CultureInfo.InvariantCulture), newline, @"(?:pca[\s_]*score[\s_]*mode|pca[\s_]*target[\s_]*mode|pca[\s_]*scores|pca[\s_]*target)");
                 newText = UpsertSimpleConfigLine(newText, "pca_preprocess_mode", pcaPreprocessMode.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "pca_missing_value_mode", pcaMissingValueMode.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "pca_show_labels", pcaShowLabels.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "pca_group_mode", pcaGroupMode.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "pca_point_size", pcaPointSize.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "pca_point_opacity", pcaPointOpacity.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "sample_group_count", sampleGroupCount.ToString(CultureInfo.InvariantCulture), newline);
+                newText = UpsertSimpleConfigLine(newText, "sample_group_count", sampleGroupCount.ToString(CultureInfo.InvariantCulture), newline, @"(?:sample[\s_]*group[\s_]*count|pca[\s_]*sample[\s_]*group[\s_]*count)");
                 // Colour keys are sample_group_color_g1 .. g9, numbered from 1.
                 for (int i = 0; i < sampleGroupColors.Length; i++)
-                    newText = UpsertSimpleConfigLine(newText, "sample_group_color_g" + (i + 1).ToString(CultureInfo.InvariantCulture), sampleGroupColors[i], newline);
-                newText = UpsertSimpleConfigLine(newText, "dark_mode", darkMode.ToString(CultureInfo.InvariantCulture), newline);
+                    newText = UpsertSimpleConfigLine(newText, "sample_group_color_g" + (i + 1).ToString(CultureInfo.InvariantCulture), sampleGroupColors[i], newline,
+                        @"(?:sample[\s_]*group[\s_]*color[\s_]*g" + (i + 1) + @"|sample[\s_]*group[\s_]*g" + (i + 1) + @"[\s_]*color|pca[\s_]*group[\s_]*color[\s_]*g" + (i + 1) + @")");
+                newText = UpsertSimpleConfigLine(newText, "dark_mode", darkMode.ToString(CultureInfo.InvariantCulture), newline, @"(?:dark[\s_]*mode|show[\s_]*dark[\s_]*mode|ui[\s_]*dark[\s_]*mode)");
                 newText = UpsertSimpleConfigLine(newText, "show_sample_group", showSampleGroup.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "show_sample_conc", showSampleConc.ToString(CultureInfo.InvariantCulture), newline);
+                newText = UpsertSimpleConfigLine(newText, "show_sample_conc", showSampleConc.ToString(CultureInfo.InvariantCulture), newline, @"show[\s_]*sample[\s_]*conc(?:entration)?");
                 // Both bounds are checked so that a length mismatch between the UI array and the
                 // key list cannot index past either one.
                 for (int i = 0; i < showCompoundColumns.Length && i < ShowCompoundColumnConfigKeys.Length; i++)
@@ -1530,24 +1531,24 @@ namespace ComponentAnalysisEditor
                     newText = UpsertSimpleConfigLine(newText, "display_decimal_" + DisplayDecimalConfigKeys[i], displayDecimalPlaces[i].ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_train_epochs", aiTrainEpochs.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_train_batch_size", aiTrainBatchSize.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "ai_target_length", aiTargetLength.ToString(CultureInfo.InvariantCulture), newline);
+                newText = UpsertSimpleConfigLine(newText, "ai_target_length", aiTargetLength.ToString(CultureInfo.InvariantCulture), newline, @"ai[\s_]*target[\s_]*len(gth)?");
                 newText = UpsertSimpleConfigLine(newText, "ai_learning_rate", aiLearningRate.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_use_steplr", aiUseStepLr.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_step_size", aiStepSize.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_gamma", aiGamma.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_max_final_loss", aiMaxFinalLoss.ToString("G", CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "ai_reject_by_loss", aiRejectByLoss.ToString(CultureInfo.InvariantCulture), newline);
+                newText = UpsertSimpleConfigLine(newText, "ai_reject_by_loss", aiRejectByLoss.ToString(CultureInfo.InvariantCulture), newline, @"ai[\s_]*(?:reject[\s_]*by[\s_]*loss|loss[\s_]*rejection[\s_]*enabled)");
                 newText = UpsertSimpleConfigLine(newText, "ai_validation_ratio", aiValidationRatio.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_augmentation_copies", aiAugmentationCopies.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_rt_shift_percent", aiRtShiftPercent.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_min_confidence", aiMinConfidence.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_min_snr", aiMinSnr.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_use_trained_peak_width", aiUseTrainedPeakWidth.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "ai_onnx_directory", aiOnnxDirectoryValue, newline);
-                newText = UpsertSimpleConfigLine(newText, "scan_xic_enabled", scanXicEnabled.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "scan_xic_sheet", xicSheetPathValue, newline);
-                newText = UpsertSimpleConfigLine(newText, "autopilot_path", autopilotPathValue, newline);
-                newText = UpsertSimpleConfigLine(newText, "copilot_manual_path", copilotManualPathValue, newline);
+                newText = UpsertSimpleConfigLine(newText, "ai_onnx_directory", aiOnnxDirectoryValue, newline, @"ai[\s_]*onnx[\s_]*(directory|folder|dir)");
+                newText = UpsertSimpleConfigLine(newText, "scan_xic_enabled", scanXicEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:scan[\s_]*xic[\s_]*(?:enabled|extract)|xic[\s_]*extraction[\s_]*enabled|enable[\s_]*scan[\s_]*xic)");
+                newText = UpsertSimpleConfigLine(newText, "scan_xic_sheet", xicSheetPathValue, newline, @"(?:scan[\s_]*xic[\s_]*sheet|xic[\s_]*sheet[\s_]*path|xic[\s_]*target[\s_]*(sheet|csv|file))");
+                newText = UpsertSimpleConfigLine(newText, "autopilot_path", autopilotPathValue, newline, @"(?:autopilot[\s_]*(path|file|txt)|auto[\s_]*pilot[\s_]*(path|file|txt))");
+                newText = UpsertSimpleConfigLine(newText, "copilot_manual_path", copilotManualPathValue, newline, @"(?:copilot[\s_]*manual[\s_]*(?:path|file|html)|manual[\s_]*html[\s_]*path)");
 
                 // The file is written as UTF-8 without a byte order mark.
                 File.WriteAllText(path, newText, new UTF8Encoding(false)); // no BOM
@@ -2058,12 +2059,14 @@ namespace ComponentAnalysisEditor
 
         /// <summary>
         /// Underscores in the key become [\s_]*, so "area_fill_opacity" also replaces a line
-        /// written "Area Fill Opacity: 30". The rewritten line always uses the key exactly as
-        /// passed. The value is inserted as is, without quoting.
+        /// written "Area Fill Opacity: 30". A setting read under several names passes the
+        /// loader's pattern as aliasPattern, so the line the loader reads is the one replaced. The
+        /// rewritten line always uses the key exactly as passed. The value is inserted as is,
+        /// without quoting.
         /// </summary>
-        private static string UpsertSimpleConfigLine(string original, string key, string value, string newline)
+        private static string UpsertSimpleConfigLine(string original, string key, string value, string newline, string aliasPattern = null)
         {
-            string keyPattern = Regex.Escape(key).Replace("_", @"[\s_]*");
+            string keyPattern = aliasPattern ?? Regex.Escape(key).Replace("_", @"[\s_]*");
             Regex re = new Regex(@"(?im)^[ \t]*" + keyPattern + @"\s*:[ \t]*[^\r\n]*");
             if (re.IsMatch(original))
             {

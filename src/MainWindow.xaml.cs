@@ -811,12 +811,14 @@ namespace ComponentAnalysisEditor
         }
 
         /// <summary>
-        /// An intensity threshold that cannot be parsed under the invariant culture counts as 0.
+        /// An intensity threshold that parses under neither the invariant nor the current culture
+        /// counts as 0.
         /// </summary>
         private static void RecalculateCompound(CompoundData data)
         {
             double intensityThreshold;
-            if (!double.TryParse(data.Intensity_threshold, NumberStyles.Float, CultureInfo.InvariantCulture, out intensityThreshold))
+            if (!double.TryParse(data.Intensity_threshold, NumberStyles.Float, CultureInfo.InvariantCulture, out intensityThreshold)
+                && !double.TryParse(data.Intensity_threshold, NumberStyles.Float, CultureInfo.CurrentCulture, out intensityThreshold))
             {
                 intensityThreshold = 0;
             }

@@ -859,7 +859,7 @@ namespace ComponentAnalysisEditor
             double currentArea = Math.Max(currentXSpan * currentYSpan, 1e-24);
             // Each halving of the visible width and height (area ÷4) gives −1. Zooming out by the
             // same amount gives +1. The ratio is floored at 1e-6 so the log stays finite.
-            double zoomOutSteps = Math.Log(Math.Max(Math.Sqrt(initialArea / currentArea), 1e-6), 2);
+            double zoomOutSteps = Math.Log(Math.Max(Math.Sqrt(currentArea / initialArea), 1e-6), 2);
 
             // Markers grow by about 12% of the configured size (at least 1 px) per step, within
             // 0.65× to 2× of it. For example, configured 10 zoomed in one step gives 10 − 1.2 =

@@ -75,6 +75,7 @@ namespace ComponentAnalysisEditor
 
                 calibrationConcentrationText = normalized;
                 OnPropertyChanged(nameof(CalibrationConcentrationText));
+                OnPropertyChanged(nameof(CalibrationConcentrationDisplayText));
                 OnPropertyChanged(nameof(CalibrationReportName));
             }
         }

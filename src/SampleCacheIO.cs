@@ -141,24 +141,34 @@ namespace ComponentAnalysisEditor
                     }
 
                     // The temp name is unique per call, so a half-written file never sits at
-                    // cachePath; a crash mid-write leaves only a stray .tmp, which the *.mcatcache
+                    // cachePath; a failed write or move deletes its .tmp, which the *.mcatcache
                     // scan below never counts or deletes.
                     var tmpPath = cachePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
 
-                    var serializer = new XmlSerializer(typeof(SampleCacheFile));
-                    using (var fs = File.Create(tmpPath))
+                    try
                     {
-                        serializer.Serialize(fs, cache);
-                    }
+                        var serializer = new XmlSerializer(typeof(SampleCacheFile));
+                        using (var fs = File.Create(tmpPath))
+                        {
+                            serializer.Serialize(fs, cache);
+                        }
 
-                    // File.Move on .NET Framework 4.8 fails if the target exists, so the old entry
-                    // is deleted first; a reader between these two steps finds no primary file and
-                    // falls back to the legacy folder or a miss.
-                    if (File.Exists(cachePath))
-                    {
-                        File.Delete(cachePath);
+                        // File.Move on .NET Framework 4.8 fails if the target exists, so the old entry
+                        // is deleted first; a reader between these two steps finds no primary file and
+                        // falls back to the legacy folder or a miss.
+                        if (File.Exists(cachePath))
+                        {
+                            File.Delete(cachePath);
+                        }
+                        File.Move(tmpPath, cachePath);
                     }
-                    File.Move(tmpPath, cachePath);
+                    finally
+                    {
+                        if (File.Exists(tmpPath))
+                        {
+                            File.Delete(tmpPath);
+                        }
+                    }
 
                     // Trimming runs after the move, so the entry just written counts toward the
                     // total and may itself be deleted if its use time is oldest.

@@ -433,7 +433,7 @@ namespace ComponentAnalysisEditor
 
                 // Samples are written in name order, so a sample's column depends on its name and
                 // not on its position in the list.
-                foreach ( Sample sample in samples.OrderBy(a => a.Name) )
+                foreach ( Sample sample in samples.OrderBy(a => a?.Name) )
                 {
                     if ( sample == null || sample.Data == null )
                     {

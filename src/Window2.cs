@@ -224,7 +224,7 @@ namespace ComponentAnalysisEditor
 
             // This uses the same name ordering as the other sheet readers; column positions depend
             // on it.
-            var orderedSamples = DataManager.Instance.Samples.OrderBy(a => a.Name);
+            var orderedSamples = (DataManager.Instance.Samples ?? new List<Sample>()).OrderBy(a => a.Name);
 
 
             wiz2.GetLock();
@@ -880,7 +880,7 @@ namespace ComponentAnalysisEditor
                 return;
             }
 
-            ButtonAI.IsEnabled = false;
+            SetAiButtonsEnabled(false);
             ButtonAI.Content = useMetaPick ? "AI/Meta..." : "AI...";
             SetTaskbarIndeterminate();
             SetAiStatus((useMetaPick ? "AI/Meta prediction" : "AI prediction") + " started. All samples/compounds: " + selectedCompounds.Count + ", Model files: " + modelFiles.Length);

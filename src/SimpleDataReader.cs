@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Arction.Wpf.Charting;
 
@@ -183,7 +184,7 @@ namespace ComponentAnalysisEditor
                             if (points == null) points = new SeriesPoint[length];
                             for (int i = 2; i < temp.Length; ++i)
                             {
-                                points[i - 2].X = double.Parse(temp[i]) / dev;
+                                points[i - 2].X = double.Parse(temp[i], CultureInfo.InvariantCulture) / dev;
                             }
                         }
 
@@ -202,7 +203,7 @@ namespace ComponentAnalysisEditor
                         if (points == null) points = new SeriesPoint[length];
                         for (int i = 2; i < temp.Length; ++i)
                         {
-                            points[i - 2].Y = double.Parse(temp[i]);
+                            points[i - 2].Y = double.Parse(temp[i], CultureInfo.InvariantCulture);
                         }
 
                         if (name != "TIC" && name != "BPC")

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
@@ -59,6 +60,18 @@ namespace ComponentAnalysisEditor.Tests
             // A TIC that ends the file is kept too.
             string ticLast = ChromatogramDump.Substring(0, ChromatogramDump.LastIndexOf("    chromatogram:"));
             Assert.Equal("TIC", Assert.Single(new SimpleDataReader().ReadSample(WriteTemp("run2.txt", ticLast)).Data).Compound.Name);
+            // Decimals are read the same under a comma-decimal culture.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Sample decimals = new SimpleDataReader().ReadSample(WriteTemp("run3.txt", ChromatogramDump.Replace("1 20 3", "1 20.5 3")));
+                Assert.Equal(20.5, decimals.GetCompoundData(1).SeriesPoints[1].Y);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

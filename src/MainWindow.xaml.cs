@@ -816,12 +816,7 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private static void RecalculateCompound(CompoundData data)
         {
-            double intensityThreshold;
-            if (!double.TryParse(data.Intensity_threshold, NumberStyles.Float, CultureInfo.InvariantCulture, out intensityThreshold)
-                && !double.TryParse(data.Intensity_threshold, NumberStyles.Float, CultureInfo.CurrentCulture, out intensityThreshold))
-            {
-                intensityThreshold = 0;
-            }
+            double intensityThreshold = CompoundData.ParseThreshold(data.Intensity_threshold);
 
             data.Area_value = CompoundData.NormalizeAreaValueForUse(data.Area_value);
             data.Baseline = data.CalculateBaseline(data.TimeFrom, data.TimeTo, data.Area_value);

@@ -341,50 +341,50 @@ namespace ComponentAnalysisEditor
                 int areaFillOpacity = ReadConfigInt(text, @"area[\s_]*fill[\s_]*opacity", DefaultAreaFillOpacity, 0, 100);
                 // Several aliases are accepted for one setting; the first line that matches any of
                 // them wins.
-                double smoothSigma = ReadConfigDouble(text, @"(?:smooth[\s_]*sigma|smoothing[\s_]*sigma|chrom(?:atogram)?[\s_]*smooth[\s_]*sigma)", DefaultSmoothSigma, 0.2, 10.0);
+                double smoothSigma = ReadConfigDouble(text, SmoothSigmaKeyPattern, DefaultSmoothSigma, 0.2, 10.0);
                 // The upper bound of 1e300 only guards against overflow; 0, the default, is
                 // written back as "0".
-                double saturationIntensity = ReadConfigDouble(text, @"(?:saturation[\s_]*(?:intensity|height|level)|chrom(?:atogram)?[\s_]*saturation)", DefaultSaturationIntensity, 0.0, 1e300);
+                double saturationIntensity = ReadConfigDouble(text, SaturationIntensityKeyPattern, DefaultSaturationIntensity, 0.0, 1e300);
                 int useProcessedChromatogramForQuantitation = ReadConfigInt(text,
-                    @"(?:use[\s_]*processed[\s_]*chrom(?:atogram)?[\s_]*for[\s_]*quantitation|process[\s_]*chrom(?:atogram)?[\s_]*for[\s_]*quantitation|smoothing[\s_]*saturation[\s_]*quantitation)",
+                    UseProcessedChromatogramForQuantitationKeyPattern,
                     DefaultUseProcessedChromatogramForQuantitation, 0, 1);
-                int rawLineOpacity = ReadConfigInt(text, @"(?:raw[\s_]*(?:chrom(?:atogram)?[\s_]*)?line[\s_]*opacity|raw[\s_]*line[\s_]*alpha|raw[\s_]*opacity)", DefaultRawLineOpacity, 0, 100);
+                int rawLineOpacity = ReadConfigInt(text, RawLineOpacityKeyPattern, DefaultRawLineOpacity, 0, 100);
                 int subtractBaselineForHeightThreshold = ReadConfigInt(text,
-                    @"(?:subtract[\s_]*baseline[\s_]*for[\s_]*(?:height|threshold)[\s_]*(?:and[\s_]*)?(?:threshold|height)?|height[\s_]*threshold[\s_]*subtract[\s_]*baseline|baseline[\s_]*correct[\s_]*(?:height|threshold)[\s_]*(?:and[\s_]*)?(?:threshold|height)?)",
+                    SubtractBaselineForHeightThresholdKeyPattern,
                     DefaultSubtractBaselineForHeightThreshold, 0, 1);
                 // This is kept within 1..20 because SafeSetMaxPeakCount maps the count directly to
                 // combo index count-1.
-                int maxPeakCount = ReadConfigInt(text, @"(?:max[\s_]*peak[\s_]*count|max[\s_]*peaks[\s_]*per[\s_]*chrom(?:atogram)?|max[\s_]*area[\s_]*count)", DefaultMaxPeakCount, 1, 20);
+                int maxPeakCount = ReadConfigInt(text, MaxPeakCountKeyPattern, DefaultMaxPeakCount, 1, 20);
                 // The upper bound comes from AppConfig at run time, so a saved value above the
                 // current maximum is lowered to it on load.
-                int loadSampleParallelCount = ReadConfigInt(text, @"(?:load[\s_]*sample[\s_]*parallel[\s_]*count|sample[\s_]*load[\s_]*parallel[\s_]*count|lcd[\s_]*parallel[\s_]*load[\s_]*count)", DefaultLoadSampleParallelCount, 1, AppConfig.GetMaxLoadSampleParallelCount());
+                int loadSampleParallelCount = ReadConfigInt(text, LoadSampleParallelCountKeyPattern, DefaultLoadSampleParallelCount, 1, AppConfig.GetMaxLoadSampleParallelCount());
                 int sampleCacheMaxMb = ReadConfigInt(text, @"(?:sample[\s_]*cache[\s_]*max[\s_]*mb|cache[\s_]*max[\s_]*mb|sample[\s_]*cache[\s_]*size[\s_]*mb)", DefaultSampleCacheMaxMb, 0, 1024 * 1024);
-                int lcdPumpPressure = ReadConfigInt(text, @"(?:lcd[\s_]*pump[\s_]*pressure|show[\s_]*lcd[\s_]*pump[\s_]*pressure|pump[\s_]*pressure[\s_]*lcd|lcd[\s_]*pressure)", DefaultLcdPumpPressure, 0, 1);
-                int lcdTic = ReadConfigInt(text, @"(?:lcd[\s_]*tic|show[\s_]*lcd[\s_]*tic|tic[\s_]*lcd|total[\s_]*ion[\s_]*chrom(?:atogram)?)", DefaultLcdTic, 0, 1);
+                int lcdPumpPressure = ReadConfigInt(text, LcdPumpPressureKeyPattern, DefaultLcdPumpPressure, 0, 1);
+                int lcdTic = ReadConfigInt(text, LcdTicKeyPattern, DefaultLcdTic, 0, 1);
                 // The TIC merge width is capped by DefaultAutoPickToMin, i.e. 60 minutes, both
                 // here and in the save validation.
-                double ticRtMergeWidthMinutes = ReadConfigDouble(text, @"(?:tic[\s_]*rt[\s_]*merge[\s_]*width[\s_]*(?:min|minutes)|tic[\s_]*merge[\s_]*rt[\s_]*(?:min|minutes))", DefaultTicRtMergeWidthMinutes, 0.0, DefaultAutoPickToMin);
-                int wiffSampleNameMode = ReadConfigInt(text, @"(?:wiff[\s_]*sample[\s_]*name[\s_]*(?:mode|source)|wiff[\s_]*name[\s_]*mode)", DefaultWiffSampleNameMode, 0, 1);
-                int autopilotEnabled = ReadConfigInt(text, @"(?:autopilot[\s_]*enabled|enable[\s_]*autopilot|auto[\s_]*pilot[\s_]*enabled)", DefaultAutopilotEnabled, 0, 1);
-                int copilotEnabled = ReadConfigInt(text, @"(?:copilot[\s_]*enabled|enable[\s_]*copilot)", DefaultCopilotEnabled, 0, 1);
-                int autoPickEnabled = ReadConfigInt(text, @"(?:auto[\s_]*pick[\s_]*enabled|enable[\s_]*auto[\s_]*pick)", DefaultAutoPickEnabled, 0, 1);
-                double autoPickFrom = ReadConfigDouble(text, @"(?:auto[\s_]*pick[\s_]*from[\s_]*min|auto[\s_]*pick[\s_]*from)", DefaultAutoPickFromMin, 0.0, 100000.0);
-                double autoPickTo = ReadConfigDouble(text, @"(?:auto[\s_]*pick[\s_]*to[\s_]*min|auto[\s_]*pick[\s_]*to)", DefaultAutoPickToMin, 0.0, 100000.0);
-                double autoPickWidth = ReadConfigDouble(text, @"(?:auto[\s_]*pick[\s_]*width[\s_]*min|auto[\s_]*pick[\s_]*width)", DefaultAutoPickWidthMin, 0.00000001, 100000.0);
-                int aiPickUseAi = ReadConfigInt(text, @"(?:ai[\s_]*pick[\s_]*enabled|enable[\s_]*ai[\s_]*pick)", DefaultAiPickUseAi, 0, 1);
+                double ticRtMergeWidthMinutes = ReadConfigDouble(text, TicRtMergeWidthMinKeyPattern, DefaultTicRtMergeWidthMinutes, 0.0, DefaultAutoPickToMin);
+                int wiffSampleNameMode = ReadConfigInt(text, WiffSampleNameModeKeyPattern, DefaultWiffSampleNameMode, 0, 1);
+                int autopilotEnabled = ReadConfigInt(text, AutopilotEnabledKeyPattern, DefaultAutopilotEnabled, 0, 1);
+                int copilotEnabled = ReadConfigInt(text, CopilotEnabledKeyPattern, DefaultCopilotEnabled, 0, 1);
+                int autoPickEnabled = ReadConfigInt(text, AutoPickEnabledKeyPattern, DefaultAutoPickEnabled, 0, 1);
+                double autoPickFrom = ReadConfigDouble(text, AutoPickFromMinKeyPattern, DefaultAutoPickFromMin, 0.0, 100000.0);
+                double autoPickTo = ReadConfigDouble(text, AutoPickToMinKeyPattern, DefaultAutoPickToMin, 0.0, 100000.0);
+                double autoPickWidth = ReadConfigDouble(text, AutoPickWidthMinKeyPattern, DefaultAutoPickWidthMin, 0.00000001, 100000.0);
+                int aiPickUseAi = ReadConfigInt(text, AiPickEnabledKeyPattern, DefaultAiPickUseAi, 0, 1);
                 // When meta_pick_enabled is absent, its default is the opposite of
                 // ai_pick_enabled: ai 0 gives meta 1, and ai 1 gives meta 0.
-                int aiPickUseMeta = ReadConfigInt(text, @"(?:meta[\s_]*pick[\s_]*enabled|enable[\s_]*meta[\s_]*pick)", aiPickUseAi == 0 ? 1 : 0, 0, 1);
-                int aiTrainEnabled = ReadConfigInt(text, @"(?:ai[\s_]*train[\s_]*enabled|enable[\s_]*ai[\s_]*train)", DefaultAiTrainMode, 0, 1);
+                int aiPickUseMeta = ReadConfigInt(text, MetaPickEnabledKeyPattern, aiPickUseAi == 0 ? 1 : 0, 0, 1);
+                int aiTrainEnabled = ReadConfigInt(text, AiTrainEnabledKeyPattern, DefaultAiTrainMode, 0, 1);
                 // As with picking, a missing meta_train_enabled defaults to the opposite of
                 // ai_train_enabled.
-                int metaTrainEnabled = ReadConfigInt(text, @"(?:meta[\s_]*train[\s_]*enabled|enable[\s_]*meta[\s_]*train)", aiTrainEnabled == 0 ? 1 : 0, 0, 1);
+                int metaTrainEnabled = ReadConfigInt(text, MetaTrainEnabledKeyPattern, aiTrainEnabled == 0 ? 1 : 0, 0, 1);
                 // An explicit ai_train_mode line takes precedence. Without one, the mode is
                 // derived from the two flags, where ai=1 gives 1, else meta=1 gives 2, else 0. For
                 // example, ai 0 with meta 1 gives mode 2.
                 int aiTrainMode = ReadAiTrainMode(text, (aiTrainEnabled != 0) ? 1 : ((metaTrainEnabled != 0) ? 2 : 0));
-                int pcaEnabled = ReadConfigInt(text, @"(?:pca[\s_]*enabled|enable[\s_]*pca)", DefaultPcaEnabled, 0, 1);
-                int pcaScoreMode = ReadConfigInt(text, @"(?:pca[\s_]*score[\s_]*mode|pca[\s_]*target[\s_]*mode|pca[\s_]*scores|pca[\s_]*target)", DefaultPcaScoreMode, 0, 1);
+                int pcaEnabled = ReadConfigInt(text, PcaEnabledKeyPattern, DefaultPcaEnabled, 0, 1);
+                int pcaScoreMode = ReadConfigInt(text, PcaScoreModeKeyPattern, DefaultPcaScoreMode, 0, 1);
                 int pcaPreprocessMode = ReadConfigInt(text, @"pca[\s_]*preprocess[\s_]*mode", DefaultPcaPreprocessMode, 0, 3);
                 int pcaMissingValueMode = ReadConfigInt(text, @"pca[\s_]*missing[\s_]*value[\s_]*mode", DefaultPcaMissingValueMode, 0, 1);
                 int pcaShowLabels = ReadConfigInt(text, @"pca[\s_]*show[\s_]*labels", DefaultPcaShowLabels, 0, 1);
@@ -393,22 +393,22 @@ namespace ComponentAnalysisEditor
                 int pcaPointOpacity = ReadConfigInt(text, @"pca[\s_]*point[\s_]*opacity", DefaultPcaPointOpacity, 0, 100);
                 // The group count is limited to 1..9 because there are exactly nine colour boxes
                 // and the combo index is count-1.
-                int sampleGroupCount = ReadConfigInt(text, @"(?:sample[\s_]*group[\s_]*count|pca[\s_]*sample[\s_]*group[\s_]*count)", DefaultSampleGroupCount, 1, 9);
+                int sampleGroupCount = ReadConfigInt(text, SampleGroupCountKeyPattern, DefaultSampleGroupCount, 1, 9);
                 string[] sampleGroupColors = ReadSampleGroupColors(text);
-                int darkMode = ReadConfigInt(text, @"(?:dark[\s_]*mode|show[\s_]*dark[\s_]*mode|ui[\s_]*dark[\s_]*mode)", DefaultDarkMode, 0, 1);
+                int darkMode = ReadConfigInt(text, DarkModeKeyPattern, DefaultDarkMode, 0, 1);
                 int showSampleGroup = ReadConfigInt(text, @"show[\s_]*sample[\s_]*group", DefaultShowSampleGroup, 0, 1);
-                int showSampleConc = ReadConfigInt(text, @"show[\s_]*sample[\s_]*conc(?:entration)?", DefaultShowSampleConc, 0, 1);
+                int showSampleConc = ReadConfigInt(text, ShowSampleConcKeyPattern, DefaultShowSampleConc, 0, 1);
                 int[] showCompoundColumns = ReadShowCompoundColumns(text);
                 int[] displayDecimalPlaces = ReadDisplayDecimalPlaces(text);
                 int aiTrainEpochs = ReadConfigInt(text, @"ai[\s_]*train[\s_]*epochs", DefaultAiTrainEpochs, 1, 100000);
                 int aiTrainBatchSize = ReadConfigInt(text, @"ai[\s_]*train[\s_]*batch[\s_]*size", DefaultAiTrainBatchSize, 1, 1024);
-                int aiTargetLength = ReadConfigInt(text, @"ai[\s_]*target[\s_]*len(gth)?", DefaultAiTargetLength, 128, 65536);
+                int aiTargetLength = ReadConfigInt(text, AiTargetLengthKeyPattern, DefaultAiTargetLength, 128, 65536);
                 double aiLearningRate = ReadConfigDouble(text, @"ai[\s_]*learning[\s_]*rate", DefaultAiLearningRate, 0.00000001, 10.0);
                 int aiUseStepLr = ReadConfigInt(text, @"ai[\s_]*use[\s_]*steplr", DefaultAiUseStepLr, 0, 1);
                 int aiStepSize = ReadConfigInt(text, @"ai[\s_]*step[\s_]*size", DefaultAiStepSize, 1, 100000);
                 double aiGamma = ReadConfigDouble(text, @"ai[\s_]*gamma", DefaultAiGamma, 0.00000001, 10.0);
                 double aiMaxFinalLoss = ReadConfigDouble(text, @"ai[\s_]*max[\s_]*final[\s_]*loss", DefaultAiMaxFinalLoss, 0.00000001, 100.0);
-                int aiRejectByLoss = ReadConfigInt(text, @"ai[\s_]*(?:reject[\s_]*by[\s_]*loss|loss[\s_]*rejection[\s_]*enabled)", DefaultAiRejectByLoss, 0, 1);
+                int aiRejectByLoss = ReadConfigInt(text, AiRejectByLossKeyPattern, DefaultAiRejectByLoss, 0, 1);
                 double aiValidationRatio = ReadConfigDouble(text, @"ai[\s_]*validation[\s_]*ratio", DefaultAiValidationRatio, 0.0, 0.9);
                 int aiAugmentationCopies = ReadConfigInt(text, @"ai[\s_]*augmentation[\s_]*copies", DefaultAiAugmentationCopies, 0, 100);
                 double aiRtShiftPercent = ReadConfigDouble(text, @"ai[\s_]*rt[\s_]*shift[\s_]*percent", DefaultAiRtShiftPercent, 0.0, 25.0);
@@ -417,13 +417,13 @@ namespace ComponentAnalysisEditor
                 int aiUseTrainedPeakWidth = ReadConfigInt(text, @"ai[\s_]*use[\s_]*trained[\s_]*peak[\s_]*width", DefaultAiUseTrainedPeakWidth, 0, 1);
                 // An empty value here is later shown as the default ONNX folder by
                 // ResolveAiOnnxDirectoryForDisplay.
-                string aiOnnxDirectory = ReadConfigString(text, @"ai[\s_]*onnx[\s_]*(directory|folder|dir)", "");
-                int scanXicEnabled = ReadConfigInt(text, @"(?:scan[\s_]*xic[\s_]*(?:enabled|extract)|xic[\s_]*extraction[\s_]*enabled|enable[\s_]*scan[\s_]*xic)", DefaultScanXicEnabled, 0, 1);
-                string xicSheetPath = ReadConfigString(text, @"(?:scan[\s_]*xic[\s_]*sheet|xic[\s_]*sheet[\s_]*path|xic[\s_]*target[\s_]*(sheet|csv|file))", "");
-                string autopilotPath = ReadConfigString(text, @"(?:autopilot[\s_]*(path|file|txt)|auto[\s_]*pilot[\s_]*(path|file|txt))", "");
+                string aiOnnxDirectory = ReadConfigString(text, AiOnnxDirectoryKeyPattern, "");
+                int scanXicEnabled = ReadConfigInt(text, ScanXicEnabledKeyPattern, DefaultScanXicEnabled, 0, 1);
+                string xicSheetPath = ReadConfigString(text, ScanXicSheetKeyPattern, "");
+                string autopilotPath = ReadConfigString(text, AutopilotPathKeyPattern, "");
                 // Unlike the other paths, the manual falls back to the default file name, resolved
                 // against the application folder, when no key is present.
-                string copilotManualPath = ReadConfigString(text, @"(?:copilot[\s_]*manual[\s_]*(?:path|file|html)|manual[\s_]*html[\s_]*path)", DefaultCopilotManualFileName);
+                string copilotManualPath = ReadConfigString(text, CopilotManualPathKeyPattern, DefaultCopilotManualFileName);
 
                 SafeSetAreaUnitBase(areaIdx);
                 SafeSetLegendMode(legendIdx);
@@ -1482,47 +1482,47 @@ namespace ComponentAnalysisEditor
                 newText = UpsertLegendModeLine(newText, legendIdx, newline);
                 newText = UpsertDataCursorModeLine(newText, dataCursorIdx, newline);
                 newText = UpsertSimpleConfigLine(newText, "area_fill_opacity", areaFillOpacity.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "smooth_sigma", smoothSigma.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:smooth[\s_]*sigma|smoothing[\s_]*sigma|chrom(?:atogram)?[\s_]*smooth[\s_]*sigma)");
-                newText = UpsertSimpleConfigLine(newText, "saturation_intensity", saturationIntensity.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:saturation[\s_]*(?:intensity|height|level)|chrom(?:atogram)?[\s_]*saturation)");
-                newText = UpsertSimpleConfigLine(newText, "use_processed_chromatogram_for_quantitation", useProcessedChromatogramForQuantitation.ToString(CultureInfo.InvariantCulture), newline, @"(?:use[\s_]*processed[\s_]*chrom(?:atogram)?[\s_]*for[\s_]*quantitation|process[\s_]*chrom(?:atogram)?[\s_]*for[\s_]*quantitation|smoothing[\s_]*saturation[\s_]*quantitation)");
-                newText = UpsertSimpleConfigLine(newText, "raw_line_opacity", rawLineOpacity.ToString(CultureInfo.InvariantCulture), newline, @"(?:raw[\s_]*(?:chrom(?:atogram)?[\s_]*)?line[\s_]*opacity|raw[\s_]*line[\s_]*alpha|raw[\s_]*opacity)");
-                newText = UpsertSimpleConfigLine(newText, "subtract_baseline_for_height_threshold", subtractBaselineForHeightThreshold.ToString(CultureInfo.InvariantCulture), newline, @"(?:subtract[\s_]*baseline[\s_]*for[\s_]*(?:height|threshold)[\s_]*(?:and[\s_]*)?(?:threshold|height)?|height[\s_]*threshold[\s_]*subtract[\s_]*baseline|baseline[\s_]*correct[\s_]*(?:height|threshold)[\s_]*(?:and[\s_]*)?(?:threshold|height)?)");
-                newText = UpsertSimpleConfigLine(newText, "max_peak_count", maxPeakCount.ToString(CultureInfo.InvariantCulture), newline, @"(?:max[\s_]*peak[\s_]*count|max[\s_]*peaks[\s_]*per[\s_]*chrom(?:atogram)?|max[\s_]*area[\s_]*count)");
-                newText = UpsertSimpleConfigLine(newText, "load_sample_parallel_count", loadSampleParallelCount.ToString(CultureInfo.InvariantCulture), newline, @"(?:load[\s_]*sample[\s_]*parallel[\s_]*count|sample[\s_]*load[\s_]*parallel[\s_]*count|lcd[\s_]*parallel[\s_]*load[\s_]*count)");
+                newText = UpsertSimpleConfigLine(newText, "smooth_sigma", smoothSigma.ToString("G", CultureInfo.InvariantCulture), newline, SmoothSigmaKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "saturation_intensity", saturationIntensity.ToString("G", CultureInfo.InvariantCulture), newline, SaturationIntensityKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "use_processed_chromatogram_for_quantitation", useProcessedChromatogramForQuantitation.ToString(CultureInfo.InvariantCulture), newline, UseProcessedChromatogramForQuantitationKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "raw_line_opacity", rawLineOpacity.ToString(CultureInfo.InvariantCulture), newline, RawLineOpacityKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "subtract_baseline_for_height_threshold", subtractBaselineForHeightThreshold.ToString(CultureInfo.InvariantCulture), newline, SubtractBaselineForHeightThresholdKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "max_peak_count", maxPeakCount.ToString(CultureInfo.InvariantCulture), newline, MaxPeakCountKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "load_sample_parallel_count", loadSampleParallelCount.ToString(CultureInfo.InvariantCulture), newline, LoadSampleParallelCountKeyPattern);
                 // The cache size goes through its own upsert so that any of its aliases is found
                 // and replaced by the canonical "cache_max_mb" line.
                 newText = UpsertCacheMaxMbLine(newText, sampleCacheMaxMb, newline);
-                newText = UpsertSimpleConfigLine(newText, "lcd_pump_pressure", lcdPumpPressure.ToString(CultureInfo.InvariantCulture), newline, @"(?:lcd[\s_]*pump[\s_]*pressure|show[\s_]*lcd[\s_]*pump[\s_]*pressure|pump[\s_]*pressure[\s_]*lcd|lcd[\s_]*pressure)");
-                newText = UpsertSimpleConfigLine(newText, "lcd_tic", lcdTic.ToString(CultureInfo.InvariantCulture), newline, @"(?:lcd[\s_]*tic|show[\s_]*lcd[\s_]*tic|tic[\s_]*lcd|total[\s_]*ion[\s_]*chrom(?:atogram)?)");
-                newText = UpsertSimpleConfigLine(newText, "tic_rt_merge_width_min", ticRtMergeWidthMinutes.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:tic[\s_]*rt[\s_]*merge[\s_]*width[\s_]*(?:min|minutes)|tic[\s_]*merge[\s_]*rt[\s_]*(?:min|minutes))");
-                newText = UpsertSimpleConfigLine(newText, "wiff_sample_name_mode", wiffSampleNameMode.ToString(CultureInfo.InvariantCulture), newline, @"(?:wiff[\s_]*sample[\s_]*name[\s_]*(?:mode|source)|wiff[\s_]*name[\s_]*mode)");
-                newText = UpsertSimpleConfigLine(newText, "autopilot_enabled", autopilotEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:autopilot[\s_]*enabled|enable[\s_]*autopilot|auto[\s_]*pilot[\s_]*enabled)");
-                newText = UpsertSimpleConfigLine(newText, "copilot_enabled", copilotEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:copilot[\s_]*enabled|enable[\s_]*copilot)");
-                newText = UpsertSimpleConfigLine(newText, "auto_pick_enabled", autoPickEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:auto[\s_]*pick[\s_]*enabled|enable[\s_]*auto[\s_]*pick)");
-                newText = UpsertSimpleConfigLine(newText, "auto_pick_from_min", autoPickFrom.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:auto[\s_]*pick[\s_]*from[\s_]*min|auto[\s_]*pick[\s_]*from)");
-                newText = UpsertSimpleConfigLine(newText, "auto_pick_to_min", autoPickTo.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:auto[\s_]*pick[\s_]*to[\s_]*min|auto[\s_]*pick[\s_]*to)");
-                newText = UpsertSimpleConfigLine(newText, "auto_pick_width_min", autoPickWidth.ToString("G", CultureInfo.InvariantCulture), newline, @"(?:auto[\s_]*pick[\s_]*width[\s_]*min|auto[\s_]*pick[\s_]*width)");
-                newText = UpsertSimpleConfigLine(newText, "ai_pick_enabled", aiPickUseAi.ToString(CultureInfo.InvariantCulture), newline, @"(?:ai[\s_]*pick[\s_]*enabled|enable[\s_]*ai[\s_]*pick)");
-                newText = UpsertSimpleConfigLine(newText, "meta_pick_enabled", aiPickUseMeta.ToString(CultureInfo.InvariantCulture), newline, @"(?:meta[\s_]*pick[\s_]*enabled|enable[\s_]*meta[\s_]*pick)");
+                newText = UpsertSimpleConfigLine(newText, "lcd_pump_pressure", lcdPumpPressure.ToString(CultureInfo.InvariantCulture), newline, LcdPumpPressureKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "lcd_tic", lcdTic.ToString(CultureInfo.InvariantCulture), newline, LcdTicKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "tic_rt_merge_width_min", ticRtMergeWidthMinutes.ToString("G", CultureInfo.InvariantCulture), newline, TicRtMergeWidthMinKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "wiff_sample_name_mode", wiffSampleNameMode.ToString(CultureInfo.InvariantCulture), newline, WiffSampleNameModeKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "autopilot_enabled", autopilotEnabled.ToString(CultureInfo.InvariantCulture), newline, AutopilotEnabledKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "copilot_enabled", copilotEnabled.ToString(CultureInfo.InvariantCulture), newline, CopilotEnabledKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "auto_pick_enabled", autoPickEnabled.ToString(CultureInfo.InvariantCulture), newline, AutoPickEnabledKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "auto_pick_from_min", autoPickFrom.ToString("G", CultureInfo.InvariantCulture), newline, AutoPickFromMinKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "auto_pick_to_min", autoPickTo.ToString("G", CultureInfo.InvariantCulture), newline, AutoPickToMinKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "auto_pick_width_min", autoPickWidth.ToString("G", CultureInfo.InvariantCulture), newline, AutoPickWidthMinKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "ai_pick_enabled", aiPickUseAi.ToString(CultureInfo.InvariantCulture), newline, AiPickEnabledKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "meta_pick_enabled", aiPickUseMeta.ToString(CultureInfo.InvariantCulture), newline, MetaPickEnabledKeyPattern);
                 newText = UpsertSimpleConfigLine(newText, "ai_train_mode", aiTrainMode.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "ai_train_enabled", aiTrainEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:ai[\s_]*train[\s_]*enabled|enable[\s_]*ai[\s_]*train)");
-                newText = UpsertSimpleConfigLine(newText, "meta_train_enabled", metaTrainEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:meta[\s_]*train[\s_]*enabled|enable[\s_]*meta[\s_]*train)");
-                newText = UpsertSimpleConfigLine(newText, "pca_enabled", pcaEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:pca[\s_]*enabled|enable[\s_]*pca)");
-                newText = UpsertSimpleConfigLine(newText, "pca_score_mode", pcaScoreMode.ToString(CultureInfo.InvariantCulture), newline, @"(?:pca[\s_]*score[\s_]*mode|pca[\s_]*target[\s_]*mode|pca[\s_]*scores|pca[\s_]*target)");
+                newText = UpsertSimpleConfigLine(newText, "ai_train_enabled", aiTrainEnabled.ToString(CultureInfo.InvariantCulture), newline, AiTrainEnabledKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "meta_train_enabled", metaTrainEnabled.ToString(CultureInfo.InvariantCulture), newline, MetaTrainEnabledKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "pca_enabled", pcaEnabled.ToString(CultureInfo.InvariantCulture), newline, PcaEnabledKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "pca_score_mode", pcaScoreMode.ToString(CultureInfo.InvariantCulture), newline, PcaScoreModeKeyPattern);
                 newText = UpsertSimpleConfigLine(newText, "pca_preprocess_mode", pcaPreprocessMode.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "pca_missing_value_mode", pcaMissingValueMode.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "pca_show_labels", pcaShowLabels.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "pca_group_mode", pcaGroupMode.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "pca_point_size", pcaPointSize.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "pca_point_opacity", pcaPointOpacity.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "sample_group_count", sampleGroupCount.ToString(CultureInfo.InvariantCulture), newline, @"(?:sample[\s_]*group[\s_]*count|pca[\s_]*sample[\s_]*group[\s_]*count)");
+                newText = UpsertSimpleConfigLine(newText, "sample_group_count", sampleGroupCount.ToString(CultureInfo.InvariantCulture), newline, SampleGroupCountKeyPattern);
                 // Colour keys are sample_group_color_g1 .. g9, numbered from 1.
                 for (int i = 0; i < sampleGroupColors.Length; i++)
                     newText = UpsertSimpleConfigLine(newText, "sample_group_color_g" + (i + 1).ToString(CultureInfo.InvariantCulture), sampleGroupColors[i], newline,
-                        @"(?:sample[\s_]*group[\s_]*color[\s_]*g" + (i + 1) + @"|sample[\s_]*group[\s_]*g" + (i + 1) + @"[\s_]*color|pca[\s_]*group[\s_]*color[\s_]*g" + (i + 1) + @")");
-                newText = UpsertSimpleConfigLine(newText, "dark_mode", darkMode.ToString(CultureInfo.InvariantCulture), newline, @"(?:dark[\s_]*mode|show[\s_]*dark[\s_]*mode|ui[\s_]*dark[\s_]*mode)");
+                        SampleGroupColorKeyPattern((i + 1).ToString(CultureInfo.InvariantCulture)));
+                newText = UpsertSimpleConfigLine(newText, "dark_mode", darkMode.ToString(CultureInfo.InvariantCulture), newline, DarkModeKeyPattern);
                 newText = UpsertSimpleConfigLine(newText, "show_sample_group", showSampleGroup.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "show_sample_conc", showSampleConc.ToString(CultureInfo.InvariantCulture), newline, @"show[\s_]*sample[\s_]*conc(?:entration)?");
+                newText = UpsertSimpleConfigLine(newText, "show_sample_conc", showSampleConc.ToString(CultureInfo.InvariantCulture), newline, ShowSampleConcKeyPattern);
                 // Both bounds are checked so that a length mismatch between the UI array and the
                 // key list cannot index past either one.
                 for (int i = 0; i < showCompoundColumns.Length && i < ShowCompoundColumnConfigKeys.Length; i++)
@@ -1531,24 +1531,24 @@ namespace ComponentAnalysisEditor
                     newText = UpsertSimpleConfigLine(newText, "display_decimal_" + DisplayDecimalConfigKeys[i], displayDecimalPlaces[i].ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_train_epochs", aiTrainEpochs.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_train_batch_size", aiTrainBatchSize.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "ai_target_length", aiTargetLength.ToString(CultureInfo.InvariantCulture), newline, @"ai[\s_]*target[\s_]*len(gth)?");
+                newText = UpsertSimpleConfigLine(newText, "ai_target_length", aiTargetLength.ToString(CultureInfo.InvariantCulture), newline, AiTargetLengthKeyPattern);
                 newText = UpsertSimpleConfigLine(newText, "ai_learning_rate", aiLearningRate.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_use_steplr", aiUseStepLr.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_step_size", aiStepSize.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_gamma", aiGamma.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_max_final_loss", aiMaxFinalLoss.ToString("G", CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "ai_reject_by_loss", aiRejectByLoss.ToString(CultureInfo.InvariantCulture), newline, @"ai[\s_]*(?:reject[\s_]*by[\s_]*loss|loss[\s_]*rejection[\s_]*enabled)");
+                newText = UpsertSimpleConfigLine(newText, "ai_reject_by_loss", aiRejectByLoss.ToString(CultureInfo.InvariantCulture), newline, AiRejectByLossKeyPattern);
                 newText = UpsertSimpleConfigLine(newText, "ai_validation_ratio", aiValidationRatio.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_augmentation_copies", aiAugmentationCopies.ToString(CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_rt_shift_percent", aiRtShiftPercent.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_min_confidence", aiMinConfidence.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_min_snr", aiMinSnr.ToString("G", CultureInfo.InvariantCulture), newline);
                 newText = UpsertSimpleConfigLine(newText, "ai_use_trained_peak_width", aiUseTrainedPeakWidth.ToString(CultureInfo.InvariantCulture), newline);
-                newText = UpsertSimpleConfigLine(newText, "ai_onnx_directory", aiOnnxDirectoryValue, newline, @"ai[\s_]*onnx[\s_]*(directory|folder|dir)");
-                newText = UpsertSimpleConfigLine(newText, "scan_xic_enabled", scanXicEnabled.ToString(CultureInfo.InvariantCulture), newline, @"(?:scan[\s_]*xic[\s_]*(?:enabled|extract)|xic[\s_]*extraction[\s_]*enabled|enable[\s_]*scan[\s_]*xic)");
-                newText = UpsertSimpleConfigLine(newText, "scan_xic_sheet", xicSheetPathValue, newline, @"(?:scan[\s_]*xic[\s_]*sheet|xic[\s_]*sheet[\s_]*path|xic[\s_]*target[\s_]*(sheet|csv|file))");
-                newText = UpsertSimpleConfigLine(newText, "autopilot_path", autopilotPathValue, newline, @"(?:autopilot[\s_]*(path|file|txt)|auto[\s_]*pilot[\s_]*(path|file|txt))");
-                newText = UpsertSimpleConfigLine(newText, "copilot_manual_path", copilotManualPathValue, newline, @"(?:copilot[\s_]*manual[\s_]*(?:path|file|html)|manual[\s_]*html[\s_]*path)");
+                newText = UpsertSimpleConfigLine(newText, "ai_onnx_directory", aiOnnxDirectoryValue, newline, AiOnnxDirectoryKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "scan_xic_enabled", scanXicEnabled.ToString(CultureInfo.InvariantCulture), newline, ScanXicEnabledKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "scan_xic_sheet", xicSheetPathValue, newline, ScanXicSheetKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "autopilot_path", autopilotPathValue, newline, AutopilotPathKeyPattern);
+                newText = UpsertSimpleConfigLine(newText, "copilot_manual_path", copilotManualPathValue, newline, CopilotManualPathKeyPattern);
 
                 // The file is written as UTF-8 without a byte order mark.
                 File.WriteAllText(path, newText, new UTF8Encoding(false)); // no BOM
@@ -2058,6 +2058,44 @@ namespace ComponentAnalysisEditor
         }
 
         /// <summary>
+        /// The names a setting is read under. The loader and Save share them, so Save replaces
+        /// the line the loader reads.
+        /// </summary>
+        private const string SmoothSigmaKeyPattern = @"(?:smooth[\s_]*sigma|smoothing[\s_]*sigma|chrom(?:atogram)?[\s_]*smooth[\s_]*sigma)";
+        private const string SaturationIntensityKeyPattern = @"(?:saturation[\s_]*(?:intensity|height|level)|chrom(?:atogram)?[\s_]*saturation)";
+        private const string UseProcessedChromatogramForQuantitationKeyPattern = @"(?:use[\s_]*processed[\s_]*chrom(?:atogram)?[\s_]*for[\s_]*quantitation|process[\s_]*chrom(?:atogram)?[\s_]*for[\s_]*quantitation|smoothing[\s_]*saturation[\s_]*quantitation)";
+        private const string RawLineOpacityKeyPattern = @"(?:raw[\s_]*(?:chrom(?:atogram)?[\s_]*)?line[\s_]*opacity|raw[\s_]*line[\s_]*alpha|raw[\s_]*opacity)";
+        private const string SubtractBaselineForHeightThresholdKeyPattern = @"(?:subtract[\s_]*baseline[\s_]*for[\s_]*(?:height|threshold)[\s_]*(?:and[\s_]*)?(?:threshold|height)?|height[\s_]*threshold[\s_]*subtract[\s_]*baseline|baseline[\s_]*correct[\s_]*(?:height|threshold)[\s_]*(?:and[\s_]*)?(?:threshold|height)?)";
+        private const string MaxPeakCountKeyPattern = @"(?:max[\s_]*peak[\s_]*count|max[\s_]*peaks[\s_]*per[\s_]*chrom(?:atogram)?|max[\s_]*area[\s_]*count)";
+        private const string LoadSampleParallelCountKeyPattern = @"(?:load[\s_]*sample[\s_]*parallel[\s_]*count|sample[\s_]*load[\s_]*parallel[\s_]*count|lcd[\s_]*parallel[\s_]*load[\s_]*count)";
+        private const string LcdPumpPressureKeyPattern = @"(?:lcd[\s_]*pump[\s_]*pressure|show[\s_]*lcd[\s_]*pump[\s_]*pressure|pump[\s_]*pressure[\s_]*lcd|lcd[\s_]*pressure)";
+        private const string LcdTicKeyPattern = @"(?:lcd[\s_]*tic|show[\s_]*lcd[\s_]*tic|tic[\s_]*lcd|total[\s_]*ion[\s_]*chrom(?:atogram)?)";
+        private const string TicRtMergeWidthMinKeyPattern = @"(?:tic[\s_]*rt[\s_]*merge[\s_]*width[\s_]*(?:min|minutes)|tic[\s_]*merge[\s_]*rt[\s_]*(?:min|minutes))";
+        private const string WiffSampleNameModeKeyPattern = @"(?:wiff[\s_]*sample[\s_]*name[\s_]*(?:mode|source)|wiff[\s_]*name[\s_]*mode)";
+        private const string AutopilotEnabledKeyPattern = @"(?:autopilot[\s_]*enabled|enable[\s_]*autopilot|auto[\s_]*pilot[\s_]*enabled)";
+        private const string CopilotEnabledKeyPattern = @"(?:copilot[\s_]*enabled|enable[\s_]*copilot)";
+        private const string AutoPickEnabledKeyPattern = @"(?:auto[\s_]*pick[\s_]*enabled|enable[\s_]*auto[\s_]*pick)";
+        private const string AutoPickFromMinKeyPattern = @"(?:auto[\s_]*pick[\s_]*from[\s_]*min|auto[\s_]*pick[\s_]*from)";
+        private const string AutoPickToMinKeyPattern = @"(?:auto[\s_]*pick[\s_]*to[\s_]*min|auto[\s_]*pick[\s_]*to)";
+        private const string AutoPickWidthMinKeyPattern = @"(?:auto[\s_]*pick[\s_]*width[\s_]*min|auto[\s_]*pick[\s_]*width)";
+        private const string AiPickEnabledKeyPattern = @"(?:ai[\s_]*pick[\s_]*enabled|enable[\s_]*ai[\s_]*pick)";
+        private const string MetaPickEnabledKeyPattern = @"(?:meta[\s_]*pick[\s_]*enabled|enable[\s_]*meta[\s_]*pick)";
+        private const string AiTrainEnabledKeyPattern = @"(?:ai[\s_]*train[\s_]*enabled|enable[\s_]*ai[\s_]*train)";
+        private const string MetaTrainEnabledKeyPattern = @"(?:meta[\s_]*train[\s_]*enabled|enable[\s_]*meta[\s_]*train)";
+        private const string PcaEnabledKeyPattern = @"(?:pca[\s_]*enabled|enable[\s_]*pca)";
+        private const string PcaScoreModeKeyPattern = @"(?:pca[\s_]*score[\s_]*mode|pca[\s_]*target[\s_]*mode|pca[\s_]*scores|pca[\s_]*target)";
+        private const string SampleGroupCountKeyPattern = @"(?:sample[\s_]*group[\s_]*count|pca[\s_]*sample[\s_]*group[\s_]*count)";
+        private const string DarkModeKeyPattern = @"(?:dark[\s_]*mode|show[\s_]*dark[\s_]*mode|ui[\s_]*dark[\s_]*mode)";
+        private const string ShowSampleConcKeyPattern = @"show[\s_]*sample[\s_]*conc(?:entration)?";
+        private const string AiTargetLengthKeyPattern = @"ai[\s_]*target[\s_]*len(gth)?";
+        private const string AiRejectByLossKeyPattern = @"ai[\s_]*(?:reject[\s_]*by[\s_]*loss|loss[\s_]*rejection[\s_]*enabled)";
+        private const string AiOnnxDirectoryKeyPattern = @"ai[\s_]*onnx[\s_]*(directory|folder|dir)";
+        private const string ScanXicEnabledKeyPattern = @"(?:scan[\s_]*xic[\s_]*(?:enabled|extract)|xic[\s_]*extraction[\s_]*enabled|enable[\s_]*scan[\s_]*xic)";
+        private const string ScanXicSheetKeyPattern = @"(?:scan[\s_]*xic[\s_]*sheet|xic[\s_]*sheet[\s_]*path|xic[\s_]*target[\s_]*(sheet|csv|file))";
+        private const string AutopilotPathKeyPattern = @"(?:autopilot[\s_]*(path|file|txt)|auto[\s_]*pilot[\s_]*(path|file|txt))";
+        private const string CopilotManualPathKeyPattern = @"(?:copilot[\s_]*manual[\s_]*(?:path|file|html)|manual[\s_]*html[\s_]*path)";
+
+        /// <summary>
         /// Underscores in the key become [\s_]*, so "area_fill_opacity" also replaces a line
         /// written "Area Fill Opacity: 30". A setting read under several names passes the
         /// loader's pattern as aliasPattern, so the line the loader reads is the one replaced. The
@@ -2266,9 +2304,7 @@ namespace ComponentAnalysisEditor
             for (int i = 0; i < colors.Length; i++)
             {
                 string number = (i + 1).ToString(CultureInfo.InvariantCulture);
-                string value = ReadConfigString(text ?? "",
-                    @"(?:sample[\s_]*group[\s_]*color[\s_]*g" + number + @"|sample[\s_]*group[\s_]*g" + number + @"[\s_]*color|pca[\s_]*group[\s_]*color[\s_]*g" + number + @")",
-                    colors[i]);
+                string value = ReadConfigString(text ?? "", SampleGroupColorKeyPattern(number), colors[i]);
                 colors[i] = NormalizeColorHex(value, colors[i]);
             }
             return colors;
@@ -2339,6 +2375,11 @@ namespace ComponentAnalysisEditor
         private static int CheckToInt(CheckBox check)
         {
             return (check != null && check.IsChecked == true) ? 1 : 0;
+        }
+
+        private static string SampleGroupColorKeyPattern(string number)
+        {
+            return @"(?:sample[\s_]*group[\s_]*color[\s_]*g" + number + @"|sample[\s_]*group[\s_]*g" + number + @"[\s_]*color|pca[\s_]*group[\s_]*color[\s_]*g" + number + @")";
         }
 
         private static string BuildShowColumnKeyPattern(string key)

@@ -26,10 +26,10 @@ namespace ComponentAnalysisEditor
 
                 using (TextReader reader = File.OpenText(filePath))
                 {
-                    SampleMetaData metaData = ReadSampleMetaData(reader);
+                    ReadSampleMetaData(reader);
                     while (true)
                     {
-                        CompoundData compoundData = ReadConpoundData(reader);
+                        CompoundData compoundData = ReadCompoundData(reader);
                         if (compoundData == null)
                         {
                             break;
@@ -70,17 +70,17 @@ namespace ComponentAnalysisEditor
                     throw new InvalidDataException("Invalid Meta Data");
                 }
 
-                string[] vals = readLine.Trim().Split(new char[] { ':' });
+                string[] fields = readLine.Trim().Split(new char[] { ':' });
                 if (isMSRun == false)
                 {
-                    if (vals[0].Contains("chromatogramList"))
+                    if (fields[0].Contains("chromatogramList"))
                     {
                         isMSRun = true;
                     }
                 }
                 else
                 {
-                    if (vals[0] == "cvParam")
+                    if (fields[0] == "cvParam")
                     {
                         break;// MSRUN属性の項目を一通り取得したので抜ける
                     }
@@ -98,14 +98,13 @@ namespace ComponentAnalysisEditor
         /// BPC ends after its intensity array; a second "chromatogram" line after the first line,
         /// or the end of file, also ends the block.
         /// </summary>
-        private CompoundData ReadConpoundData(TextReader reader)
+        private CompoundData ReadCompoundData(TextReader reader)
         {
-            Compound compound = null;
             string name = "";
             int index = 0;
-            double dev = 1;
+            double timeDivisor = 1;
             SeriesPoint[] points = null;
-            bool isMS1 = true;
+            bool isFirstLine = true;
 
             while (true)
             {
@@ -120,90 +119,90 @@ namespace ComponentAnalysisEditor
                 }
 
                 string trimmedLine = readLine.Trim();
-                string[] vals = trimmedLine.Split(new char[] { ':' });
+                string[] fields = trimmedLine.Split(new char[] { ':' });
 
-                if (vals[0] == "index")
+                if (fields[0] == "index")
                 {
-                    index = int.Parse(vals[1]);
+                    index = int.Parse(fields[1]);
                 }
-                else if (vals[0] == "id")
+                else if (fields[0] == "id")
                 {
                     // Removes the leading "id:" before trimming.
                     name = trimmedLine.Remove(0, 3).Trim();
                 }
-                else if (vals[0] == "chromatogram")
+                else if (fields[0] == "chromatogram")
                 {
 
-                    if(isMS1 == false)
+                    if(isFirstLine == false)
                     {
                         break;
                     }
                     
                 }
-                else if (vals[0] == "defaultArrayLength")
+                else if (fields[0] == "defaultArrayLength")
                 {
 
-                    int length = int.Parse(vals[1]);
+                    int length = int.Parse(fields[1]);
                     if(length == 0)
                     {
                         points = new SeriesPoint[length];
                     }
                         
                 }
-                else if (vals[0] == "binaryDataArray")
+                else if (fields[0] == "binaryDataArray")
                 {
-                    string readLine2 = reader.ReadLine();
-                    if (readLine2 == null)
+                    string arrayTypeLine = reader.ReadLine();
+                    if (arrayTypeLine == null)
                     {
                         throw new InvalidDataException("Invalid binaryDataArray");
                     }
-                    string[] vals2 = readLine2.Trim().Split(new char[] { ':' });
+                    string[] arrayTypeFields = arrayTypeLine.Trim().Split(new char[] { ':' });
 
-                    if (vals2[1].Contains("time array"))
+                    if (arrayTypeFields[1].Contains("time array"))
                     {
-                        string readLine3 = reader.ReadLine();
-                        if (readLine3 == null)
+                        string arrayLine = reader.ReadLine();
+                        if (arrayLine == null)
                         {
                             throw new InvalidDataException("Invalid time array");
                         }
-                        string[] vals3 = readLine3.Trim().Split(new char[] { ':' });
-                        if (vals2[1].Contains("time array"))
+                        string[] arrayFields = arrayLine.Trim().Split(new char[] { ':' });
+                        if (arrayTypeFields[1].Contains("time array"))
                         {
                             
-                            if (vals2[1].Contains("second"))
+                            if (arrayTypeFields[1].Contains("second"))
                             {
                                 // Times in seconds are converted to minutes. For example, 90 s
                                 // becomes 1.5.
-                                dev = 60;
+                                timeDivisor = 60;
                             }
-                            string[] temp = vals3[1].Split(new char[] { ' ' });
+                            string[] arrayTokens = arrayFields[1].Split(new char[] { ' ' });
                             // The second token holds the bracketed count, such as "[120]", and
                             // values follow from index 2 on. The array is sized by whichever array
                             // is read first.
-                            int length = int.Parse(temp[1].Trim(new char[] { '[', ']' }));
+                            int length = int.Parse(arrayTokens[1].Trim(new char[] { '[', ']' }));
                             if (points == null) points = new SeriesPoint[length];
-                            for (int i = 2; i < temp.Length; ++i)
+                            for (int i = 2; i < arrayTokens.Length; ++i)
                             {
-                                points[i - 2].X = double.Parse(temp[i], CultureInfo.InvariantCulture) / dev;
+                                points[i - 2].X = double.Parse(arrayTokens[i], CultureInfo.InvariantCulture) / timeDivisor;
                             }
                         }
 
                     }
-                    else if (vals2[1].Contains("intensity array"))
+                    else if (arrayTypeFields[1].Contains("intensity array"))
                     {
-                        string readLine3 = reader.ReadLine();
-                        if (readLine3 == null)
+                        string arrayLine = reader.ReadLine();
+                        if (arrayLine == null)
                         {
                             throw new InvalidDataException("Invalid intensity array");
                         }
-                        string[] vals3 = readLine3.Trim().Split(new char[] { ':' });
-                        string[] temp = vals3[1].Split(new char[] { ' ' });
+                        string[] arrayFields = arrayLine.Trim().Split(new char[] { ':' });
+                        string[] arrayTokens = arrayFields[1].Split(new char[] { ' ' });
 
-                        int length = int.Parse(temp[1].Trim(new char[] { '[', ']' }));
+                        int length = int.Parse(arrayTokens[1].Trim(new char[] { '[', ']' }));
                         if (points == null) points = new SeriesPoint[length];
-                        for (int i = 2; i < temp.Length; ++i)
+                        for (int i = 2; i < arrayTokens.Length; ++i)
                         {
-                            points[i - 2].Y = double.Parse(temp[i], CultureInfo.InvariantCulture);
+                            points[i - 2].Y = double.Parse(arrayTokens[i], CultureInfo.InvariantCulture);
                         }
 
                         if (name != "TIC" && name != "BPC")
@@ -216,11 +215,10 @@ namespace ComponentAnalysisEditor
 
                 // After the first line is processed, a later "chromatogram" line ends the current
                 // block.
-                isMS1 = false;
+                isFirstLine = false;
 
             }
-            compound = new Compound(name, index);
-            return new CompoundData(compound) { SeriesPoints = points };
+            return new CompoundData(new Compound(name, index)) { SeriesPoints = points };
         }
     }
 }

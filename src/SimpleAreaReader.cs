@@ -185,16 +185,16 @@ namespace ComponentAnalysisEditor
                                     // Tokens are split on spaces. For example, "Q1=100.5 Q3=50.2
                                     // CE=20" gives Q1 "100.5", Q3 "50.2" and Q2 "20". Q3 and CE
                                     // take Substring(3), so they assume the key starts the token.
-                                    string[] val = cellQS.StringCellValue.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                                    string[] idTokens = cellQS.StringCellValue.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-                                    foreach (string s in val)
+                                    foreach (string token in idTokens)
                                     {
-                                        if (s.Contains("Q1="))
-                                            compoundData.Q1 = s.Substring(s.IndexOf("Q1=") + 3);
-                                        if (s.Contains("Q3="))
-                                            compoundData.Q3 = s.Substring(3);
-                                        if (s.Contains("CE="))
-                                            compoundData.Q2 = s.Substring(3);
+                                        if (token.Contains("Q1="))
+                                            compoundData.Q1 = token.Substring(token.IndexOf("Q1=") + 3);
+                                        if (token.Contains("Q3="))
+                                            compoundData.Q3 = token.Substring(3);
+                                        if (token.Contains("CE="))
+                                            compoundData.Q2 = token.Substring(3);
                                     }
                                     
                                     // A nonzero alignment is reset and the chart is redrawn before
@@ -284,8 +284,8 @@ namespace ComponentAnalysisEditor
                                     double[] dblOutput = new double[11];
                                     // Parsed as the ranges parse it: invariant culture first, then
                                     // the current culture; an empty text counts as 0.
-                                    double filter = CompoundData.ParseThreshold(compoundData.Intensity_threshold);
-                                    if (compoundData.PassesIntensityThreshold(compoundData.TimeFrom, compoundData.TimeTo, filter, compoundData.Baseline))
+                                    double intensityThreshold = CompoundData.ParseThreshold(compoundData.Intensity_threshold);
+                                    if (compoundData.PassesIntensityThreshold(compoundData.TimeFrom, compoundData.TimeTo, intensityThreshold, compoundData.Baseline))
                                     {
                                         compoundData.CalculateAll(
                                             compoundData.TimeFrom,

@@ -65,7 +65,7 @@ namespace ComponentAnalysisEditor
                 ICell cQ3 = row.CreateCell(14);
                 ICell cAlign = row.CreateCell(15);
                 ICell cColor = row.CreateCell(11);
-                ICell cJadge = row.CreateCell(16);
+                ICell cJudgement = row.CreateCell(16);
                 ICell cISTD = row.CreateCell(17);
                 ICell cComment2 = row.CreateCell(18);
                 ICell cArea_value = row.CreateCell(19);
@@ -94,7 +94,7 @@ namespace ComponentAnalysisEditor
                 cQ2.SetCellValue("Q2");
                 cQ3.SetCellValue("Q3");
                 cAlign.SetCellValue("Alignment");
-                cJadge.SetCellValue("Jadgement");
+                cJudgement.SetCellValue("Jadgement");
                 cISTD.SetCellValue("ISTD");
                 cArea_value.SetCellValue("Area_value");
                 cIntensity_threshold.SetCellValue("Intensity_threshold");
@@ -147,7 +147,7 @@ namespace ComponentAnalysisEditor
                     cQ3 = row.CreateCell(14);
 
                     cAlign = row.CreateCell(15);
-                    cJadge = row.CreateCell(16);
+                    cJudgement = row.CreateCell(16);
                     cISTD = row.CreateCell(17);
                     cComment2 = row.CreateCell(18);
                     cArea_value = row.CreateCell(19);
@@ -185,7 +185,7 @@ namespace ComponentAnalysisEditor
                     cQ2.SetCellValue(s.Data[i].Q2);
                     cQ3.SetCellValue(s.Data[i].Q3);
                     cAlign.SetCellValue(s.Data[i].Alignment);
-                    cJadge.SetCellValue(s.Data[i].Ja);
+                    cJudgement.SetCellValue(s.Data[i].Ja);
                     cISTD.SetCellValue(s.Data[i].ISTD);
                     cArea_value.SetCellValue(s.Data[i].Area_value);
                     cIntensity_threshold.SetCellValue(s.Data[i].Intensity_threshold);

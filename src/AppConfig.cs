@@ -317,10 +317,10 @@ namespace ComponentAnalysisEditor
 
                 // Only 0, 1 or 2 matches, so an out-of-range digit is ignored rather than clamped,
                 // and int.Parse cannot fail here.
-                var mode_match = Regex.Match(text, @"(?im)^\s*legend[\s_]*mode\s*:[ \t]*([0-2])\s*$");
-                if (mode_match.Success)
+                var legend_mode_match = Regex.Match(text, @"(?im)^\s*legend[\s_]*mode\s*:[ \t]*([0-2])\s*$");
+                if (legend_mode_match.Success)
                 {
-                    config_Legend_mode = int.Parse(mode_match.Groups[1].Value);
+                    config_Legend_mode = int.Parse(legend_mode_match.Groups[1].Value);
                 }
 
                 var data_cursor_match = Regex.Match(text, @"(?im)^\s*data[\s_]*cursor[\s_]*mode\s*:[ \t]*([0-2])\s*$");
@@ -579,12 +579,12 @@ namespace ComponentAnalysisEditor
         }
 
         /// <summary>
-        /// The cast to long comes before the multiplication. Without it, the 1048576 MB upper limit
-        /// times 1024 × 1024 would overflow an int.
+        /// The multiplication is done in long (1024L), so the 1048576 MB upper limit times
+        /// 1024 × 1024 does not overflow an int.
         /// </summary>
         public static long GetSampleCacheMaxBytes()
         {
-            return ((long)GetSampleCacheMaxMb()) * 1024L * 1024L;
+            return GetSampleCacheMaxMb() * 1024L * 1024L;
         }
 
         public static bool GetLcdPumpPressureEnabled()

@@ -288,7 +288,7 @@ namespace ComponentAnalysisEditor
             builder.AppendLine("Loading this project will overwrite their current data:");
             builder.AppendLine();
 
-            int listedCount = Math.Min(duplicateNames == null ? 0 : duplicateNames.Count, DwmwaUseImmersiveDarkMode);
+            int listedCount = Math.Min(duplicateNames == null ? 0 : duplicateNames.Count, 20);
             for (int i = 0; i < listedCount; i++)
             {
                 builder.Append("- ");

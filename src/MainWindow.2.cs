@@ -173,9 +173,8 @@ namespace ComponentAnalysisEditor
             openButton.Click += (s, e) => acceptSelection();
 
             loadDirectory(currentDirectory);
-            bool? result = dialog.ShowDialog();
             // An empty list, never null, is returned on cancel.
-            return result == true && dialog.Tag is List<string> paths ? paths : new List<string>();
+            return dialog.ShowDialog() == true && dialog.Tag is List<string> paths ? paths : new List<string>();
         }
 
         private class OpenDataDialogItem
@@ -339,8 +338,7 @@ namespace ComponentAnalysisEditor
             }
 
             OpenFileDialog openFileDialog = new OpenFileDialog();
-            var result = openFileDialog.ShowDialog();
-            if (result != true)
+            if (openFileDialog.ShowDialog() != true)
             {
                 return;
             }

@@ -1386,7 +1386,7 @@ namespace ComponentAnalysisEditor
         /// Save reads and validates every control first. Any ReadTextBox or ReadCombo helper throws
         /// on a bad value, which shows a message and leaves both the file and the dialog unchanged.
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {

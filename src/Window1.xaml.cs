@@ -621,8 +621,8 @@ namespace ComponentAnalysisEditor
         {
             try
             {
-                if (AreabaseunitCombo != null)
-                    AreabaseunitCombo.SelectedIndex = (idx == 1) ? 1 : 0;
+                if (AreaUnitBaseCombo != null)
+                    AreaUnitBaseCombo.SelectedIndex = (idx == 1) ? 1 : 0;
             }
             catch { /* ignore */ }
         }
@@ -1396,7 +1396,7 @@ namespace ComponentAnalysisEditor
                 double oldSmoothSigma = AppConfig.GetSmoothSigma();
                 double oldSaturationIntensity = AppConfig.GetSaturationIntensity();
 
-                int areaIdx = (AreabaseunitCombo != null && AreabaseunitCombo.SelectedIndex == 1) ? 1 : 0;
+                int areaIdx = (AreaUnitBaseCombo != null && AreaUnitBaseCombo.SelectedIndex == 1) ? 1 : 0;
                 int legendIdx = (LegendModeCombo != null) ? LegendModeCombo.SelectedIndex : DefaultLegendMode;
                 int dataCursorIdx = (DataCursorModeCombo != null) ? DataCursorModeCombo.SelectedIndex : DefaultDataCursorMode;
                 int areaFillOpacity = ReadComboPercent(AreaFillOpacityCombo, "Area fill opacity", 0, 100);

@@ -328,10 +328,10 @@ namespace ComponentAnalysisEditor
 
                 // Group 2 is the value because group 1 is the optional "mode" word, so "legend:
                 // sample" and "legend_mode: 1" both match.
-                Match lm = Regex.Match(text, @"(?i)^\s*legend[\s_]*(mode)?\s*:[ \t]*(.+?)\s*$", RegexOptions.Multiline);
+                Match legendMatch = Regex.Match(text, @"(?i)^\s*legend[\s_]*(mode)?\s*:[ \t]*(.+?)\s*$", RegexOptions.Multiline);
                 int legendIdx = DefaultLegendMode;
-                if (lm.Success)
-                    legendIdx = ParseLegendModeFromText(lm.Groups[2].Value.Trim());
+                if (legendMatch.Success)
+                    legendIdx = ParseLegendModeFromText(legendMatch.Groups[2].Value.Trim());
 
                 Match cursorMatch = Regex.Match(text, @"(?i)^\s*data[\s_]*cursor[\s_]*(mode)?\s*:[ \t]*(.+?)\s*$", RegexOptions.Multiline);
                 int dataCursorIdx = DefaultDataCursorMode;
@@ -566,8 +566,8 @@ namespace ComponentAnalysisEditor
             {
                 return (val == 1) ? 1 : 0;
             }
-            string lt = s.Trim().ToLowerInvariant();
-            if (lt.StartsWith("sec")) return 1;
+            string lower = s.Trim().ToLowerInvariant();
+            if (lower.StartsWith("sec")) return 1;
             // default to min for "min" or other strings
             return 0;
         }
@@ -586,10 +586,10 @@ namespace ComponentAnalysisEditor
                 return (val < 0 || val > 2) ? DefaultLegendMode : val;
             }
 
-            string lt = s.Trim().ToLowerInvariant();
-            if (lt.StartsWith("both")) return 0;
-            if (lt.StartsWith("sample")) return 1;
-            if (lt.StartsWith("compound")) return 2;
+            string lower = s.Trim().ToLowerInvariant();
+            if (lower.StartsWith("both")) return 0;
+            if (lower.StartsWith("sample")) return 1;
+            if (lower.StartsWith("compound")) return 2;
             return DefaultLegendMode;
         }
 
@@ -604,12 +604,12 @@ namespace ComponentAnalysisEditor
                 return (val < 0 || val > 2) ? DefaultDataCursorMode : val;
             }
 
-            string lt = s.Trim().ToLowerInvariant();
+            string lower = s.Trim().ToLowerInvariant();
             // "same" and "both" are both accepted as names for mode 0.
-            if (lt.StartsWith("same")) return 0;
-            if (lt.StartsWith("both")) return 0;
-            if (lt.StartsWith("sample")) return 1;
-            if (lt.StartsWith("compound")) return 2;
+            if (lower.StartsWith("same")) return 0;
+            if (lower.StartsWith("both")) return 0;
+            if (lower.StartsWith("sample")) return 1;
+            if (lower.StartsWith("compound")) return 2;
             return DefaultDataCursorMode;
         }
 
@@ -1338,13 +1338,13 @@ namespace ComponentAnalysisEditor
             if (!TryNormalizeColorHex(box.Text, out current))
                 current = "#FFFFFF";
 
-            Color fallback = ParseWpfColor(current, Colors.White);
+            Color initialColor = ParseWpfColor(current, Colors.White);
             using (Forms.ColorDialog dialog = new Forms.ColorDialog())
             {
                 dialog.FullOpen = true;
                 // The Forms ColorDialog takes a System.Drawing colour, so the WPF colour is
                 // rebuilt from its RGB parts and any alpha is dropped.
-                dialog.Color = System.Drawing.Color.FromArgb(fallback.R, fallback.G, fallback.B);
+                dialog.Color = System.Drawing.Color.FromArgb(initialColor.R, initialColor.G, initialColor.B);
                 if (dialog.ShowDialog() == Forms.DialogResult.OK)
                 {
                     // The result is always written as uppercase "#RRGGBB", which is the form
@@ -1603,12 +1603,12 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private static void RecalculateLoadedAreasForChromatogramProcessing()
         {
-            foreach (Sample initializedSample in DataManager.Instance.Samples)
+            foreach (Sample sample in DataManager.Instance.Samples)
             {
-                if (initializedSample == null || initializedSample.Data == null)
+                if (sample == null || sample.Data == null)
                     continue;
 
-                foreach (CompoundData compound in initializedSample.Data)
+                foreach (CompoundData compound in sample.Data)
                 {
                     if (compound != null)
                         compound.RecalculateAreasFromCurrentRanges();
@@ -1622,10 +1622,10 @@ namespace ComponentAnalysisEditor
         {
             try
             {
-                foreach (Sample initializedSample in DataManager.Instance.Samples)
+                foreach (Sample sample in DataManager.Instance.Samples)
                 {
-                    if (initializedSample != null)
-                        initializedSample.RefreshGroupAppearance();
+                    if (sample != null)
+                        sample.RefreshGroupAppearance();
                 }
             }
             catch { }
@@ -1971,7 +1971,7 @@ namespace ComponentAnalysisEditor
         }
 
         // replace area_unit_base line (or append)
-        private static string UpsertAreaUnitBaseLine(string original, int aub, string newline)
+        private static string UpsertAreaUnitBaseLine(string original, int areaUnitBase, string newline)
         {
             Regex re = new Regex(@"(?im)^[ \t]*(area[\s_]*unit[\s_]*base)\s*:[ \t]*[^\r\n]*");
 
@@ -1986,7 +1986,7 @@ namespace ComponentAnalysisEditor
                     if (replaced) return m.Value;
                     replaced = true;
                     string origKey = NormalizeKey(m.Groups[1].Value);
-                    string val = aub.ToString();
+                    string val = areaUnitBase.ToString();
                     if (origKey == "Area unit base") return "Area unit base: " + val;
                     return "area_unit_base: " + val;
                 }, 1);
@@ -1999,7 +1999,7 @@ namespace ComponentAnalysisEditor
             // so the new key never joins the last line.
             if (!string.IsNullOrEmpty(original) && !original.EndsWith("\n") && !original.EndsWith("\r"))
                 sb.Append(newline);
-            sb.Append(string.Format("area_unit_base: {0}", aub));
+            sb.Append(string.Format("area_unit_base: {0}", areaUnitBase));
             sb.Append(newline);
             return sb.ToString();
         }

@@ -322,8 +322,7 @@ namespace ComponentAnalysisEditor
                 int areaIdx = DefaultAreaUnitBase;
                 if (m.Success)
                 {
-                    string v = m.Groups[1].Value.Trim();
-                    areaIdx = ParseAreaUnitBaseFromText(v);
+                    areaIdx = ParseAreaUnitBaseFromText(m.Groups[1].Value.Trim());
                 }
 
                 // Group 2 is the value because group 1 is the optional "mode" word, so "legend:
@@ -1981,7 +1980,7 @@ namespace ComponentAnalysisEditor
                 // The count of 1 together with the replaced flag both ensure that only the first
                 // matching line changes; later duplicates are left as they are and are ignored on
                 // read.
-                string replaced2 = re.Replace(original, m =>
+                return re.Replace(original, m =>
                 {
                     if (replaced) return m.Value;
                     replaced = true;
@@ -1990,7 +1989,6 @@ namespace ComponentAnalysisEditor
                     if (origKey == "Area unit base") return "Area unit base: " + val;
                     return "area_unit_base: " + val;
                 }, 1);
-                return replaced2;
             }
 
             StringBuilder sb = new StringBuilder();
@@ -2013,14 +2011,12 @@ namespace ComponentAnalysisEditor
             if (re.IsMatch(original))
             {
                 bool replaced = false;
-                string replaced2 = re.Replace(original, m =>
+                return re.Replace(original, m =>
                 {
                     if (replaced) return m.Value;
                     replaced = true;
-                    string val = legendMode.ToString();
-                    return string.Format("legend_mode: {0}", val);
+                    return string.Format("legend_mode: {0}", legendMode.ToString());
                 }, 1);
-                return replaced2;
             }
 
             StringBuilder sb = new StringBuilder();
@@ -2039,13 +2035,12 @@ namespace ComponentAnalysisEditor
             if (re.IsMatch(original))
             {
                 bool replaced = false;
-                string replaced2 = re.Replace(original, m =>
+                return re.Replace(original, m =>
                 {
                     if (replaced) return m.Value;
                     replaced = true;
                     return string.Format("data_cursor_mode: {0}", dataCursorMode);
                 }, 1);
-                return replaced2;
             }
 
             StringBuilder sb = new StringBuilder();

@@ -1085,7 +1085,7 @@ namespace ComponentAnalysisEditor
                 {
                     // Each PCA combo gets its own fallback: score mode 0, preprocess mode 1,
                     // missing-value mode 0 and group mode 1, matching the Default constants.
-                    if (scoreMode < 0 || scoreMode > 1) scoreMode = 0;
+                    if (scoreMode < 0 || scoreMode > 1) scoreMode = DefaultPcaScoreMode;
                     PcaScoreModeCombo.SelectedIndex = scoreMode;
                 }
 
@@ -1097,7 +1097,7 @@ namespace ComponentAnalysisEditor
 
                 if (PcaMissingValueModeCombo != null)
                 {
-                    if (missingValueMode < 0 || missingValueMode > 1) missingValueMode = 0;
+                    if (missingValueMode < 0 || missingValueMode > 1) missingValueMode = DefaultPcaMissingValueMode;
                     PcaMissingValueModeCombo.SelectedIndex = missingValueMode;
                 }
 
@@ -1106,7 +1106,7 @@ namespace ComponentAnalysisEditor
 
                 if (PcaGroupModeCombo != null)
                 {
-                    if (groupMode < 0 || groupMode > 1) groupMode = 1;
+                    if (groupMode < 0 || groupMode > 1) groupMode = DefaultPcaGroupMode;
                     PcaGroupModeCombo.SelectedIndex = groupMode;
                 }
             }

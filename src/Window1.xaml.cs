@@ -322,16 +322,15 @@ namespace ComponentAnalysisEditor
                 int areaIdx = DefaultAreaUnitBase;
                 if (m.Success)
                 {
-                    string v = m.Groups[1].Value.Trim();
-                    areaIdx = ParseAreaUnitBaseFromText(v);
+                    areaIdx = ParseAreaUnitBaseFromText(m.Groups[1].Value.Trim());
                 }
 
                 // Group 2 is the value because group 1 is the optional "mode" word, so "legend:
                 // sample" and "legend_mode: 1" both match.
-                Match lm = Regex.Match(text, @"(?i)^\s*legend[\s_]*(mode)?\s*:[ \t]*(.+?)\s*$", RegexOptions.Multiline);
+                Match legendMatch = Regex.Match(text, @"(?i)^\s*legend[\s_]*(mode)?\s*:[ \t]*(.+?)\s*$", RegexOptions.Multiline);
                 int legendIdx = DefaultLegendMode;
-                if (lm.Success)
-                    legendIdx = ParseLegendModeFromText(lm.Groups[2].Value.Trim());
+                if (legendMatch.Success)
+                    legendIdx = ParseLegendModeFromText(legendMatch.Groups[2].Value.Trim());
 
                 Match cursorMatch = Regex.Match(text, @"(?i)^\s*data[\s_]*cursor[\s_]*(mode)?\s*:[ \t]*(.+?)\s*$", RegexOptions.Multiline);
                 int dataCursorIdx = DefaultDataCursorMode;
@@ -566,8 +565,8 @@ namespace ComponentAnalysisEditor
             {
                 return (val == 1) ? 1 : 0;
             }
-            string lt = s.Trim().ToLowerInvariant();
-            if (lt.StartsWith("sec")) return 1;
+            string lower = s.Trim().ToLowerInvariant();
+            if (lower.StartsWith("sec")) return 1;
             // default to min for "min" or other strings
             return 0;
         }
@@ -586,10 +585,10 @@ namespace ComponentAnalysisEditor
                 return (val < 0 || val > 2) ? DefaultLegendMode : val;
             }
 
-            string lt = s.Trim().ToLowerInvariant();
-            if (lt.StartsWith("both")) return 0;
-            if (lt.StartsWith("sample")) return 1;
-            if (lt.StartsWith("compound")) return 2;
+            string lower = s.Trim().ToLowerInvariant();
+            if (lower.StartsWith("both")) return 0;
+            if (lower.StartsWith("sample")) return 1;
+            if (lower.StartsWith("compound")) return 2;
             return DefaultLegendMode;
         }
 
@@ -604,12 +603,12 @@ namespace ComponentAnalysisEditor
                 return (val < 0 || val > 2) ? DefaultDataCursorMode : val;
             }
 
-            string lt = s.Trim().ToLowerInvariant();
+            string lower = s.Trim().ToLowerInvariant();
             // "same" and "both" are both accepted as names for mode 0.
-            if (lt.StartsWith("same")) return 0;
-            if (lt.StartsWith("both")) return 0;
-            if (lt.StartsWith("sample")) return 1;
-            if (lt.StartsWith("compound")) return 2;
+            if (lower.StartsWith("same")) return 0;
+            if (lower.StartsWith("both")) return 0;
+            if (lower.StartsWith("sample")) return 1;
+            if (lower.StartsWith("compound")) return 2;
             return DefaultDataCursorMode;
         }
 
@@ -621,8 +620,8 @@ namespace ComponentAnalysisEditor
         {
             try
             {
-                if (AreabaseunitCombo != null)
-                    AreabaseunitCombo.SelectedIndex = (idx == 1) ? 1 : 0;
+                if (AreaUnitBaseCombo != null)
+                    AreaUnitBaseCombo.SelectedIndex = (idx == 1) ? 1 : 0;
             }
             catch { /* ignore */ }
         }
@@ -1086,7 +1085,7 @@ namespace ComponentAnalysisEditor
                 {
                     // Each PCA combo gets its own fallback: score mode 0, preprocess mode 1,
                     // missing-value mode 0 and group mode 1, matching the Default constants.
-                    if (scoreMode < 0 || scoreMode > 1) scoreMode = 0;
+                    if (scoreMode < 0 || scoreMode > 1) scoreMode = DefaultPcaScoreMode;
                     PcaScoreModeCombo.SelectedIndex = scoreMode;
                 }
 
@@ -1098,7 +1097,7 @@ namespace ComponentAnalysisEditor
 
                 if (PcaMissingValueModeCombo != null)
                 {
-                    if (missingValueMode < 0 || missingValueMode > 1) missingValueMode = 0;
+                    if (missingValueMode < 0 || missingValueMode > 1) missingValueMode = DefaultPcaMissingValueMode;
                     PcaMissingValueModeCombo.SelectedIndex = missingValueMode;
                 }
 
@@ -1107,7 +1106,7 @@ namespace ComponentAnalysisEditor
 
                 if (PcaGroupModeCombo != null)
                 {
-                    if (groupMode < 0 || groupMode > 1) groupMode = 1;
+                    if (groupMode < 0 || groupMode > 1) groupMode = DefaultPcaGroupMode;
                     PcaGroupModeCombo.SelectedIndex = groupMode;
                 }
             }
@@ -1338,13 +1337,13 @@ namespace ComponentAnalysisEditor
             if (!TryNormalizeColorHex(box.Text, out current))
                 current = "#FFFFFF";
 
-            Color fallback = ParseWpfColor(current, Colors.White);
+            Color initialColor = ParseWpfColor(current, Colors.White);
             using (Forms.ColorDialog dialog = new Forms.ColorDialog())
             {
                 dialog.FullOpen = true;
                 // The Forms ColorDialog takes a System.Drawing colour, so the WPF colour is
                 // rebuilt from its RGB parts and any alpha is dropped.
-                dialog.Color = System.Drawing.Color.FromArgb(fallback.R, fallback.G, fallback.B);
+                dialog.Color = System.Drawing.Color.FromArgb(initialColor.R, initialColor.G, initialColor.B);
                 if (dialog.ShowDialog() == Forms.DialogResult.OK)
                 {
                     // The result is always written as uppercase "#RRGGBB", which is the form
@@ -1386,7 +1385,7 @@ namespace ComponentAnalysisEditor
         /// Save reads and validates every control first. Any ReadTextBox or ReadCombo helper throws
         /// on a bad value, which shows a message and leaves both the file and the dialog unchanged.
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -1396,7 +1395,7 @@ namespace ComponentAnalysisEditor
                 double oldSmoothSigma = AppConfig.GetSmoothSigma();
                 double oldSaturationIntensity = AppConfig.GetSaturationIntensity();
 
-                int areaIdx = (AreabaseunitCombo != null && AreabaseunitCombo.SelectedIndex == 1) ? 1 : 0;
+                int areaIdx = (AreaUnitBaseCombo != null && AreaUnitBaseCombo.SelectedIndex == 1) ? 1 : 0;
                 int legendIdx = (LegendModeCombo != null) ? LegendModeCombo.SelectedIndex : DefaultLegendMode;
                 int dataCursorIdx = (DataCursorModeCombo != null) ? DataCursorModeCombo.SelectedIndex : DefaultDataCursorMode;
                 int areaFillOpacity = ReadComboPercent(AreaFillOpacityCombo, "Area fill opacity", 0, 100);
@@ -1603,12 +1602,12 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private static void RecalculateLoadedAreasForChromatogramProcessing()
         {
-            foreach (Sample initializedSample in DataManager.Instance.Samples)
+            foreach (Sample sample in DataManager.Instance.Samples)
             {
-                if (initializedSample == null || initializedSample.Data == null)
+                if (sample == null || sample.Data == null)
                     continue;
 
-                foreach (CompoundData compound in initializedSample.Data)
+                foreach (CompoundData compound in sample.Data)
                 {
                     if (compound != null)
                         compound.RecalculateAreasFromCurrentRanges();
@@ -1622,10 +1621,10 @@ namespace ComponentAnalysisEditor
         {
             try
             {
-                foreach (Sample initializedSample in DataManager.Instance.Samples)
+                foreach (Sample sample in DataManager.Instance.Samples)
                 {
-                    if (initializedSample != null)
-                        initializedSample.RefreshGroupAppearance();
+                    if (sample != null)
+                        sample.RefreshGroupAppearance();
                 }
             }
             catch { }
@@ -1971,7 +1970,7 @@ namespace ComponentAnalysisEditor
         }
 
         // replace area_unit_base line (or append)
-        private static string UpsertAreaUnitBaseLine(string original, int aub, string newline)
+        private static string UpsertAreaUnitBaseLine(string original, int areaUnitBase, string newline)
         {
             Regex re = new Regex(@"(?im)^[ \t]*(area[\s_]*unit[\s_]*base)\s*:[ \t]*[^\r\n]*");
 
@@ -1981,16 +1980,15 @@ namespace ComponentAnalysisEditor
                 // The count of 1 together with the replaced flag both ensure that only the first
                 // matching line changes; later duplicates are left as they are and are ignored on
                 // read.
-                string replaced2 = re.Replace(original, m =>
+                return re.Replace(original, m =>
                 {
                     if (replaced) return m.Value;
                     replaced = true;
                     string origKey = NormalizeKey(m.Groups[1].Value);
-                    string val = aub.ToString();
+                    string val = areaUnitBase.ToString();
                     if (origKey == "Area unit base") return "Area unit base: " + val;
                     return "area_unit_base: " + val;
                 }, 1);
-                return replaced2;
             }
 
             StringBuilder sb = new StringBuilder();
@@ -1999,7 +1997,7 @@ namespace ComponentAnalysisEditor
             // so the new key never joins the last line.
             if (!string.IsNullOrEmpty(original) && !original.EndsWith("\n") && !original.EndsWith("\r"))
                 sb.Append(newline);
-            sb.Append(string.Format("area_unit_base: {0}", aub));
+            sb.Append(string.Format("area_unit_base: {0}", areaUnitBase));
             sb.Append(newline);
             return sb.ToString();
         }
@@ -2013,14 +2011,12 @@ namespace ComponentAnalysisEditor
             if (re.IsMatch(original))
             {
                 bool replaced = false;
-                string replaced2 = re.Replace(original, m =>
+                return re.Replace(original, m =>
                 {
                     if (replaced) return m.Value;
                     replaced = true;
-                    string val = legendMode.ToString();
-                    return string.Format("legend_mode: {0}", val);
+                    return string.Format("legend_mode: {0}", legendMode.ToString());
                 }, 1);
-                return replaced2;
             }
 
             StringBuilder sb = new StringBuilder();
@@ -2039,13 +2035,12 @@ namespace ComponentAnalysisEditor
             if (re.IsMatch(original))
             {
                 bool replaced = false;
-                string replaced2 = re.Replace(original, m =>
+                return re.Replace(original, m =>
                 {
                     if (replaced) return m.Value;
                     replaced = true;
                     return string.Format("data_cursor_mode: {0}", dataCursorMode);
                 }, 1);
-                return replaced2;
             }
 
             StringBuilder sb = new StringBuilder();

@@ -256,17 +256,17 @@ namespace ComponentAnalysisEditor
                 var q1 = hasValues ? Window2.CalculatePercentile(values, 0.25) : 0;
                 var median = hasValues ? Window2.CalculatePercentile(values, 0.5) : 0;
                 var q3 = hasValues ? Window2.CalculatePercentile(values, 0.75) : 0;
-                var meanAbs = Math.Max(Math.Abs(min), Math.Abs(max));
-                var zeroVarianceThreshold = Math.Max(1, meanAbs) * 0.000000000001;
+                var largestMagnitude = Math.Max(Math.Abs(min), Math.Abs(max));
+                var zeroVarianceThreshold = Math.Max(1, largestMagnitude) * 0.000000000001;
                 // A compound counts as zero variance when it has fewer than two values or its
                 // spread is within 1e-12 of its magnitude, with a floor of 1. For values near 1e6
                 // the threshold is 1e-6; near 0.5 it is 1e-12.
                 var isZeroVariance = values.Count < 2 || Math.Abs(max - min) <= zeroVarianceThreshold;
-                var q3Minus1Q1 = q3 - q1;
+                var interquartileRange = q3 - q1;
                 // Extreme limits sit 3 interquartile ranges beyond the quartiles. For Q1=10 and
                 // Q3=20 the limits are -20 and 50.
-                var extremeLowerLimit = q1 - 3.0 * q3Minus1Q1;
-                var extremeUpperLimit = q3 + 3.0 * q3Minus1Q1;
+                var extremeLowerLimit = q1 - 3.0 * interquartileRange;
+                var extremeUpperLimit = q3 + 3.0 * interquartileRange;
                 // No outliers are counted for an empty or zero-variance compound, where the
                 // interquartile range collapses.
                 var extremeOutlierCount = hasValues && !isZeroVariance
@@ -433,11 +433,11 @@ namespace ComponentAnalysisEditor
             var compoundCount = Math.Min(rawCompoundNames.Count, rawValuesByCompoundSample.GetLength(0));
             var sampleCount = Math.Min(rawSampleNames.Count, rawValuesByCompoundSample.GetLength(1));
             // The selection may name rows beyond the clamped count, so those are dropped.
-            var seleceTeCompoundIndices = GetSelectedCompoundIndices()
+            var selectedCompoundIndices = GetSelectedCompoundIndices()
                 .Where(index => index < compoundCount)
                 .ToList();
             // Clustering runs along both axes, so each needs at least two entries.
-            if (sampleCount < 2 || seleceTeCompoundIndices.Count < 2)
+            if (sampleCount < 2 || selectedCompoundIndices.Count < 2)
             {
                 error = "use at least two samples and two compounds.";
                 return false;
@@ -445,7 +445,7 @@ namespace ComponentAnalysisEditor
 
             var compoundNames = new List<string>();
             var scaledRows = new List<double[]>();
-            foreach (var compoundIndex in seleceTeCompoundIndices)
+            foreach (var compoundIndex in selectedCompoundIndices)
             {
                 var values = new double[sampleCount];
                 var missing = new bool[sampleCount];

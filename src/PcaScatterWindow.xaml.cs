@@ -636,9 +636,9 @@ namespace ComponentAnalysisEditor
             // The sign of the predictive axis is otherwise arbitrary. Flipping both scores and
             // weights keeps their product unchanged and makes group2's mean score never lower than
             // group1's, so group2 always plots to the right.
-            double xMean = MeanScoreForGroup(predictiveT, groupNames, group1);
-            double yMeanGroup = MeanScoreForGroup(predictiveT, groupNames, group2);
-            if (yMeanGroup < xMean)
+            double group1MeanScore = MeanScoreForGroup(predictiveT, groupNames, group1);
+            double group2MeanScore = MeanScoreForGroup(predictiveT, groupNames, group2);
+            if (group2MeanScore < group1MeanScore)
             {
                 for (int i = 0; i < predictiveT.Length; i++) predictiveT[i] *= -1;
                 for (int j = 0; j < weight.Length; j++) weight[j] *= -1;
@@ -668,7 +668,7 @@ namespace ComponentAnalysisEditor
             }
 
             double[,] residualX = new double[rowCount, colCount];
-            double orthogonalXSs = 0;
+            double predictiveXSs = 0;
             for (int i = 0; i < rowCount; i++)
             {
                 for (int j = 0; j < colCount; j++)
@@ -676,8 +676,8 @@ namespace ComponentAnalysisEditor
                     double fitted = predictiveT[i] * loading[j];
                     residualX[i, j] = x[i, j] - fitted;
                     // This sums the squares of the part of x explained by the predictive score,
-                    // not of the residual. It becomes the R2X numerator despite the variable name.
-                    orthogonalXSs += fitted * fitted;
+                    // not of the residual. It becomes the R2X numerator.
+                    predictiveXSs += fitted * fitted;
                 }
             }
 
@@ -710,7 +710,7 @@ namespace ComponentAnalysisEditor
             {
                 Scores = scorePoints,
                 VariableCount = variableCount,
-                R2X = totalXSs > 0 ? Clamp(orthogonalXSs / totalXSs, 0, 1) : 0,
+                R2X = totalXSs > 0 ? Clamp(predictiveXSs / totalXSs, 0, 1) : 0,
                 R2Y = Clamp(1 - residualSs / Math.Max(totalYSs, 1e-300), 0, 1)
             };
             return true;
@@ -865,8 +865,8 @@ namespace ComponentAnalysisEditor
             // 0.65× to 2× of it. For example, configured 10 zoomed in one step gives 10 − 1.2 =
             // 8.8, which stays within [6.5, 20].
             double configured = Clamp(configuredPointSize, 4, 80);
-            double smallestUsefulPoint = Math.Max(1, configured * 0.12);
-            double pointSize = Clamp(configured + zoomOutSteps * smallestUsefulPoint,
+            double sizeStep = Math.Max(1, configured * 0.12);
+            double pointSize = Clamp(configured + zoomOutSteps * sizeStep,
                 Math.Max(4, configured * 0.65),
                 Math.Min(100, configured * 2.0));
             double labelFont = Clamp(10 + zoomOutSteps * 0.5, 9, 12);

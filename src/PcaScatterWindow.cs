@@ -155,9 +155,9 @@ namespace ComponentAnalysisEditor
             {
                 // For a zero-width range, the minimum widening is the fallback. Example: min = max
                 // = 50 with fallback 1 widens by 10, giving 40..60.
-                double center = Math.Max(Math.Abs(maximum) * 0.20, fallbackHalfWidth);
-                minimum -= center;
-                maximum += center;
+                double widening = Math.Max(Math.Abs(maximum) * 0.20, fallbackHalfWidth);
+                minimum -= widening;
+                maximum += widening;
             }
             else
             {
@@ -768,7 +768,7 @@ namespace ComponentAnalysisEditor
                 }
             }
 
-            double[] group = new double[sampleCount];
+            double[] groupCodes = new double[sampleCount];
             List<string> sampleNames = new List<string>();
             List<string> groups = new List<string>();
             for (int sampleIndex = 0; sampleIndex < sampleCount; sampleIndex++)
@@ -777,12 +777,12 @@ namespace ComponentAnalysisEditor
                 // Group 1 samples come first in sampleIndices, so a position at or past
                 // group1Indices.Count is group 2. Group 2 is coded +1 and group 1 is coded -1.
                 bool isGroup2 = sampleIndex >= group1Indices.Count;
-                group[sampleIndex] = isGroup2 ? 1.0 : -1.0;
+                groupCodes[sampleIndex] = isGroup2 ? 1.0 : -1.0;
                 sampleNames.Add(rawSampleIndex >= 0 && rawSampleIndex < rawSampleNames.Count ? rawSampleNames[rawSampleIndex] : "");
                 groups.Add(isGroup2 ? group2 : group1);
             }
 
-            return TryCalculateOplsDa(matrix, group, sampleNames, groups, group1, group2, processedVariables.Count, out result, out error);
+            return TryCalculateOplsDa(matrix, groupCodes, sampleNames, groups, group1, group2, processedVariables.Count, out result, out error);
         }
     }
 }

@@ -522,12 +522,12 @@ namespace ComponentAnalysisEditor
 
             // Counts distinct assigned group names ignoring case, so "Ctrl" and "ctrl" count as
             // one group here, even though the grouping above is case-sensitive.
-            var group2Count = Enumerable.Range(0, sampleCount)
+            var assignedGroupCount = Enumerable.Range(0, sampleCount)
                 .Select(GetDendrogramGroupNameForLeaf)
                 .Where(groupName => !IsUnassignedSampleGroupName(groupName))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Count();
-            if (group2Count < 2)
+            if (assignedGroupCount < 2)
             {
                 warnings.Add("OPLS-DA and Volcano require at least two sample groups");
             }

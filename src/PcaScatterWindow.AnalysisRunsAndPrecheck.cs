@@ -207,8 +207,7 @@ namespace ComponentAnalysisEditor
             }
             catch (Exception ex)
             {
-                var message = "PCA display failed: " + ex.Message;
-                StatusText.Text = message;
+                StatusText.Text = "PCA display failed: " + ex.Message;
             }
             finally
             {

@@ -12,7 +12,6 @@ using Arction.Wpf.Charting.Axes;
 using Arction.Wpf.Charting.SeriesXY;
 using Arction.Wpf.Charting.Titles;
 using Arction.Wpf.Charting.Views.ViewXY;
-using ScatterPointShape = Arction.Wpf.Charting.Shape;
 
 namespace ComponentAnalysisEditor
 {

@@ -66,32 +66,32 @@ namespace ComponentAnalysisEditor
                 book.Worksheets[0].Name = "Compound name";
                 foreach (string sheetName in new[] { "Compound name", "comment", "comment2", "Alignment", "Range Start - End", "ISTD", "Calibration", "Area_value", "Intensity_threshold", "IsChecked" })
                     Window4.GetOrCreateWorksheet(book, sheetName);
-                IRange cells0 = book.Worksheets["Compound name"].Cells;
-                IWorksheet worksheet2 = book.Worksheets["comment"];
-                IRange cells2 = worksheet2.Cells;
-                IWorksheetWindowInfo InfoWin2 = worksheet2.WindowInfo;
-                IWorksheet worksheet3 = book.Worksheets["comment2"];
-                IRange cells3 = worksheet3.Cells;
-                IWorksheetWindowInfo InfoWin3 = worksheet3.WindowInfo;
-                IWorksheet worksheet4 = book.Worksheets["Alignment"];
-                IRange cells4 = worksheet4.Cells;
-                IWorksheetWindowInfo InfoWin4 = worksheet4.WindowInfo;
-                IWorksheet worksheet5 = book.Worksheets["Range Start - End"];
-                IRange cells5 = worksheet5.Cells;
-                IWorksheetWindowInfo InfoWin5 = worksheet5.WindowInfo;
-                IWorksheet worksheet6 = book.Worksheets["ISTD"];
-                IRange cells6 = worksheet6.Cells;
-                IWorksheetWindowInfo InfoWin6 = worksheet6.WindowInfo;
-                IWorksheet worksheet7 = book.Worksheets["Calibration"];
-                IRange cells7 = worksheet7.Cells;
-                IWorksheetWindowInfo InfoWin7 = worksheet7.WindowInfo;
-                IWorksheet worksheet8 = book.Worksheets["Area_value"];
-                IRange cells8 = worksheet8.Cells;
-                IWorksheetWindowInfo InfoWin8 = worksheet8.WindowInfo;
-                IRange cells9 = book.Worksheets["Intensity_threshold"].Cells;
-                IWorksheetWindowInfo infoWin9 = worksheet8.WindowInfo;
-                IRange cells10 = book.Worksheets["IsChecked"].Cells;
-                IWorksheetWindowInfo infoWin10 = worksheet8.WindowInfo;
+                IRange compoundNameCells = book.Worksheets["Compound name"].Cells;
+                IWorksheet commentSheet = book.Worksheets["comment"];
+                IRange commentCells = commentSheet.Cells;
+                IWorksheetWindowInfo commentWindowInfo = commentSheet.WindowInfo;
+                IWorksheet comment2Sheet = book.Worksheets["comment2"];
+                IRange comment2Cells = comment2Sheet.Cells;
+                IWorksheetWindowInfo comment2WindowInfo = comment2Sheet.WindowInfo;
+                IWorksheet alignmentSheet = book.Worksheets["Alignment"];
+                IRange alignmentCells = alignmentSheet.Cells;
+                IWorksheetWindowInfo alignmentWindowInfo = alignmentSheet.WindowInfo;
+                IWorksheet rangeSheet = book.Worksheets["Range Start - End"];
+                IRange rangeCells = rangeSheet.Cells;
+                IWorksheetWindowInfo rangeWindowInfo = rangeSheet.WindowInfo;
+                IWorksheet istdSheet = book.Worksheets["ISTD"];
+                IRange istdCells = istdSheet.Cells;
+                IWorksheetWindowInfo istdWindowInfo = istdSheet.WindowInfo;
+                IWorksheet calibrationSheet = book.Worksheets["Calibration"];
+                IRange calibrationCells = calibrationSheet.Cells;
+                IWorksheetWindowInfo calibrationWindowInfo = calibrationSheet.WindowInfo;
+                IWorksheet areaValueSheet = book.Worksheets["Area_value"];
+                IRange areaValueCells = areaValueSheet.Cells;
+                IWorksheetWindowInfo areaValueWindowInfo = areaValueSheet.WindowInfo;
+                IRange thresholdCells = book.Worksheets["Intensity_threshold"].Cells;
+                IWorksheetWindowInfo infoWin9 = areaValueSheet.WindowInfo;
+                IRange isCheckedCells = book.Worksheets["IsChecked"].Cells;
+                IWorksheetWindowInfo infoWin10 = areaValueSheet.WindowInfo;
 
 
 
@@ -104,117 +104,117 @@ namespace ComponentAnalysisEditor
                 // Column 0 of "Compound name" holds the ID, so samples start at column 1. The
                 // other sheets add 1 or 2 to i for their leading ID, name and comment columns.
                 int i = 1;
-                cells0[0, 0].Value = "ID";
+                compoundNameCells[0, 0].Value = "ID";
                 foreach (var SampleName in SampleAll)
                 {
-                    cells0[0, i].Value = SampleName.Name;
+                    compoundNameCells[0, i].Value = SampleName.Name;
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        cells0[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells0[j + 1, i].Formula = SampleName.Data[j].Compound.Name;
+                        compoundNameCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        compoundNameCells[j + 1, i].Formula = SampleName.Data[j].Compound.Name;
 
 
                         // Highlights a compound name that matches the same row of the column to
                         // its left. For the first sample that column is ID, so the check compares
                         // against the ID text.
-                        if (cells0[j + 1, i].Formula == cells0[j + 1, i - 1].Formula)
+                        if (compoundNameCells[j + 1, i].Formula == compoundNameCells[j + 1, i - 1].Formula)
                         {
-                            cells0[j + 1, i].Interior.Color = SpreadsheetGear.Color.FromArgb(220, 255, 255);
+                            compoundNameCells[j + 1, i].Interior.Color = SpreadsheetGear.Color.FromArgb(220, 255, 255);
                         }
                     }
 
                     //Area
-                    cells5[0, 0].Value = "ID";
-                    cells5[0, 1].Value = "Compound name";
-                    cells5[0, 2].Value = "comment";
+                    rangeCells[0, 0].Value = "ID";
+                    rangeCells[0, 1].Value = "Compound name";
+                    rangeCells[0, 2].Value = "comment";
                     //Area
-                    cells5[0, i + 2].Value = SampleName.Name;
+                    rangeCells[0, i + 2].Value = SampleName.Name;
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        cells5[j + 1, i + 2].Value = FormatAreaRanges(SampleName.Data[j], k);
-                        cells5[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells5[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells5[j + 1, 2].Formula = SampleName.Data[j].Comment.Trim();
+                        rangeCells[j + 1, i + 2].Value = FormatAreaRanges(SampleName.Data[j], k);
+                        rangeCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        rangeCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        rangeCells[j + 1, 2].Formula = SampleName.Data[j].Comment.Trim();
                         // The range cell is colored by the worst state among that compound's
                         // areas; the reflect button colors it again after reading the ranges back.
-                        SetRangeCellColor(cells5[j + 1, i + 2], GetWorstJaState(SampleName.Data[j]));
+                        SetRangeCellColor(rangeCells[j + 1, i + 2], GetWorstJaState(SampleName.Data[j]));
                     }
 
 
 
                     //Comment
-                    cells2[0, i + 1].Value = SampleName.Name;
-                    cells2[0, 0].Value = "ID";
-                    cells2[0, 1].Value = "Compound name";
+                    commentCells[0, i + 1].Value = SampleName.Name;
+                    commentCells[0, 0].Value = "ID";
+                    commentCells[0, 1].Value = "Compound name";
                     //Comment2
-                    cells3[0, i + 1].Value = SampleName.Name;
-                    cells3[0, 0].Value = "ID";
-                    cells3[0, 1].Value = "Compound name";
+                    comment2Cells[0, i + 1].Value = SampleName.Name;
+                    comment2Cells[0, 0].Value = "ID";
+                    comment2Cells[0, 1].Value = "Compound name";
 
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        cells2[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells2[j + 1, i + 1].Value = SampleName.Data[j].Comment.Trim();
-                        cells2[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells3[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells3[j + 1, i + 1].Value = SampleName.Data[j].Comment2;
-                        cells3[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        commentCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        commentCells[j + 1, i + 1].Value = SampleName.Data[j].Comment.Trim();
+                        commentCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        comment2Cells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        comment2Cells[j + 1, i + 1].Value = SampleName.Data[j].Comment2;
+                        comment2Cells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
 
                     }
 
                     //Alignment
-                    cells4[0, i + 2].Value = SampleName.Name;
-                    cells4[0, 0].Value = "ID";
-                    cells4[0, 1].Value = "Compound name";
-                    cells4[0, 2].Value = "comment";
+                    alignmentCells[0, i + 2].Value = SampleName.Name;
+                    alignmentCells[0, 0].Value = "ID";
+                    alignmentCells[0, 1].Value = "Compound name";
+                    alignmentCells[0, 2].Value = "comment";
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        cells4[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells4[j + 1, i + 2].Value = SampleName.Data[j].Alignment;
-                        cells4[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells4[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        alignmentCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        alignmentCells[j + 1, i + 2].Value = SampleName.Data[j].Alignment;
+                        alignmentCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        alignmentCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
                     }
 
                     //ISTD
-                    cells6[0, i + 2].Value = SampleName.Name;
-                    cells6[0, 0].Value = "ID";
-                    cells6[0, 1].Value = "Compound name";
-                    cells6[0, 2].Value = "comment";
+                    istdCells[0, i + 2].Value = SampleName.Name;
+                    istdCells[0, 0].Value = "ID";
+                    istdCells[0, 1].Value = "Compound name";
+                    istdCells[0, 2].Value = "comment";
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        cells6[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells6[j + 1, i + 2].Value = SampleName.Data[j].ISTD;
-                        cells6[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells6[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        istdCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        istdCells[j + 1, i + 2].Value = SampleName.Data[j].ISTD;
+                        istdCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        istdCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
                     }
 
                     //area definition
-                    cells8[0, i + 2].Value = SampleName.Name;
-                    cells8[0, 0].Value = "ID";
-                    cells8[0, 1].Value = "Compound name";
-                    cells8[0, 2].Value = "comment";
+                    areaValueCells[0, i + 2].Value = SampleName.Name;
+                    areaValueCells[0, 0].Value = "ID";
+                    areaValueCells[0, 1].Value = "Compound name";
+                    areaValueCells[0, 2].Value = "comment";
 
 
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        cells8[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells8[j + 1, i + 2].Value = FormatAreaStrings(SampleName.Data[j], a => a.Area_value);
-                        cells8[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells8[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        areaValueCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        areaValueCells[j + 1, i + 2].Value = FormatAreaStrings(SampleName.Data[j], a => a.Area_value);
+                        areaValueCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        areaValueCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
                     }
 
                     //intensity threshold
-                    cells9[0, i + 2].Value = SampleName.Name;
-                    cells9[0, 0].Value = "ID";
-                    cells9[0, 1].Value = "Compound name";
-                    cells9[0, 2].Value = "comment";
+                    thresholdCells[0, i + 2].Value = SampleName.Name;
+                    thresholdCells[0, 0].Value = "ID";
+                    thresholdCells[0, 1].Value = "Compound name";
+                    thresholdCells[0, 2].Value = "comment";
 
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        cells9[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells9[j + 1, i + 2].Value = FormatAreaStrings(SampleName.Data[j], a => a.Intensity_threshold);
-                        cells9[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells9[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        thresholdCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        thresholdCells[j + 1, i + 2].Value = FormatAreaStrings(SampleName.Data[j], a => a.Intensity_threshold);
+                        thresholdCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        thresholdCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
                     }
 
 
@@ -222,75 +222,75 @@ namespace ComponentAnalysisEditor
 
 
                     //IsChecked
-                    cells10[0, i + 2].Value = SampleName.Name;
-                    cells10[0, 0].Value = "ID";
-                    cells10[0, 1].Value = "Compound name";
-                    cells10[0, 2].Value = "comment";
+                    isCheckedCells[0, i + 2].Value = SampleName.Name;
+                    isCheckedCells[0, 0].Value = "ID";
+                    isCheckedCells[0, 1].Value = "Compound name";
+                    isCheckedCells[0, 2].Value = "comment";
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        cells10[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells10[j + 1, i + 2].Value = SampleName.Data[j].IsChecked;
-                        cells10[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells10[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        isCheckedCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        isCheckedCells[j + 1, i + 2].Value = SampleName.Data[j].IsChecked;
+                        isCheckedCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        isCheckedCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
                     }
 
 
                     //Calibration
-                    cells7[0, i + 2].Value = SampleName.Name;
-                    cells7[0, 0].Value = "ID";
-                    cells7[0, 1].Value = "Compound name";
-                    cells7[0, 2].Value = "comment";
+                    calibrationCells[0, i + 2].Value = SampleName.Name;
+                    calibrationCells[0, 0].Value = "ID";
+                    calibrationCells[0, 1].Value = "Compound name";
+                    calibrationCells[0, 2].Value = "comment";
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        cells7[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells7[j + 1, i + 2].Value = SampleName.Data[j].Calib;
-                        cells7[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells7[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        calibrationCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        calibrationCells[j + 1, i + 2].Value = SampleName.Data[j].Calib;
+                        calibrationCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        calibrationCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
                     }
 
                     //これで固定出来るのですが、ソートやデータ型の変更は出来ないです。単にスクロール時に時に列名が上にへばって表示するだけです。　
 
-                    InfoWin2.ScrollRow = 0;
-                    InfoWin2.ScrollColumn = 0;
-                    InfoWin2.SplitRows = 1;
-                    InfoWin2.SplitColumns = 2;
-                    InfoWin2.FreezePanes = true;
+                    commentWindowInfo.ScrollRow = 0;
+                    commentWindowInfo.ScrollColumn = 0;
+                    commentWindowInfo.SplitRows = 1;
+                    commentWindowInfo.SplitColumns = 2;
+                    commentWindowInfo.FreezePanes = true;
 
-                    InfoWin3.ScrollRow = 0;
-                    InfoWin3.ScrollColumn = 0;
-                    InfoWin3.SplitRows = 1;
-                    InfoWin3.SplitColumns = 2;
-                    InfoWin3.FreezePanes = true;
+                    comment2WindowInfo.ScrollRow = 0;
+                    comment2WindowInfo.ScrollColumn = 0;
+                    comment2WindowInfo.SplitRows = 1;
+                    comment2WindowInfo.SplitColumns = 2;
+                    comment2WindowInfo.FreezePanes = true;
 
-                    InfoWin4.ScrollRow = 0;
-                    InfoWin4.ScrollColumn = 0;
-                    InfoWin4.SplitRows = 1;
-                    InfoWin4.SplitColumns = 3;
-                    InfoWin4.FreezePanes = true;
+                    alignmentWindowInfo.ScrollRow = 0;
+                    alignmentWindowInfo.ScrollColumn = 0;
+                    alignmentWindowInfo.SplitRows = 1;
+                    alignmentWindowInfo.SplitColumns = 3;
+                    alignmentWindowInfo.FreezePanes = true;
 
-                    InfoWin5.ScrollRow = 0;
-                    InfoWin5.ScrollColumn = 0;
-                    InfoWin5.SplitRows = 1;
-                    InfoWin5.SplitColumns = 3;
-                    InfoWin5.FreezePanes = true;
+                    rangeWindowInfo.ScrollRow = 0;
+                    rangeWindowInfo.ScrollColumn = 0;
+                    rangeWindowInfo.SplitRows = 1;
+                    rangeWindowInfo.SplitColumns = 3;
+                    rangeWindowInfo.FreezePanes = true;
 
-                    InfoWin6.ScrollRow = 0;
-                    InfoWin6.ScrollColumn = 0;
-                    InfoWin6.SplitRows = 1;
-                    InfoWin6.SplitColumns = 3;
-                    InfoWin6.FreezePanes = true;
+                    istdWindowInfo.ScrollRow = 0;
+                    istdWindowInfo.ScrollColumn = 0;
+                    istdWindowInfo.SplitRows = 1;
+                    istdWindowInfo.SplitColumns = 3;
+                    istdWindowInfo.FreezePanes = true;
 
-                    InfoWin8.ScrollRow = 0;
-                    InfoWin8.ScrollColumn = 0;
-                    InfoWin8.SplitRows = 1;
-                    InfoWin8.SplitColumns = 3;
-                    InfoWin8.FreezePanes = true;
+                    areaValueWindowInfo.ScrollRow = 0;
+                    areaValueWindowInfo.ScrollColumn = 0;
+                    areaValueWindowInfo.SplitRows = 1;
+                    areaValueWindowInfo.SplitColumns = 3;
+                    areaValueWindowInfo.FreezePanes = true;
 
-                    InfoWin7.ScrollRow = 0;
-                    InfoWin7.ScrollColumn = 0;
-                    InfoWin7.SplitRows = 1;
-                    InfoWin7.SplitColumns = 3;
-                    InfoWin7.FreezePanes = true;
+                    calibrationWindowInfo.ScrollRow = 0;
+                    calibrationWindowInfo.ScrollColumn = 0;
+                    calibrationWindowInfo.SplitRows = 1;
+                    calibrationWindowInfo.SplitColumns = 3;
+                    calibrationWindowInfo.FreezePanes = true;
 
                     i++;
                 }
@@ -668,8 +668,8 @@ namespace ComponentAnalysisEditor
 
             try
             {
-                var worksheet3 = book.Worksheets["comment2"];
-                var cells3 = worksheet3.Cells;
+                var comment2Sheet = book.Worksheets["comment2"];
+                var comment2Cells = comment2Sheet.Cells;
                 // Columns 0 and 1 hold ID and name, so the first sample sits in column 2 and each
                 // sample named before the target adds one, matching the constructor's i + 1
                 // layout.
@@ -681,10 +681,10 @@ namespace ComponentAnalysisEditor
                     if (existingSample == sample || string.Equals(existingSample.Name, sample.Name, StringComparison.Ordinal))
                     {
                         var compoundData = sample.Data[compoundIndex];
-                        cells3[0, sampleColumn].Value = sample.Name;
-                        cells3[compoundIndex + 1, 0].Formula = Convert.ToString(compoundData.Compound.Id);
-                        cells3[compoundIndex + 1, 1].Formula = compoundData.Compound.Name;
-                        cells3[compoundIndex + 1, sampleColumn].Value = comment2 ?? "";
+                        comment2Cells[0, sampleColumn].Value = sample.Name;
+                        comment2Cells[compoundIndex + 1, 0].Formula = Convert.ToString(compoundData.Compound.Id);
+                        comment2Cells[compoundIndex + 1, 1].Formula = compoundData.Compound.Name;
+                        comment2Cells[compoundIndex + 1, sampleColumn].Value = comment2 ?? "";
                         break;
                     }
 

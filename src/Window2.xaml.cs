@@ -776,24 +776,24 @@ namespace ComponentAnalysisEditor
             {
                 //シート名に従ってデータを格納する
 
-                IRange ccells = book.Worksheets["Range Start - End"].Cells;
-                IRange comcells = book.Worksheets["comment"].Cells;
-                IRange com2cells = book.Worksheets["comment2"].Cells;
-                IRange aligncells = book.Worksheets["Alignment"].Cells;
-                IRange sacells = book.Worksheets["Compound name"].Cells;
-                IRange istcells = book.Worksheets["ISTD"].Cells;
-                IRange acells = book.Worksheets["Area_value"].Cells;
+                IRange rangeCells = book.Worksheets["Range Start - End"].Cells;
+                IRange commentCells = book.Worksheets["comment"].Cells;
+                IRange comment2Cells = book.Worksheets["comment2"].Cells;
+                IRange alignmentCells = book.Worksheets["Alignment"].Cells;
+                IRange compoundNameCells = book.Worksheets["Compound name"].Cells;
+                IRange istdCells = book.Worksheets["ISTD"].Cells;
+                IRange areaValueCells = book.Worksheets["Area_value"].Cells;
 
 
 
-                IRange fghj = book.Worksheets["Intensity_threshold"].Cells;
+                IRange thresholdCells = book.Worksheets["Intensity_threshold"].Cells;
 
 
 
-                IRange cc = book.Worksheets["Calibration"].Cells;
+                IRange calibrationCells = book.Worksheets["Calibration"].Cells;
 
 
-                IRange cccc = book.Worksheets["Ischecked"].Cells;
+                IRange isCheckedCells = book.Worksheets["Ischecked"].Cells;
 
 
 
@@ -805,7 +805,7 @@ namespace ComponentAnalysisEditor
                 foreach (var SampleName in SampleAll)
                 {
 
-                    sacells[0, numbers_sample].Value = SampleName.Name;
+                    compoundNameCells[0, numbers_sample].Value = SampleName.Name;
 
 
                     for (int j = 0; j < SampleName.Data.Count; j++)
@@ -813,95 +813,95 @@ namespace ComponentAnalysisEditor
 
                         // A non-numeric alignment is stored as 0, written back into the cell, and
                         // reported through a message box, one box per bad cell.
-                        if (double.TryParse(aligncells[j + 1, numbers_sample + 2].Text, out double dTest))
+                        if (double.TryParse(alignmentCells[j + 1, numbers_sample + 2].Text, out double dTest))
                         {
-                            SampleName.Data[j].Alignment = Convert.ToDouble(aligncells[j + 1, numbers_sample + 2].Text);
+                            SampleName.Data[j].Alignment = Convert.ToDouble(alignmentCells[j + 1, numbers_sample + 2].Text);
                         }
                         else
                         {
                             SampleName.Data[j].Alignment = 0;
-                            aligncells[j + 1, numbers_sample + 2].Value = 0;
-                            System.Windows.Forms.MessageBox.Show("A non-numeric string is detected, so the value of the corresponding cell is changed to 0.>>>tab:" + "alignment" + "," + aligncells[j + 1, numbers_sample + 2].Address);
+                            alignmentCells[j + 1, numbers_sample + 2].Value = 0;
+                            System.Windows.Forms.MessageBox.Show("A non-numeric string is detected, so the value of the corresponding cell is changed to 0.>>>tab:" + "alignment" + "," + alignmentCells[j + 1, numbers_sample + 2].Address);
                         }
 
-                        sacells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        sacells[j + 1, numbers_sample].Formula = SampleName.Data[j].Compound.Name;
+                        compoundNameCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
+                        compoundNameCells[j + 1, numbers_sample].Formula = SampleName.Data[j].Compound.Name;
                     }//End read Alignment
 
                     //Area_value
-                    acells[0, numbers_sample + 2].Value = SampleName.Name;
+                    areaValueCells[0, numbers_sample + 2].Value = SampleName.Name;
 
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        acells[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        acells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        areaValueCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        areaValueCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
                         // An area value that cannot be read keeps the compound's current value as
                         // its fallback before it is normalized.
                         SampleName.Data[j].Area_value = CompoundData.NormalizeAreaValueForUse(
-                            GetIndexedText(acells[j + 1, numbers_sample + 2].Text, 0, SampleName.Data[j].Area_value));
+                            GetIndexedText(areaValueCells[j + 1, numbers_sample + 2].Text, 0, SampleName.Data[j].Area_value));
 
 
                     }//End read Area_value ////////////
 
                     //intensity_threshold
-                    fghj[0, numbers_sample + 2].Value = SampleName.Name;
+                    thresholdCells[0, numbers_sample + 2].Value = SampleName.Name;
 
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
 
-                        fghj[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        fghj[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        thresholdCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        thresholdCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
                         SampleName.Data[j].Intensity_threshold = NormalizeThreshold(
-                            GetIndexedText(fghj[j + 1, numbers_sample + 2].Text, 0, SampleName.Data[j].Intensity_threshold));
+                            GetIndexedText(thresholdCells[j + 1, numbers_sample + 2].Text, 0, SampleName.Data[j].Intensity_threshold));
 
                     }//End read Threshold ////////////
 
 
                     //IsChecked
-                    cccc[0, numbers_sample + 2].Value = SampleName.Name;
+                    isCheckedCells[0, numbers_sample + 2].Value = SampleName.Name;
 
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
 
 
-                        cccc[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        cccc[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        isCheckedCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        isCheckedCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
                         // An empty cell reads as false. Only the exact text "TRUE" reads as true,
                         // and any other content is reset in the sheet to "FALSE".
-                        var ischeckedValue = cccc[j + 1, numbers_sample + 2].Value;
+                        var ischeckedValue = isCheckedCells[j + 1, numbers_sample + 2].Value;
                         if (ischeckedValue == null)
                         {
                             SampleName.Data[j].IsChecked = false;
                         }
-                        else if (cccc[j + 1, numbers_sample + 2].Text == "TRUE")
+                        else if (isCheckedCells[j + 1, numbers_sample + 2].Text == "TRUE")
                         {
                             SampleName.Data[j].IsChecked = true;
                         }
                         else
                         {
                             SampleName.Data[j].IsChecked = false;
-                            cccc[j + 1, numbers_sample + 2].Value = "FALSE";
+                            isCheckedCells[j + 1, numbers_sample + 2].Value = "FALSE";
                         }
 
 
                     }//End read IsChecked ////////////
 
                     //Area
-                    ccells[0, numbers_sample + 2].Value = SampleName.Name;
+                    rangeCells[0, numbers_sample + 2].Value = SampleName.Name;
 
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
                         CompoundData targetCompound = SampleName.Data[j];
                         // The area value and threshold texts are read from the cells before this
                         // loop rewrites them from the rebuilt area list further down.
-                        string latestAreaValues = acells[j + 1, numbers_sample + 2].Text;
-                        string latestThresholds = fghj[j + 1, numbers_sample + 2].Text;
-                        var psblRanges = ParseAreaRanges(ccells[j + 1, numbers_sample + 2].Text);
+                        string latestAreaValues = areaValueCells[j + 1, numbers_sample + 2].Text;
+                        string latestThresholds = thresholdCells[j + 1, numbers_sample + 2].Text;
+                        var parsedRanges = ParseAreaRanges(rangeCells[j + 1, numbers_sample + 2].Text);
                         // The areas are rebuilt from the range text. With no ranges, ClearAreas
                         // falls back to the first threshold and first area value; otherwise at
                         // most the configured maximum number of areas is kept.
                         targetCompound.Areas.Clear();
-                        if (psblRanges.Count == 0)
+                        if (parsedRanges.Count == 0)
                         {
                             var thresholdForNoRange = NormalizeThreshold(
                                 GetIndexedText(latestThresholds, 0, targetCompound.Intensity_threshold));
@@ -911,77 +911,77 @@ namespace ComponentAnalysisEditor
                         else
                         {
                             var maxAreas = CompoundData.GetConfiguredMaxAreaCount();
-                            for (var kkk = 0; kkk < psblRanges.Count && kkk < maxAreas; ++kkk)
+                            for (var areaIndex = 0; areaIndex < parsedRanges.Count && areaIndex < maxAreas; ++areaIndex)
                             {
                                 // Each area takes the value at its own position in the list,
                                 // falling back to the first value and then to the compound's
                                 // current one. With three ranges and the values "5,7", the third
                                 // range gets 5.
-                                var areaValue = GetIndexedText(latestAreaValues, kkk,
+                                var areaValue = GetIndexedText(latestAreaValues, areaIndex,
                                     GetIndexedText(latestAreaValues, 0, targetCompound.Area_value));
-                                var threshold = NormalizeThreshold(GetIndexedText(latestThresholds, kkk,
+                                var threshold = NormalizeThreshold(GetIndexedText(latestThresholds, areaIndex,
                                     GetIndexedText(latestThresholds, 0, targetCompound.Intensity_threshold)));
-                                targetCompound.AddArea(psblRanges[kkk].Item1, psblRanges[kkk].Item2,
+                                targetCompound.AddArea(parsedRanges[areaIndex].Item1, parsedRanges[areaIndex].Item2,
                                     threshold, areaValue);
                             }
 
                             targetCompound.ApplyAreasToSummary();
                         }
-                        ccells[j + 1, 1].Formula = targetCompound.Compound.Name;
-                        ccells[j + 1, 2].Formula = targetCompound.Comment;
+                        rangeCells[j + 1, 1].Formula = targetCompound.Compound.Name;
+                        rangeCells[j + 1, 2].Formula = targetCompound.Comment;
 
                         // The range, area and threshold cells are rewritten from the normalized
                         // areas, so dropped or clamped entries show up in the sheet.
-                        ccells[j + 1, numbers_sample + 2].Formula = FormatAreaRanges(targetCompound, 3);
-                        acells[j + 1, numbers_sample + 2].Formula = FormatAreaStrings(targetCompound, a => a.Area_value);
-                        fghj[j + 1, numbers_sample + 2].Formula = FormatAreaStrings(targetCompound, a => a.Intensity_threshold);
+                        rangeCells[j + 1, numbers_sample + 2].Formula = FormatAreaRanges(targetCompound, 3);
+                        areaValueCells[j + 1, numbers_sample + 2].Formula = FormatAreaStrings(targetCompound, a => a.Area_value);
+                        thresholdCells[j + 1, numbers_sample + 2].Formula = FormatAreaStrings(targetCompound, a => a.Intensity_threshold);
 
 
 
-                        SetRangeCellColor(ccells[j + 1, numbers_sample + 2], GetWorstJaState(targetCompound));
+                        SetRangeCellColor(rangeCells[j + 1, numbers_sample + 2], GetWorstJaState(targetCompound));
 
                     }//End read Area////////////
 
 
 
 
-                    comcells[0, numbers_sample + 1].Value = SampleName.Name;
-                    com2cells[0, numbers_sample + 1].Value = SampleName.Name;
+                    commentCells[0, numbers_sample + 1].Value = SampleName.Name;
+                    comment2Cells[0, numbers_sample + 1].Value = SampleName.Name;
 
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
                         // Comments are read after the area step, so the comment cells written
                         // earlier in this pass still show the previous comment text.
-                        SampleName.Data[j].Comment = comcells[j + 1, numbers_sample + 1].Text;
-                        comcells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        SampleName.Data[j].Comment2 = ReadCellValueText(com2cells[j + 1, numbers_sample + 1]);
-                        com2cells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        SetRangeCellColor(ccells[j + 1, numbers_sample + 2], GetWorstJaState(SampleName.Data[j]));
+                        SampleName.Data[j].Comment = commentCells[j + 1, numbers_sample + 1].Text;
+                        commentCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        SampleName.Data[j].Comment2 = ReadCellValueText(comment2Cells[j + 1, numbers_sample + 1]);
+                        comment2Cells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        SetRangeCellColor(rangeCells[j + 1, numbers_sample + 2], GetWorstJaState(SampleName.Data[j]));
 
 
                     }//End read Comment////////////
 
                     //Read ISTD////////////
-                    istcells[0, numbers_sample + 2].Value = SampleName.Name;
+                    istdCells[0, numbers_sample + 2].Value = SampleName.Name;
 
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        istcells[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        istcells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        istdCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        istdCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
                         // ISTD and Calib are read from the cell's Formula, so formulas are kept as
                         // typed rather than as evaluated values.
-                        SampleName.Data[j].ISTD = istcells[j + 1, numbers_sample + 2].Formula;
+                        SampleName.Data[j].ISTD = istdCells[j + 1, numbers_sample + 2].Formula;
                     }//End read ISTD////////////
 
 
                     //Read Calibration////////////
-                    cc[0, numbers_sample + 2].Value = SampleName.Name;
+                    calibrationCells[0, numbers_sample + 2].Value = SampleName.Name;
 
                     for (int j = 0; j < SampleName.Data.Count; j++)
                     {
-                        cc[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        cc[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        SampleName.Data[j].Calib = cc[j + 1, numbers_sample + 2].Formula;
+                        calibrationCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        calibrationCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        SampleName.Data[j].Calib = calibrationCells[j + 1, numbers_sample + 2].Formula;
                     }//End read Calibration////////////
 
                     numbers_sample++;

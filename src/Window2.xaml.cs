@@ -49,7 +49,7 @@ namespace ComponentAnalysisEditor
             // Samples are sorted by name so each sample lands in a fixed column. The bulk
             // IsChecked tools, the comment2 update and the reflect button all depend on this same
             // ordering.
-            var SampleAll = from data in DataManager.Instance.Samples
+            var orderedSamples = from data in DataManager.Instance.Samples
                             orderby data.Name ascending
                             select data;
 
@@ -105,13 +105,13 @@ namespace ComponentAnalysisEditor
                 // other sheets add 1 or 2 to i for their leading ID, name and comment columns.
                 int i = 1;
                 compoundNameCells[0, 0].Value = "ID";
-                foreach (var SampleName in SampleAll)
+                foreach (var sample in orderedSamples)
                 {
-                    compoundNameCells[0, i].Value = SampleName.Name;
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    compoundNameCells[0, i].Value = sample.Name;
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        compoundNameCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        compoundNameCells[j + 1, i].Formula = SampleName.Data[j].Compound.Name;
+                        compoundNameCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        compoundNameCells[j + 1, i].Formula = sample.Data[j].Compound.Name;
 
 
                         // Highlights a compound name that matches the same row of the column to
@@ -128,93 +128,93 @@ namespace ComponentAnalysisEditor
                     rangeCells[0, 1].Value = "Compound name";
                     rangeCells[0, 2].Value = "comment";
                     //Area
-                    rangeCells[0, i + 2].Value = SampleName.Name;
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    rangeCells[0, i + 2].Value = sample.Name;
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        rangeCells[j + 1, i + 2].Value = FormatAreaRanges(SampleName.Data[j], k);
-                        rangeCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        rangeCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        rangeCells[j + 1, 2].Formula = SampleName.Data[j].Comment.Trim();
+                        rangeCells[j + 1, i + 2].Value = FormatAreaRanges(sample.Data[j], k);
+                        rangeCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        rangeCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        rangeCells[j + 1, 2].Formula = sample.Data[j].Comment.Trim();
                         // The range cell is colored by the worst state among that compound's
                         // areas; the reflect button colors it again after reading the ranges back.
-                        SetRangeCellColor(rangeCells[j + 1, i + 2], GetWorstJaState(SampleName.Data[j]));
+                        SetRangeCellColor(rangeCells[j + 1, i + 2], GetWorstJaState(sample.Data[j]));
                     }
 
 
 
                     //Comment
-                    commentCells[0, i + 1].Value = SampleName.Name;
+                    commentCells[0, i + 1].Value = sample.Name;
                     commentCells[0, 0].Value = "ID";
                     commentCells[0, 1].Value = "Compound name";
                     //Comment2
-                    comment2Cells[0, i + 1].Value = SampleName.Name;
+                    comment2Cells[0, i + 1].Value = sample.Name;
                     comment2Cells[0, 0].Value = "ID";
                     comment2Cells[0, 1].Value = "Compound name";
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        commentCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        commentCells[j + 1, i + 1].Value = SampleName.Data[j].Comment.Trim();
-                        commentCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        comment2Cells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        comment2Cells[j + 1, i + 1].Value = SampleName.Data[j].Comment2;
-                        comment2Cells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        commentCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        commentCells[j + 1, i + 1].Value = sample.Data[j].Comment.Trim();
+                        commentCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        comment2Cells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        comment2Cells[j + 1, i + 1].Value = sample.Data[j].Comment2;
+                        comment2Cells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
 
                     }
 
                     //Alignment
-                    alignmentCells[0, i + 2].Value = SampleName.Name;
+                    alignmentCells[0, i + 2].Value = sample.Name;
                     alignmentCells[0, 0].Value = "ID";
                     alignmentCells[0, 1].Value = "Compound name";
                     alignmentCells[0, 2].Value = "comment";
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        alignmentCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        alignmentCells[j + 1, i + 2].Value = SampleName.Data[j].Alignment;
-                        alignmentCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        alignmentCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        alignmentCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        alignmentCells[j + 1, i + 2].Value = sample.Data[j].Alignment;
+                        alignmentCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        alignmentCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
                     //ISTD
-                    istdCells[0, i + 2].Value = SampleName.Name;
+                    istdCells[0, i + 2].Value = sample.Name;
                     istdCells[0, 0].Value = "ID";
                     istdCells[0, 1].Value = "Compound name";
                     istdCells[0, 2].Value = "comment";
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        istdCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        istdCells[j + 1, i + 2].Value = SampleName.Data[j].ISTD;
-                        istdCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        istdCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        istdCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        istdCells[j + 1, i + 2].Value = sample.Data[j].ISTD;
+                        istdCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        istdCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
                     //area definition
-                    areaValueCells[0, i + 2].Value = SampleName.Name;
+                    areaValueCells[0, i + 2].Value = sample.Name;
                     areaValueCells[0, 0].Value = "ID";
                     areaValueCells[0, 1].Value = "Compound name";
                     areaValueCells[0, 2].Value = "comment";
 
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        areaValueCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        areaValueCells[j + 1, i + 2].Value = FormatAreaStrings(SampleName.Data[j], a => a.Area_value);
-                        areaValueCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        areaValueCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        areaValueCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        areaValueCells[j + 1, i + 2].Value = FormatAreaStrings(sample.Data[j], a => a.Area_value);
+                        areaValueCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        areaValueCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
                     //intensity threshold
-                    thresholdCells[0, i + 2].Value = SampleName.Name;
+                    thresholdCells[0, i + 2].Value = sample.Name;
                     thresholdCells[0, 0].Value = "ID";
                     thresholdCells[0, 1].Value = "Compound name";
                     thresholdCells[0, 2].Value = "comment";
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        thresholdCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        thresholdCells[j + 1, i + 2].Value = FormatAreaStrings(SampleName.Data[j], a => a.Intensity_threshold);
-                        thresholdCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        thresholdCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        thresholdCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        thresholdCells[j + 1, i + 2].Value = FormatAreaStrings(sample.Data[j], a => a.Intensity_threshold);
+                        thresholdCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        thresholdCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
 
@@ -222,30 +222,30 @@ namespace ComponentAnalysisEditor
 
 
                     //IsChecked
-                    isCheckedCells[0, i + 2].Value = SampleName.Name;
+                    isCheckedCells[0, i + 2].Value = sample.Name;
                     isCheckedCells[0, 0].Value = "ID";
                     isCheckedCells[0, 1].Value = "Compound name";
                     isCheckedCells[0, 2].Value = "comment";
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        isCheckedCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        isCheckedCells[j + 1, i + 2].Value = SampleName.Data[j].IsChecked;
-                        isCheckedCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        isCheckedCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        isCheckedCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        isCheckedCells[j + 1, i + 2].Value = sample.Data[j].IsChecked;
+                        isCheckedCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        isCheckedCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
 
                     //Calibration
-                    calibrationCells[0, i + 2].Value = SampleName.Name;
+                    calibrationCells[0, i + 2].Value = sample.Name;
                     calibrationCells[0, 0].Value = "ID";
                     calibrationCells[0, 1].Value = "Compound name";
                     calibrationCells[0, 2].Value = "comment";
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        calibrationCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        calibrationCells[j + 1, i + 2].Value = SampleName.Data[j].Calib;
-                        calibrationCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        calibrationCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        calibrationCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        calibrationCells[j + 1, i + 2].Value = sample.Data[j].Calib;
+                        calibrationCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        calibrationCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
                     //これで固定出来るのですが、ソートやデータ型の変更は出来ないです。単にスクロール時に時に列名が上にへばって表示するだけです。　
@@ -763,7 +763,7 @@ namespace ComponentAnalysisEditor
 
             // 追加したシートのファイル名を読み出し・書込が可能になるように並び替える
 
-            var SampleAll = from data in DataManager.Instance.Samples
+            var orderedSamples = from data in DataManager.Instance.Samples
                             orderby data.Name ascending
                             select data;
 
@@ -802,84 +802,84 @@ namespace ComponentAnalysisEditor
 
                 int numbers_sample = 1;
 
-                foreach (var SampleName in SampleAll)
+                foreach (var sample in orderedSamples)
                 {
 
-                    compoundNameCells[0, numbers_sample].Value = SampleName.Name;
+                    compoundNameCells[0, numbers_sample].Value = sample.Name;
 
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
 
                         // A non-numeric alignment is stored as 0, written back into the cell, and
                         // reported through a message box, one box per bad cell.
                         if (double.TryParse(alignmentCells[j + 1, numbers_sample + 2].Text, out double dTest))
                         {
-                            SampleName.Data[j].Alignment = Convert.ToDouble(alignmentCells[j + 1, numbers_sample + 2].Text);
+                            sample.Data[j].Alignment = Convert.ToDouble(alignmentCells[j + 1, numbers_sample + 2].Text);
                         }
                         else
                         {
-                            SampleName.Data[j].Alignment = 0;
+                            sample.Data[j].Alignment = 0;
                             alignmentCells[j + 1, numbers_sample + 2].Value = 0;
                             System.Windows.Forms.MessageBox.Show("A non-numeric string is detected, so the value of the corresponding cell is changed to 0.>>>tab:" + "alignment" + "," + alignmentCells[j + 1, numbers_sample + 2].Address);
                         }
 
-                        compoundNameCells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        compoundNameCells[j + 1, numbers_sample].Formula = SampleName.Data[j].Compound.Name;
+                        compoundNameCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        compoundNameCells[j + 1, numbers_sample].Formula = sample.Data[j].Compound.Name;
                     }//End read Alignment
 
                     //Area_value
-                    areaValueCells[0, numbers_sample + 2].Value = SampleName.Name;
+                    areaValueCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        areaValueCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        areaValueCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        areaValueCells[j + 1, 2].Formula = sample.Data[j].Comment;
+                        areaValueCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
                         // An area value that cannot be read keeps the compound's current value as
                         // its fallback before it is normalized.
-                        SampleName.Data[j].Area_value = CompoundData.NormalizeAreaValueForUse(
-                            GetIndexedText(areaValueCells[j + 1, numbers_sample + 2].Text, 0, SampleName.Data[j].Area_value));
+                        sample.Data[j].Area_value = CompoundData.NormalizeAreaValueForUse(
+                            GetIndexedText(areaValueCells[j + 1, numbers_sample + 2].Text, 0, sample.Data[j].Area_value));
 
 
                     }//End read Area_value ////////////
 
                     //intensity_threshold
-                    thresholdCells[0, numbers_sample + 2].Value = SampleName.Name;
+                    thresholdCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
 
-                        thresholdCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        thresholdCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        SampleName.Data[j].Intensity_threshold = NormalizeThreshold(
-                            GetIndexedText(thresholdCells[j + 1, numbers_sample + 2].Text, 0, SampleName.Data[j].Intensity_threshold));
+                        thresholdCells[j + 1, 2].Formula = sample.Data[j].Comment;
+                        thresholdCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        sample.Data[j].Intensity_threshold = NormalizeThreshold(
+                            GetIndexedText(thresholdCells[j + 1, numbers_sample + 2].Text, 0, sample.Data[j].Intensity_threshold));
 
                     }//End read Threshold ////////////
 
 
                     //IsChecked
-                    isCheckedCells[0, numbers_sample + 2].Value = SampleName.Name;
+                    isCheckedCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
 
 
-                        isCheckedCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        isCheckedCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        isCheckedCells[j + 1, 2].Formula = sample.Data[j].Comment;
+                        isCheckedCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
                         // An empty cell reads as false. Only the exact text "TRUE" reads as true,
                         // and any other content is reset in the sheet to "FALSE".
                         var ischeckedValue = isCheckedCells[j + 1, numbers_sample + 2].Value;
                         if (ischeckedValue == null)
                         {
-                            SampleName.Data[j].IsChecked = false;
+                            sample.Data[j].IsChecked = false;
                         }
                         else if (isCheckedCells[j + 1, numbers_sample + 2].Text == "TRUE")
                         {
-                            SampleName.Data[j].IsChecked = true;
+                            sample.Data[j].IsChecked = true;
                         }
                         else
                         {
-                            SampleName.Data[j].IsChecked = false;
+                            sample.Data[j].IsChecked = false;
                             isCheckedCells[j + 1, numbers_sample + 2].Value = "FALSE";
                         }
 
@@ -887,11 +887,11 @@ namespace ComponentAnalysisEditor
                     }//End read IsChecked ////////////
 
                     //Area
-                    rangeCells[0, numbers_sample + 2].Value = SampleName.Name;
+                    rangeCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        CompoundData targetCompound = SampleName.Data[j];
+                        CompoundData targetCompound = sample.Data[j];
                         // The area value and threshold texts are read from the cells before this
                         // loop rewrites them from the rebuilt area list further down.
                         string latestAreaValues = areaValueCells[j + 1, numbers_sample + 2].Text;
@@ -945,43 +945,43 @@ namespace ComponentAnalysisEditor
 
 
 
-                    commentCells[0, numbers_sample + 1].Value = SampleName.Name;
-                    comment2Cells[0, numbers_sample + 1].Value = SampleName.Name;
+                    commentCells[0, numbers_sample + 1].Value = sample.Name;
+                    comment2Cells[0, numbers_sample + 1].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
                         // Comments are read after the area step, so the comment cells written
                         // earlier in this pass still show the previous comment text.
-                        SampleName.Data[j].Comment = commentCells[j + 1, numbers_sample + 1].Text;
-                        commentCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        SampleName.Data[j].Comment2 = ReadCellValueText(comment2Cells[j + 1, numbers_sample + 1]);
-                        comment2Cells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        SetRangeCellColor(rangeCells[j + 1, numbers_sample + 2], GetWorstJaState(SampleName.Data[j]));
+                        sample.Data[j].Comment = commentCells[j + 1, numbers_sample + 1].Text;
+                        commentCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        sample.Data[j].Comment2 = ReadCellValueText(comment2Cells[j + 1, numbers_sample + 1]);
+                        comment2Cells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        SetRangeCellColor(rangeCells[j + 1, numbers_sample + 2], GetWorstJaState(sample.Data[j]));
 
 
                     }//End read Comment////////////
 
                     //Read ISTD////////////
-                    istdCells[0, numbers_sample + 2].Value = SampleName.Name;
+                    istdCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        istdCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        istdCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        istdCells[j + 1, 2].Formula = sample.Data[j].Comment;
+                        istdCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
                         // ISTD and Calib are read from the cell's Formula, so formulas are kept as
                         // typed rather than as evaluated values.
-                        SampleName.Data[j].ISTD = istdCells[j + 1, numbers_sample + 2].Formula;
+                        sample.Data[j].ISTD = istdCells[j + 1, numbers_sample + 2].Formula;
                     }//End read ISTD////////////
 
 
                     //Read Calibration////////////
-                    calibrationCells[0, numbers_sample + 2].Value = SampleName.Name;
+                    calibrationCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        calibrationCells[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        calibrationCells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        SampleName.Data[j].Calib = calibrationCells[j + 1, numbers_sample + 2].Formula;
+                        calibrationCells[j + 1, 2].Formula = sample.Data[j].Comment;
+                        calibrationCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        sample.Data[j].Calib = calibrationCells[j + 1, numbers_sample + 2].Formula;
                     }//End read Calibration////////////
 
                     numbers_sample++;

@@ -85,11 +85,11 @@ namespace ComponentAnalysisEditor
             {
                 var worksheetComment = Workbook.Worksheets["comment"].Cells;
                 var worksheetComment2 = Workbook.Worksheets["comment2"].Cells;
-                var worksheetIstd204 = Workbook.Worksheets["ISTD"].Cells;
+                var worksheetIstd = Workbook.Worksheets["ISTD"].Cells;
                 var worksheetRange = Workbook.Worksheets["Range Start - End"].Cells;
                 var worksheetArea = Workbook.Worksheets["Area_value"].Cells;
                 var worksheetThreshold = Workbook.Worksheets["Intensity_threshold"].Cells;
-                var worksheetCalib171 = Workbook.Worksheets["Calibration"].Cells;
+                var worksheetCalibration = Workbook.Worksheets["Calibration"].Cells;
                 var worksheetIsChecked = Workbook.Worksheets["IsChecked"].Cells;
 
                 // num is the 1-based sample index. A sample with no data still advances num so
@@ -118,7 +118,7 @@ namespace ComponentAnalysisEditor
                         d.Comment2 = ReadCellValueText(worksheetComment2[n + 1, num + 1]);
                         // ISTD and Calibration are read as Formula rather than Text, so formula
                         // source is kept instead of its evaluated display.
-                        d.ISTD = worksheetIstd204[n + 1, num + 2].Formula;
+                        d.ISTD = worksheetIstd[n + 1, num + 2].Formula;
                         string areaText = worksheetArea[n + 1, num + 2].Text;
                         string thresholdText = worksheetThreshold[n + 1, num + 2].Text;
                         // Only the first indexed entry of the area and threshold text is used
@@ -128,7 +128,7 @@ namespace ComponentAnalysisEditor
                             thresholdText,
                             0,
                             d.Intensity_threshold));
-                        d.Calib = worksheetCalib171[n + 1, num + 2].Formula;
+                        d.Calib = worksheetCalibration[n + 1, num + 2].Formula;
                         d.IsChecked = ParseSpreadsheetBoolean(
                             worksheetIsChecked[n + 1, num + 2].Text,
                             d.IsChecked);
@@ -230,182 +230,182 @@ namespace ComponentAnalysisEditor
             wiz2.GetLock();
             try
             {
-                var worksheet3 = Workbook.Worksheets["Range Start - End"].Cells;
-                var worksheet5 = Workbook.Worksheets["comment"].Cells;
-                var worksheet6 = Workbook.Worksheets["comment2"].Cells;
-                var worksheet1 = Workbook.Worksheets["Alignment"].Cells;
-                var worksheet2 = Workbook.Worksheets["Compound name"].Cells;
-                var worksheet8 = Workbook.Worksheets["ISTD"].Cells;
-                var worksheet6_Calb171 = Workbook.Worksheets["Calibration"].Cells;
+                var rangeCells = Workbook.Worksheets["Range Start - End"].Cells;
+                var commentCells = Workbook.Worksheets["comment"].Cells;
+                var comment2Cells = Workbook.Worksheets["comment2"].Cells;
+                var alignmentCells = Workbook.Worksheets["Alignment"].Cells;
+                var compoundNameCells = Workbook.Worksheets["Compound name"].Cells;
+                var istdCells = Workbook.Worksheets["ISTD"].Cells;
+                var calibrationCells = Workbook.Worksheets["Calibration"].Cells;
                 int num = 1;
-                foreach (var item3 in orderedSamples)
+                foreach (var sample in orderedSamples)
                 {
                     // The Compound name sheet puts sample columns at num, one position earlier
                     // than the comment sheets.
-                    worksheet2[0, num].Value = item3.Name;
-                    for (int n = 0; n < item3.Data.Count; n++)
+                    compoundNameCells[0, num].Value = sample.Name;
+                    for (int n = 0; n < sample.Data.Count; n++)
                     {
                         // Alignment is parsed with the current culture and with no fallback, so a
                         // blank or non-numeric cell throws. The lock is still released by the
                         // finally block.
-                        item3.Data[n].Alignment = double.Parse(worksheet1[n + 1, num + 2].Text);
-                        worksheet2[n + 1, 0].Formula = Convert.ToString(item3.Data[n].Compound.Id);
-                        worksheet2[n + 1, num].Formula = item3.Data[n].Compound.Name;
+                        sample.Data[n].Alignment = double.Parse(alignmentCells[n + 1, num + 2].Text);
+                        compoundNameCells[n + 1, 0].Formula = Convert.ToString(sample.Data[n].Compound.Id);
+                        compoundNameCells[n + 1, num].Formula = sample.Data[n].Compound.Name;
                     }
 
-                    worksheet3[0, num + 2].Value = item3.Name;
-                    for (int n = 0; n < item3.Data.Count; n++)
+                    rangeCells[0, num + 2].Value = sample.Name;
+                    for (int n = 0; n < sample.Data.Count; n++)
                     {
                         // Only range text that contains "_" after its first character is looked
                         // at. A second part of exactly "0" marks the compound for auto pick by
                         // setting its time window to the whole configured span. Any split or
                         // indexing error is ignored and leaves the times unchanged.
-                        if (worksheet3[n + 1, num + 2].Text.IndexOf("_") > 0)
+                        if (rangeCells[n + 1, num + 2].Text.IndexOf("_") > 0)
                         {
-                            string[] timeSplit = worksheet3[n + 1, num + 2].Text.Split('_');
+                            string[] timeSplit = rangeCells[n + 1, num + 2].Text.Split('_');
                             try
                             {
                                 if (timeSplit[1].Trim() == "0")
                                 {
-                                    item3.Data[n].TimeFrom = autoPickFromMin;
-                                    item3.Data[n].TimeTo = autoPickToMin;
+                                    sample.Data[n].TimeFrom = autoPickFromMin;
+                                    sample.Data[n].TimeTo = autoPickToMin;
                                 }
                             }
                             catch
                             {
                             }
                         }
-                        worksheet3[n + 1, 1].Formula = item3.Data[n].Compound.Name;
-                        worksheet3[n + 1, 2].Formula = item3.Data[n].Comment;
+                        rangeCells[n + 1, 1].Formula = sample.Data[n].Compound.Name;
+                        rangeCells[n + 1, 2].Formula = sample.Data[n].Comment;
                     }
 
-                    for (int i = 0; i < item3.Data.Count; i++)
+                    for (int i = 0; i < sample.Data.Count; i++)
                     {
                         // A compound with several areas that is not marked for auto pick keeps
                         // them; the recalculation below would leave only its first area.
-                        if (item3.Data[i].Areas != null && item3.Data[i].Areas.Count > 1
-                            && !(item3.Data[i].TimeFrom == autoPickFromMin && item3.Data[i].TimeTo == autoPickToMin))
+                        if (sample.Data[i].Areas != null && sample.Data[i].Areas.Count > 1
+                            && !(sample.Data[i].TimeFrom == autoPickFromMin && sample.Data[i].TimeTo == autoPickToMin))
                         {
                             continue;
                         }
-                        item3.Data[i].Baseline = item3.Data[i].CalculateBaseline(
-                            item3.Data[i].TimeFrom,
-                            item3.Data[i].TimeTo,
-                            item3.Data[i].Area_value);
+                        sample.Data[i].Baseline = sample.Data[i].CalculateBaseline(
+                            sample.Data[i].TimeFrom,
+                            sample.Data[i].TimeTo,
+                            sample.Data[i].Area_value);
                         // Result buffer filled by CalculateAll. Slots read below: 0 = RT, 1 =
                         // height before baseline, 2 = integral, 3 = RT from, 5 = RT to, 7 = peak
                         // width. It stays all zero when the intensity threshold is not passed.
                         double[] rt_fr_to_width = new double[11];
                         // Intensity_threshold is parsed with the invariant culture it is stored in;
                         // non-numeric text throws here.
-                        double intensityThresholdPercent = double.Parse(item3.Data[i].Intensity_threshold, CultureInfo.InvariantCulture);
-                        if (item3.Data[i].PassesIntensityThreshold(
-                            item3.Data[i].TimeFrom,
-                            item3.Data[i].TimeTo,
+                        double intensityThresholdPercent = double.Parse(sample.Data[i].Intensity_threshold, CultureInfo.InvariantCulture);
+                        if (sample.Data[i].PassesIntensityThreshold(
+                            sample.Data[i].TimeFrom,
+                            sample.Data[i].TimeTo,
                             intensityThresholdPercent,
-                            item3.Data[i].Baseline))
+                            sample.Data[i].Baseline))
                         {
-                            item3.Data[i].CalculateAll(
-                                item3.Data[i].TimeFrom,
-                                item3.Data[i].TimeTo,
-                                CompoundData.GetAreaCalculationThreshold(item3.Data[i].Area_value, item3.Data[i].Baseline),
+                            sample.Data[i].CalculateAll(
+                                sample.Data[i].TimeFrom,
+                                sample.Data[i].TimeTo,
+                                CompoundData.GetAreaCalculationThreshold(sample.Data[i].Area_value, sample.Data[i].Baseline),
                                 rt_fr_to_width,
-                                item3.Data[i].Area_value,
-                                item3.Data[i].Baseline);
+                                sample.Data[i].Area_value,
+                                sample.Data[i].Baseline);
                         }
 
                         // Exact equality with the configured window picks out only compounds set
                         // for auto pick above, or ones that already had exactly that window.
-                        if (item3.Data[i].TimeFrom == autoPickFromMin && item3.Data[i].TimeTo == autoPickToMin)
+                        if (sample.Data[i].TimeFrom == autoPickFromMin && sample.Data[i].TimeTo == autoPickToMin)
                         {
                             // A non-zero RT means a peak was found, and the window is narrowed
                             // around it. For example, RT 5.0 with width 0.4 gives 4.8 to 5.2. With
                             // no peak the range collapses to 0 to 0.
                             if (rt_fr_to_width[0] != 0)
                             {
-                                item3.Data[i].TimeFrom = rt_fr_to_width[0] - (autoPickWidthMin / 2d);
-                                item3.Data[i].TimeTo = rt_fr_to_width[0] + (autoPickWidthMin / 2d);
+                                sample.Data[i].TimeFrom = rt_fr_to_width[0] - (autoPickWidthMin / 2d);
+                                sample.Data[i].TimeTo = rt_fr_to_width[0] + (autoPickWidthMin / 2d);
                             }
                             else
                             {
-                                item3.Data[i].TimeFrom = 0;
-                                item3.Data[i].TimeTo = 0;
+                                sample.Data[i].TimeFrom = 0;
+                                sample.Data[i].TimeTo = 0;
                             }
 
                             // Baseline and peak values are worked out again over the narrowed
                             // window. The buffer is reset so values from the wide search do not
                             // leak through when the new window fails the threshold.
-                            item3.Data[i].Baseline = item3.Data[i].CalculateBaseline(
-                            item3.Data[i].TimeFrom,
-                            item3.Data[i].TimeTo,
-                            item3.Data[i].Area_value);
+                            sample.Data[i].Baseline = sample.Data[i].CalculateBaseline(
+                            sample.Data[i].TimeFrom,
+                            sample.Data[i].TimeTo,
+                            sample.Data[i].Area_value);
                             rt_fr_to_width = new double[11];
-                            if (item3.Data[i].PassesIntensityThreshold(
-                            item3.Data[i].TimeFrom,
-                            item3.Data[i].TimeTo,
+                            if (sample.Data[i].PassesIntensityThreshold(
+                            sample.Data[i].TimeFrom,
+                            sample.Data[i].TimeTo,
                             intensityThresholdPercent,
-                            item3.Data[i].Baseline))
+                            sample.Data[i].Baseline))
                             {
-                                item3.Data[i].CalculateAll(
-                                item3.Data[i].TimeFrom,
-                                item3.Data[i].TimeTo,
-                                CompoundData.GetAreaCalculationThreshold(item3.Data[i].Area_value, item3.Data[i].Baseline),
+                                sample.Data[i].CalculateAll(
+                                sample.Data[i].TimeFrom,
+                                sample.Data[i].TimeTo,
+                                CompoundData.GetAreaCalculationThreshold(sample.Data[i].Area_value, sample.Data[i].Baseline),
                                 rt_fr_to_width,
-                                item3.Data[i].Area_value,
-                                item3.Data[i].Baseline);
+                                sample.Data[i].Area_value,
+                                sample.Data[i].Baseline);
                             }
                         }
 
 
-                        item3.Data[i].RT_From = rt_fr_to_width[3];
-                        item3.Data[i].RT_To = rt_fr_to_width[5];
-                        item3.Data[i].Peak_Width = rt_fr_to_width[7];
-                        item3.Data[i].RT = rt_fr_to_width[0];
-                        item3.Data[i].Maxvalue = CompoundData.CalculateHeightValue(rt_fr_to_width[1], item3.Data[i].Baseline);
-                        item3.Data[i].Integral = rt_fr_to_width[2];
-                        ApplyAreaYValues(item3.Data[i], rt_fr_to_width);
+                        sample.Data[i].RT_From = rt_fr_to_width[3];
+                        sample.Data[i].RT_To = rt_fr_to_width[5];
+                        sample.Data[i].Peak_Width = rt_fr_to_width[7];
+                        sample.Data[i].RT = rt_fr_to_width[0];
+                        sample.Data[i].Maxvalue = CompoundData.CalculateHeightValue(rt_fr_to_width[1], sample.Data[i].Baseline);
+                        sample.Data[i].Integral = rt_fr_to_width[2];
+                        ApplyAreaYValues(sample.Data[i], rt_fr_to_width);
                         // The baseline is recomputed last because the stored range may have
                         // changed after the earlier baseline was used for the height.
-                        item3.Data[i].Baseline = item3.Data[i].CalculateBaseline(
-                            item3.Data[i].TimeFrom,
-                            item3.Data[i].TimeTo,
-                            item3.Data[i].Area_value);
-                        item3.Data[i].UpdateJaFromCurrentValues();
-                        item3.Data[i].ReplaceAreasWithCurrentResult();
+                        sample.Data[i].Baseline = sample.Data[i].CalculateBaseline(
+                            sample.Data[i].TimeFrom,
+                            sample.Data[i].TimeTo,
+                            sample.Data[i].Area_value);
+                        sample.Data[i].UpdateJaFromCurrentValues();
+                        sample.Data[i].ReplaceAreasWithCurrentResult();
                     }
 
                     // The comment sheets are read back into the data before the range cells are
                     // rewritten. The range cell is then refilled from the new results and coloured
                     // by the worst judgement state.
-                    worksheet5[0, num + 1].Value = item3.Name;
-                    worksheet6[0, num + 1].Value = item3.Name;
-                    for (int n = 0; n < item3.Data.Count; n++)
+                    commentCells[0, num + 1].Value = sample.Name;
+                    comment2Cells[0, num + 1].Value = sample.Name;
+                    for (int n = 0; n < sample.Data.Count; n++)
                     {
-                        item3.Data[n].Comment = worksheet5[n + 1, num + 1].Text;
-                        worksheet5[n + 1, 1].Formula = item3.Data[n].Compound.Name;
-                        item3.Data[n].Comment2 = worksheet6[n + 1, num + 1].Text;
-                        worksheet6[n + 1, 1].Formula = item3.Data[n].Compound.Name;
-                        worksheet3[n + 1, num + 2].Formula = FormatAreaRanges(item3.Data[n], 3);
-                        SetRangeCellColor(worksheet3[n + 1, num + 2], GetWorstJaState(item3.Data[n]));
+                        sample.Data[n].Comment = commentCells[n + 1, num + 1].Text;
+                        commentCells[n + 1, 1].Formula = sample.Data[n].Compound.Name;
+                        sample.Data[n].Comment2 = comment2Cells[n + 1, num + 1].Text;
+                        comment2Cells[n + 1, 1].Formula = sample.Data[n].Compound.Name;
+                        rangeCells[n + 1, num + 2].Formula = FormatAreaRanges(sample.Data[n], 3);
+                        SetRangeCellColor(rangeCells[n + 1, num + 2], GetWorstJaState(sample.Data[n]));
                     }
-                    worksheet8[0, num + 2].Value = item3.Name;
-                    for (int q = 0; q < item3.Data.Count; q++)
+                    istdCells[0, num + 2].Value = sample.Name;
+                    for (int q = 0; q < sample.Data.Count; q++)
                     {
-                        worksheet8[q + 1, 2].Formula = item3.Data[q].Comment;
-                        worksheet8[q + 1, 1].Formula = item3.Data[q].Compound.Name;
+                        istdCells[q + 1, 2].Formula = sample.Data[q].Comment;
+                        istdCells[q + 1, 1].Formula = sample.Data[q].Compound.Name;
 
                         // The ISTD and Calibration label columns are rewritten, but each
                         // compound's value is read from the sheet, not written to it.
-                        item3.Data[q].ISTD = worksheet8[q + 1, num + 2].Formula;
+                        sample.Data[q].ISTD = istdCells[q + 1, num + 2].Formula;
 
                     }
-                    worksheet6_Calb171[0, num + 2].Value = item3.Name;
-                    for (int a = 0; a < item3.Data.Count; a++)
+                    calibrationCells[0, num + 2].Value = sample.Name;
+                    for (int a = 0; a < sample.Data.Count; a++)
                     {
-                        worksheet6_Calb171[a + 1, 2].Formula = item3.Data[a].Comment;
-                        worksheet6_Calb171[a + 1, 1].Formula = item3.Data[a].Compound.Name;
+                        calibrationCells[a + 1, 2].Formula = sample.Data[a].Comment;
+                        calibrationCells[a + 1, 1].Formula = sample.Data[a].Compound.Name;
 
-                        item3.Data[a].Calib = worksheet6_Calb171[a + 1, num + 2].Formula;
+                        sample.Data[a].Calib = calibrationCells[a + 1, num + 2].Formula;
 
                     }
                     num++;

@@ -327,9 +327,9 @@ namespace ComponentAnalysisEditor
         private static string GetWorstJaState(CompoundData data)
         {
             List<AreaData> areas = GetSheetAreas(data);
-            bool need = false;
-            bool rejoice = false;
-            bool ng = false;
+            bool hasNotBackToBaseline = false;
+            bool hasOk = false;
+            bool hasNoPeak = false;
             foreach ( AreaData area in areas )
             {
                 if ( area.Ja == "1" )
@@ -338,26 +338,26 @@ namespace ComponentAnalysisEditor
                 }
                 else if ( area.Ja == "2" )
                 {
-                    need = true;
+                    hasNotBackToBaseline = true;
                 }
                 else if ( area.Ja == "3" )
                 {
-                    rejoice = true;
+                    hasOk = true;
                 }
                 else if ( area.Ja == "4" )
                 {
-                    ng = true;
+                    hasNoPeak = true;
                 }
             }
-            if ( need )
+            if ( hasNotBackToBaseline )
             {
                 return "2";
             }
-            if ( rejoice )
+            if ( hasOk )
             {
                 return "3";
             }
-            if ( ng )
+            if ( hasNoPeak )
             {
                 return "4";
             }

@@ -429,7 +429,7 @@ namespace ComponentAnalysisEditor
                 WriteThreeColumnSheetHeaders(thresholdCells);
                 WriteThreeColumnSheetHeaders(isCheckedCells);
 
-                int rowNum = 0;
+                int sampleIndex = 0;
 
                 // Samples are written in name order, so a sample's column depends on its name and
                 // not on its position in the list.
@@ -443,18 +443,18 @@ namespace ComponentAnalysisEditor
                     // The two-column sheets place sample columns from index 2 and the three-column
                     // sheets from index 3, right after their fixed header columns. The first
                     // sample therefore lands in C on comment sheets and in D on the others.
-                    int headerRow = rowNum + 2;
-                    int compoundColumn = rowNum + 3;
+                    int twoColumnSheetColumn = sampleIndex + 2;
+                    int threeColumnSheetColumn = sampleIndex + 3;
 
                     // サンプル名をヘッダーに
-                    rangeStartCells[0, compoundColumn].Formula = sample.Name;
-                    commentCells[0, headerRow].Formula = sample.Name;
-                    comment2Cells[0, headerRow].Formula = sample.Name;
-                    istdCells[0, compoundColumn].Formula = sample.Name;
-                    calibCells[0, compoundColumn].Formula = sample.Name;
-                    areaValueCells[0, compoundColumn].Formula = sample.Name;
-                    thresholdCells[0, compoundColumn].Formula = sample.Name;
-                    isCheckedCells[0, compoundColumn].Formula = sample.Name;
+                    rangeStartCells[0, threeColumnSheetColumn].Formula = sample.Name;
+                    commentCells[0, twoColumnSheetColumn].Formula = sample.Name;
+                    comment2Cells[0, twoColumnSheetColumn].Formula = sample.Name;
+                    istdCells[0, threeColumnSheetColumn].Formula = sample.Name;
+                    calibCells[0, threeColumnSheetColumn].Formula = sample.Name;
+                    areaValueCells[0, threeColumnSheetColumn].Formula = sample.Name;
+                    thresholdCells[0, threeColumnSheetColumn].Formula = sample.Name;
+                    isCheckedCells[0, threeColumnSheetColumn].Formula = sample.Name;
 
                     for ( int r = 0; r < sample.Data.Count; r++ )
                     {
@@ -482,32 +482,32 @@ namespace ComponentAnalysisEditor
                         WriteThreeColumnSheetRow(isCheckedCells, dataRow, data);
 
                         // Range Start - End
-                        rangeStartCells[dataRow, compoundColumn].Formula = FormatAreaRanges(data, 3);
-                        commentCells[dataRow, headerRow].Formula = data.Comment;
-                        comment2Cells[dataRow, headerRow].Formula = data.Comment2;
+                        rangeStartCells[dataRow, threeColumnSheetColumn].Formula = FormatAreaRanges(data, 3);
+                        commentCells[dataRow, twoColumnSheetColumn].Formula = data.Comment;
+                        comment2Cells[dataRow, twoColumnSheetColumn].Formula = data.Comment2;
 
                         // ISTD
-                        istdCells[dataRow, compoundColumn].Formula = data.ISTD;
+                        istdCells[dataRow, threeColumnSheetColumn].Formula = data.ISTD;
 
                         // Calib
-                        calibCells[dataRow, compoundColumn].Formula = data.Calib;
+                        calibCells[dataRow, threeColumnSheetColumn].Formula = data.Calib;
 
                         // Area_value: joined from all areas
-                        areaValueCells[dataRow, compoundColumn].Formula = FormatAreaStrings(data, a => a.Area_value);
+                        areaValueCells[dataRow, threeColumnSheetColumn].Formula = FormatAreaStrings(data, a => a.Area_value);
 
                         // Intensity_threshold: joined from all areas
-                        thresholdCells[dataRow, compoundColumn].Formula = FormatAreaStrings(data, a => a.Intensity_threshold);
+                        thresholdCells[dataRow, threeColumnSheetColumn].Formula = FormatAreaStrings(data, a => a.Intensity_threshold);
 
                         // IsChecked
-                        isCheckedCells[dataRow, compoundColumn].Value = data.IsChecked;
+                        isCheckedCells[dataRow, threeColumnSheetColumn].Value = data.IsChecked;
 
                         // 行内のエリアすべてを精査し最も注目すべき状態で色を付ける
-                        SetRangeCellColor(rangeStartCells[dataRow, compoundColumn], GetWorstJaState(data));
+                        SetRangeCellColor(rangeStartCells[dataRow, threeColumnSheetColumn], GetWorstJaState(data));
                     }
 
                     // The column counter advances only for samples that were written. Null samples
                     // leave no empty column.
-                    rowNum += 1;
+                    sampleIndex += 1;
                 }
             }
             finally

@@ -314,19 +314,19 @@ namespace ComponentAnalysisEditor
                     }
                     else
                     {
-                        int a;
-                        int b;
-                        if (!FindBestFixedWindow(prob, signal, width, out a, out b))
+                        int windowStart;
+                        int windowEnd;
+                        if (!FindBestFixedWindow(prob, signal, width, out windowStart, out windowEnd))
                         {
                             return false;
                         }
 
-                        if (xAxis[b] > xAxis[a])
+                        if (xAxis[windowEnd] > xAxis[windowStart])
                         {
                             ranges.Add(new AiPredictionRange
                             {
-                                TimeFrom = xAxis[a],
-                                TimeTo = xAxis[b],
+                                TimeFrom = xAxis[windowStart],
+                                TimeTo = xAxis[windowEnd],
                             });
                         }
                     }

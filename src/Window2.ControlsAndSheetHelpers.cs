@@ -21,7 +21,7 @@ namespace ComponentAnalysisEditor
     public partial class Window2 : Window
     {
         // The controls InitializeComponent builds in code (there is no Window2.xaml).
-        private SpreadsheetGear.Windows.Controls.WorkbookView wiz2;
+        private SpreadsheetGear.Windows.Controls.WorkbookView workbookView;
         private Button Button1;
         private Button Button2;
         private Button ButtonAI;
@@ -171,8 +171,8 @@ namespace ComponentAnalysisEditor
             DockPanel.SetDock(IsCheckedTools, Dock.Top);
             root.Children.Add(IsCheckedTools);
 
-            wiz2 = new SpreadsheetGear.Windows.Controls.WorkbookView();
-            root.Children.Add(wiz2);
+            workbookView = new SpreadsheetGear.Windows.Controls.WorkbookView();
+            root.Children.Add(workbookView);
 
             Content = root;
         }
@@ -394,11 +394,11 @@ namespace ComponentAnalysisEditor
         {
             // The workbook view is locked for the whole fill. The finally block always releases
             // it, even if a sheet lookup or write throws.
-            wiz2.GetLock();
+            workbookView.GetLock();
             try
             {
                 // Workbook を新規作成するのではなく、既存の Workbook に対して各シートを埋める。
-                IWorkbook currentBook = wiz2.ActiveWorkbook;
+                IWorkbook currentBook = workbookView.ActiveWorkbook;
                 // Every one of these sheets must already exist in the active workbook. None of
                 // them are created here.
                 IWorksheet rangeStartSheet = currentBook.Worksheets["Range Start - End"];
@@ -512,7 +512,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                wiz2.ReleaseLock();
+                workbookView.ReleaseLock();
             }
         }
 

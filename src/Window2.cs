@@ -38,9 +38,9 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private void CommitPendingSpreadsheetEdit()
         {
-            if (wiz2 != null && wiz2.IsEditing)
+            if (workbookView != null && workbookView.IsEditing)
             {
-                wiz2.EndEdit();
+                workbookView.EndEdit();
             }
         }
 
@@ -67,7 +67,7 @@ namespace ComponentAnalysisEditor
         {
             CommitPendingSpreadsheetEdit();
 
-            SpreadsheetGear.IWorkbook Workbook = wiz2.ActiveWorkbook;
+            SpreadsheetGear.IWorkbook Workbook = workbookView.ActiveWorkbook;
             List<Sample> samples = DataManager.Instance.Samples;
             // With no samples loaded there is nothing to copy, and the compound list is not
             // refreshed.
@@ -80,7 +80,7 @@ namespace ComponentAnalysisEditor
 
             // The workbook lock must be held while cells are read; the finally block releases it
             // even when a worksheet lookup throws, for example on a missing sheet name.
-            wiz2.GetLock();
+            workbookView.GetLock();
             try
             {
                 var worksheetComment = Workbook.Worksheets["comment"].Cells;
@@ -147,7 +147,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                wiz2.ReleaseLock();
+                workbookView.ReleaseLock();
             }
 
             // Called after the lock is released so the list refresh sees all copied values.
@@ -220,14 +220,14 @@ namespace ComponentAnalysisEditor
                 return;
             }
             this.TextboxUpdate.Text = "AutoPick " + DateTime.Now.ToString();
-            SpreadsheetGear.IWorkbook Workbook = wiz2.ActiveWorkbook; // SpreadsheetGear.Windows.Controls.WorkbookView.ActiveWorkbook Property
+            SpreadsheetGear.IWorkbook Workbook = workbookView.ActiveWorkbook; // SpreadsheetGear.Windows.Controls.WorkbookView.ActiveWorkbook Property
 
             // This uses the same name ordering as the other sheet readers; column positions depend
             // on it.
             var orderedSamples = (DataManager.Instance.Samples ?? new List<Sample>()).OrderBy(a => a.Name);
 
 
-            wiz2.GetLock();
+            workbookView.GetLock();
             try
             {
                 var rangeCells = Workbook.Worksheets["Range Start - End"].Cells;
@@ -414,7 +414,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                wiz2.ReleaseLock();
+                workbookView.ReleaseLock();
             }
 
             UIManager.Instance.UpdateCompoundListParam();
@@ -627,7 +627,7 @@ namespace ComponentAnalysisEditor
                 .Where(sample => sample != null && sample.Data != null)
                 .OrderBy(sample => sample.Name)
                 .ToList();
-            if (orderedSamples.Count == 0 || wiz2 == null)
+            if (orderedSamples.Count == 0 || workbookView == null)
             {
                 return null;
             }
@@ -644,11 +644,11 @@ namespace ComponentAnalysisEditor
 
             try
             {
-                wiz2.GetLock();
+                workbookView.GetLock();
                 sheetWasLocked = true;
 
-                SpreadsheetGear.IWorksheet worksheet = wiz2.ActiveWorksheet;
-                SpreadsheetGear.IRange selection = wiz2.ActiveCell ?? wiz2.RangeSelection;
+                SpreadsheetGear.IWorksheet worksheet = workbookView.ActiveWorksheet;
+                SpreadsheetGear.IRange selection = workbookView.ActiveCell ?? workbookView.RangeSelection;
                 if (worksheet == null || selection == null)
                 {
                     return null;
@@ -672,7 +672,7 @@ namespace ComponentAnalysisEditor
             {
                 if (sheetWasLocked)
                 {
-                    wiz2.ReleaseLock();
+                    workbookView.ReleaseLock();
                 }
             }
 

@@ -29,7 +29,7 @@ namespace ComponentAnalysisEditor
         {
             InitializeComponent();
             ActiveWindows.Add(this);
-            wiz2.RangeSelectionChanged += Wiz2_RangeSelectionChanged;
+            workbookView.RangeSelectionChanged += WorkbookView_RangeSelectionChanged;
             this.Closed += (sender, args) =>
             {
                 ActiveWindows.Remove(this);
@@ -54,13 +54,13 @@ namespace ComponentAnalysisEditor
                             select data;
 
             // データを書き出す 
-            this.wiz2.GetLock();
+            this.workbookView.GetLock();
 
             try
             {
                 // シートを取得する 
 
-                IWorkbook book = this.wiz2.ActiveWorkbook;
+                IWorkbook book = this.workbookView.ActiveWorkbook;
                 // The ten sheets every reader and writer uses are created here, in this order; the
                 // blank first sheet of the new workbook becomes the first of them.
                 book.Worksheets[0].Name = "Compound name";
@@ -299,12 +299,12 @@ namespace ComponentAnalysisEditor
             finally
             {
                 //ここで、SpreadsheetGearのロックを解除する 
-                this.wiz2.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
 
         }
 
-        private void Wiz2_RangeSelectionChanged(object sender, RangeSelectionChangedEventArgs e)
+        private void WorkbookView_RangeSelectionChanged(object sender, RangeSelectionChangedEventArgs e)
         {
             RefreshIsCheckedToolsVisibility();
         }
@@ -319,9 +319,9 @@ namespace ComponentAnalysisEditor
             var isCheckedSheetActive = false;
             try
             {
-                isCheckedSheetActive = wiz2 != null
-                    && wiz2.ActiveWorksheet != null
-                    && string.Equals(wiz2.ActiveWorksheet.Name, "IsChecked", StringComparison.OrdinalIgnoreCase);
+                isCheckedSheetActive = workbookView != null
+                    && workbookView.ActiveWorksheet != null
+                    && string.Equals(workbookView.ActiveWorksheet.Name, "IsChecked", StringComparison.OrdinalIgnoreCase);
             }
             catch
             {
@@ -335,16 +335,16 @@ namespace ComponentAnalysisEditor
                     : Visibility.Collapsed;
             }
 
-            if (wiz2 != null)
+            if (workbookView != null)
             {
-                var currentMargin = wiz2.Margin;
+                var currentMargin = workbookView.Margin;
                 // Both tool bars are docked above the spreadsheet, so it needs no top margin. The
                 // margin is set only when it differs, so a selection change that keeps the same
                 // sheet does not reassign it.
                 var desiredTop = 0d;
                 if (Math.Abs(currentMargin.Top - desiredTop) > 0.1)
                 {
-                    wiz2.Margin = new Thickness(
+                    workbookView.Margin = new Thickness(
                         currentMargin.Left,
                         desiredTop,
                         currentMargin.Right,
@@ -398,10 +398,10 @@ namespace ComponentAnalysisEditor
 
             try
             {
-                wiz2.GetLock();
+                workbookView.GetLock();
                 lockTaken = true;
 
-                var worksheet = wiz2.ActiveWorksheet;
+                var worksheet = workbookView.ActiveWorksheet;
                 if (worksheet == null || !string.Equals(worksheet.Name, "IsChecked", StringComparison.OrdinalIgnoreCase))
                 {
                     message = "IsChecked tools are available only on the IsChecked sheet.";
@@ -421,7 +421,7 @@ namespace ComponentAnalysisEditor
                 }
 
                 // With no range selected, the active cell serves as a one-cell selection.
-                var selection = wiz2.RangeSelection ?? wiz2.ActiveCell;
+                var selection = workbookView.RangeSelection ?? workbookView.ActiveCell;
                 int changedCells;
                 switch (scope)
                 {
@@ -466,7 +466,7 @@ namespace ComponentAnalysisEditor
             {
                 if (lockTaken)
                 {
-                    wiz2.ReleaseLock();
+                    workbookView.ReleaseLock();
                 }
 
                 TextboxUpdate.Text = message;
@@ -658,13 +658,13 @@ namespace ComponentAnalysisEditor
                 return;
             }
 
-            var book = wiz2.ActiveWorkbook;
+            var book = workbookView.ActiveWorkbook;
             if (book == null)
             {
                 return;
             }
 
-            this.wiz2.GetLock();
+            this.workbookView.GetLock();
 
             try
             {
@@ -694,7 +694,7 @@ namespace ComponentAnalysisEditor
             finally
             {
                 //ここで、SpreadsheetGearのロックを解除する 
-                this.wiz2.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -705,7 +705,7 @@ namespace ComponentAnalysisEditor
         private void Button_save_Click(object sender, RoutedEventArgs e)
         {
             // ブックを取得する 
-            var book = this.wiz2.ActiveWorkbook;
+            var book = this.workbookView.ActiveWorkbook;
             var saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
 
             saveFileDialog1.FileName = "New file.xlsx";
@@ -738,7 +738,7 @@ namespace ComponentAnalysisEditor
 
 
             // データを書き出す 
-            this.wiz2.GetLock();
+            this.workbookView.GetLock();
 
             try
             {
@@ -747,7 +747,7 @@ namespace ComponentAnalysisEditor
             finally
             {
                 //ここで、SpreadsheetGearのロックを解除する 
-                this.wiz2.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
         //保存ボタン////////////////////////////////////////////////////////////////////////////////////////
@@ -759,7 +759,7 @@ namespace ComponentAnalysisEditor
             CommitPendingSpreadsheetEdit();
             TextboxUpdate.Text = "Update " + DateTime.Now.ToString();
             // ブックを取得する 
-            var book = this.wiz2.ActiveWorkbook;
+            var book = this.workbookView.ActiveWorkbook;
 
             // 追加したシートのファイル名を読み出し・書込が可能になるように並び替える
 
@@ -770,7 +770,7 @@ namespace ComponentAnalysisEditor
 
 
             // ロックを取得して、ロック中に処理するようにする 
-            this.wiz2.GetLock();
+            this.workbookView.GetLock();
 
             try
             {
@@ -992,7 +992,7 @@ namespace ComponentAnalysisEditor
             finally
             {
                 //ここで、SpreadsheetGearのロックを解除する 
-                this.wiz2.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
 
             // The compound list and chart are refreshed only after the lock is released.

@@ -22,8 +22,8 @@ namespace ComponentAnalysisEditor
     {
         // The controls InitializeComponent builds in code (there is no Window2.xaml).
         private SpreadsheetGear.Windows.Controls.WorkbookView workbookView;
-        private Button Button1;
-        private Button Button2;
+        private Button ButtonReflect;
+        private Button ButtonAutoPick;
         private Button ButtonAI;
         private Button ButtonAIInspector;
         private Button ButtonAITrain;
@@ -124,13 +124,13 @@ namespace ComponentAnalysisEditor
             StackPanel toolBar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4) };
             DockPanel.SetDock(toolBar, Dock.Top);
 
-            Button1 = new Button { Content = "Reflect", Margin = new Thickness(2) };
-            Button1.Click += Button1_Click;
-            toolBar.Children.Add(Button1);
+            ButtonReflect = new Button { Content = "Reflect", Margin = new Thickness(2) };
+            ButtonReflect.Click += ButtonReflect_Click;
+            toolBar.Children.Add(ButtonReflect);
 
-            Button2 = new Button { Content = "AutoPick", Margin = new Thickness(2) };
-            Button2.Click += Button2_Click;
-            toolBar.Children.Add(Button2);
+            ButtonAutoPick = new Button { Content = "AutoPick", Margin = new Thickness(2) };
+            ButtonAutoPick.Click += ButtonAutoPick_Click;
+            toolBar.Children.Add(ButtonAutoPick);
 
             TextBlockAutoPickRange = new TextBlock { Margin = new Thickness(4, 2, 4, 2), VerticalAlignment = VerticalAlignment.Center };
             toolBar.Children.Add(TextBlockAutoPickRange);
@@ -140,7 +140,7 @@ namespace ComponentAnalysisEditor
             toolBar.Children.Add(ButtonAITrain);
 
             ButtonAI = new Button { Content = "AI", Margin = new Thickness(2) };
-            ButtonAI.Click += Button3_Click;
+            ButtonAI.Click += ButtonAI_Click;
             toolBar.Children.Add(ButtonAI);
 
             ButtonAIInspector = new Button { Content = "AI Inspector", Margin = new Thickness(2) };

@@ -188,7 +188,7 @@ namespace ComponentAnalysisEditor
         /// window and centres a range of the configured width on the peak found. It overwrites
         /// results and range cells, so the user is asked to confirm first.
         /// </summary>
-        private void Button2_Click(object sender, EventArgs e)
+        private void ButtonAutoPick_Click(object sender, EventArgs e)
         {
             AppConfig.Load();
             if (!AppConfig.GetAutoPickEnabled())
@@ -818,7 +818,7 @@ namespace ComponentAnalysisEditor
         /// target compound is run through the unet1d_*.onnx files in the model folder, with
         /// metadata also used when meta pick is enabled.
         /// </summary>
-        private async void Button3_Click(object sender, RoutedEventArgs e)
+        private async void ButtonAI_Click(object sender, RoutedEventArgs e)
         {
             AppConfig.Load();
             bool aiEnabled = AppConfig.GetAiPickEnabled();
@@ -1022,9 +1022,9 @@ namespace ComponentAnalysisEditor
         private void RefreshAutoPickButtonAvailability()
         {
             AppConfig.Load();
-            if (Button2 != null)
+            if (ButtonAutoPick != null)
             {
-                Button2.IsEnabled = AppConfig.GetAutoPickEnabled();
+                ButtonAutoPick.IsEnabled = AppConfig.GetAutoPickEnabled();
             }
         }
 

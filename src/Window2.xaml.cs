@@ -752,7 +752,7 @@ namespace ComponentAnalysisEditor
         }
         //保存ボタン////////////////////////////////////////////////////////////////////////////////////////
 
-        private void Button1_Click(object sender, RoutedEventArgs e)
+        private void ButtonReflect_Click(object sender, RoutedEventArgs e)
         {
             // Commits any in-progress cell edit so the value just typed is included in what is
             // read back.

@@ -97,7 +97,7 @@ namespace ComponentAnalysisEditor
 
                 // Precision passed to FormatAreaRanges; the reflect button passes the same 3 when
                 // it rewrites the range cells.
-                int k = Convert.ToInt32("3");
+                int rangeDigits = Convert.ToInt32("3");
 
 
 
@@ -131,7 +131,7 @@ namespace ComponentAnalysisEditor
                     rangeCells[0, i + 2].Value = sample.Name;
                     for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        rangeCells[j + 1, i + 2].Value = FormatAreaRanges(sample.Data[j], k);
+                        rangeCells[j + 1, i + 2].Value = FormatAreaRanges(sample.Data[j], rangeDigits);
                         rangeCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
                         rangeCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
                         rangeCells[j + 1, 2].Formula = sample.Data[j].Comment.Trim();

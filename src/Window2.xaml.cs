@@ -97,7 +97,7 @@ namespace ComponentAnalysisEditor
 
                 // Precision passed to FormatAreaRanges; the reflect button passes the same 3 when
                 // it rewrites the range cells.
-                int rangeDigits = Convert.ToInt32("3");
+                int rangeDigits = 3;
 
 
 
@@ -733,7 +733,7 @@ namespace ComponentAnalysisEditor
                 return;
             }
 
-            TextboxUpdate.Text = "Save file " + saveFileDialog1.FileName.ToString();
+            TextboxUpdate.Text = "Save file " + saveFileDialog1.FileName;
 
 
 

@@ -29,7 +29,7 @@ namespace ComponentAnalysisEditor
         {
             InitializeComponent();
             ActiveWindows.Add(this);
-            wiz2.RangeSelectionChanged += Wiz2_RangeSelectionChanged;
+            workbookView.RangeSelectionChanged += WorkbookView_RangeSelectionChanged;
             this.Closed += (sender, args) =>
             {
                 ActiveWindows.Remove(this);
@@ -49,172 +49,172 @@ namespace ComponentAnalysisEditor
             // Samples are sorted by name so each sample lands in a fixed column. The bulk
             // IsChecked tools, the comment2 update and the reflect button all depend on this same
             // ordering.
-            var SampleAll = from data in DataManager.Instance.Samples
+            var orderedSamples = from data in DataManager.Instance.Samples
                             orderby data.Name ascending
                             select data;
 
             // データを書き出す 
-            this.wiz2.GetLock();
+            this.workbookView.GetLock();
 
             try
             {
                 // シートを取得する 
 
-                IWorkbook book = this.wiz2.ActiveWorkbook;
+                IWorkbook book = this.workbookView.ActiveWorkbook;
                 // The ten sheets every reader and writer uses are created here, in this order; the
                 // blank first sheet of the new workbook becomes the first of them.
                 book.Worksheets[0].Name = "Compound name";
                 foreach (string sheetName in new[] { "Compound name", "comment", "comment2", "Alignment", "Range Start - End", "ISTD", "Calibration", "Area_value", "Intensity_threshold", "IsChecked" })
                     Window4.GetOrCreateWorksheet(book, sheetName);
-                IRange cells0 = book.Worksheets["Compound name"].Cells;
-                IWorksheet worksheet2 = book.Worksheets["comment"];
-                IRange cells2 = worksheet2.Cells;
-                IWorksheetWindowInfo InfoWin2 = worksheet2.WindowInfo;
-                IWorksheet worksheet3 = book.Worksheets["comment2"];
-                IRange cells3 = worksheet3.Cells;
-                IWorksheetWindowInfo InfoWin3 = worksheet3.WindowInfo;
-                IWorksheet worksheet4 = book.Worksheets["Alignment"];
-                IRange cells4 = worksheet4.Cells;
-                IWorksheetWindowInfo InfoWin4 = worksheet4.WindowInfo;
-                IWorksheet worksheet5 = book.Worksheets["Range Start - End"];
-                IRange cells5 = worksheet5.Cells;
-                IWorksheetWindowInfo InfoWin5 = worksheet5.WindowInfo;
-                IWorksheet worksheet6 = book.Worksheets["ISTD"];
-                IRange cells6 = worksheet6.Cells;
-                IWorksheetWindowInfo InfoWin6 = worksheet6.WindowInfo;
-                IWorksheet worksheet7 = book.Worksheets["Calibration"];
-                IRange cells7 = worksheet7.Cells;
-                IWorksheetWindowInfo InfoWin7 = worksheet7.WindowInfo;
-                IWorksheet worksheet8 = book.Worksheets["Area_value"];
-                IRange cells8 = worksheet8.Cells;
-                IWorksheetWindowInfo InfoWin8 = worksheet8.WindowInfo;
-                IRange cells9 = book.Worksheets["Intensity_threshold"].Cells;
-                IWorksheetWindowInfo infoWin9 = worksheet8.WindowInfo;
-                IRange cells10 = book.Worksheets["IsChecked"].Cells;
-                IWorksheetWindowInfo infoWin10 = worksheet8.WindowInfo;
+                IRange compoundNameCells = book.Worksheets["Compound name"].Cells;
+                IWorksheet commentSheet = book.Worksheets["comment"];
+                IRange commentCells = commentSheet.Cells;
+                IWorksheetWindowInfo commentWindowInfo = commentSheet.WindowInfo;
+                IWorksheet comment2Sheet = book.Worksheets["comment2"];
+                IRange comment2Cells = comment2Sheet.Cells;
+                IWorksheetWindowInfo comment2WindowInfo = comment2Sheet.WindowInfo;
+                IWorksheet alignmentSheet = book.Worksheets["Alignment"];
+                IRange alignmentCells = alignmentSheet.Cells;
+                IWorksheetWindowInfo alignmentWindowInfo = alignmentSheet.WindowInfo;
+                IWorksheet rangeSheet = book.Worksheets["Range Start - End"];
+                IRange rangeCells = rangeSheet.Cells;
+                IWorksheetWindowInfo rangeWindowInfo = rangeSheet.WindowInfo;
+                IWorksheet istdSheet = book.Worksheets["ISTD"];
+                IRange istdCells = istdSheet.Cells;
+                IWorksheetWindowInfo istdWindowInfo = istdSheet.WindowInfo;
+                IWorksheet calibrationSheet = book.Worksheets["Calibration"];
+                IRange calibrationCells = calibrationSheet.Cells;
+                IWorksheetWindowInfo calibrationWindowInfo = calibrationSheet.WindowInfo;
+                IWorksheet areaValueSheet = book.Worksheets["Area_value"];
+                IRange areaValueCells = areaValueSheet.Cells;
+                IWorksheetWindowInfo areaValueWindowInfo = areaValueSheet.WindowInfo;
+                IRange thresholdCells = book.Worksheets["Intensity_threshold"].Cells;
+                IWorksheetWindowInfo infoWin9 = areaValueSheet.WindowInfo;
+                IRange isCheckedCells = book.Worksheets["IsChecked"].Cells;
+                IWorksheetWindowInfo infoWin10 = areaValueSheet.WindowInfo;
 
 
 
                 // Precision passed to FormatAreaRanges; the reflect button passes the same 3 when
                 // it rewrites the range cells.
-                int k = Convert.ToInt32("3");
+                int rangeDigits = 3;
 
 
 
                 // Column 0 of "Compound name" holds the ID, so samples start at column 1. The
                 // other sheets add 1 or 2 to i for their leading ID, name and comment columns.
                 int i = 1;
-                cells0[0, 0].Value = "ID";
-                foreach (var SampleName in SampleAll)
+                compoundNameCells[0, 0].Value = "ID";
+                foreach (var sample in orderedSamples)
                 {
-                    cells0[0, i].Value = SampleName.Name;
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    compoundNameCells[0, i].Value = sample.Name;
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        cells0[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells0[j + 1, i].Formula = SampleName.Data[j].Compound.Name;
+                        compoundNameCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        compoundNameCells[j + 1, i].Formula = sample.Data[j].Compound.Name;
 
 
                         // Highlights a compound name that matches the same row of the column to
                         // its left. For the first sample that column is ID, so the check compares
                         // against the ID text.
-                        if (cells0[j + 1, i].Formula == cells0[j + 1, i - 1].Formula)
+                        if (compoundNameCells[j + 1, i].Formula == compoundNameCells[j + 1, i - 1].Formula)
                         {
-                            cells0[j + 1, i].Interior.Color = SpreadsheetGear.Color.FromArgb(220, 255, 255);
+                            compoundNameCells[j + 1, i].Interior.Color = SpreadsheetGear.Color.FromArgb(220, 255, 255);
                         }
                     }
 
                     //Area
-                    cells5[0, 0].Value = "ID";
-                    cells5[0, 1].Value = "Compound name";
-                    cells5[0, 2].Value = "comment";
+                    rangeCells[0, 0].Value = "ID";
+                    rangeCells[0, 1].Value = "Compound name";
+                    rangeCells[0, 2].Value = "comment";
                     //Area
-                    cells5[0, i + 2].Value = SampleName.Name;
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    rangeCells[0, i + 2].Value = sample.Name;
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        cells5[j + 1, i + 2].Value = FormatAreaRanges(SampleName.Data[j], k);
-                        cells5[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells5[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells5[j + 1, 2].Formula = SampleName.Data[j].Comment.Trim();
+                        rangeCells[j + 1, i + 2].Value = FormatAreaRanges(sample.Data[j], rangeDigits);
+                        rangeCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        rangeCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        rangeCells[j + 1, 2].Formula = sample.Data[j].Comment.Trim();
                         // The range cell is colored by the worst state among that compound's
                         // areas; the reflect button colors it again after reading the ranges back.
-                        SetRangeCellColor(cells5[j + 1, i + 2], GetWorstJaState(SampleName.Data[j]));
+                        SetRangeCellColor(rangeCells[j + 1, i + 2], GetWorstJaState(sample.Data[j]));
                     }
 
 
 
                     //Comment
-                    cells2[0, i + 1].Value = SampleName.Name;
-                    cells2[0, 0].Value = "ID";
-                    cells2[0, 1].Value = "Compound name";
+                    commentCells[0, i + 1].Value = sample.Name;
+                    commentCells[0, 0].Value = "ID";
+                    commentCells[0, 1].Value = "Compound name";
                     //Comment2
-                    cells3[0, i + 1].Value = SampleName.Name;
-                    cells3[0, 0].Value = "ID";
-                    cells3[0, 1].Value = "Compound name";
+                    comment2Cells[0, i + 1].Value = sample.Name;
+                    comment2Cells[0, 0].Value = "ID";
+                    comment2Cells[0, 1].Value = "Compound name";
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        cells2[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells2[j + 1, i + 1].Value = SampleName.Data[j].Comment.Trim();
-                        cells2[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells3[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells3[j + 1, i + 1].Value = SampleName.Data[j].Comment2;
-                        cells3[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        commentCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        commentCells[j + 1, i + 1].Value = sample.Data[j].Comment.Trim();
+                        commentCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        comment2Cells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        comment2Cells[j + 1, i + 1].Value = sample.Data[j].Comment2;
+                        comment2Cells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
 
                     }
 
                     //Alignment
-                    cells4[0, i + 2].Value = SampleName.Name;
-                    cells4[0, 0].Value = "ID";
-                    cells4[0, 1].Value = "Compound name";
-                    cells4[0, 2].Value = "comment";
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    alignmentCells[0, i + 2].Value = sample.Name;
+                    alignmentCells[0, 0].Value = "ID";
+                    alignmentCells[0, 1].Value = "Compound name";
+                    alignmentCells[0, 2].Value = "comment";
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        cells4[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells4[j + 1, i + 2].Value = SampleName.Data[j].Alignment;
-                        cells4[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells4[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        alignmentCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        alignmentCells[j + 1, i + 2].Value = sample.Data[j].Alignment;
+                        alignmentCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        alignmentCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
                     //ISTD
-                    cells6[0, i + 2].Value = SampleName.Name;
-                    cells6[0, 0].Value = "ID";
-                    cells6[0, 1].Value = "Compound name";
-                    cells6[0, 2].Value = "comment";
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    istdCells[0, i + 2].Value = sample.Name;
+                    istdCells[0, 0].Value = "ID";
+                    istdCells[0, 1].Value = "Compound name";
+                    istdCells[0, 2].Value = "comment";
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        cells6[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells6[j + 1, i + 2].Value = SampleName.Data[j].ISTD;
-                        cells6[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells6[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        istdCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        istdCells[j + 1, i + 2].Value = sample.Data[j].ISTD;
+                        istdCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        istdCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
                     //area definition
-                    cells8[0, i + 2].Value = SampleName.Name;
-                    cells8[0, 0].Value = "ID";
-                    cells8[0, 1].Value = "Compound name";
-                    cells8[0, 2].Value = "comment";
+                    areaValueCells[0, i + 2].Value = sample.Name;
+                    areaValueCells[0, 0].Value = "ID";
+                    areaValueCells[0, 1].Value = "Compound name";
+                    areaValueCells[0, 2].Value = "comment";
 
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        cells8[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells8[j + 1, i + 2].Value = FormatAreaStrings(SampleName.Data[j], a => a.Area_value);
-                        cells8[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells8[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        areaValueCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        areaValueCells[j + 1, i + 2].Value = FormatAreaStrings(sample.Data[j], a => a.Area_value);
+                        areaValueCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        areaValueCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
                     //intensity threshold
-                    cells9[0, i + 2].Value = SampleName.Name;
-                    cells9[0, 0].Value = "ID";
-                    cells9[0, 1].Value = "Compound name";
-                    cells9[0, 2].Value = "comment";
+                    thresholdCells[0, i + 2].Value = sample.Name;
+                    thresholdCells[0, 0].Value = "ID";
+                    thresholdCells[0, 1].Value = "Compound name";
+                    thresholdCells[0, 2].Value = "comment";
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        cells9[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells9[j + 1, i + 2].Value = FormatAreaStrings(SampleName.Data[j], a => a.Intensity_threshold);
-                        cells9[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells9[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        thresholdCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        thresholdCells[j + 1, i + 2].Value = FormatAreaStrings(sample.Data[j], a => a.Intensity_threshold);
+                        thresholdCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        thresholdCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
 
@@ -222,75 +222,75 @@ namespace ComponentAnalysisEditor
 
 
                     //IsChecked
-                    cells10[0, i + 2].Value = SampleName.Name;
-                    cells10[0, 0].Value = "ID";
-                    cells10[0, 1].Value = "Compound name";
-                    cells10[0, 2].Value = "comment";
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    isCheckedCells[0, i + 2].Value = sample.Name;
+                    isCheckedCells[0, 0].Value = "ID";
+                    isCheckedCells[0, 1].Value = "Compound name";
+                    isCheckedCells[0, 2].Value = "comment";
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        cells10[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells10[j + 1, i + 2].Value = SampleName.Data[j].IsChecked;
-                        cells10[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells10[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        isCheckedCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        isCheckedCells[j + 1, i + 2].Value = sample.Data[j].IsChecked;
+                        isCheckedCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        isCheckedCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
 
                     //Calibration
-                    cells7[0, i + 2].Value = SampleName.Name;
-                    cells7[0, 0].Value = "ID";
-                    cells7[0, 1].Value = "Compound name";
-                    cells7[0, 2].Value = "comment";
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    calibrationCells[0, i + 2].Value = sample.Name;
+                    calibrationCells[0, 0].Value = "ID";
+                    calibrationCells[0, 1].Value = "Compound name";
+                    calibrationCells[0, 2].Value = "comment";
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        cells7[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        cells7[j + 1, i + 2].Value = SampleName.Data[j].Calib;
-                        cells7[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        cells7[j + 1, 2].Formula = SampleName.Data[j].Comment;
+                        calibrationCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        calibrationCells[j + 1, i + 2].Value = sample.Data[j].Calib;
+                        calibrationCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        calibrationCells[j + 1, 2].Formula = sample.Data[j].Comment;
                     }
 
                     //これで固定出来るのですが、ソートやデータ型の変更は出来ないです。単にスクロール時に時に列名が上にへばって表示するだけです。　
 
-                    InfoWin2.ScrollRow = 0;
-                    InfoWin2.ScrollColumn = 0;
-                    InfoWin2.SplitRows = 1;
-                    InfoWin2.SplitColumns = 2;
-                    InfoWin2.FreezePanes = true;
+                    commentWindowInfo.ScrollRow = 0;
+                    commentWindowInfo.ScrollColumn = 0;
+                    commentWindowInfo.SplitRows = 1;
+                    commentWindowInfo.SplitColumns = 2;
+                    commentWindowInfo.FreezePanes = true;
 
-                    InfoWin3.ScrollRow = 0;
-                    InfoWin3.ScrollColumn = 0;
-                    InfoWin3.SplitRows = 1;
-                    InfoWin3.SplitColumns = 2;
-                    InfoWin3.FreezePanes = true;
+                    comment2WindowInfo.ScrollRow = 0;
+                    comment2WindowInfo.ScrollColumn = 0;
+                    comment2WindowInfo.SplitRows = 1;
+                    comment2WindowInfo.SplitColumns = 2;
+                    comment2WindowInfo.FreezePanes = true;
 
-                    InfoWin4.ScrollRow = 0;
-                    InfoWin4.ScrollColumn = 0;
-                    InfoWin4.SplitRows = 1;
-                    InfoWin4.SplitColumns = 3;
-                    InfoWin4.FreezePanes = true;
+                    alignmentWindowInfo.ScrollRow = 0;
+                    alignmentWindowInfo.ScrollColumn = 0;
+                    alignmentWindowInfo.SplitRows = 1;
+                    alignmentWindowInfo.SplitColumns = 3;
+                    alignmentWindowInfo.FreezePanes = true;
 
-                    InfoWin5.ScrollRow = 0;
-                    InfoWin5.ScrollColumn = 0;
-                    InfoWin5.SplitRows = 1;
-                    InfoWin5.SplitColumns = 3;
-                    InfoWin5.FreezePanes = true;
+                    rangeWindowInfo.ScrollRow = 0;
+                    rangeWindowInfo.ScrollColumn = 0;
+                    rangeWindowInfo.SplitRows = 1;
+                    rangeWindowInfo.SplitColumns = 3;
+                    rangeWindowInfo.FreezePanes = true;
 
-                    InfoWin6.ScrollRow = 0;
-                    InfoWin6.ScrollColumn = 0;
-                    InfoWin6.SplitRows = 1;
-                    InfoWin6.SplitColumns = 3;
-                    InfoWin6.FreezePanes = true;
+                    istdWindowInfo.ScrollRow = 0;
+                    istdWindowInfo.ScrollColumn = 0;
+                    istdWindowInfo.SplitRows = 1;
+                    istdWindowInfo.SplitColumns = 3;
+                    istdWindowInfo.FreezePanes = true;
 
-                    InfoWin8.ScrollRow = 0;
-                    InfoWin8.ScrollColumn = 0;
-                    InfoWin8.SplitRows = 1;
-                    InfoWin8.SplitColumns = 3;
-                    InfoWin8.FreezePanes = true;
+                    areaValueWindowInfo.ScrollRow = 0;
+                    areaValueWindowInfo.ScrollColumn = 0;
+                    areaValueWindowInfo.SplitRows = 1;
+                    areaValueWindowInfo.SplitColumns = 3;
+                    areaValueWindowInfo.FreezePanes = true;
 
-                    InfoWin7.ScrollRow = 0;
-                    InfoWin7.ScrollColumn = 0;
-                    InfoWin7.SplitRows = 1;
-                    InfoWin7.SplitColumns = 3;
-                    InfoWin7.FreezePanes = true;
+                    calibrationWindowInfo.ScrollRow = 0;
+                    calibrationWindowInfo.ScrollColumn = 0;
+                    calibrationWindowInfo.SplitRows = 1;
+                    calibrationWindowInfo.SplitColumns = 3;
+                    calibrationWindowInfo.FreezePanes = true;
 
                     i++;
                 }
@@ -299,12 +299,12 @@ namespace ComponentAnalysisEditor
             finally
             {
                 //ここで、SpreadsheetGearのロックを解除する 
-                this.wiz2.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
 
         }
 
-        private void Wiz2_RangeSelectionChanged(object sender, RangeSelectionChangedEventArgs e)
+        private void WorkbookView_RangeSelectionChanged(object sender, RangeSelectionChangedEventArgs e)
         {
             RefreshIsCheckedToolsVisibility();
         }
@@ -319,9 +319,9 @@ namespace ComponentAnalysisEditor
             var isCheckedSheetActive = false;
             try
             {
-                isCheckedSheetActive = wiz2 != null
-                    && wiz2.ActiveWorksheet != null
-                    && string.Equals(wiz2.ActiveWorksheet.Name, "IsChecked", StringComparison.OrdinalIgnoreCase);
+                isCheckedSheetActive = workbookView != null
+                    && workbookView.ActiveWorksheet != null
+                    && string.Equals(workbookView.ActiveWorksheet.Name, "IsChecked", StringComparison.OrdinalIgnoreCase);
             }
             catch
             {
@@ -335,16 +335,16 @@ namespace ComponentAnalysisEditor
                     : Visibility.Collapsed;
             }
 
-            if (wiz2 != null)
+            if (workbookView != null)
             {
-                var currentMargin = wiz2.Margin;
+                var currentMargin = workbookView.Margin;
                 // Both tool bars are docked above the spreadsheet, so it needs no top margin. The
                 // margin is set only when it differs, so a selection change that keeps the same
                 // sheet does not reassign it.
                 var desiredTop = 0d;
                 if (Math.Abs(currentMargin.Top - desiredTop) > 0.1)
                 {
-                    wiz2.Margin = new Thickness(
+                    workbookView.Margin = new Thickness(
                         currentMargin.Left,
                         desiredTop,
                         currentMargin.Right,
@@ -398,10 +398,10 @@ namespace ComponentAnalysisEditor
 
             try
             {
-                wiz2.GetLock();
+                workbookView.GetLock();
                 lockTaken = true;
 
-                var worksheet = wiz2.ActiveWorksheet;
+                var worksheet = workbookView.ActiveWorksheet;
                 if (worksheet == null || !string.Equals(worksheet.Name, "IsChecked", StringComparison.OrdinalIgnoreCase))
                 {
                     message = "IsChecked tools are available only on the IsChecked sheet.";
@@ -421,7 +421,7 @@ namespace ComponentAnalysisEditor
                 }
 
                 // With no range selected, the active cell serves as a one-cell selection.
-                var selection = wiz2.RangeSelection ?? wiz2.ActiveCell;
+                var selection = workbookView.RangeSelection ?? workbookView.ActiveCell;
                 int changedCells;
                 switch (scope)
                 {
@@ -466,7 +466,7 @@ namespace ComponentAnalysisEditor
             {
                 if (lockTaken)
                 {
-                    wiz2.ReleaseLock();
+                    workbookView.ReleaseLock();
                 }
 
                 TextboxUpdate.Text = message;
@@ -658,18 +658,18 @@ namespace ComponentAnalysisEditor
                 return;
             }
 
-            var book = wiz2.ActiveWorkbook;
+            var book = workbookView.ActiveWorkbook;
             if (book == null)
             {
                 return;
             }
 
-            this.wiz2.GetLock();
+            this.workbookView.GetLock();
 
             try
             {
-                var worksheet3 = book.Worksheets["comment2"];
-                var cells3 = worksheet3.Cells;
+                var comment2Sheet = book.Worksheets["comment2"];
+                var comment2Cells = comment2Sheet.Cells;
                 // Columns 0 and 1 hold ID and name, so the first sample sits in column 2 and each
                 // sample named before the target adds one, matching the constructor's i + 1
                 // layout.
@@ -681,10 +681,10 @@ namespace ComponentAnalysisEditor
                     if (existingSample == sample || string.Equals(existingSample.Name, sample.Name, StringComparison.Ordinal))
                     {
                         var compoundData = sample.Data[compoundIndex];
-                        cells3[0, sampleColumn].Value = sample.Name;
-                        cells3[compoundIndex + 1, 0].Formula = Convert.ToString(compoundData.Compound.Id);
-                        cells3[compoundIndex + 1, 1].Formula = compoundData.Compound.Name;
-                        cells3[compoundIndex + 1, sampleColumn].Value = comment2 ?? "";
+                        comment2Cells[0, sampleColumn].Value = sample.Name;
+                        comment2Cells[compoundIndex + 1, 0].Formula = Convert.ToString(compoundData.Compound.Id);
+                        comment2Cells[compoundIndex + 1, 1].Formula = compoundData.Compound.Name;
+                        comment2Cells[compoundIndex + 1, sampleColumn].Value = comment2 ?? "";
                         break;
                     }
 
@@ -694,7 +694,7 @@ namespace ComponentAnalysisEditor
             finally
             {
                 //ここで、SpreadsheetGearのロックを解除する 
-                this.wiz2.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -705,7 +705,7 @@ namespace ComponentAnalysisEditor
         private void Button_save_Click(object sender, RoutedEventArgs e)
         {
             // ブックを取得する 
-            var book = this.wiz2.ActiveWorkbook;
+            var book = this.workbookView.ActiveWorkbook;
             var saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
 
             saveFileDialog1.FileName = "New file.xlsx";
@@ -733,12 +733,12 @@ namespace ComponentAnalysisEditor
                 return;
             }
 
-            TextboxUpdate.Text = "Save file " + saveFileDialog1.FileName.ToString();
+            TextboxUpdate.Text = "Save file " + saveFileDialog1.FileName;
 
 
 
             // データを書き出す 
-            this.wiz2.GetLock();
+            this.workbookView.GetLock();
 
             try
             {
@@ -747,53 +747,53 @@ namespace ComponentAnalysisEditor
             finally
             {
                 //ここで、SpreadsheetGearのロックを解除する 
-                this.wiz2.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
         //保存ボタン////////////////////////////////////////////////////////////////////////////////////////
 
-        private void Button1_Click(object sender, RoutedEventArgs e)
+        private void ButtonReflect_Click(object sender, RoutedEventArgs e)
         {
             // Commits any in-progress cell edit so the value just typed is included in what is
             // read back.
             CommitPendingSpreadsheetEdit();
             TextboxUpdate.Text = "Update " + DateTime.Now.ToString();
             // ブックを取得する 
-            var book = this.wiz2.ActiveWorkbook;
+            var book = this.workbookView.ActiveWorkbook;
 
             // 追加したシートのファイル名を読み出し・書込が可能になるように並び替える
 
-            var SampleAll = from data in DataManager.Instance.Samples
+            var orderedSamples = from data in DataManager.Instance.Samples
                             orderby data.Name ascending
                             select data;
 
 
 
             // ロックを取得して、ロック中に処理するようにする 
-            this.wiz2.GetLock();
+            this.workbookView.GetLock();
 
             try
             {
                 //シート名に従ってデータを格納する
 
-                IRange ccells = book.Worksheets["Range Start - End"].Cells;
-                IRange comcells = book.Worksheets["comment"].Cells;
-                IRange com2cells = book.Worksheets["comment2"].Cells;
-                IRange aligncells = book.Worksheets["Alignment"].Cells;
-                IRange sacells = book.Worksheets["Compound name"].Cells;
-                IRange istcells = book.Worksheets["ISTD"].Cells;
-                IRange acells = book.Worksheets["Area_value"].Cells;
+                IRange rangeCells = book.Worksheets["Range Start - End"].Cells;
+                IRange commentCells = book.Worksheets["comment"].Cells;
+                IRange comment2Cells = book.Worksheets["comment2"].Cells;
+                IRange alignmentCells = book.Worksheets["Alignment"].Cells;
+                IRange compoundNameCells = book.Worksheets["Compound name"].Cells;
+                IRange istdCells = book.Worksheets["ISTD"].Cells;
+                IRange areaValueCells = book.Worksheets["Area_value"].Cells;
 
 
 
-                IRange fghj = book.Worksheets["Intensity_threshold"].Cells;
+                IRange thresholdCells = book.Worksheets["Intensity_threshold"].Cells;
 
 
 
-                IRange cc = book.Worksheets["Calibration"].Cells;
+                IRange calibrationCells = book.Worksheets["Calibration"].Cells;
 
 
-                IRange cccc = book.Worksheets["Ischecked"].Cells;
+                IRange isCheckedCells = book.Worksheets["Ischecked"].Cells;
 
 
 
@@ -802,106 +802,106 @@ namespace ComponentAnalysisEditor
 
                 int numbers_sample = 1;
 
-                foreach (var SampleName in SampleAll)
+                foreach (var sample in orderedSamples)
                 {
 
-                    sacells[0, numbers_sample].Value = SampleName.Name;
+                    compoundNameCells[0, numbers_sample].Value = sample.Name;
 
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
 
                         // A non-numeric alignment is stored as 0, written back into the cell, and
                         // reported through a message box, one box per bad cell.
-                        if (double.TryParse(aligncells[j + 1, numbers_sample + 2].Text, out double dTest))
+                        if (double.TryParse(alignmentCells[j + 1, numbers_sample + 2].Text, out double dTest))
                         {
-                            SampleName.Data[j].Alignment = Convert.ToDouble(aligncells[j + 1, numbers_sample + 2].Text);
+                            sample.Data[j].Alignment = Convert.ToDouble(alignmentCells[j + 1, numbers_sample + 2].Text);
                         }
                         else
                         {
-                            SampleName.Data[j].Alignment = 0;
-                            aligncells[j + 1, numbers_sample + 2].Value = 0;
-                            System.Windows.Forms.MessageBox.Show("A non-numeric string is detected, so the value of the corresponding cell is changed to 0.>>>tab:" + "alignment" + "," + aligncells[j + 1, numbers_sample + 2].Address);
+                            sample.Data[j].Alignment = 0;
+                            alignmentCells[j + 1, numbers_sample + 2].Value = 0;
+                            System.Windows.Forms.MessageBox.Show("A non-numeric string is detected, so the value of the corresponding cell is changed to 0.>>>tab:" + "alignment" + "," + alignmentCells[j + 1, numbers_sample + 2].Address);
                         }
 
-                        sacells[j + 1, 0].Formula = Convert.ToString(SampleName.Data[j].Compound.Id);
-                        sacells[j + 1, numbers_sample].Formula = SampleName.Data[j].Compound.Name;
+                        compoundNameCells[j + 1, 0].Formula = Convert.ToString(sample.Data[j].Compound.Id);
+                        compoundNameCells[j + 1, numbers_sample].Formula = sample.Data[j].Compound.Name;
                     }//End read Alignment
 
                     //Area_value
-                    acells[0, numbers_sample + 2].Value = SampleName.Name;
+                    areaValueCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        acells[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        acells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        areaValueCells[j + 1, 2].Formula = sample.Data[j].Comment;
+                        areaValueCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
                         // An area value that cannot be read keeps the compound's current value as
                         // its fallback before it is normalized.
-                        SampleName.Data[j].Area_value = CompoundData.NormalizeAreaValueForUse(
-                            GetIndexedText(acells[j + 1, numbers_sample + 2].Text, 0, SampleName.Data[j].Area_value));
+                        sample.Data[j].Area_value = CompoundData.NormalizeAreaValueForUse(
+                            GetIndexedText(areaValueCells[j + 1, numbers_sample + 2].Text, 0, sample.Data[j].Area_value));
 
 
                     }//End read Area_value ////////////
 
                     //intensity_threshold
-                    fghj[0, numbers_sample + 2].Value = SampleName.Name;
+                    thresholdCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
 
-                        fghj[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        fghj[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        SampleName.Data[j].Intensity_threshold = NormalizeThreshold(
-                            GetIndexedText(fghj[j + 1, numbers_sample + 2].Text, 0, SampleName.Data[j].Intensity_threshold));
+                        thresholdCells[j + 1, 2].Formula = sample.Data[j].Comment;
+                        thresholdCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        sample.Data[j].Intensity_threshold = NormalizeThreshold(
+                            GetIndexedText(thresholdCells[j + 1, numbers_sample + 2].Text, 0, sample.Data[j].Intensity_threshold));
 
                     }//End read Threshold ////////////
 
 
                     //IsChecked
-                    cccc[0, numbers_sample + 2].Value = SampleName.Name;
+                    isCheckedCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
 
 
-                        cccc[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        cccc[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        isCheckedCells[j + 1, 2].Formula = sample.Data[j].Comment;
+                        isCheckedCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
                         // An empty cell reads as false. Only the exact text "TRUE" reads as true,
                         // and any other content is reset in the sheet to "FALSE".
-                        var ischeckedValue = cccc[j + 1, numbers_sample + 2].Value;
+                        var ischeckedValue = isCheckedCells[j + 1, numbers_sample + 2].Value;
                         if (ischeckedValue == null)
                         {
-                            SampleName.Data[j].IsChecked = false;
+                            sample.Data[j].IsChecked = false;
                         }
-                        else if (cccc[j + 1, numbers_sample + 2].Text == "TRUE")
+                        else if (isCheckedCells[j + 1, numbers_sample + 2].Text == "TRUE")
                         {
-                            SampleName.Data[j].IsChecked = true;
+                            sample.Data[j].IsChecked = true;
                         }
                         else
                         {
-                            SampleName.Data[j].IsChecked = false;
-                            cccc[j + 1, numbers_sample + 2].Value = "FALSE";
+                            sample.Data[j].IsChecked = false;
+                            isCheckedCells[j + 1, numbers_sample + 2].Value = "FALSE";
                         }
 
 
                     }//End read IsChecked ////////////
 
                     //Area
-                    ccells[0, numbers_sample + 2].Value = SampleName.Name;
+                    rangeCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        CompoundData targetCompound = SampleName.Data[j];
+                        CompoundData targetCompound = sample.Data[j];
                         // The area value and threshold texts are read from the cells before this
                         // loop rewrites them from the rebuilt area list further down.
-                        string latestAreaValues = acells[j + 1, numbers_sample + 2].Text;
-                        string latestThresholds = fghj[j + 1, numbers_sample + 2].Text;
-                        var psblRanges = ParseAreaRanges(ccells[j + 1, numbers_sample + 2].Text);
+                        string latestAreaValues = areaValueCells[j + 1, numbers_sample + 2].Text;
+                        string latestThresholds = thresholdCells[j + 1, numbers_sample + 2].Text;
+                        var parsedRanges = ParseAreaRanges(rangeCells[j + 1, numbers_sample + 2].Text);
                         // The areas are rebuilt from the range text. With no ranges, ClearAreas
                         // falls back to the first threshold and first area value; otherwise at
                         // most the configured maximum number of areas is kept.
                         targetCompound.Areas.Clear();
-                        if (psblRanges.Count == 0)
+                        if (parsedRanges.Count == 0)
                         {
                             var thresholdForNoRange = NormalizeThreshold(
                                 GetIndexedText(latestThresholds, 0, targetCompound.Intensity_threshold));
@@ -911,77 +911,77 @@ namespace ComponentAnalysisEditor
                         else
                         {
                             var maxAreas = CompoundData.GetConfiguredMaxAreaCount();
-                            for (var kkk = 0; kkk < psblRanges.Count && kkk < maxAreas; ++kkk)
+                            for (var areaIndex = 0; areaIndex < parsedRanges.Count && areaIndex < maxAreas; ++areaIndex)
                             {
                                 // Each area takes the value at its own position in the list,
                                 // falling back to the first value and then to the compound's
                                 // current one. With three ranges and the values "5,7", the third
                                 // range gets 5.
-                                var areaValue = GetIndexedText(latestAreaValues, kkk,
+                                var areaValue = GetIndexedText(latestAreaValues, areaIndex,
                                     GetIndexedText(latestAreaValues, 0, targetCompound.Area_value));
-                                var threshold = NormalizeThreshold(GetIndexedText(latestThresholds, kkk,
+                                var threshold = NormalizeThreshold(GetIndexedText(latestThresholds, areaIndex,
                                     GetIndexedText(latestThresholds, 0, targetCompound.Intensity_threshold)));
-                                targetCompound.AddArea(psblRanges[kkk].Item1, psblRanges[kkk].Item2,
+                                targetCompound.AddArea(parsedRanges[areaIndex].Item1, parsedRanges[areaIndex].Item2,
                                     threshold, areaValue);
                             }
 
                             targetCompound.ApplyAreasToSummary();
                         }
-                        ccells[j + 1, 1].Formula = targetCompound.Compound.Name;
-                        ccells[j + 1, 2].Formula = targetCompound.Comment;
+                        rangeCells[j + 1, 1].Formula = targetCompound.Compound.Name;
+                        rangeCells[j + 1, 2].Formula = targetCompound.Comment;
 
                         // The range, area and threshold cells are rewritten from the normalized
                         // areas, so dropped or clamped entries show up in the sheet.
-                        ccells[j + 1, numbers_sample + 2].Formula = FormatAreaRanges(targetCompound, 3);
-                        acells[j + 1, numbers_sample + 2].Formula = FormatAreaStrings(targetCompound, a => a.Area_value);
-                        fghj[j + 1, numbers_sample + 2].Formula = FormatAreaStrings(targetCompound, a => a.Intensity_threshold);
+                        rangeCells[j + 1, numbers_sample + 2].Formula = FormatAreaRanges(targetCompound, 3);
+                        areaValueCells[j + 1, numbers_sample + 2].Formula = FormatAreaStrings(targetCompound, a => a.Area_value);
+                        thresholdCells[j + 1, numbers_sample + 2].Formula = FormatAreaStrings(targetCompound, a => a.Intensity_threshold);
 
 
 
-                        SetRangeCellColor(ccells[j + 1, numbers_sample + 2], GetWorstJaState(targetCompound));
+                        SetRangeCellColor(rangeCells[j + 1, numbers_sample + 2], GetWorstJaState(targetCompound));
 
                     }//End read Area////////////
 
 
 
 
-                    comcells[0, numbers_sample + 1].Value = SampleName.Name;
-                    com2cells[0, numbers_sample + 1].Value = SampleName.Name;
+                    commentCells[0, numbers_sample + 1].Value = sample.Name;
+                    comment2Cells[0, numbers_sample + 1].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
                         // Comments are read after the area step, so the comment cells written
                         // earlier in this pass still show the previous comment text.
-                        SampleName.Data[j].Comment = comcells[j + 1, numbers_sample + 1].Text;
-                        comcells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        SampleName.Data[j].Comment2 = ReadCellValueText(com2cells[j + 1, numbers_sample + 1]);
-                        com2cells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        SetRangeCellColor(ccells[j + 1, numbers_sample + 2], GetWorstJaState(SampleName.Data[j]));
+                        sample.Data[j].Comment = commentCells[j + 1, numbers_sample + 1].Text;
+                        commentCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        sample.Data[j].Comment2 = ReadCellValueText(comment2Cells[j + 1, numbers_sample + 1]);
+                        comment2Cells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        SetRangeCellColor(rangeCells[j + 1, numbers_sample + 2], GetWorstJaState(sample.Data[j]));
 
 
                     }//End read Comment////////////
 
                     //Read ISTD////////////
-                    istcells[0, numbers_sample + 2].Value = SampleName.Name;
+                    istdCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        istcells[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        istcells[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
+                        istdCells[j + 1, 2].Formula = sample.Data[j].Comment;
+                        istdCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
                         // ISTD and Calib are read from the cell's Formula, so formulas are kept as
                         // typed rather than as evaluated values.
-                        SampleName.Data[j].ISTD = istcells[j + 1, numbers_sample + 2].Formula;
+                        sample.Data[j].ISTD = istdCells[j + 1, numbers_sample + 2].Formula;
                     }//End read ISTD////////////
 
 
                     //Read Calibration////////////
-                    cc[0, numbers_sample + 2].Value = SampleName.Name;
+                    calibrationCells[0, numbers_sample + 2].Value = sample.Name;
 
-                    for (int j = 0; j < SampleName.Data.Count; j++)
+                    for (int j = 0; j < sample.Data.Count; j++)
                     {
-                        cc[j + 1, 2].Formula = SampleName.Data[j].Comment;
-                        cc[j + 1, 1].Formula = SampleName.Data[j].Compound.Name;
-                        SampleName.Data[j].Calib = cc[j + 1, numbers_sample + 2].Formula;
+                        calibrationCells[j + 1, 2].Formula = sample.Data[j].Comment;
+                        calibrationCells[j + 1, 1].Formula = sample.Data[j].Compound.Name;
+                        sample.Data[j].Calib = calibrationCells[j + 1, numbers_sample + 2].Formula;
                     }//End read Calibration////////////
 
                     numbers_sample++;
@@ -992,7 +992,7 @@ namespace ComponentAnalysisEditor
             finally
             {
                 //ここで、SpreadsheetGearのロックを解除する 
-                this.wiz2.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
 
             // The compound list and chart are refreshed only after the lock is released.

@@ -21,9 +21,9 @@ namespace ComponentAnalysisEditor
     public partial class Window2 : Window
     {
         // The controls InitializeComponent builds in code (there is no Window2.xaml).
-        private SpreadsheetGear.Windows.Controls.WorkbookView wiz2;
-        private Button Button1;
-        private Button Button2;
+        private SpreadsheetGear.Windows.Controls.WorkbookView workbookView;
+        private Button ButtonReflect;
+        private Button ButtonAutoPick;
         private Button ButtonAI;
         private Button ButtonAIInspector;
         private Button ButtonAITrain;
@@ -124,13 +124,13 @@ namespace ComponentAnalysisEditor
             StackPanel toolBar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4) };
             DockPanel.SetDock(toolBar, Dock.Top);
 
-            Button1 = new Button { Content = "Reflect", Margin = new Thickness(2) };
-            Button1.Click += Button1_Click;
-            toolBar.Children.Add(Button1);
+            ButtonReflect = new Button { Content = "Reflect", Margin = new Thickness(2) };
+            ButtonReflect.Click += ButtonReflect_Click;
+            toolBar.Children.Add(ButtonReflect);
 
-            Button2 = new Button { Content = "AutoPick", Margin = new Thickness(2) };
-            Button2.Click += Button2_Click;
-            toolBar.Children.Add(Button2);
+            ButtonAutoPick = new Button { Content = "AutoPick", Margin = new Thickness(2) };
+            ButtonAutoPick.Click += ButtonAutoPick_Click;
+            toolBar.Children.Add(ButtonAutoPick);
 
             TextBlockAutoPickRange = new TextBlock { Margin = new Thickness(4, 2, 4, 2), VerticalAlignment = VerticalAlignment.Center };
             toolBar.Children.Add(TextBlockAutoPickRange);
@@ -140,7 +140,7 @@ namespace ComponentAnalysisEditor
             toolBar.Children.Add(ButtonAITrain);
 
             ButtonAI = new Button { Content = "AI", Margin = new Thickness(2) };
-            ButtonAI.Click += Button3_Click;
+            ButtonAI.Click += ButtonAI_Click;
             toolBar.Children.Add(ButtonAI);
 
             ButtonAIInspector = new Button { Content = "AI Inspector", Margin = new Thickness(2) };
@@ -171,8 +171,8 @@ namespace ComponentAnalysisEditor
             DockPanel.SetDock(IsCheckedTools, Dock.Top);
             root.Children.Add(IsCheckedTools);
 
-            wiz2 = new SpreadsheetGear.Windows.Controls.WorkbookView();
-            root.Children.Add(wiz2);
+            workbookView = new SpreadsheetGear.Windows.Controls.WorkbookView();
+            root.Children.Add(workbookView);
 
             Content = root;
         }
@@ -327,9 +327,9 @@ namespace ComponentAnalysisEditor
         private static string GetWorstJaState(CompoundData data)
         {
             List<AreaData> areas = GetSheetAreas(data);
-            bool need = false;
-            bool rejoice = false;
-            bool ng = false;
+            bool hasNotBackToBaseline = false;
+            bool hasOk = false;
+            bool hasNoPeak = false;
             foreach ( AreaData area in areas )
             {
                 if ( area.Ja == "1" )
@@ -338,26 +338,26 @@ namespace ComponentAnalysisEditor
                 }
                 else if ( area.Ja == "2" )
                 {
-                    need = true;
+                    hasNotBackToBaseline = true;
                 }
                 else if ( area.Ja == "3" )
                 {
-                    rejoice = true;
+                    hasOk = true;
                 }
                 else if ( area.Ja == "4" )
                 {
-                    ng = true;
+                    hasNoPeak = true;
                 }
             }
-            if ( need )
+            if ( hasNotBackToBaseline )
             {
                 return "2";
             }
-            if ( rejoice )
+            if ( hasOk )
             {
                 return "3";
             }
-            if ( ng )
+            if ( hasNoPeak )
             {
                 return "4";
             }
@@ -394,11 +394,11 @@ namespace ComponentAnalysisEditor
         {
             // The workbook view is locked for the whole fill. The finally block always releases
             // it, even if a sheet lookup or write throws.
-            wiz2.GetLock();
+            workbookView.GetLock();
             try
             {
                 // Workbook を新規作成するのではなく、既存の Workbook に対して各シートを埋める。
-                IWorkbook currentBook = wiz2.ActiveWorkbook;
+                IWorkbook currentBook = workbookView.ActiveWorkbook;
                 // Every one of these sheets must already exist in the active workbook. None of
                 // them are created here.
                 IWorksheet rangeStartSheet = currentBook.Worksheets["Range Start - End"];
@@ -429,7 +429,7 @@ namespace ComponentAnalysisEditor
                 WriteThreeColumnSheetHeaders(thresholdCells);
                 WriteThreeColumnSheetHeaders(isCheckedCells);
 
-                int rowNum = 0;
+                int sampleIndex = 0;
 
                 // Samples are written in name order, so a sample's column depends on its name and
                 // not on its position in the list.
@@ -443,18 +443,18 @@ namespace ComponentAnalysisEditor
                     // The two-column sheets place sample columns from index 2 and the three-column
                     // sheets from index 3, right after their fixed header columns. The first
                     // sample therefore lands in C on comment sheets and in D on the others.
-                    int headerRow = rowNum + 2;
-                    int compoundColumn = rowNum + 3;
+                    int twoColumnSheetColumn = sampleIndex + 2;
+                    int threeColumnSheetColumn = sampleIndex + 3;
 
                     // サンプル名をヘッダーに
-                    rangeStartCells[0, compoundColumn].Formula = sample.Name;
-                    commentCells[0, headerRow].Formula = sample.Name;
-                    comment2Cells[0, headerRow].Formula = sample.Name;
-                    istdCells[0, compoundColumn].Formula = sample.Name;
-                    calibCells[0, compoundColumn].Formula = sample.Name;
-                    areaValueCells[0, compoundColumn].Formula = sample.Name;
-                    thresholdCells[0, compoundColumn].Formula = sample.Name;
-                    isCheckedCells[0, compoundColumn].Formula = sample.Name;
+                    rangeStartCells[0, threeColumnSheetColumn].Formula = sample.Name;
+                    commentCells[0, twoColumnSheetColumn].Formula = sample.Name;
+                    comment2Cells[0, twoColumnSheetColumn].Formula = sample.Name;
+                    istdCells[0, threeColumnSheetColumn].Formula = sample.Name;
+                    calibCells[0, threeColumnSheetColumn].Formula = sample.Name;
+                    areaValueCells[0, threeColumnSheetColumn].Formula = sample.Name;
+                    thresholdCells[0, threeColumnSheetColumn].Formula = sample.Name;
+                    isCheckedCells[0, threeColumnSheetColumn].Formula = sample.Name;
 
                     for ( int r = 0; r < sample.Data.Count; r++ )
                     {
@@ -482,37 +482,37 @@ namespace ComponentAnalysisEditor
                         WriteThreeColumnSheetRow(isCheckedCells, dataRow, data);
 
                         // Range Start - End
-                        rangeStartCells[dataRow, compoundColumn].Formula = FormatAreaRanges(data, 3);
-                        commentCells[dataRow, headerRow].Formula = data.Comment;
-                        comment2Cells[dataRow, headerRow].Formula = data.Comment2;
+                        rangeStartCells[dataRow, threeColumnSheetColumn].Formula = FormatAreaRanges(data, 3);
+                        commentCells[dataRow, twoColumnSheetColumn].Formula = data.Comment;
+                        comment2Cells[dataRow, twoColumnSheetColumn].Formula = data.Comment2;
 
                         // ISTD
-                        istdCells[dataRow, compoundColumn].Formula = data.ISTD;
+                        istdCells[dataRow, threeColumnSheetColumn].Formula = data.ISTD;
 
                         // Calib
-                        calibCells[dataRow, compoundColumn].Formula = data.Calib;
+                        calibCells[dataRow, threeColumnSheetColumn].Formula = data.Calib;
 
                         // Area_value: joined from all areas
-                        areaValueCells[dataRow, compoundColumn].Formula = FormatAreaStrings(data, a => a.Area_value);
+                        areaValueCells[dataRow, threeColumnSheetColumn].Formula = FormatAreaStrings(data, a => a.Area_value);
 
                         // Intensity_threshold: joined from all areas
-                        thresholdCells[dataRow, compoundColumn].Formula = FormatAreaStrings(data, a => a.Intensity_threshold);
+                        thresholdCells[dataRow, threeColumnSheetColumn].Formula = FormatAreaStrings(data, a => a.Intensity_threshold);
 
                         // IsChecked
-                        isCheckedCells[dataRow, compoundColumn].Value = data.IsChecked;
+                        isCheckedCells[dataRow, threeColumnSheetColumn].Value = data.IsChecked;
 
                         // 行内のエリアすべてを精査し最も注目すべき状態で色を付ける
-                        SetRangeCellColor(rangeStartCells[dataRow, compoundColumn], GetWorstJaState(data));
+                        SetRangeCellColor(rangeStartCells[dataRow, threeColumnSheetColumn], GetWorstJaState(data));
                     }
 
                     // The column counter advances only for samples that were written. Null samples
                     // leave no empty column.
-                    rowNum += 1;
+                    sampleIndex += 1;
                 }
             }
             finally
             {
-                wiz2.ReleaseLock();
+                workbookView.ReleaseLock();
             }
         }
 

@@ -78,7 +78,7 @@ namespace ComponentAnalysisEditor
         }
 
         /// <summary>
-        /// Summary sample values start at column 12 (sn 10 + 2); this must match
+        /// Summary sample values start at column 12 (sampleColumnOffset 10 + 2); this must match
         /// Button_Lipid_Index_Click.
         /// </summary>
         private const int SummaryFirstSampleColumn = 12;
@@ -791,13 +791,13 @@ namespace ComponentAnalysisEditor
         private void Button_Lipid_Index_Click(object sender, RoutedEventArgs e)
         {
             string detectionLimitText = this.TextBox_update3.Text;
-            double df = 0;
+            double detectionLimit = 0;
 
-            double df2 = 0;
+            double parsedDetectionLimit = 0;
 
-            if (double.TryParse(detectionLimitText, out df2))
+            if (double.TryParse(detectionLimitText, out parsedDetectionLimit))
             {
-                df = df2;
+                detectionLimit = parsedDetectionLimit;
             }
             else
             {
@@ -824,17 +824,17 @@ namespace ComponentAnalysisEditor
                 IRange cellsHeight = worksheetHeight.Cells;
                 IRange cellsPeakWidth = workbook.Worksheets["Peak_Width"].Cells;
 
-                IWorksheet worksheetS2 = workbook.Worksheets["Summary"];
-                IRange cellsS2 = worksheetS2.Cells;
+                IWorksheet worksheetSummary = workbook.Worksheets["Summary"];
+                IRange cellsSummary = worksheetSummary.Cells;
                 IWorksheet worksheetCal = workbook.Worksheets["Calibration"];
                 IRange cellsCal = worksheetCal.Cells;
 
-                worksheetS2.Cells.Clear();
+                worksheetSummary.Cells.Clear();
                 worksheetCal.Cells.Clear();
 
-                // Sample values in Summary start at column sn + 2 = 12, which matches
+                // Sample values in Summary start at column sampleColumnOffset + 2 = 12, which matches
                 // SummaryFirstSampleColumn.
-                int sn = 10;
+                int sampleColumnOffset = 10;
 
                 // Only the first sample is used, to copy the MRM, ISTD and calibration-target
                 // columns of every Peak_Width row. The break ends the loop after one pass.
@@ -842,9 +842,9 @@ namespace ComponentAnalysisEditor
                 {
                     for (int j = 0; cellsPeakWidth[j + 1, 0].Value != null; j++)
                     {
-                        cellsS2[j + 1, 5].Formula = cellsPeakWidth[j + 1, 3].Text;
-                        cellsS2[j + 1, 2].Formula = cellsPeakWidth[j + 1, 2].Text;
-                        cellsS2[j + 1, 7].Formula = cellsPeakWidth[j + 1, 4].Text;
+                        cellsSummary[j + 1, 5].Formula = cellsPeakWidth[j + 1, 3].Text;
+                        cellsSummary[j + 1, 2].Formula = cellsPeakWidth[j + 1, 2].Text;
+                        cellsSummary[j + 1, 7].Formula = cellsPeakWidth[j + 1, 4].Text;
                     }
                     break;
                 }
@@ -856,7 +856,7 @@ namespace ComponentAnalysisEditor
                 //データ名をヘッダーに記述
                 while (cellsArea[0, m].Value != null)
                 {
-                    cellsS2[0, m + sn].Formula = cellsArea[0, m].Text;
+                    cellsSummary[0, m + sampleColumnOffset].Formula = cellsArea[0, m].Text;
                     m++;
                 }
                 int sampleColumnEnd = m;
@@ -898,18 +898,18 @@ namespace ComponentAnalysisEditor
                     IRange cellsRsd4 = cellsArea[k, m + 3];
                     cellsRsd4.Value = "=FIXED(Stdev.p(" + cellsAreaRow + ") / Average(" + cellsAreaRow + ")*100)";
 
-                    IRange cellsHeight2 = worksheetHeight.Cells[k, 2, k, m - 1];
+                    IRange cellsHeightRow = worksheetHeight.Cells[k, 2, k, m - 1];
 
                     IRange cellsAve3 = cellsHeight[k, m + 1];
 
-                    cellsAve3.Value = "=FIXED(Average(" + cellsHeight2 + "))";
+                    cellsAve3.Value = "=FIXED(Average(" + cellsHeightRow + "))";
 
                     IRange cellsRsd5 = cellsHeight[k, m + 2];
 
-                    cellsRsd5.Value = "=FIXED(Stdev.p(" + cellsHeight2 + "))";
+                    cellsRsd5.Value = "=FIXED(Stdev.p(" + cellsHeightRow + "))";
 
                     IRange cellsRsd6 = cellsHeight[k, m + 3];
-                    cellsRsd6.Value = "=FIXED(Stdev.p(" + cellsHeight2 + ") / Average(" + cellsHeight2 + ")*100)";
+                    cellsRsd6.Value = "=FIXED(Stdev.p(" + cellsHeightRow + ") / Average(" + cellsHeightRow + ")*100)";
 
 
                     cellsRt[0, m + 1].Value = "Average";
@@ -926,11 +926,11 @@ namespace ComponentAnalysisEditor
                     // error.
                     if (!cellsRt[k, m + 1].Text.Contains("#DIV"))
                     {
-                        cellsS2[k, 4].Value = cellsRt[k, m + 1].Text + "±" + cellsRt[k, m + 2].Text;
+                        cellsSummary[k, 4].Value = cellsRt[k, m + 1].Text + "±" + cellsRt[k, m + 2].Text;
                     }
 
-                    cellsS2[k, 0].Value = cellsArea[k, 0].Text;
-                    cellsS2[k, 1].Value = cellsArea[k, 1].Text;
+                    cellsSummary[k, 0].Value = cellsArea[k, 0].Text;
+                    cellsSummary[k, 1].Value = cellsArea[k, 1].Text;
 
                     //値を記述
 
@@ -938,51 +938,51 @@ namespace ComponentAnalysisEditor
 
                     while (cellsArea[k, z].Value != null)
                     {
-                        string templeArea = cellsArea[k, z].Text;
-                        if (templeArea == "ND")
+                        string areaText = cellsArea[k, z].Text;
+                        if (areaText == "ND")
                         {
-                            templeArea = "0";
+                            areaText = "0";
                         }
 
-                        string templeHeight = cellsHeight[k, z].Text;
-                        if (templeHeight == "ND")
+                        string heightText = cellsHeight[k, z].Text;
+                        if (heightText == "ND")
                         {
-                            templeHeight = "0";
+                            heightText = "0";
                         }
 
-                        double templeTempArea;                    
-                        double templeTempHeight;
+                        double areaValue;                    
+                        double heightValue;
                         // Index 1 (Height) reads height for both values, so the detection limit
                         // always compares against height, whichever quant measure is chosen.
                         if (listbox_quan.SelectedIndex == 0)
                         {
-                            templeTempArea = double.Parse(templeArea);
-                            templeTempHeight = double.Parse(templeHeight);
+                            areaValue = double.Parse(areaText);
+                            heightValue = double.Parse(heightText);
 
                         }
                         else if (listbox_quan.SelectedIndex == 1)
                         {
-                            templeTempArea = double.Parse(templeHeight);
-                            templeTempHeight = double.Parse(templeHeight);
+                            areaValue = double.Parse(heightText);
+                            heightValue = double.Parse(heightText);
 
                         }
                         else
                         {
-                            templeTempArea = 0;
-                            templeTempHeight = 0;
+                            areaValue = 0;
+                            heightValue = 0;
                         }
 
 
 
                         // Example: with limit 1000, a height of 800 zeroes the area even when the
                         // area is 50000.
-                        if (templeTempHeight <= df)
+                        if (heightValue <= detectionLimit)
                         {
-                            templeTempArea = 0;
+                            areaValue = 0;
 
                         }
 
-                        cellsS2[k, z + sn].Value = templeTempArea;
+                        cellsSummary[k, z + sampleColumnOffset].Value = areaValue;
 
                         z++;
                     }
@@ -994,38 +994,38 @@ namespace ComponentAnalysisEditor
 
                 for (int n = 1; n <= k; n++)
                 {
-                    string summaryComment = cellsS2[n, 1].Text;
+                    string summaryComment = cellsSummary[n, 1].Text;
                     // _qualplus: keeps the row above only where both rows are above 0, adds this
                     // row's MRM to the qual list above, then deletes this row. n-- makes the loop
                     // re-read the row that moved up.
                     if (summaryComment.Contains("_qualplus"))
                     {
-                        if (cellsS2[n - 1, 6].Text == "")
+                        if (cellsSummary[n - 1, 6].Text == "")
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n, 5].Text;
                         }
                         else
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n - 1, 6].Text + " , " + cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n - 1, 6].Text + " , " + cellsSummary[n, 5].Text;
                         }
 
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
-                            double qualBefore = double.Parse(cellsS2[n - 1, m + sn].Text);
-                            double qualAfter = double.Parse(cellsS2[n, m + sn].Text);
+                            double qualBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                            double qualAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
                             if (qualBefore <= 0 || qualAfter <= 0)
                             {
-                                cellsS2[n - 1, m + sn].Value = 0;
+                                cellsSummary[n - 1, m + sampleColumnOffset].Value = 0;
                             }
                             else
                             {
-                                cellsS2[n - 1, m + sn].Value = qualBefore ;
+                                cellsSummary[n - 1, m + sampleColumnOffset].Value = qualBefore ;
                             }
                             m++;
                         }
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_qualbetween"))
@@ -1040,10 +1040,10 @@ namespace ComponentAnalysisEditor
                             double upperRatio = double.Parse(qualBetweenTarget.Groups[2].Value) / 100.0;
 
                             m = 2;
-                            while (cellsS2[n, m + sn].Value != null)
+                            while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                             {
-                                double qualBefore = double.Parse(cellsS2[n - 1, m + sn].Text);
-                                double qualAfter = double.Parse(cellsS2[n, m + sn].Text);
+                                double qualBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                                double qualAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
 
                                 if (qualBefore * lowerRatio <= qualAfter && qualBefore * upperRatio >= qualAfter)
                                 {
@@ -1051,114 +1051,114 @@ namespace ComponentAnalysisEditor
                                 }
                                 else if (qualBefore * lowerRatio * 0.5 <= qualAfter && qualBefore * upperRatio * 1.5 >= qualAfter)
                                 {
-                                    cellsS2[n - 1, m + sn].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 80);
+                                    cellsSummary[n - 1, m + sampleColumnOffset].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 80);
                                 }
                                 else
                                 {
-                                    cellsS2[n - 1, m + sn].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 80, 80);
+                                    cellsSummary[n - 1, m + sampleColumnOffset].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 80, 80);
                                 }
                                 m++;
                             }
                         }
 
-                        if (cellsS2[n - 1, 6].Text == "")
+                        if (cellsSummary[n - 1, 6].Text == "")
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n, 5].Text;
                         }
                         else
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n - 1, 6].Text + " , " + cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n - 1, 6].Text + " , " + cellsSummary[n, 5].Text;
                         }
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_qual"))
                     {
-                        if (cellsS2[n - 1, 6].Text == "")
+                        if (cellsSummary[n - 1, 6].Text == "")
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n, 5].Text;
                         }
                         else
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n - 1, 6].Text + " , " + cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n - 1, 6].Text + " , " + cellsSummary[n, 5].Text;
                         }
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_quanplus"))
                     {
                         //サンプルごとに値を足し算
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
 
-                            cellsS2[n - 1, m + sn].Value = double.Parse(cellsS2[n - 1, m + sn].Text) + double.Parse(cellsS2[n, m + sn].Text);
+                            cellsSummary[n - 1, m + sampleColumnOffset].Value = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text) + double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
 
                             m++;
                         }
 
-                        cellsS2[n - 1, 5].Formula = cellsS2[n - 1, 5].Text + " , " + cellsS2[n, 5].Text;
+                        cellsSummary[n - 1, 5].Formula = cellsSummary[n - 1, 5].Text + " , " + cellsSummary[n, 5].Text;
 
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_quanmin"))
                     {
                         //サンプルごとに小さいほうの値を取る
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
 
-                            double dblBefore = double.Parse(cellsS2[n - 1, m + sn].Text);
-                            double dblAfter = double.Parse(cellsS2[n, m + sn].Text);
-                            cellsS2[n - 1, m + sn].Value = Min(dblBefore, dblAfter);
+                            double dblBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                            double dblAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
+                            cellsSummary[n - 1, m + sampleColumnOffset].Value = Min(dblBefore, dblAfter);
 
                             m++;
                         }
 
-                        cellsS2[n - 1, 5].Formula = cellsS2[n - 1, 5].Text + " , " + cellsS2[n, 5].Text;
+                        cellsSummary[n - 1, 5].Formula = cellsSummary[n - 1, 5].Text + " , " + cellsSummary[n, 5].Text;
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_quanmax"))
                     {
                         //サンプルごとに大きいほうの値を取る
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
-                            double dblBefore = double.Parse(cellsS2[n - 1, m + sn].Text);
-                            double dblAfter = double.Parse(cellsS2[n, m + sn].Text);
-                            cellsS2[n - 1, m + sn].Value = Max(dblBefore, dblAfter);
+                            double dblBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                            double dblAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
+                            cellsSummary[n - 1, m + sampleColumnOffset].Value = Max(dblBefore, dblAfter);
 
                             m++;
                         }
 
-                        cellsS2[n - 1, 5].Formula = cellsS2[n - 1, 5].Text + " , " + cellsS2[n, 5].Text;
+                        cellsSummary[n - 1, 5].Formula = cellsSummary[n - 1, 5].Text + " , " + cellsSummary[n, 5].Text;
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_quansubt"))
                     {
                         //サンプルごとに値を引き算
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
 
-                            double dblBefore = double.Parse(cellsS2[n - 1, m + sn].Text);
-                            double dblAfter = double.Parse(cellsS2[n, m + sn].Text);
-                            cellsS2[n - 1, m + sn].Value = dblBefore - dblAfter;
+                            double dblBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                            double dblAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
+                            cellsSummary[n - 1, m + sampleColumnOffset].Value = dblBefore - dblAfter;
 
                             m++;
                         }
 
-                        cellsS2[n - 1, 5].Formula = cellsS2[n - 1, 5].Text + " , " + cellsS2[n, 5].Text;
+                        cellsSummary[n - 1, 5].Formula = cellsSummary[n - 1, 5].Text + " , " + cellsSummary[n, 5].Text;
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
 
                     }
@@ -1166,26 +1166,26 @@ namespace ComponentAnalysisEditor
                     {
                         //サンプルごとに値を足し算
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
 
-                            double qualAfteraaaa = double.Parse(cellsS2[n - 1, m + sn].Text);
-                            double aaaa = double.Parse(cellsS2[n, m + sn].Text);
-                            if (qualAfteraaaa <= 0 || aaaa <= 0)
+                            double quanBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                            double quanAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
+                            if (quanBefore <= 0 || quanAfter <= 0)
                             {
-                                cellsS2[n - 1, m + sn].Value = 0;
+                                cellsSummary[n - 1, m + sampleColumnOffset].Value = 0;
                             }
                             else
                             {
-                                cellsS2[n - 1, m + sn].Value = qualAfteraaaa + aaaa;
+                                cellsSummary[n - 1, m + sampleColumnOffset].Value = quanBefore + quanAfter;
                             }
 
                             m++;
                         }
 
-                        cellsS2[n - 1, 5].Formula = cellsS2[n - 1, 5].Text + " , " + cellsS2[n, 5].Text;
+                        cellsSummary[n - 1, 5].Formula = cellsSummary[n - 1, 5].Text + " , " + cellsSummary[n, 5].Text;
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                 }
@@ -1194,11 +1194,11 @@ namespace ComponentAnalysisEditor
                 for (int n = 1; n <= k; n++)
                 {
                     m = 2;
-                    while (cellsS2[n, m + sn].Value != null)
+                    while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                     {
-                        if (double.Parse(cellsS2[n, m + sn].Text) <= 0)
+                        if (double.Parse(cellsSummary[n, m + sampleColumnOffset].Text) <= 0)
                         {
-                            cellsS2[n, m + sn].Formula = "ND";
+                            cellsSummary[n, m + sampleColumnOffset].Formula = "ND";
                         }
 
                         m++;
@@ -1208,75 +1208,75 @@ namespace ComponentAnalysisEditor
 
                 // Fixed buffers of 10000, indexed by Summary row, so the row count must stay below
                 // 10000.
-                string[] compoundIdList = new string[10000];
-                string[] row1 = new string[10000];
-                string[] row2 = new string[10000];
-                string[] row3 = new string[10000];
-                string[] row3_1 = new string[10000];
-                int[] row4 = new int[10000];
-                int[] row4_1 = new int[10000];
+                string[] calibrationTargetNames = new string[10000];
+                string[] istdNames = new string[10000];
+                string[] istdLookupNames = new string[10000];
+                string[] compoundNames = new string[10000];
+                string[] compoundComments = new string[10000];
+                int[] istdRows = new int[10000];
+                int[] calibrationTargetRows = new int[10000];
 
 
                 k = 1;
-                while (cellsS2[k, 0].Value != null)
+                while (cellsSummary[k, 0].Value != null)
                 {
-                    row3[k] = cellsS2[k, 0].Text.Trim();
+                    compoundNames[k] = cellsSummary[k, 0].Text.Trim();
                     if (listbox_quan2.SelectedIndex != 0)
                     {
-                        cellsCal[k + 1, 0].Formula = cellsS2[k, 0].Text;
-                        cellsCal[k + 1, 1].Formula = cellsS2[k, 1].Text;
+                        cellsCal[k + 1, 0].Formula = cellsSummary[k, 0].Text;
+                        cellsCal[k + 1, 1].Formula = cellsSummary[k, 1].Text;
                     }
 
-                    row3_1[k] = cellsS2[k, 1].Text.Trim();
-                    string rIsC = cellsS2[k, 2].Text.Trim();
-                    if (string.IsNullOrWhiteSpace(rIsC))
+                    compoundComments[k] = cellsSummary[k, 1].Text.Trim();
+                    string istdName = cellsSummary[k, 2].Text.Trim();
+                    if (string.IsNullOrWhiteSpace(istdName))
                     {
-                        rIsC = "_self_";
-                        cellsS2[k, 2].Value = rIsC;
+                        istdName = "_self_";
+                        cellsSummary[k, 2].Value = istdName;
                     }
-                    row1[k] = rIsC;
-                    compoundIdList[k] = cellsS2[k, 7].Text.Trim();
+                    istdNames[k] = istdName;
+                    calibrationTargetNames[k] = cellsSummary[k, 7].Text.Trim();
 
                     k++;
                 }
 
                 int summaryRow = 1;
 
-                string[] dev1 = { "##" };
+                string[] istdNameSeparator = { "##" };
 
 
-                while (cellsS2[summaryRow, 0].Value != null)
+                while (cellsSummary[summaryRow, 0].Value != null)
                 {
                     // For each ISTD reference, this finds the Summary row holding the ISTD
-                    // compound (row4) and the calibration target (row4_1). Both are stored 1-based
+                    // compound (istdRows) and the calibration target (calibrationTargetRows). Both are stored 1-based
                     // as summaryRow + 1.
                     for (int n = 0; n < k + 1; n++)
                     {
-                        if (row1[n] != null && row1[n] != "")
+                        if (istdNames[n] != null && istdNames[n] != "")
                         {
                             //"##"を含んでいたら左だけ得る
-                            if (row1[n].Contains("##"))
+                            if (istdNames[n].Contains("##"))
                             {
-                                row2[n] = row1[n].Split(dev1, StringSplitOptions.None)[0];
+                                istdLookupNames[n] = istdNames[n].Split(istdNameSeparator, StringSplitOptions.None)[0];
                             }
-                            else if (row1[n].Contains("_self_") && row1[n].Length > 6)
+                            else if (istdNames[n].Contains("_self_") && istdNames[n].Length > 6)
                             {
-                                row2[n] = row1[n].Substring(6).Trim();
+                                istdLookupNames[n] = istdNames[n].Substring(6).Trim();
                             }
                             else
                             {
-                                row2[n] = row1[n];// 置き換え
+                                istdLookupNames[n] = istdNames[n];// 置き換え
                             }
-                            if (row2[n].Trim() == cellsS2[summaryRow, 0].Text.Trim() || row2[n].Trim() == cellsS2[summaryRow, 1].Text.Trim())
+                            if (istdLookupNames[n].Trim() == cellsSummary[summaryRow, 0].Text.Trim() || istdLookupNames[n].Trim() == cellsSummary[summaryRow, 1].Text.Trim())
                             {
-                                row4[n] = summaryRow + 1;
+                                istdRows[n] = summaryRow + 1;
                             }
 
-                            if (!string.IsNullOrEmpty(compoundIdList[n]))
+                            if (!string.IsNullOrEmpty(calibrationTargetNames[n]))
                             {
-                                if (compoundIdList[n].Trim() == cellsS2[summaryRow, 0].Text.Trim() || compoundIdList[n].Trim() == cellsS2[summaryRow, 1].Text.Trim())
+                                if (calibrationTargetNames[n].Trim() == cellsSummary[summaryRow, 0].Text.Trim() || calibrationTargetNames[n].Trim() == cellsSummary[summaryRow, 1].Text.Trim())
                                 {
-                                    row4_1[n] = summaryRow + 1;
+                                    calibrationTargetRows[n] = summaryRow + 1;
                                 }
                             }
                         }
@@ -1285,16 +1285,16 @@ namespace ComponentAnalysisEditor
                 }
 
 
-                cellsS2[0, 0].Value = "Compound name";
-                cellsS2[0, 1].Value = "comment";
-                cellsS2[0, 2].Value = "ISTD name";
-                cellsS2[0, 3].Value = "ISTD row";
-                cellsS2[0, 4].Value = "RT";
-                cellsS2[0, 5].Value = "MRM(quan)";
-                cellsS2[0, 6].Value = "MRM(qual)";
-                cellsS2[0, 7].Value = "Calibration target name";
-                cellsS2[0, 8].Value = "Calib row";
-                int snn = 10;
+                cellsSummary[0, 0].Value = "Compound name";
+                cellsSummary[0, 1].Value = "comment";
+                cellsSummary[0, 2].Value = "ISTD name";
+                cellsSummary[0, 3].Value = "ISTD row";
+                cellsSummary[0, 4].Value = "RT";
+                cellsSummary[0, 5].Value = "MRM(quan)";
+                cellsSummary[0, 6].Value = "MRM(qual)";
+                cellsSummary[0, 7].Value = "Calibration target name";
+                cellsSummary[0, 8].Value = "Calib row";
+                int istdColumnOffset = 10;
 
 
 
@@ -1303,19 +1303,19 @@ namespace ComponentAnalysisEditor
                 m = sampleColumnEnd;
                 for (int i = 1; i < m; i++)
                 {
-                    if (cellsS2[0, sn + i].Text != "")
+                    if (cellsSummary[0, sampleColumnOffset + i].Text != "")
                     {
-                        cellsS2[0, sn + m + i].Value = cellsS2[0, sn + i].Value?.ToString() + "_ISTD";
+                        cellsSummary[0, sampleColumnOffset + m + i].Value = cellsSummary[0, sampleColumnOffset + i].Value?.ToString() + "_ISTD";
                     }
                 }
 
                 k = 1;
                 //行
-                while (cellsS2[k, 0].Text != "")
+                while (cellsSummary[k, 0].Text != "")
                 {
-                    if ((compoundIdList[k] != null) && (compoundIdList[k] != ""))
+                    if ((calibrationTargetNames[k] != null) && (calibrationTargetNames[k] != ""))
                     {
-                        cellsS2[k, 8].Value = row4_1[k];
+                        cellsSummary[k, 8].Value = calibrationTargetRows[k];
                     }
 
                     for (int i = 1; i < summaryRow; i++)
@@ -1326,37 +1326,37 @@ namespace ComponentAnalysisEditor
                         {
                             // Self-referenced rows copy their raw values into the ISTD block
                             // unchanged.
-                            if (cellsS2[k, 2].Text.Contains("_self_"))
+                            if (cellsSummary[k, 2].Text.Contains("_self_"))
                             {
-                                cellsS2[k, snn + m + j].Value = cellsS2[k, sn + j].Text;
+                                cellsSummary[k, istdColumnOffset + m + j].Value = cellsSummary[k, sampleColumnOffset + j].Text;
                             }
                         }
 
                         //ISTDの行を格納
-                        if (cellsS2[k, 0].Text.Trim() == row3[i])
+                        if (cellsSummary[k, 0].Text.Trim() == compoundNames[i])
                         {
-                            if (row1[i] != "")
+                            if (istdNames[i] != "")
                             {
-                                cellsS2[k, 3].Value = row4[i];
+                                cellsSummary[k, 3].Value = istdRows[i];
                                 for (int j2 = 1; j2 < m; j2++)
                                 {
-                                    if (cellsS2[k, sn + j2].Value != null && row4[i] != 0)
+                                    if (cellsSummary[k, sampleColumnOffset + j2].Value != null && istdRows[i] != 0)
                                     {
 
-                                        double temp;
-                                        double temp2;
+                                        double rawValue;
+                                        double istdValue;
                                         // The ratio is written as a live formula: raw divided by
                                         // the ISTD-row value times the "##" factor (1 if missing
                                         // or unreadable). It is written only when both numbers
-                                        // parse and are non-zero. row4 is 1-based, so the ISTD row
-                                        // is row4[i] - 1.
-                                        if (double.TryParse(cellsS2[k, sn + j2].Text, out temp) && double.TryParse(cellsS2[row4[i] - 1, sn + j2].Text, out temp2) && (temp2 != 0) && (temp != 0))
+                                        // parse and are non-zero. istdRows is 1-based, so the ISTD row
+                                        // is istdRows[i] - 1.
+                                        if (double.TryParse(cellsSummary[k, sampleColumnOffset + j2].Text, out rawValue) && double.TryParse(cellsSummary[istdRows[i] - 1, sampleColumnOffset + j2].Text, out istdValue) && (istdValue != 0) && (rawValue != 0))
                                         {
                                             double ratioMultiplier = 1.0;
-                                            if (row1[i].Contains("##"))
+                                            if (istdNames[i].Contains("##"))
                                             {
-                                                string[] dev2 = { "##" };
-                                                string[] ratioSplit = row1[i].Split(dev2, StringSplitOptions.None);
+                                                string[] ratioSeparator = { "##" };
+                                                string[] ratioSplit = istdNames[i].Split(ratioSeparator, StringSplitOptions.None);
                                                 try
                                                 {
                                                     ratioMultiplier = Convert.ToDouble(ratioSplit[1]);
@@ -1369,19 +1369,19 @@ namespace ComponentAnalysisEditor
 
                                             if (ratioMultiplier > 0)
                                             {
-                                                temp = temp * ratioMultiplier;
+                                                rawValue = rawValue * ratioMultiplier;
                                             }
-                                            cellsS2[k, snn + m + j2].Value = "=" + cellsS2[k, sn + j2].Address + "/" + cellsS2[row4[i] - 1, sn + j2].Address + "*" + ratioMultiplier.ToString(CultureInfo.InvariantCulture);
+                                            cellsSummary[k, istdColumnOffset + m + j2].Value = "=" + cellsSummary[k, sampleColumnOffset + j2].Address + "/" + cellsSummary[istdRows[i] - 1, sampleColumnOffset + j2].Address + "*" + ratioMultiplier.ToString(CultureInfo.InvariantCulture);
                                         }
                                         // A number here with a non-numeric ISTD gives "ISTD er".
                                         // ND here with a numeric ISTD gives "ND".
-                                        if ((double.TryParse(cellsS2[k, sn + j2].Text, out temp) && double.TryParse(cellsS2[row4[i] - 1, sn + j2].Text, out temp2) == false))
+                                        if ((double.TryParse(cellsSummary[k, sampleColumnOffset + j2].Text, out rawValue) && double.TryParse(cellsSummary[istdRows[i] - 1, sampleColumnOffset + j2].Text, out istdValue) == false))
                                         {
-                                            cellsS2[k, snn + m + j2].Value = "ISTD er";
+                                            cellsSummary[k, istdColumnOffset + m + j2].Value = "ISTD er";
                                         }
-                                        else if ((double.TryParse(cellsS2[k, sn + j2].Text, out temp) == false) && double.TryParse(cellsS2[row4[i] - 1, sn + j2].Text, out temp2))
+                                        else if ((double.TryParse(cellsSummary[k, sampleColumnOffset + j2].Text, out rawValue) == false) && double.TryParse(cellsSummary[istdRows[i] - 1, sampleColumnOffset + j2].Text, out istdValue))
                                         {
-                                            cellsS2[k, snn + m + j2].Value = "ND";
+                                            cellsSummary[k, istdColumnOffset + m + j2].Value = "ND";
                                         }
                                     }
                                 }
@@ -1391,7 +1391,7 @@ namespace ComponentAnalysisEditor
                     k++;
                 }
 
-                cellsS2["A2:ZZ2"].Columns.AutoFit();
+                cellsSummary["A2:ZZ2"].Columns.AutoFit();
                 // Stored only after a full run, so a run that throws leaves the old state, and
                 // Statistics runs Report Summary again.
                 lastReportSummaryQuantIndex = this.listbox_quan.SelectedIndex;

@@ -3618,14 +3618,14 @@ namespace ComponentAnalysisEditor
                 IRange cellsHeight = worksheetHeight.Cells;
                 IWorksheet worksheetPeakWidth = workbook.Worksheets["Peak_Width"];
                 IRange cellsPeakWidth = worksheetPeakWidth.Cells;
-                IWorksheet worksheetS2 = workbook.Worksheets["Summary"];
-                IRange cellsS2 = worksheetS2.Cells;
+                IWorksheet worksheetSummary = workbook.Worksheets["Summary"];
+                IRange cellsSummary = worksheetSummary.Cells;
                 IWorksheet worksheetCal = workbook.Worksheets["Calibration"];
                 IRange cellsCal = worksheetCal.Cells;
 
                 worksheetCal.Cells.Clear();
 
-                int sn = 10;
+                int sampleColumnOffset = 10;
 
                 int k = 1;
                 int m = 2;
@@ -3640,14 +3640,14 @@ namespace ComponentAnalysisEditor
 
 
                 ///データ用のシートを作る
-                while (cellsS2[k, 0].Value != null)
+                while (cellsSummary[k, 0].Value != null)
                 {
 
-                    cellsCal[k + 1, 0].Formula = cellsS2[k, 0].Text;
-                    cellsCal[k + 1, 1].Formula = cellsS2[k, 1].Text;
+                    cellsCal[k + 1, 0].Formula = cellsSummary[k, 0].Text;
+                    cellsCal[k + 1, 1].Formula = cellsSummary[k, 1].Text;
 
-                    cellsCal[k + 1, 2].Formula = cellsS2[k, 7].Text;
-                    cellsCal[k + 1, 3].Formula = cellsS2[k, 8].Text;
+                    cellsCal[k + 1, 2].Formula = cellsSummary[k, 7].Text;
+                    cellsCal[k + 1, 3].Formula = cellsSummary[k, 8].Text;
                     k++;
                 }
 
@@ -3664,14 +3664,14 @@ namespace ComponentAnalysisEditor
                 // which is CalibrationFirstPointColumn.
                 for (l = 1; l < m; l++)
                 {
-                    if (cellsS2[0, sn + l].Text != "")
+                    if (cellsSummary[0, sampleColumnOffset + l].Text != "")
                     {
-                        cellsCal[0, 4 + l].Value = cellsS2[0, sn + l].Value;
+                        cellsCal[0, 4 + l].Value = cellsSummary[0, sampleColumnOffset + l].Value;
 
-                        double m_6;
-                        if (TryGetCalibrationConcentration(cellsS2[0, sn + l].Text, out m_6))
+                        double headerConcentration;
+                        if (TryGetCalibrationConcentration(cellsSummary[0, sampleColumnOffset + l].Text, out headerConcentration))
                         {
-                            cellsCal[1, 4 + l].Formula = m_6.ToString(CultureInfo.InvariantCulture);
+                            cellsCal[1, 4 + l].Formula = headerConcentration.ToString(CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -3690,19 +3690,19 @@ namespace ComponentAnalysisEditor
                 cellsCal[0, m + 12].Value = "Weighting";
 
                 k = 1;
-                while (cellsS2[k, 0].Text != "")
+                while (cellsSummary[k, 0].Text != "")
                 {
                     // The concentration and response ranges run from column 6 to 3 + m, which is
                     // the last point column for m - 2 samples.
-                    IRange cellsCurve = cellsCal.Cells[1, 6, 1, 3 + m];
-                    IRange dataCur = cellsCal.Cells[k + 1, 6, k + 1, 3 + m];
+                    IRange cellsConcentration = cellsCal.Cells[1, 6, 1, 3 + m];
+                    IRange cellsResponse = cellsCal.Cells[k + 1, 6, k + 1, 3 + m];
 
-                    cellsCal[k + 1, m + 6].Value = BuildZeroInterceptSlopeFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
-                    cellsCal[k + 1, m + 7].Value = BuildLinearSlopeFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
-                    cellsCal[k + 1, m + 8].Value = BuildLinearInterceptFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
-                    cellsCal[k + 1, m + 9].Value = BuildZeroInterceptRSquaredFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
-                    cellsCal[k + 1, m + PcaMaxComponents].Value = BuildLinearRSquaredFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
-                    cellsCal[k + 1, m + 11].Value = BuildLinearCorrelationFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 6].Value = BuildZeroInterceptSlopeFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 7].Value = BuildLinearSlopeFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 8].Value = BuildLinearInterceptFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 9].Value = BuildZeroInterceptRSquaredFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + PcaMaxComponents].Value = BuildLinearRSquaredFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 11].Value = BuildLinearCorrelationFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
                     cellsCal[k + 1, m + 12].Value = CalibrationWeighting.GetDisplayName(calibrationWeightingMode);
 
                     //ISTD補正後の値を記述
@@ -3711,9 +3711,9 @@ namespace ComponentAnalysisEditor
                         // Rows without a calibration-target row use their own ISTD ratios. Rows
                         // with one take the target row's ratios for samples that have a
                         // concentration, and their own for unknowns.
-                        if (cellsS2[k, 8].Text == "")
+                        if (cellsSummary[k, 8].Text == "")
                         {
-                            cellsCal[k + 1, j + 4].Value = cellsS2[k, sn + j + m].Text;
+                            cellsCal[k + 1, j + 4].Value = cellsSummary[k, sampleColumnOffset + j + m].Text;
                         }
                         else
                         {
@@ -3721,67 +3721,67 @@ namespace ComponentAnalysisEditor
                             if (TryGetCalibrationConcentration(cellsCal[0, j + 4].Text, out targetConcentration))
                             {
                                 int calibRow;
-                                if (int.TryParse(cellsS2[k, 8].Text, out calibRow))
+                                if (int.TryParse(cellsSummary[k, 8].Text, out calibRow))
                                 {
-                                    cellsCal[k + 1, j + 4].Value = cellsS2[calibRow - 1, sn + j + m].Text;
+                                    cellsCal[k + 1, j + 4].Value = cellsSummary[calibRow - 1, sampleColumnOffset + j + m].Text;
                                 }
                             }
                             else
                             {
-                                cellsCal[k + 1, j + 4].Value = cellsS2[k, sn + j + m].Text;
+                                cellsCal[k + 1, j + 4].Value = cellsSummary[k, sampleColumnOffset + j + m].Text;
                             }
                         }
                     }
 
 
-                    double a1a = 0;
-                    double b1a = 0;
+                    double slope = 0;
+                    double intercept = 0;
                     // These values are read straight after writing formulas that may not be
                     // calculated yet, so they can come back as 0.
-                    object irv = cellsCal[k + 1, m + 7].Value;
-                    if (irv == null || !double.TryParse(irv.ToString(), out a1a))
+                    object fitValue = cellsCal[k + 1, m + 7].Value;
+                    if (fitValue == null || !double.TryParse(fitValue.ToString(), out slope))
                     {
-                        a1a = 0;
+                        slope = 0;
                     }
-                    irv = cellsCal[k + 1, m + 8].Value;
-                    if (irv == null || !double.TryParse(irv.ToString(), out b1a))
+                    fitValue = cellsCal[k + 1, m + 8].Value;
+                    if (fitValue == null || !double.TryParse(fitValue.ToString(), out intercept))
                     {
-                        b1a = 0;
+                        intercept = 0;
                     }
 
                     for (int j = 2; j < m; j++)
                     {
-                        double temp1;
-                        double temp2;
+                        double response;
+                        double concentration;
                         if (cellsCal[k + 1, j + 4].Value?.ToString() != null & cellsCal[1, 4 + j].Value?.ToString() != null)
                         {
-                            if (double.TryParse(cellsCal[k + 1, j + 4].Value.ToString(), out temp1) == false)
+                            if (double.TryParse(cellsCal[k + 1, j + 4].Value.ToString(), out response) == false)
                             {
-                                temp1 = 0;
-                                temp2 = 0;
+                                response = 0;
+                                concentration = 0;
                             }
-                            if (double.TryParse(cellsCal[1, 4 + j].Value.ToString(), out temp2) == false)
+                            if (double.TryParse(cellsCal[1, 4 + j].Value.ToString(), out concentration) == false)
                             {
-                                temp1 = 0;
-                                temp2 = 0;
+                                response = 0;
+                                concentration = 0;
                             }
                         }
                         else
                         {
-                            temp1 = 0;
-                            temp2 = 0;
+                            response = 0;
+                            concentration = 0;
                         }
 
                         // The colour bands use the back-calculated concentration: outside 50 to
                         // 150 % gives strong red, outside 80 to 120 % gives light red. Example:
                         // slope 2, intercept 0, response 10 gives 5. A true value of 4.5 is inside
                         // 80 to 120 %, and 8 is outside 50 to 150 %.
-                        if ((temp1 - b1a) / a1a * 0.5 > temp2 || (temp1 - b1a) / a1a * 1.5 < temp2)
+                        if ((response - intercept) / slope * 0.5 > concentration || (response - intercept) / slope * 1.5 < concentration)
                         {
                             cellsCal[k + 1, j + 4].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 108, 108);
 
                         }
-                        else if ((temp1 - b1a) / a1a * 0.8 > temp2 || (temp1 - b1a) / a1a * 1.2 < temp2)
+                        else if ((response - intercept) / slope * 0.8 > concentration || (response - intercept) / slope * 1.2 < concentration)
                         {
                             cellsCal[k + 1, j + 4].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
 
@@ -3794,7 +3794,7 @@ namespace ComponentAnalysisEditor
                 }
 
                 k = 6;
-                int d = 0;
+                int unknownCount = 0;
 
                 // Each "X" column is copied past the fit block and then deleted. k-- and m-- make
                 // up for the shift, so every fit column reference stays valid.
@@ -3803,48 +3803,48 @@ namespace ComponentAnalysisEditor
                     if (cellsCal[1, k].Text == "X")
                     {
                         //Xを別箇所へ記述
-                        cellsCal[0, m + 13 + d].Value = cellsCal[0, k].Text;
-                        cellsCal[1, m + 13 + d].Value = cellsCal[1, k].Text;
+                        cellsCal[0, m + 13 + unknownCount].Value = cellsCal[0, k].Text;
+                        cellsCal[1, m + 13 + unknownCount].Value = cellsCal[1, k].Text;
                         for (l = 2; cellsCal[l, 0].Text != ""; l++)
                         {
-                            cellsCal[l, m + 13 + d].Value = cellsCal[l, k].Text;
+                            cellsCal[l, m + 13 + unknownCount].Value = cellsCal[l, k].Text;
                         }
                         cellsCal[1, k].EntireColumn.Delete();
                         k--;
                         m--;
-                        d++;
+                        unknownCount++;
                     }
                     k++;
                 }
 
-                double[] d1 = new double[10000];
-                double[] d2 = new double[10000];
-                double[] d3 = new double[10000];
+                double[] zeroInterceptSlopes = new double[10000];
+                double[] slopes = new double[10000];
+                double[] intercepts = new double[10000];
 
                 l = 2;
 
                 while (cellsCal[l, 0].Text != "")
                 {
-                    double dd = 0;
-                    if (double.TryParse(cellsCal[l, m + 9].Text, out dd))
+                    double zeroInterceptRSquared = 0;
+                    if (double.TryParse(cellsCal[l, m + 9].Text, out zeroInterceptRSquared))
                     {
-                        d1[l] = double.Parse(cellsCal[l, m + 6].Text);
-                        if (double.TryParse(cellsCal[l, m + 7].Text, out d2[l]) == false)
+                        zeroInterceptSlopes[l] = double.Parse(cellsCal[l, m + 6].Text);
+                        if (double.TryParse(cellsCal[l, m + 7].Text, out slopes[l]) == false)
                         {
-                            d2[l] = 0;
-                            d3[l] = 0;
+                            slopes[l] = 0;
+                            intercepts[l] = 0;
                         }
-                        if (double.TryParse(cellsCal[l, m + 8].Text, out d3[l]) == false)
+                        if (double.TryParse(cellsCal[l, m + 8].Text, out intercepts[l]) == false)
                         {
-                            d2[l] = 0;
-                            d3[l] = 0;
+                            slopes[l] = 0;
+                            intercepts[l] = 0;
                         }
 
-                        if (dd >= 0.99)
+                        if (zeroInterceptRSquared >= 0.99)
                         {
                             cellsCal[l, m + 9].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 255, 224);
                         }
-                        else if (dd > 0.9)
+                        else if (zeroInterceptRSquared > 0.9)
                         {
                             cellsCal[l, m + 9].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 175);
                         }
@@ -3858,14 +3858,14 @@ namespace ComponentAnalysisEditor
                         cellsCal[l, m + 9].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 224, 224);
                     }
 
-                    double e1 = 0;
-                    if (double.TryParse(cellsCal[l, m + PcaMaxComponents].Text, out e1))
+                    double rSquared = 0;
+                    if (double.TryParse(cellsCal[l, m + PcaMaxComponents].Text, out rSquared))
                     {
-                        if (e1 >= 0.99)
+                        if (rSquared >= 0.99)
                         {
                             cellsCal[l, m + PcaMaxComponents].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 255, 224);
                         }
-                        else if (e1 > 0.9)
+                        else if (rSquared > 0.9)
                         {
                             cellsCal[l, m + PcaMaxComponents].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 175);
                         }
@@ -3879,14 +3879,14 @@ namespace ComponentAnalysisEditor
                         cellsCal[l, m + PcaMaxComponents].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 224, 224);
                     }
 
-                    double f1 = 0;
-                    if (double.TryParse(cellsCal[l, m + 11].Text, out f1))
+                    double correl = 0;
+                    if (double.TryParse(cellsCal[l, m + 11].Text, out correl))
                     {
-                        if (f1 >= 0.99)
+                        if (correl >= 0.99)
                         {
                             cellsCal[l, m + 11].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 255, 224);
                         }
-                        else if (f1 > 0.9)
+                        else if (correl > 0.9)
                         {
                             cellsCal[l, m + 11].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 175);
                         }
@@ -3903,7 +3903,7 @@ namespace ComponentAnalysisEditor
                     l++;
                 }
 
-                // The unknowns now start at m + 13. Each gets a "_calc" column d + 2 to the right,
+                // The unknowns now start at m + 13. Each gets a "_calc" column unknownCount + 2 to the right,
                 // using (y - intercept) / slope, or y / slope for the zero-intercept choice.
                 // IFERROR shows a blank on error.
                 k = m + 8 + 5;
@@ -3912,8 +3912,8 @@ namespace ComponentAnalysisEditor
                     if (cellsCal[1, k].Text == "X")
                     {
                         //Xを別箇所へ記述
-                        cellsCal[0, k + d + 2].Value = cellsCal[0, k].Text + "_calc";
-                        cellsCal[1, k + d + 2].Value = "calc";
+                        cellsCal[0, k + unknownCount + 2].Value = cellsCal[0, k].Text + "_calc";
+                        cellsCal[1, k + unknownCount + 2].Value = "calc";
                         for (l = 2; cellsCal[l, 0].Text != ""; l++)
                         {
                             double measuredValue;
@@ -3921,11 +3921,11 @@ namespace ComponentAnalysisEditor
                             {
                                 if (listbox_quan2.SelectedIndex == 0)
                                 {
-                                    cellsCal[l, k + d + 2].Value = "=IFERROR((" + measuredValue.ToString(CultureInfo.InvariantCulture) + "-" + cellsCal[l, m + 8].Address + ")/" + cellsCal[l, m + 7].Address + ",\"\")";
+                                    cellsCal[l, k + unknownCount + 2].Value = "=IFERROR((" + measuredValue.ToString(CultureInfo.InvariantCulture) + "-" + cellsCal[l, m + 8].Address + ")/" + cellsCal[l, m + 7].Address + ",\"\")";
                                 }
                                 else if (listbox_quan2.SelectedIndex == 1)
                                 {
-                                    cellsCal[l, k + d + 2].Value = "=IFERROR(" + measuredValue.ToString(CultureInfo.InvariantCulture) + "/" + cellsCal[l, m + 6].Address + ",\"\")";
+                                    cellsCal[l, k + unknownCount + 2].Value = "=IFERROR(" + measuredValue.ToString(CultureInfo.InvariantCulture) + "/" + cellsCal[l, m + 6].Address + ",\"\")";
                                 }
                             }
                         }
@@ -3939,7 +3939,7 @@ namespace ComponentAnalysisEditor
                 ApplyCalibrationQualityConditionalFormats(worksheetCal);
                 ApplyCalibrationQualityColors(worksheetCal);
 
-                cellsS2["A2:ZZ2"].Columns.AutoFit();
+                cellsSummary["A2:ZZ2"].Columns.AutoFit();
             }
             finally
             {

@@ -5656,13 +5656,13 @@ namespace ComponentAnalysisEditor
         {
             string minText = this.TextBox_update2.Text;
             string maxText = this.TextBox_update_welrilin.Text;
-            double minNormalized = 0;
-            double maxNormalized = 0;
-            double iir = 0;
+            double minValue = 0;
+            double maxValue = 0;
+            double parsedValue = 0;
 
-            if (double.TryParse(minText, out iir))
+            if (double.TryParse(minText, out parsedValue))
             {
-                minNormalized = iir;
+                minValue = parsedValue;
             }
             else
             {
@@ -5672,9 +5672,9 @@ namespace ComponentAnalysisEditor
                 return;
             }
 
-            if (double.TryParse(maxText, out iir))
+            if (double.TryParse(maxText, out parsedValue))
             {
-                maxNormalized = iir;
+                maxValue = parsedValue;
             }
             else
             {
@@ -5696,8 +5696,8 @@ namespace ComponentAnalysisEditor
                 dataBarBorder.Color.ThemeColor = SpreadsheetGear.Themes.ColorSchemeIndex.Accent5;
 
 
-                dataBarCondition.MinPoint.Modify(ConditionValueTypes.Number, minNormalized);
-                dataBarCondition.MaxPoint.Modify(ConditionValueTypes.Number, maxNormalized);
+                dataBarCondition.MinPoint.Modify(ConditionValueTypes.Number, minValue);
+                dataBarCondition.MaxPoint.Modify(ConditionValueTypes.Number, maxValue);
 
             }
             finally
@@ -5717,114 +5717,114 @@ namespace ComponentAnalysisEditor
             this.wiz4.GetLock();
             try
             {
-                IWorkbook cellsBook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.wiz4.ActiveWorkbook;
                 List<Sample> SampleList = DataManager.Instance.Samples;
-                IRange cellsActArea = cellsBook.Worksheets["Calibration"].Cells;
+                IRange cellsCal = workbook.Worksheets["Calibration"].Cells;
 
                 //まずは計算行を作る
 
-                int zc = 1;
-                int dz = 6;
-                double x;
+                int row = 1;
+                int pointColumn = 6;
+                double headerConcentration;
 
-                double dd = Math.Pow(10, numberComboBox.SelectedIndex);
+                double factor = Math.Pow(10, numberComboBox.SelectedIndex);
 
 
-                cellsActArea[1, 5].Value = "On the calculation";
-                cellsActArea[2, 5].Value = "Conc.";
-                while (cellsActArea[0, dz].Text != "")
+                cellsCal[1, 5].Value = "On the calculation";
+                cellsCal[2, 5].Value = "Conc.";
+                while (cellsCal[0, pointColumn].Text != "")
                 {
-                    if (TryGetCalibrationConcentration(cellsActArea[0, dz].Text, out x))
+                    if (TryGetCalibrationConcentration(cellsCal[0, pointColumn].Text, out headerConcentration))
                     {
-                        cellsActArea[2, dz].Value = cellsActArea[1, dz].Text;
+                        cellsCal[2, pointColumn].Value = cellsCal[1, pointColumn].Text;
 
-                        if (double.Parse(cellsActArea[1, dz].Text) < dd)
+                        if (double.Parse(cellsCal[1, pointColumn].Text) < factor)
                         {
-                            zc = 3;
-                            while (cellsActArea[zc, dz].Text != "")
+                            row = 3;
+                            while (cellsCal[row, pointColumn].Text != "")
                             {
-                                if (cellsActArea[zc, dz].Text != "ND")
+                                if (cellsCal[row, pointColumn].Text != "ND")
                                 {
-                                    cellsActArea[zc, dz].Value = "=" + cellsActArea[zc, dz].Text + "*" + dd.ToString();
+                                    cellsCal[row, pointColumn].Value = "=" + cellsCal[row, pointColumn].Text + "*" + factor.ToString();
                                 }
-                                zc++;
+                                row++;
                             }
 
-                            cellsActArea[2, dz].Value = cellsActArea[1, dz].Text;
-                            cellsActArea[1, dz].Value = "=" + cellsActArea[1, dz].Text + "*" + dd.ToString();
+                            cellsCal[2, pointColumn].Value = cellsCal[1, pointColumn].Text;
+                            cellsCal[1, pointColumn].Value = "=" + cellsCal[1, pointColumn].Text + "*" + factor.ToString();
                         }
                     }
 
-                    dz++;
+                    pointColumn++;
                 }
 
-                zc = 0;
-                while (cellsActArea[zc + 3, 0].Text != "")
+                row = 0;
+                while (cellsCal[row + 3, 0].Text != "")
                 {
-                    double a2 = 0;
-                    double b2 = 0;
-                    // The column offsets from dz assume the Calibration layout after moving
-                    // unknowns. dz + 3 is read for the intercept choice, otherwise dz + 2 with
+                    double slope = 0;
+                    double intercept = 0;
+                    // The column offsets from pointColumn assume the Calibration layout after moving
+                    // unknowns. pointColumn + 3 is read for the intercept choice, otherwise pointColumn + 2 with
                     // intercept 0.
-                    object irv = cellsActArea[zc + 3, dz + 2].Value;
+                    object fitValue = cellsCal[row + 3, pointColumn + 2].Value;
                     if (listbox_quan2.SelectedIndex == 0)
                     {
-                        irv = cellsActArea[zc + 3, dz + 3].Value;
+                        fitValue = cellsCal[row + 3, pointColumn + 3].Value;
                     }
-                    if (irv == null || !double.TryParse(irv.ToString(), out a2))
+                    if (fitValue == null || !double.TryParse(fitValue.ToString(), out slope))
                     {
-                        a2 = 0;
+                        slope = 0;
                     }
-                    irv = listbox_quan2.SelectedIndex == 0 ? cellsActArea[zc + 3, dz + 4].Value : null;
-                    if (irv == null || !double.TryParse(irv.ToString(), out b2))
+                    fitValue = listbox_quan2.SelectedIndex == 0 ? cellsCal[row + 3, pointColumn + 4].Value : null;
+                    if (fitValue == null || !double.TryParse(fitValue.ToString(), out intercept))
                     {
-                        b2 = 0;
+                        intercept = 0;
                     }
 
-                    for (int j = 6; j < dz; j++)
+                    for (int j = 6; j < pointColumn; j++)
                     {
-                        double temp1;
-                        double temp2;
-                        if (cellsActArea[zc + 3, j].Value?.ToString() != null & cellsActArea[1, j].Value?.ToString() != null)
+                        double response;
+                        double concentration;
+                        if (cellsCal[row + 3, j].Value?.ToString() != null & cellsCal[1, j].Value?.ToString() != null)
                         {
-                            if (double.TryParse(cellsActArea[zc + 3, j].Value.ToString(), out temp1) == false)
+                            if (double.TryParse(cellsCal[row + 3, j].Value.ToString(), out response) == false)
                             {
-                                temp1 = 0;
-                                temp2 = 0;
+                                response = 0;
+                                concentration = 0;
                             }
-                            if (double.TryParse(cellsActArea[1, j].Value.ToString(), out temp2) == false)
+                            if (double.TryParse(cellsCal[1, j].Value.ToString(), out concentration) == false)
                             {
-                                temp1 = 0;
-                                temp2 = 0;
+                                response = 0;
+                                concentration = 0;
                             }
                         }
                         else
                         {
-                            temp1 = 0;
-                            temp2 = 0;
+                            response = 0;
+                            concentration = 0;
                         }
 
                         // Same 50 to 150 % and 80 to 120 % bands as in the point recolouring, but
                         // cells within 80 to 120 % are set to white here.
-                        if (temp2 * 0.5 > (temp1 - b2) / a2 || temp2 * 1.5 < (temp1 - b2) / a2)
+                        if (concentration * 0.5 > (response - intercept) / slope || concentration * 1.5 < (response - intercept) / slope)
                         {
-                            cellsActArea[zc + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 108, 108);
+                            cellsCal[row + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 108, 108);
 
                         }
-                        else if (temp2 * 0.8 > (temp1 - b2) / a2 || temp2 * 1.2 < (temp1 - b2) / a2)
+                        else if (concentration * 0.8 > (response - intercept) / slope || concentration * 1.2 < (response - intercept) / slope)
                         {
-                            cellsActArea[zc + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
+                            cellsCal[row + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
 
                         }
                         else
                         {
-                            cellsActArea[zc + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 255);
+                            cellsCal[row + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 255);
                         }
 
                     }
 
 
-                    zc++;
+                    row++;
                 }
             }
             finally

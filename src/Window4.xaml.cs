@@ -202,12 +202,12 @@ namespace ComponentAnalysisEditor
                 cellsPca[0, 0].Value = "Sample Name";
                 cellsPca[0, 1].Value = "Data Name";
                 // This array is replaced by every Split below, so its size does not matter.
-                string[] s = new string[500];
+                string[] nameParts = new string[500];
 
-                List<Sample> list = orderedSampleList.ToList();
-                List<ReportRowInfo> reportRows = BuildReportRows(list);
+                List<Sample> orderedSamples = orderedSampleList.ToList();
+                List<ReportRowInfo> reportRows = BuildReportRows(orderedSamples);
                 int fileIndex = 1;
-                foreach (Sample sample in list)
+                foreach (Sample sample in orderedSamples)
                 {
                     cellsActArea[0, 0].Value = "Compound name";
                     cellsActRt[0, 0].Value = "Compound name";
@@ -235,8 +235,8 @@ namespace ComponentAnalysisEditor
 
                     cellsPca[fileIndex, 1].Value = actualFileName;
                     // The Garuda sample label is the text before the first '_' in the report name.
-                    s = actualFileName.Split('_');
-                    cellsPca[fileIndex, 0].Formula = s[0];
+                    nameParts = actualFileName.Split('_');
+                    cellsPca[fileIndex, 0].Formula = nameParts[0];
 
 
                     //サンプル処理
@@ -739,19 +739,19 @@ namespace ComponentAnalysisEditor
                 IWorksheet worksheetPeak_width = workbook.Worksheets["Peak_Width"];
                 IRange cellsPeak_width = worksheetPeak_width.Cells;
 
-                IRange x1 = worksheetArea.Cells["A2:ZZ5000"];
-                IRange x2 = worksheetRt.Cells["A2:ZZ5000"];
-                IRange x3 = worksheetHeight.Cells["A2:ZZ5000"];
-                IRange x4 = worksheetPeak_width.Cells["A2:ZZ5000"];
+                IRange areaRange = worksheetArea.Cells["A2:ZZ5000"];
+                IRange rtRange = worksheetRt.Cells["A2:ZZ5000"];
+                IRange heightRange = worksheetHeight.Cells["A2:ZZ5000"];
+                IRange peakWidthRange = worksheetPeak_width.Cells["A2:ZZ5000"];
 
-                SortKey k1 = new SortKey(1, SortOrder.Ascending, SortDataOption.TextAsNumbers);
-                SortKey k2 = new SortKey(0, SortOrder.Ascending, SortDataOption.TextAsNumbers);
+                SortKey commentSortKey = new SortKey(1, SortOrder.Ascending, SortDataOption.TextAsNumbers);
+                SortKey nameSortKey = new SortKey(0, SortOrder.Ascending, SortDataOption.TextAsNumbers);
 
                 //並び順に基づいてソートを実行
-                x1.Sort(SortOrientation.Rows, false, new SortKey[] { k1, k2 });
-                x2.Sort(SortOrientation.Rows, false, new SortKey[] { k1, k2 });
-                x3.Sort(SortOrientation.Rows, false, new SortKey[] { k1, k2 });
-                x4.Sort(SortOrientation.Rows, false, new SortKey[] { k1, k2 });
+                areaRange.Sort(SortOrientation.Rows, false, new SortKey[] { commentSortKey, nameSortKey });
+                rtRange.Sort(SortOrientation.Rows, false, new SortKey[] { commentSortKey, nameSortKey });
+                heightRange.Sort(SortOrientation.Rows, false, new SortKey[] { commentSortKey, nameSortKey });
+                peakWidthRange.Sort(SortOrientation.Rows, false, new SortKey[] { commentSortKey, nameSortKey });
             }
             finally
             {
@@ -2405,12 +2405,12 @@ namespace ComponentAnalysisEditor
                     break;
                 }
 
-                double apq = matrix[p, p];
+                double app = matrix[p, p];
                 double aqq = matrix[q, q];
-                double aij = matrix[p, q];
+                double apq = matrix[p, q];
                 // This angle makes the rotated (p,q) entry zero, and Atan2 also copes with equal
                 // diagonal entries. For app = aqq the angle is ±π/4.
-                double phi = 0.5 * Math.Atan2(2.0 * aij, aqq - apq);
+                double phi = 0.5 * Math.Atan2(2.0 * apq, aqq - app);
                 double c = Math.Cos(phi);
                 double s = Math.Sin(phi);
 
@@ -2420,19 +2420,19 @@ namespace ComponentAnalysisEditor
                 {
                     if (k != p && k != q)
                     {
-                        double aik = matrix[k, p];
-                        double akj = matrix[k, q];
-                        matrix[k, p] = c * aik - s * akj;
+                        double akp = matrix[k, p];
+                        double akq = matrix[k, q];
+                        matrix[k, p] = c * akp - s * akq;
                         matrix[p, k] = matrix[k, p];
-                        matrix[k, q] = s * aik + c * akj;
+                        matrix[k, q] = s * akp + c * akq;
                         matrix[q, k] = matrix[k, q];
                     }
                 }
 
                 // The new diagonal entries are computed from app, aqq and apq saved before the
                 // loop, because the loop above overwrites row p and row q.
-                matrix[p, p] = c * c * apq - 2.0 * s * c * aij + s * s * aqq;
-                matrix[q, q] = s * s * apq + 2.0 * s * c * aij + c * c * aqq;
+                matrix[p, p] = c * c * app - 2.0 * s * c * apq + s * s * aqq;
+                matrix[q, q] = s * s * app + 2.0 * s * c * apq + c * c * aqq;
                 matrix[p, q] = 0.0;
                 matrix[q, p] = 0.0;
 
@@ -2440,10 +2440,10 @@ namespace ComponentAnalysisEditor
                 // equal to the current matrix.
                 for (int k = 0; k < n; k++)
                 {
-                    double vip = eigenVectors[k, p];
-                    double viq = eigenVectors[k, q];
-                    eigenVectors[k, p] = c * vip - s * viq;
-                    eigenVectors[k, q] = s * vip + c * viq;
+                    double vkp = eigenVectors[k, p];
+                    double vkq = eigenVectors[k, q];
+                    eigenVectors[k, p] = c * vkp - s * vkq;
+                    eigenVectors[k, q] = s * vkp + c * vkq;
                 }
             }
 
@@ -3014,13 +3014,13 @@ namespace ComponentAnalysisEditor
                 return validationError;
             }
 
-            bool needsLock = false;
+            bool lockTaken = false;
             try
             {
 #pragma warning disable CS0618
                 wiz4.GetLock();
 #pragma warning restore CS0618
-                needsLock = true;
+                lockTaken = true;
                 IWorkbook workbook = wiz4.ActiveWorkbook;
                 if (workbook == null)
                 {
@@ -3048,7 +3048,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                if (needsLock)
+                if (lockTaken)
                 {
 #pragma warning disable CS0618
                     wiz4.ReleaseLock();
@@ -4469,9 +4469,9 @@ namespace ComponentAnalysisEditor
             ApplyCalibrationPointQualityColors(worksheet, interceptEnabled);
 
             IRange cells = worksheet.Cells;
-            int zCol = FindCalibrationHeaderColumn(cells, "R^2 (Intercept=0)");
-            int cCol = FindCalibrationHeaderColumn(cells, "R^2");
-            int dCol = FindCalibrationHeaderColumn(cells, "Correl");
+            int zeroR2Col = FindCalibrationHeaderColumn(cells, "R^2 (Intercept=0)");
+            int r2Col = FindCalibrationHeaderColumn(cells, "R^2");
+            int correlCol = FindCalibrationHeaderColumn(cells, "Correl");
             bool foundCalibrationRow = false;
             int emptyRowCount = 0;
 
@@ -4492,9 +4492,9 @@ namespace ComponentAnalysisEditor
 
                 foundCalibrationRow = true;
                 emptyRowCount = 0;
-                ApplyCalibrationQualityColor(cells, row, zCol);
-                ApplyCalibrationQualityColor(cells, row, cCol);
-                ApplyCalibrationQualityColor(cells, row, dCol);
+                ApplyCalibrationQualityColor(cells, row, zeroR2Col);
+                ApplyCalibrationQualityColor(cells, row, r2Col);
+                ApplyCalibrationQualityColor(cells, row, correlCol);
             }
         }
 

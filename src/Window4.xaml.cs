@@ -871,45 +871,31 @@ namespace ComponentAnalysisEditor
 
                     // Average, SD and RSD go in columns m+1 to m+3, after the data and one spare
                     // column, on the RT, Area and Height sheets.
-                    IRange cellsAve = cellsRt[k, m + 1];
 
                     // The formula text is built from the range's address. FIXED turns the result
                     // into text, so the later checks read .Text.
-                    cellsAve.Value = "=FIXED(Average(" + cellsRtRow + "))";
+                    cellsRt[k, m + 1].Value = "=FIXED(Average(" + cellsRtRow + "))";
 
-                    IRange cellsRsd = cellsRt[k, m + 2];
+                    cellsRt[k, m + 2].Value = "=FIXED(Stdev.p(" + cellsRtRow + "))";
 
-                    cellsRsd.Value = "=FIXED(Stdev.p(" + cellsRtRow + "))";
-
-                    IRange cellsRsd2 = cellsRt[k, m + 3];
-                    cellsRsd2.Value = "=FIXED(Stdev.p(" + cellsRtRow + ") / Average(" + cellsRtRow + ")*100)";
+                    cellsRt[k, m + 3].Value = "=FIXED(Stdev.p(" + cellsRtRow + ") / Average(" + cellsRtRow + ")*100)";
 
 
                     IRange cellsAreaRow = worksheetArea.Cells[k, 2, k, m - 1];
 
-                    IRange cellsAve2 = cellsArea[k, m + 1];
+                    cellsArea[k, m + 1].Value = "=FIXED(Average(" + cellsAreaRow + "))";
 
-                    cellsAve2.Value = "=FIXED(Average(" + cellsAreaRow + "))";
+                    cellsArea[k, m + 2].Value = "=FIXED(Stdev.p(" + cellsAreaRow + "))";
 
-                    IRange cellsRsd3 = cellsArea[k, m + 2];
-
-                    cellsRsd3.Value = "=FIXED(Stdev.p(" + cellsAreaRow + "))";
-
-                    IRange cellsRsd4 = cellsArea[k, m + 3];
-                    cellsRsd4.Value = "=FIXED(Stdev.p(" + cellsAreaRow + ") / Average(" + cellsAreaRow + ")*100)";
+                    cellsArea[k, m + 3].Value = "=FIXED(Stdev.p(" + cellsAreaRow + ") / Average(" + cellsAreaRow + ")*100)";
 
                     IRange cellsHeightRow = worksheetHeight.Cells[k, 2, k, m - 1];
 
-                    IRange cellsAve3 = cellsHeight[k, m + 1];
+                    cellsHeight[k, m + 1].Value = "=FIXED(Average(" + cellsHeightRow + "))";
 
-                    cellsAve3.Value = "=FIXED(Average(" + cellsHeightRow + "))";
+                    cellsHeight[k, m + 2].Value = "=FIXED(Stdev.p(" + cellsHeightRow + "))";
 
-                    IRange cellsRsd5 = cellsHeight[k, m + 2];
-
-                    cellsRsd5.Value = "=FIXED(Stdev.p(" + cellsHeightRow + "))";
-
-                    IRange cellsRsd6 = cellsHeight[k, m + 3];
-                    cellsRsd6.Value = "=FIXED(Stdev.p(" + cellsHeightRow + ") / Average(" + cellsHeightRow + ")*100)";
+                    cellsHeight[k, m + 3].Value = "=FIXED(Stdev.p(" + cellsHeightRow + ") / Average(" + cellsHeightRow + ")*100)";
 
 
                     cellsRt[0, m + 1].Value = "Average";

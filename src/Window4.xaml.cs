@@ -5297,7 +5297,7 @@ namespace ComponentAnalysisEditor
             }
             if (raw is decimal)
             {
-                value = Convert.ToDouble((decimal)raw, CultureInfo.InvariantCulture);
+                value = Convert.ToDouble(raw, CultureInfo.InvariantCulture);
                 return true;
             }
 

@@ -3665,13 +3665,12 @@ namespace ComponentAnalysisEditor
                         }
                     }
                 }
-                // Fit columns begin at m + 6. PcaMaxComponents is 10, so its use here puts "R^2"
-                // at m + 10, between m + 9 and m + 11.
+                // Fit columns begin at m + 6.
                 cellsCal[0, m + 6].Value = "Slope (Intercept=0)";
                 cellsCal[0, m + 7].Value = "Slope";
                 cellsCal[0, m + 8].Value = "Intercept";
                 cellsCal[0, m + 9].Value = "R^2 (Intercept=0)";
-                cellsCal[0, m + PcaMaxComponents].Value = "R^2";
+                cellsCal[0, m + 10].Value = "R^2";
                 cellsCal[0, m + 11].Value = "Correl";
                 cellsCal[0, m + 12].Value = "Weighting";
 
@@ -3687,7 +3686,7 @@ namespace ComponentAnalysisEditor
                     cellsCal[k + 1, m + 7].Value = BuildLinearSlopeFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
                     cellsCal[k + 1, m + 8].Value = BuildLinearInterceptFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
                     cellsCal[k + 1, m + 9].Value = BuildZeroInterceptRSquaredFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
-                    cellsCal[k + 1, m + PcaMaxComponents].Value = BuildLinearRSquaredFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 10].Value = BuildLinearRSquaredFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
                     cellsCal[k + 1, m + 11].Value = BuildLinearCorrelationFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
                     cellsCal[k + 1, m + 12].Value = CalibrationWeighting.GetDisplayName(calibrationWeightingMode);
 
@@ -3845,24 +3844,24 @@ namespace ComponentAnalysisEditor
                     }
 
                     double rSquared = 0;
-                    if (double.TryParse(cellsCal[l, m + PcaMaxComponents].Text, out rSquared))
+                    if (double.TryParse(cellsCal[l, m + 10].Text, out rSquared))
                     {
                         if (rSquared >= 0.99)
                         {
-                            cellsCal[l, m + PcaMaxComponents].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 255, 224);
+                            cellsCal[l, m + 10].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 255, 224);
                         }
                         else if (rSquared > 0.9)
                         {
-                            cellsCal[l, m + PcaMaxComponents].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 175);
+                            cellsCal[l, m + 10].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 175);
                         }
                         else
                         {
-                            cellsCal[l, m + PcaMaxComponents].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
+                            cellsCal[l, m + 10].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
                         }
                     }
                     else
                     {
-                        cellsCal[l, m + PcaMaxComponents].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 224, 224);
+                        cellsCal[l, m + 10].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 224, 224);
                     }
 
                     double correl = 0;

@@ -3679,8 +3679,8 @@ namespace ComponentAnalysisEditor
                 {
                     // The concentration and response ranges run from column 6 to 3 + m, which is
                     // the last point column for m - 2 samples.
-                    IRange cellsConcentration = cellsCal.Cells[1, 6, 1, 3 + m];
-                    IRange cellsResponse = cellsCal.Cells[k + 1, 6, k + 1, 3 + m];
+                    IRange cellsConcentration = cellsCal.Cells[1, CalibrationFirstPointColumn, 1, 3 + m];
+                    IRange cellsResponse = cellsCal.Cells[k + 1, CalibrationFirstPointColumn, k + 1, 3 + m];
 
                     cellsCal[k + 1, m + 6].Value = BuildZeroInterceptSlopeFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
                     cellsCal[k + 1, m + 7].Value = BuildLinearSlopeFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
@@ -3778,7 +3778,7 @@ namespace ComponentAnalysisEditor
                     k++;
                 }
 
-                k = 6;
+                k = CalibrationFirstPointColumn;
                 int unknownCount = 0;
 
                 // Each "X" column is copied past the fit block and then deleted. k-- and m-- make
@@ -5709,7 +5709,7 @@ namespace ComponentAnalysisEditor
                 //まずは計算行を作る
 
                 int row = 1;
-                int pointColumn = 6;
+                int pointColumn = CalibrationFirstPointColumn;
                 double headerConcentration;
 
                 double factor = Math.Pow(10, numberComboBox.SelectedIndex);
@@ -5766,7 +5766,7 @@ namespace ComponentAnalysisEditor
                         intercept = 0;
                     }
 
-                    for (int j = 6; j < pointColumn; j++)
+                    for (int j = CalibrationFirstPointColumn; j < pointColumn; j++)
                     {
                         double response;
                         double concentration;

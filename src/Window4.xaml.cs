@@ -159,15 +159,15 @@ namespace ComponentAnalysisEditor
             this.Loaded += (sender, args) => CopilotService.ShowSpreadsheetMessage("report_spread_sheet", this);
             RefreshPcaButtonEnabled();
             this.Activated += (sender, args) => RefreshPcaButtonEnabled();
-            wiz4.RangeChanged += Wiz4_RangeChanged;
-            wiz4.Calculate += Wiz4_Calculate;
+            workbookView.RangeChanged += WorkbookView_RangeChanged;
+            workbookView.Calculate += WorkbookView_Calculate;
             this.TextBox_update.IsReadOnly = true;
             this.TextBox_update.IsTabStop = false;
             this.TextBox_update.Text = "Result "+ DateTime.Now.ToString();    
-            IWorkbook workbook = this.wiz4.ActiveWorkbook;
+            IWorkbook workbook = this.workbookView.ActiveWorkbook;
 
             IEnumerable<Sample> orderedSampleList = from a in DataManager.Instance.Samples orderby a.Name select a;
-            this.wiz4.GetLock();
+            this.workbookView.GetLock();
             try
             {
                 workbook.Worksheets[0].Name = "Area";
@@ -373,7 +373,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -381,7 +381,7 @@ namespace ComponentAnalysisEditor
         /// Any edit on the Calibration sheet schedules a recolour. Changes made by the recolour
         /// itself are ignored through the guard flag, which prevents endless recursion.
         /// </summary>
-        private void Wiz4_RangeChanged(object sender, RangeChangedEventArgs e)
+        private void WorkbookView_RangeChanged(object sender, RangeChangedEventArgs e)
         {
             if (isRefreshingCalibrationQualityColors || e == null || e.Range == null)
             {
@@ -411,7 +411,7 @@ namespace ComponentAnalysisEditor
         /// A recalculation while Calibration is the visible sheet also schedules a recolour,
         /// because formula results such as R² may have changed.
         /// </summary>
-        private void Wiz4_Calculate(object sender, CalculateEventArgs e)
+        private void WorkbookView_Calculate(object sender, CalculateEventArgs e)
         {
             if (isRefreshingCalibrationQualityColors)
             {
@@ -420,7 +420,7 @@ namespace ComponentAnalysisEditor
 
             try
             {
-                IWorksheet activeWorksheet = wiz4.ActiveWorksheet;
+                IWorksheet activeWorksheet = workbookView.ActiveWorksheet;
                 if (activeWorksheet != null &&
                     string.Equals(activeWorksheet.Name, "Calibration", StringComparison.OrdinalIgnoreCase))
                 {
@@ -470,10 +470,10 @@ namespace ComponentAnalysisEditor
             try
             {
 #pragma warning disable CS0618
-                wiz4.GetLock();
+                workbookView.GetLock();
 #pragma warning restore CS0618
                 lockTaken = true;
-                IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     return;
@@ -492,7 +492,7 @@ namespace ComponentAnalysisEditor
                 if (lockTaken)
                 {
 #pragma warning disable CS0618
-                    wiz4.ReleaseLock();
+                    workbookView.ReleaseLock();
 #pragma warning restore CS0618
                 }
 
@@ -694,10 +694,10 @@ namespace ComponentAnalysisEditor
             try
             {
 #pragma warning disable CS0618
-                wiz4.GetLock();
+                workbookView.GetLock();
 #pragma warning restore CS0618
                 lockTaken = true;
-                IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     throw new InvalidOperationException("The report workbook is not available.");
@@ -710,7 +710,7 @@ namespace ComponentAnalysisEditor
                 if (lockTaken)
                 {
 #pragma warning disable CS0618
-                    wiz4.ReleaseLock();
+                    workbookView.ReleaseLock();
 #pragma warning restore CS0618
                 }
             }
@@ -723,8 +723,8 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private void Button_sort_Click(object sender, RoutedEventArgs e)
         {
-            IWorkbook workbook = this.wiz4.ActiveWorkbook;
-            this.wiz4.GetLock();
+            IWorkbook workbook = this.workbookView.ActiveWorkbook;
+            this.workbookView.GetLock();
             try
             {
                 IWorksheet worksheetArea = workbook.Worksheets["Area"];
@@ -755,7 +755,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
 
         }
@@ -810,8 +810,8 @@ namespace ComponentAnalysisEditor
             System.Windows.Controls.ListBoxItem selectedQuantItem = this.listbox_quan.SelectedItem as System.Windows.Controls.ListBoxItem;
             System.Windows.Controls.ListBoxItem selectedQuan2Item = this.listbox_quan2.SelectedItem as System.Windows.Controls.ListBoxItem;
 
-            IWorkbook workbook = this.wiz4.ActiveWorkbook;
-            this.wiz4.GetLock();
+            IWorkbook workbook = this.workbookView.ActiveWorkbook;
+            this.workbookView.GetLock();
             try
             {
                 List<Sample> DataList = DataManager.Instance.Samples;
@@ -1385,7 +1385,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -1423,10 +1423,10 @@ namespace ComponentAnalysisEditor
                 try
                 {
 #pragma warning disable CS0618
-                    this.wiz4.GetLock();
+                    this.workbookView.GetLock();
 #pragma warning restore CS0618
                     lockTaken = true;
-                    IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                    IWorkbook workbook = this.workbookView.ActiveWorkbook;
                     IWorksheet summaryWorksheet = workbook.Worksheets["Summary"];
                     string inputError;
                     if (!TryBuildPcaInput(summaryWorksheet, out input, out inputError))
@@ -1440,7 +1440,7 @@ namespace ComponentAnalysisEditor
                     if (lockTaken)
                     {
 #pragma warning disable CS0618
-                        this.wiz4.ReleaseLock();
+                        this.workbookView.ReleaseLock();
 #pragma warning restore CS0618
                     }
                 }
@@ -1629,10 +1629,10 @@ namespace ComponentAnalysisEditor
             try
             {
 #pragma warning disable CS0618
-                this.wiz4.GetLock();
+                this.workbookView.GetLock();
 #pragma warning restore CS0618
                 lockTaken = true;
-                IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     reportWarning = "The PCA worksheet was not updated because the report workbook is not available.";
@@ -1643,7 +1643,7 @@ namespace ComponentAnalysisEditor
                     WritePcaResult(worksheet, input, result);
                     try
                     {
-                        this.wiz4.ActiveWorksheet = worksheet;
+                        this.workbookView.ActiveWorksheet = worksheet;
                     }
                     catch
                     {
@@ -1663,7 +1663,7 @@ namespace ComponentAnalysisEditor
                     try
                     {
 #pragma warning disable CS0618
-                        this.wiz4.ReleaseLock();
+                        this.workbookView.ReleaseLock();
 #pragma warning restore CS0618
                     }
                     catch (Exception exception)
@@ -2533,10 +2533,10 @@ namespace ComponentAnalysisEditor
             try
             {
 #pragma warning disable CS0618
-                wiz4.GetLock();
+                workbookView.GetLock();
 #pragma warning restore CS0618
                 lockTaken = true;
-                IWorkbook workbook = wiz4.ActiveWorkbook;
+                IWorkbook workbook = workbookView.ActiveWorkbook;
                 IWorksheet summaryWorksheet = workbook == null ? null : workbook.Worksheets["Summary"];
                 if (summaryWorksheet == null || !TryBuildPcaInput(summaryWorksheet, out input, out error))
                 {
@@ -2557,7 +2557,7 @@ namespace ComponentAnalysisEditor
                 if (lockTaken)
                 {
 #pragma warning disable CS0618
-                    wiz4.ReleaseLock();
+                    workbookView.ReleaseLock();
 #pragma warning restore CS0618
                 }
             }
@@ -2625,10 +2625,10 @@ namespace ComponentAnalysisEditor
             try
             {
 #pragma warning disable CS0618
-                wiz4.GetLock();
+                workbookView.GetLock();
 #pragma warning restore CS0618
                 lockTaken = true;
-                IWorkbook workbook = wiz4.ActiveWorkbook;
+                IWorkbook workbook = workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     return "The report workbook is not available.";
@@ -2646,7 +2646,7 @@ namespace ComponentAnalysisEditor
                 if (lockTaken)
                 {
 #pragma warning disable CS0618
-                    wiz4.ReleaseLock();
+                    workbookView.ReleaseLock();
 #pragma warning restore CS0618
                 }
             }
@@ -2762,7 +2762,7 @@ namespace ComponentAnalysisEditor
             FinishStatisticsReport(worksheet);
             try
             {
-                wiz4.ActiveWorksheet = worksheet;
+                workbookView.ActiveWorksheet = worksheet;
             }
             catch
             {
@@ -3004,10 +3004,10 @@ namespace ComponentAnalysisEditor
             try
             {
 #pragma warning disable CS0618
-                wiz4.GetLock();
+                workbookView.GetLock();
 #pragma warning restore CS0618
                 lockTaken = true;
-                IWorkbook workbook = wiz4.ActiveWorkbook;
+                IWorkbook workbook = workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     return "The report workbook is not available.";
@@ -3018,7 +3018,7 @@ namespace ComponentAnalysisEditor
                 WriteStatisticsReportWorksheet(worksheet, report);
                 try
                 {
-                    wiz4.ActiveWorksheet = worksheet;
+                    workbookView.ActiveWorksheet = worksheet;
                 }
                 catch
                 {
@@ -3037,7 +3037,7 @@ namespace ComponentAnalysisEditor
                 if (lockTaken)
                 {
 #pragma warning disable CS0618
-                    wiz4.ReleaseLock();
+                    workbookView.ReleaseLock();
 #pragma warning restore CS0618
                 }
             }
@@ -3505,11 +3505,11 @@ namespace ComponentAnalysisEditor
         {
             try
             {
-                IWorksheet worksheet = wiz4.ActiveWorkbook.Worksheets[worksheetName];
-                PropertyInfo activeWorksheetProperty = wiz4.GetType().GetProperty("ActiveWorksheet");
+                IWorksheet worksheet = workbookView.ActiveWorkbook.Worksheets[worksheetName];
+                PropertyInfo activeWorksheetProperty = workbookView.GetType().GetProperty("ActiveWorksheet");
                 if (activeWorksheetProperty != null && activeWorksheetProperty.CanWrite)
                 {
-                    activeWorksheetProperty.SetValue(wiz4, worksheet, null);
+                    activeWorksheetProperty.SetValue(workbookView, worksheet, null);
                 }
 
                 TextBox_update.Text = worksheetName + " " + DateTime.Now.ToString();
@@ -3530,7 +3530,7 @@ namespace ComponentAnalysisEditor
         {
             try
             {
-                IWorksheet worksheet = wiz4.ActiveWorkbook.Worksheets["Summary"];
+                IWorksheet worksheet = workbookView.ActiveWorkbook.Worksheets["Summary"];
                 IWorksheetWindowInfo windowInfo = worksheet.WindowInfo;
                 int sampleCount = DataManager.Instance.Samples == null ? 0 : DataManager.Instance.Samples.Count;
                 int targetColumn = Math.Max(0, sampleCount + 14);
@@ -3590,8 +3590,8 @@ namespace ComponentAnalysisEditor
             System.Windows.Controls.ListBoxItem selectedQuan2Item = this.listbox_quan2.SelectedItem as System.Windows.Controls.ListBoxItem;
             CalibrationWeightingMode calibrationWeightingMode = GetSelectedCalibrationWeightingMode();
 
-            IWorkbook workbook = this.wiz4.ActiveWorkbook;
-            this.wiz4.GetLock();
+            IWorkbook workbook = this.workbookView.ActiveWorkbook;
+            this.workbookView.GetLock();
             try
             {
                 List<Sample> DataList = DataManager.Instance.Samples;
@@ -3928,7 +3928,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -4683,10 +4683,10 @@ namespace ComponentAnalysisEditor
             CalibrationCurveModel model = null;
             string error = "";
 
-            this.wiz4.GetLock();
+            this.workbookView.GetLock();
             try
             {
-                IWorksheet calibrationWorksheet = this.wiz4.ActiveWorkbook.Worksheets["Calibration"];
+                IWorksheet calibrationWorksheet = this.workbookView.ActiveWorkbook.Worksheets["Calibration"];
                 int selectedRow = GetSelectedCalibrationRow(calibrationWorksheet);
                 if (!TryBuildCalibrationCurveModel(calibrationWorksheet, selectedRow, out model, out error))
                 {
@@ -4696,7 +4696,7 @@ namespace ComponentAnalysisEditor
 
                 try
                 {
-                    this.wiz4.ActiveWorksheet = calibrationWorksheet;
+                    this.workbookView.ActiveWorksheet = calibrationWorksheet;
                 }
                 catch
                 {
@@ -4710,7 +4710,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
 
             var curveWindow = new CalibrationCurveWindow(model);
@@ -4730,11 +4730,11 @@ namespace ComponentAnalysisEditor
 
             try
             {
-                if (this.wiz4.ActiveWorksheet != null &&
-                    string.Equals(this.wiz4.ActiveWorksheet.Name, calibrationWorksheet.Name, StringComparison.OrdinalIgnoreCase) &&
-                    this.wiz4.ActiveCell != null)
+                if (this.workbookView.ActiveWorksheet != null &&
+                    string.Equals(this.workbookView.ActiveWorksheet.Name, calibrationWorksheet.Name, StringComparison.OrdinalIgnoreCase) &&
+                    this.workbookView.ActiveCell != null)
                 {
-                    selectedRow = this.wiz4.ActiveCell.Row;
+                    selectedRow = this.workbookView.ActiveCell.Row;
                 }
             }
             catch
@@ -4955,9 +4955,9 @@ namespace ComponentAnalysisEditor
             bool lockTaken = false;
             try
             {
-                this.wiz4.GetLock();
+                this.workbookView.GetLock();
                 lockTaken = true;
-                IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     return "workbook is not available";
@@ -5057,7 +5057,7 @@ namespace ComponentAnalysisEditor
                 // and intercept.
                 try
                 {
-                    IWorkbookSet workbookSet = this.wiz4.ActiveWorkbookSet;
+                    IWorkbookSet workbookSet = this.workbookView.ActiveWorkbookSet;
                     if (workbookSet != null)
                     {
                         workbookSet.Calculate();
@@ -5085,7 +5085,7 @@ namespace ComponentAnalysisEditor
             {
                 if (lockTaken)
                 {
-                    this.wiz4.ReleaseLock();
+                    this.workbookView.ReleaseLock();
                 }
             }
         }
@@ -5386,10 +5386,10 @@ namespace ComponentAnalysisEditor
         {
             CalibrationWeightingMode weightingMode = GetSelectedCalibrationWeightingMode();
 
-            this.wiz4.GetLock();
+            this.workbookView.GetLock();
             try
             {
-                IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     this.TextBox_update.Text = "Calibration workbook is not available.";
@@ -5404,7 +5404,7 @@ namespace ComponentAnalysisEditor
                     return;
                 }
 
-                IWorkbookSet workbookSet = this.wiz4.ActiveWorkbookSet;
+                IWorkbookSet workbookSet = this.workbookView.ActiveWorkbookSet;
                 if (workbookSet != null)
                 {
                     workbookSet.Calculate();
@@ -5419,7 +5419,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -5669,10 +5669,10 @@ namespace ComponentAnalysisEditor
                 return;
             }
 
-            this.wiz4.GetLock();
+            this.workbookView.GetLock();
             try
             {
-                IFormatConditions formatConditions = wiz4.ActiveWorksheet.Cells.FormatConditions;
+                IFormatConditions formatConditions = workbookView.ActiveWorksheet.Cells.FormatConditions;
                 formatConditions.Delete();
                 IDatabar dataBarCondition = formatConditions.AddDatabar().Databar;
                 IDataBarBorder dataBarBorder = dataBarCondition.BarBorder;
@@ -5687,7 +5687,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -5699,10 +5699,10 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private void Weighting_Click(object sender, RoutedEventArgs e)
         {
-            this.wiz4.GetLock();
+            this.workbookView.GetLock();
             try
             {
-                IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 List<Sample> SampleList = DataManager.Instance.Samples;
                 IRange cellsCal = workbook.Worksheets["Calibration"].Cells;
 
@@ -5814,7 +5814,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
     }

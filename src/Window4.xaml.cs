@@ -790,7 +790,7 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private void Button_Lipid_Index_Click(object sender, RoutedEventArgs e)
         {
-            string detectionLimitText = this.TextBox_update3.Text;
+            string detectionLimitText = this.TextBox_DetectionLimit.Text;
             double detectionLimit = 0;
 
             double parsedDetectionLimit = 0;
@@ -808,7 +808,7 @@ namespace ComponentAnalysisEditor
             }
 
             System.Windows.Controls.ListBoxItem selectedQuantItem = this.listbox_quan.SelectedItem as System.Windows.Controls.ListBoxItem;
-            System.Windows.Controls.ListBoxItem selectedQuan2Item = this.listbox_quan2.SelectedItem as System.Windows.Controls.ListBoxItem;
+            System.Windows.Controls.ListBoxItem selectedQuan2Item = this.listbox_regressionModel.SelectedItem as System.Windows.Controls.ListBoxItem;
 
             IWorkbook workbook = this.workbookView.ActiveWorkbook;
             this.workbookView.GetLock();
@@ -1207,7 +1207,7 @@ namespace ComponentAnalysisEditor
                 while (cellsSummary[k, 0].Value != null)
                 {
                     compoundNames[k] = cellsSummary[k, 0].Text.Trim();
-                    if (listbox_quan2.SelectedIndex != 0)
+                    if (listbox_regressionModel.SelectedIndex != 0)
                     {
                         cellsCal[k + 1, 0].Formula = cellsSummary[k, 0].Text;
                         cellsCal[k + 1, 1].Formula = cellsSummary[k, 1].Text;
@@ -1405,11 +1405,11 @@ namespace ComponentAnalysisEditor
             }
 
             if (this.lastReportSummaryQuantIndex != this.listbox_quan.SelectedIndex ||
-                this.lastReportSummaryDetectionLimitText != this.TextBox_update3.Text)
+                this.lastReportSummaryDetectionLimitText != this.TextBox_DetectionLimit.Text)
             {
                 Button_Lipid_Index_Click(sender, e);
                 if (this.lastReportSummaryQuantIndex != this.listbox_quan.SelectedIndex ||
-                    this.lastReportSummaryDetectionLimitText != this.TextBox_update3.Text)
+                    this.lastReportSummaryDetectionLimitText != this.TextBox_DetectionLimit.Text)
                 {
                     this.TextBox_update.Text = "Stats: Report Summary failed " + DateTime.Now.ToString();
                     return;
@@ -3570,7 +3570,7 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private void Calibration_Click(object sender, RoutedEventArgs e)
         {
-            string detectionLimitText = this.TextBox_update3.Text;
+            string detectionLimitText = this.TextBox_DetectionLimit.Text;
             double detectionLimit = 0;
 
             double parsedDetectionLimit = 0;
@@ -3587,7 +3587,7 @@ namespace ComponentAnalysisEditor
             }
 
             System.Windows.Controls.ListBoxItem selectedQuantItem = this.listbox_quan.SelectedItem as System.Windows.Controls.ListBoxItem;
-            System.Windows.Controls.ListBoxItem selectedQuan2Item = this.listbox_quan2.SelectedItem as System.Windows.Controls.ListBoxItem;
+            System.Windows.Controls.ListBoxItem selectedQuan2Item = this.listbox_regressionModel.SelectedItem as System.Windows.Controls.ListBoxItem;
             CalibrationWeightingMode calibrationWeightingMode = GetSelectedCalibrationWeightingMode();
 
             IWorkbook workbook = this.workbookView.ActiveWorkbook;
@@ -3904,11 +3904,11 @@ namespace ComponentAnalysisEditor
                             double measuredValue;
                             if (double.TryParse(cellsCal[l, k].Text, out measuredValue) == true)
                             {
-                                if (listbox_quan2.SelectedIndex == 0)
+                                if (listbox_regressionModel.SelectedIndex == 0)
                                 {
                                     cellsCal[l, k + unknownCount + 2].Value = "=IFERROR((" + measuredValue.ToString(CultureInfo.InvariantCulture) + "-" + cellsCal[l, m + 8].Address + ")/" + cellsCal[l, m + 7].Address + ",\"\")";
                                 }
-                                else if (listbox_quan2.SelectedIndex == 1)
+                                else if (listbox_regressionModel.SelectedIndex == 1)
                                 {
                                     cellsCal[l, k + unknownCount + 2].Value = "=IFERROR(" + measuredValue.ToString(CultureInfo.InvariantCulture) + "/" + cellsCal[l, m + 6].Address + ",\"\")";
                                 }
@@ -4450,7 +4450,7 @@ namespace ComponentAnalysisEditor
                 return;
             }
 
-            bool interceptEnabled = this.listbox_quan2 == null || this.listbox_quan2.SelectedIndex == 0;
+            bool interceptEnabled = this.listbox_regressionModel == null || this.listbox_regressionModel.SelectedIndex == 0;
             ApplyCalibrationPointQualityColors(worksheet, interceptEnabled);
 
             IRange cells = worksheet.Cells;
@@ -4874,7 +4874,7 @@ namespace ComponentAnalysisEditor
                 return false;
             }
 
-            bool interceptEnabled = this.listbox_quan2 == null || this.listbox_quan2.SelectedIndex == 0;
+            bool interceptEnabled = this.listbox_regressionModel == null || this.listbox_regressionModel.SelectedIndex == 0;
             ApplyCalibrationPointUseStateFromSlopeFormula(cells, row, interceptEnabled, points);
 
             double slope;
@@ -5639,8 +5639,8 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private void Button_Data_Bar_Click(object sender, RoutedEventArgs e)
         {
-            string minText = this.TextBox_update2.Text;
-            string maxText = this.TextBox_update_welrilin.Text;
+            string minText = this.TextBox_DataBarMin.Text;
+            string maxText = this.TextBox_DataBarMax.Text;
             double minValue = 0;
             double maxValue = 0;
             double parsedValue = 0;
@@ -5752,7 +5752,7 @@ namespace ComponentAnalysisEditor
                     // unknowns. pointColumn + 3 is read for the intercept choice, otherwise pointColumn + 2 with
                     // intercept 0.
                     object fitValue = cellsCal[row + 3, pointColumn + 2].Value;
-                    if (listbox_quan2.SelectedIndex == 0)
+                    if (listbox_regressionModel.SelectedIndex == 0)
                     {
                         fitValue = cellsCal[row + 3, pointColumn + 3].Value;
                     }
@@ -5760,7 +5760,7 @@ namespace ComponentAnalysisEditor
                     {
                         slope = 0;
                     }
-                    fitValue = listbox_quan2.SelectedIndex == 0 ? cellsCal[row + 3, pointColumn + 4].Value : null;
+                    fitValue = listbox_regressionModel.SelectedIndex == 0 ? cellsCal[row + 3, pointColumn + 4].Value : null;
                     if (fitValue == null || !double.TryParse(fitValue.ToString(), out intercept))
                     {
                         intercept = 0;

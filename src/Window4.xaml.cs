@@ -808,7 +808,7 @@ namespace ComponentAnalysisEditor
             }
 
             System.Windows.Controls.ListBoxItem selectedQuantItem = this.listbox_quan.SelectedItem as System.Windows.Controls.ListBoxItem;
-            System.Windows.Controls.ListBoxItem selectedQuan2Item = this.listbox_regressionModel.SelectedItem as System.Windows.Controls.ListBoxItem;
+            System.Windows.Controls.ListBoxItem selectedRegressionModelItem = this.listbox_regressionModel.SelectedItem as System.Windows.Controls.ListBoxItem;
 
             IWorkbook workbook = this.workbookView.ActiveWorkbook;
             this.workbookView.GetLock();
@@ -3587,7 +3587,7 @@ namespace ComponentAnalysisEditor
             }
 
             System.Windows.Controls.ListBoxItem selectedQuantItem = this.listbox_quan.SelectedItem as System.Windows.Controls.ListBoxItem;
-            System.Windows.Controls.ListBoxItem selectedQuan2Item = this.listbox_regressionModel.SelectedItem as System.Windows.Controls.ListBoxItem;
+            System.Windows.Controls.ListBoxItem selectedRegressionModelItem = this.listbox_regressionModel.SelectedItem as System.Windows.Controls.ListBoxItem;
             CalibrationWeightingMode calibrationWeightingMode = GetSelectedCalibrationWeightingMode();
 
             IWorkbook workbook = this.workbookView.ActiveWorkbook;

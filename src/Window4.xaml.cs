@@ -78,7 +78,7 @@ namespace ComponentAnalysisEditor
         }
 
         /// <summary>
-        /// Summary sample values start at column 12 (sn 10 + 2); this must match
+        /// Summary sample values start at column 12 (sampleColumnOffset 10 + 2); this must match
         /// Button_Lipid_Index_Click.
         /// </summary>
         private const int SummaryFirstSampleColumn = 12;
@@ -159,15 +159,15 @@ namespace ComponentAnalysisEditor
             this.Loaded += (sender, args) => CopilotService.ShowSpreadsheetMessage("report_spread_sheet", this);
             RefreshPcaButtonEnabled();
             this.Activated += (sender, args) => RefreshPcaButtonEnabled();
-            wiz4.RangeChanged += Wiz4_RangeChanged;
-            wiz4.Calculate += Wiz4_Calculate;
+            workbookView.RangeChanged += WorkbookView_RangeChanged;
+            workbookView.Calculate += WorkbookView_Calculate;
             this.TextBox_update.IsReadOnly = true;
             this.TextBox_update.IsTabStop = false;
             this.TextBox_update.Text = "Result "+ DateTime.Now.ToString();    
-            IWorkbook workbook = this.wiz4.ActiveWorkbook;
+            IWorkbook workbook = this.workbookView.ActiveWorkbook;
 
             IEnumerable<Sample> orderedSampleList = from a in DataManager.Instance.Samples orderby a.Name select a;
-            this.wiz4.GetLock();
+            this.workbookView.GetLock();
             try
             {
                 workbook.Worksheets[0].Name = "Area";
@@ -202,12 +202,12 @@ namespace ComponentAnalysisEditor
                 cellsPca[0, 0].Value = "Sample Name";
                 cellsPca[0, 1].Value = "Data Name";
                 // This array is replaced by every Split below, so its size does not matter.
-                string[] s = new string[500];
+                string[] nameParts = new string[500];
 
-                List<Sample> list = orderedSampleList.ToList();
-                List<ReportRowInfo> reportRows = BuildReportRows(list);
+                List<Sample> orderedSamples = orderedSampleList.ToList();
+                List<ReportRowInfo> reportRows = BuildReportRows(orderedSamples);
                 int fileIndex = 1;
-                foreach (Sample sample in list)
+                foreach (Sample sample in orderedSamples)
                 {
                     cellsActArea[0, 0].Value = "Compound name";
                     cellsActRt[0, 0].Value = "Compound name";
@@ -235,8 +235,8 @@ namespace ComponentAnalysisEditor
 
                     cellsPca[fileIndex, 1].Value = actualFileName;
                     // The Garuda sample label is the text before the first '_' in the report name.
-                    s = actualFileName.Split('_');
-                    cellsPca[fileIndex, 0].Formula = s[0];
+                    nameParts = actualFileName.Split('_');
+                    cellsPca[fileIndex, 0].Formula = nameParts[0];
 
 
                     //サンプル処理
@@ -373,7 +373,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -381,7 +381,7 @@ namespace ComponentAnalysisEditor
         /// Any edit on the Calibration sheet schedules a recolour. Changes made by the recolour
         /// itself are ignored through the guard flag, which prevents endless recursion.
         /// </summary>
-        private void Wiz4_RangeChanged(object sender, RangeChangedEventArgs e)
+        private void WorkbookView_RangeChanged(object sender, RangeChangedEventArgs e)
         {
             if (isRefreshingCalibrationQualityColors || e == null || e.Range == null)
             {
@@ -411,7 +411,7 @@ namespace ComponentAnalysisEditor
         /// A recalculation while Calibration is the visible sheet also schedules a recolour,
         /// because formula results such as R² may have changed.
         /// </summary>
-        private void Wiz4_Calculate(object sender, CalculateEventArgs e)
+        private void WorkbookView_Calculate(object sender, CalculateEventArgs e)
         {
             if (isRefreshingCalibrationQualityColors)
             {
@@ -420,7 +420,7 @@ namespace ComponentAnalysisEditor
 
             try
             {
-                IWorksheet activeWorksheet = wiz4.ActiveWorksheet;
+                IWorksheet activeWorksheet = workbookView.ActiveWorksheet;
                 if (activeWorksheet != null &&
                     string.Equals(activeWorksheet.Name, "Calibration", StringComparison.OrdinalIgnoreCase))
                 {
@@ -470,10 +470,10 @@ namespace ComponentAnalysisEditor
             try
             {
 #pragma warning disable CS0618
-                wiz4.GetLock();
+                workbookView.GetLock();
 #pragma warning restore CS0618
                 lockTaken = true;
-                IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     return;
@@ -492,7 +492,7 @@ namespace ComponentAnalysisEditor
                 if (lockTaken)
                 {
 #pragma warning disable CS0618
-                    wiz4.ReleaseLock();
+                    workbookView.ReleaseLock();
 #pragma warning restore CS0618
                 }
 
@@ -694,10 +694,10 @@ namespace ComponentAnalysisEditor
             try
             {
 #pragma warning disable CS0618
-                wiz4.GetLock();
+                workbookView.GetLock();
 #pragma warning restore CS0618
                 lockTaken = true;
-                IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     throw new InvalidOperationException("The report workbook is not available.");
@@ -710,7 +710,7 @@ namespace ComponentAnalysisEditor
                 if (lockTaken)
                 {
 #pragma warning disable CS0618
-                    wiz4.ReleaseLock();
+                    workbookView.ReleaseLock();
 #pragma warning restore CS0618
                 }
             }
@@ -723,8 +723,8 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private void Button_sort_Click(object sender, RoutedEventArgs e)
         {
-            IWorkbook workbook = this.wiz4.ActiveWorkbook;
-            this.wiz4.GetLock();
+            IWorkbook workbook = this.workbookView.ActiveWorkbook;
+            this.workbookView.GetLock();
             try
             {
                 IWorksheet worksheetArea = workbook.Worksheets["Area"];
@@ -739,23 +739,23 @@ namespace ComponentAnalysisEditor
                 IWorksheet worksheetPeak_width = workbook.Worksheets["Peak_Width"];
                 IRange cellsPeak_width = worksheetPeak_width.Cells;
 
-                IRange x1 = worksheetArea.Cells["A2:ZZ5000"];
-                IRange x2 = worksheetRt.Cells["A2:ZZ5000"];
-                IRange x3 = worksheetHeight.Cells["A2:ZZ5000"];
-                IRange x4 = worksheetPeak_width.Cells["A2:ZZ5000"];
+                IRange areaRange = worksheetArea.Cells["A2:ZZ5000"];
+                IRange rtRange = worksheetRt.Cells["A2:ZZ5000"];
+                IRange heightRange = worksheetHeight.Cells["A2:ZZ5000"];
+                IRange peakWidthRange = worksheetPeak_width.Cells["A2:ZZ5000"];
 
-                SortKey k1 = new SortKey(1, SortOrder.Ascending, SortDataOption.TextAsNumbers);
-                SortKey k2 = new SortKey(0, SortOrder.Ascending, SortDataOption.TextAsNumbers);
+                SortKey commentSortKey = new SortKey(1, SortOrder.Ascending, SortDataOption.TextAsNumbers);
+                SortKey nameSortKey = new SortKey(0, SortOrder.Ascending, SortDataOption.TextAsNumbers);
 
                 //並び順に基づいてソートを実行
-                x1.Sort(SortOrientation.Rows, false, new SortKey[] { k1, k2 });
-                x2.Sort(SortOrientation.Rows, false, new SortKey[] { k1, k2 });
-                x3.Sort(SortOrientation.Rows, false, new SortKey[] { k1, k2 });
-                x4.Sort(SortOrientation.Rows, false, new SortKey[] { k1, k2 });
+                areaRange.Sort(SortOrientation.Rows, false, new SortKey[] { commentSortKey, nameSortKey });
+                rtRange.Sort(SortOrientation.Rows, false, new SortKey[] { commentSortKey, nameSortKey });
+                heightRange.Sort(SortOrientation.Rows, false, new SortKey[] { commentSortKey, nameSortKey });
+                peakWidthRange.Sort(SortOrientation.Rows, false, new SortKey[] { commentSortKey, nameSortKey });
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
 
         }
@@ -790,14 +790,14 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private void Button_Lipid_Index_Click(object sender, RoutedEventArgs e)
         {
-            string detectionLimitText = this.TextBox_update3.Text;
-            double df = 0;
+            string detectionLimitText = this.TextBox_DetectionLimit.Text;
+            double detectionLimit = 0;
 
-            double df2 = 0;
+            double parsedDetectionLimit = 0;
 
-            if (double.TryParse(detectionLimitText, out df2))
+            if (double.TryParse(detectionLimitText, out parsedDetectionLimit))
             {
-                df = df2;
+                detectionLimit = parsedDetectionLimit;
             }
             else
             {
@@ -808,10 +808,10 @@ namespace ComponentAnalysisEditor
             }
 
             System.Windows.Controls.ListBoxItem selectedQuantItem = this.listbox_quan.SelectedItem as System.Windows.Controls.ListBoxItem;
-            System.Windows.Controls.ListBoxItem selectedQuan2Item = this.listbox_quan2.SelectedItem as System.Windows.Controls.ListBoxItem;
+            System.Windows.Controls.ListBoxItem selectedRegressionModelItem = this.listbox_regressionModel.SelectedItem as System.Windows.Controls.ListBoxItem;
 
-            IWorkbook workbook = this.wiz4.ActiveWorkbook;
-            this.wiz4.GetLock();
+            IWorkbook workbook = this.workbookView.ActiveWorkbook;
+            this.workbookView.GetLock();
             try
             {
                 List<Sample> DataList = DataManager.Instance.Samples;
@@ -824,17 +824,17 @@ namespace ComponentAnalysisEditor
                 IRange cellsHeight = worksheetHeight.Cells;
                 IRange cellsPeakWidth = workbook.Worksheets["Peak_Width"].Cells;
 
-                IWorksheet worksheetS2 = workbook.Worksheets["Summary"];
-                IRange cellsS2 = worksheetS2.Cells;
+                IWorksheet worksheetSummary = workbook.Worksheets["Summary"];
+                IRange cellsSummary = worksheetSummary.Cells;
                 IWorksheet worksheetCal = workbook.Worksheets["Calibration"];
                 IRange cellsCal = worksheetCal.Cells;
 
-                worksheetS2.Cells.Clear();
+                worksheetSummary.Cells.Clear();
                 worksheetCal.Cells.Clear();
 
-                // Sample values in Summary start at column sn + 2 = 12, which matches
+                // Sample values in Summary start at column sampleColumnOffset + 2 = 12, which matches
                 // SummaryFirstSampleColumn.
-                int sn = 10;
+                int sampleColumnOffset = 10;
 
                 // Only the first sample is used, to copy the MRM, ISTD and calibration-target
                 // columns of every Peak_Width row. The break ends the loop after one pass.
@@ -842,9 +842,9 @@ namespace ComponentAnalysisEditor
                 {
                     for (int j = 0; cellsPeakWidth[j + 1, 0].Value != null; j++)
                     {
-                        cellsS2[j + 1, 5].Formula = cellsPeakWidth[j + 1, 3].Text;
-                        cellsS2[j + 1, 2].Formula = cellsPeakWidth[j + 1, 2].Text;
-                        cellsS2[j + 1, 7].Formula = cellsPeakWidth[j + 1, 4].Text;
+                        cellsSummary[j + 1, 5].Formula = cellsPeakWidth[j + 1, 3].Text;
+                        cellsSummary[j + 1, 2].Formula = cellsPeakWidth[j + 1, 2].Text;
+                        cellsSummary[j + 1, 7].Formula = cellsPeakWidth[j + 1, 4].Text;
                     }
                     break;
                 }
@@ -856,7 +856,7 @@ namespace ComponentAnalysisEditor
                 //データ名をヘッダーに記述
                 while (cellsArea[0, m].Value != null)
                 {
-                    cellsS2[0, m + sn].Formula = cellsArea[0, m].Text;
+                    cellsSummary[0, m + sampleColumnOffset].Formula = cellsArea[0, m].Text;
                     m++;
                 }
                 int sampleColumnEnd = m;
@@ -871,45 +871,31 @@ namespace ComponentAnalysisEditor
 
                     // Average, SD and RSD go in columns m+1 to m+3, after the data and one spare
                     // column, on the RT, Area and Height sheets.
-                    IRange cellsAve = cellsRt[k, m + 1];
 
                     // The formula text is built from the range's address. FIXED turns the result
                     // into text, so the later checks read .Text.
-                    cellsAve.Value = "=FIXED(Average(" + cellsRtRow + "))";
+                    cellsRt[k, m + 1].Value = "=FIXED(Average(" + cellsRtRow + "))";
 
-                    IRange cellsRsd = cellsRt[k, m + 2];
+                    cellsRt[k, m + 2].Value = "=FIXED(Stdev.p(" + cellsRtRow + "))";
 
-                    cellsRsd.Value = "=FIXED(Stdev.p(" + cellsRtRow + "))";
-
-                    IRange cellsRsd2 = cellsRt[k, m + 3];
-                    cellsRsd2.Value = "=FIXED(Stdev.p(" + cellsRtRow + ") / Average(" + cellsRtRow + ")*100)";
+                    cellsRt[k, m + 3].Value = "=FIXED(Stdev.p(" + cellsRtRow + ") / Average(" + cellsRtRow + ")*100)";
 
 
                     IRange cellsAreaRow = worksheetArea.Cells[k, 2, k, m - 1];
 
-                    IRange cellsAve2 = cellsArea[k, m + 1];
+                    cellsArea[k, m + 1].Value = "=FIXED(Average(" + cellsAreaRow + "))";
 
-                    cellsAve2.Value = "=FIXED(Average(" + cellsAreaRow + "))";
+                    cellsArea[k, m + 2].Value = "=FIXED(Stdev.p(" + cellsAreaRow + "))";
 
-                    IRange cellsRsd3 = cellsArea[k, m + 2];
+                    cellsArea[k, m + 3].Value = "=FIXED(Stdev.p(" + cellsAreaRow + ") / Average(" + cellsAreaRow + ")*100)";
 
-                    cellsRsd3.Value = "=FIXED(Stdev.p(" + cellsAreaRow + "))";
+                    IRange cellsHeightRow = worksheetHeight.Cells[k, 2, k, m - 1];
 
-                    IRange cellsRsd4 = cellsArea[k, m + 3];
-                    cellsRsd4.Value = "=FIXED(Stdev.p(" + cellsAreaRow + ") / Average(" + cellsAreaRow + ")*100)";
+                    cellsHeight[k, m + 1].Value = "=FIXED(Average(" + cellsHeightRow + "))";
 
-                    IRange cellsHeight2 = worksheetHeight.Cells[k, 2, k, m - 1];
+                    cellsHeight[k, m + 2].Value = "=FIXED(Stdev.p(" + cellsHeightRow + "))";
 
-                    IRange cellsAve3 = cellsHeight[k, m + 1];
-
-                    cellsAve3.Value = "=FIXED(Average(" + cellsHeight2 + "))";
-
-                    IRange cellsRsd5 = cellsHeight[k, m + 2];
-
-                    cellsRsd5.Value = "=FIXED(Stdev.p(" + cellsHeight2 + "))";
-
-                    IRange cellsRsd6 = cellsHeight[k, m + 3];
-                    cellsRsd6.Value = "=FIXED(Stdev.p(" + cellsHeight2 + ") / Average(" + cellsHeight2 + ")*100)";
+                    cellsHeight[k, m + 3].Value = "=FIXED(Stdev.p(" + cellsHeightRow + ") / Average(" + cellsHeightRow + ")*100)";
 
 
                     cellsRt[0, m + 1].Value = "Average";
@@ -926,11 +912,11 @@ namespace ComponentAnalysisEditor
                     // error.
                     if (!cellsRt[k, m + 1].Text.Contains("#DIV"))
                     {
-                        cellsS2[k, 4].Value = cellsRt[k, m + 1].Text + "±" + cellsRt[k, m + 2].Text;
+                        cellsSummary[k, 4].Value = cellsRt[k, m + 1].Text + "±" + cellsRt[k, m + 2].Text;
                     }
 
-                    cellsS2[k, 0].Value = cellsArea[k, 0].Text;
-                    cellsS2[k, 1].Value = cellsArea[k, 1].Text;
+                    cellsSummary[k, 0].Value = cellsArea[k, 0].Text;
+                    cellsSummary[k, 1].Value = cellsArea[k, 1].Text;
 
                     //値を記述
 
@@ -938,51 +924,51 @@ namespace ComponentAnalysisEditor
 
                     while (cellsArea[k, z].Value != null)
                     {
-                        string templeArea = cellsArea[k, z].Text;
-                        if (templeArea == "ND")
+                        string areaText = cellsArea[k, z].Text;
+                        if (areaText == "ND")
                         {
-                            templeArea = "0";
+                            areaText = "0";
                         }
 
-                        string templeHeight = cellsHeight[k, z].Text;
-                        if (templeHeight == "ND")
+                        string heightText = cellsHeight[k, z].Text;
+                        if (heightText == "ND")
                         {
-                            templeHeight = "0";
+                            heightText = "0";
                         }
 
-                        double templeTempArea;                    
-                        double templeTempHeight;
+                        double areaValue;                    
+                        double heightValue;
                         // Index 1 (Height) reads height for both values, so the detection limit
                         // always compares against height, whichever quant measure is chosen.
                         if (listbox_quan.SelectedIndex == 0)
                         {
-                            templeTempArea = double.Parse(templeArea);
-                            templeTempHeight = double.Parse(templeHeight);
+                            areaValue = double.Parse(areaText);
+                            heightValue = double.Parse(heightText);
 
                         }
                         else if (listbox_quan.SelectedIndex == 1)
                         {
-                            templeTempArea = double.Parse(templeHeight);
-                            templeTempHeight = double.Parse(templeHeight);
+                            areaValue = double.Parse(heightText);
+                            heightValue = double.Parse(heightText);
 
                         }
                         else
                         {
-                            templeTempArea = 0;
-                            templeTempHeight = 0;
+                            areaValue = 0;
+                            heightValue = 0;
                         }
 
 
 
                         // Example: with limit 1000, a height of 800 zeroes the area even when the
                         // area is 50000.
-                        if (templeTempHeight <= df)
+                        if (heightValue <= detectionLimit)
                         {
-                            templeTempArea = 0;
+                            areaValue = 0;
 
                         }
 
-                        cellsS2[k, z + sn].Value = templeTempArea;
+                        cellsSummary[k, z + sampleColumnOffset].Value = areaValue;
 
                         z++;
                     }
@@ -994,38 +980,38 @@ namespace ComponentAnalysisEditor
 
                 for (int n = 1; n <= k; n++)
                 {
-                    string summaryComment = cellsS2[n, 1].Text;
+                    string summaryComment = cellsSummary[n, 1].Text;
                     // _qualplus: keeps the row above only where both rows are above 0, adds this
                     // row's MRM to the qual list above, then deletes this row. n-- makes the loop
                     // re-read the row that moved up.
                     if (summaryComment.Contains("_qualplus"))
                     {
-                        if (cellsS2[n - 1, 6].Text == "")
+                        if (cellsSummary[n - 1, 6].Text == "")
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n, 5].Text;
                         }
                         else
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n - 1, 6].Text + " , " + cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n - 1, 6].Text + " , " + cellsSummary[n, 5].Text;
                         }
 
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
-                            double qualBefore = double.Parse(cellsS2[n - 1, m + sn].Text);
-                            double qualAfter = double.Parse(cellsS2[n, m + sn].Text);
+                            double qualBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                            double qualAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
                             if (qualBefore <= 0 || qualAfter <= 0)
                             {
-                                cellsS2[n - 1, m + sn].Value = 0;
+                                cellsSummary[n - 1, m + sampleColumnOffset].Value = 0;
                             }
                             else
                             {
-                                cellsS2[n - 1, m + sn].Value = qualBefore ;
+                                cellsSummary[n - 1, m + sampleColumnOffset].Value = qualBefore ;
                             }
                             m++;
                         }
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_qualbetween"))
@@ -1040,10 +1026,10 @@ namespace ComponentAnalysisEditor
                             double upperRatio = double.Parse(qualBetweenTarget.Groups[2].Value) / 100.0;
 
                             m = 2;
-                            while (cellsS2[n, m + sn].Value != null)
+                            while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                             {
-                                double qualBefore = double.Parse(cellsS2[n - 1, m + sn].Text);
-                                double qualAfter = double.Parse(cellsS2[n, m + sn].Text);
+                                double qualBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                                double qualAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
 
                                 if (qualBefore * lowerRatio <= qualAfter && qualBefore * upperRatio >= qualAfter)
                                 {
@@ -1051,114 +1037,114 @@ namespace ComponentAnalysisEditor
                                 }
                                 else if (qualBefore * lowerRatio * 0.5 <= qualAfter && qualBefore * upperRatio * 1.5 >= qualAfter)
                                 {
-                                    cellsS2[n - 1, m + sn].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 80);
+                                    cellsSummary[n - 1, m + sampleColumnOffset].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 80);
                                 }
                                 else
                                 {
-                                    cellsS2[n - 1, m + sn].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 80, 80);
+                                    cellsSummary[n - 1, m + sampleColumnOffset].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 80, 80);
                                 }
                                 m++;
                             }
                         }
 
-                        if (cellsS2[n - 1, 6].Text == "")
+                        if (cellsSummary[n - 1, 6].Text == "")
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n, 5].Text;
                         }
                         else
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n - 1, 6].Text + " , " + cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n - 1, 6].Text + " , " + cellsSummary[n, 5].Text;
                         }
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_qual"))
                     {
-                        if (cellsS2[n - 1, 6].Text == "")
+                        if (cellsSummary[n - 1, 6].Text == "")
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n, 5].Text;
                         }
                         else
                         {
-                            cellsS2[n - 1, 6].Formula = cellsS2[n - 1, 6].Text + " , " + cellsS2[n, 5].Text;
+                            cellsSummary[n - 1, 6].Formula = cellsSummary[n - 1, 6].Text + " , " + cellsSummary[n, 5].Text;
                         }
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_quanplus"))
                     {
                         //サンプルごとに値を足し算
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
 
-                            cellsS2[n - 1, m + sn].Value = double.Parse(cellsS2[n - 1, m + sn].Text) + double.Parse(cellsS2[n, m + sn].Text);
+                            cellsSummary[n - 1, m + sampleColumnOffset].Value = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text) + double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
 
                             m++;
                         }
 
-                        cellsS2[n - 1, 5].Formula = cellsS2[n - 1, 5].Text + " , " + cellsS2[n, 5].Text;
+                        cellsSummary[n - 1, 5].Formula = cellsSummary[n - 1, 5].Text + " , " + cellsSummary[n, 5].Text;
 
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_quanmin"))
                     {
                         //サンプルごとに小さいほうの値を取る
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
 
-                            double dblBefore = double.Parse(cellsS2[n - 1, m + sn].Text);
-                            double dblAfter = double.Parse(cellsS2[n, m + sn].Text);
-                            cellsS2[n - 1, m + sn].Value = Min(dblBefore, dblAfter);
+                            double dblBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                            double dblAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
+                            cellsSummary[n - 1, m + sampleColumnOffset].Value = Min(dblBefore, dblAfter);
 
                             m++;
                         }
 
-                        cellsS2[n - 1, 5].Formula = cellsS2[n - 1, 5].Text + " , " + cellsS2[n, 5].Text;
+                        cellsSummary[n - 1, 5].Formula = cellsSummary[n - 1, 5].Text + " , " + cellsSummary[n, 5].Text;
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_quanmax"))
                     {
                         //サンプルごとに大きいほうの値を取る
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
-                            double dblBefore = double.Parse(cellsS2[n - 1, m + sn].Text);
-                            double dblAfter = double.Parse(cellsS2[n, m + sn].Text);
-                            cellsS2[n - 1, m + sn].Value = Max(dblBefore, dblAfter);
+                            double dblBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                            double dblAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
+                            cellsSummary[n - 1, m + sampleColumnOffset].Value = Max(dblBefore, dblAfter);
 
                             m++;
                         }
 
-                        cellsS2[n - 1, 5].Formula = cellsS2[n - 1, 5].Text + " , " + cellsS2[n, 5].Text;
+                        cellsSummary[n - 1, 5].Formula = cellsSummary[n - 1, 5].Text + " , " + cellsSummary[n, 5].Text;
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                     else if (summaryComment.Contains("_quansubt"))
                     {
                         //サンプルごとに値を引き算
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
 
-                            double dblBefore = double.Parse(cellsS2[n - 1, m + sn].Text);
-                            double dblAfter = double.Parse(cellsS2[n, m + sn].Text);
-                            cellsS2[n - 1, m + sn].Value = dblBefore - dblAfter;
+                            double dblBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                            double dblAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
+                            cellsSummary[n - 1, m + sampleColumnOffset].Value = dblBefore - dblAfter;
 
                             m++;
                         }
 
-                        cellsS2[n - 1, 5].Formula = cellsS2[n - 1, 5].Text + " , " + cellsS2[n, 5].Text;
+                        cellsSummary[n - 1, 5].Formula = cellsSummary[n - 1, 5].Text + " , " + cellsSummary[n, 5].Text;
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
 
                     }
@@ -1166,26 +1152,26 @@ namespace ComponentAnalysisEditor
                     {
                         //サンプルごとに値を足し算
                         m = 2;
-                        while (cellsS2[n, m + sn].Value != null)
+                        while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                         {
 
-                            double qualAfteraaaa = double.Parse(cellsS2[n - 1, m + sn].Text);
-                            double aaaa = double.Parse(cellsS2[n, m + sn].Text);
-                            if (qualAfteraaaa <= 0 || aaaa <= 0)
+                            double quanBefore = double.Parse(cellsSummary[n - 1, m + sampleColumnOffset].Text);
+                            double quanAfter = double.Parse(cellsSummary[n, m + sampleColumnOffset].Text);
+                            if (quanBefore <= 0 || quanAfter <= 0)
                             {
-                                cellsS2[n - 1, m + sn].Value = 0;
+                                cellsSummary[n - 1, m + sampleColumnOffset].Value = 0;
                             }
                             else
                             {
-                                cellsS2[n - 1, m + sn].Value = qualAfteraaaa + aaaa;
+                                cellsSummary[n - 1, m + sampleColumnOffset].Value = quanBefore + quanAfter;
                             }
 
                             m++;
                         }
 
-                        cellsS2[n - 1, 5].Formula = cellsS2[n - 1, 5].Text + " , " + cellsS2[n, 5].Text;
+                        cellsSummary[n - 1, 5].Formula = cellsSummary[n - 1, 5].Text + " , " + cellsSummary[n, 5].Text;
 
-                        cellsS2[n, 1].EntireRow.Delete();
+                        cellsSummary[n, 1].EntireRow.Delete();
                         n--;
                     }
                 }
@@ -1194,11 +1180,11 @@ namespace ComponentAnalysisEditor
                 for (int n = 1; n <= k; n++)
                 {
                     m = 2;
-                    while (cellsS2[n, m + sn].Value != null)
+                    while (cellsSummary[n, m + sampleColumnOffset].Value != null)
                     {
-                        if (double.Parse(cellsS2[n, m + sn].Text) <= 0)
+                        if (double.Parse(cellsSummary[n, m + sampleColumnOffset].Text) <= 0)
                         {
-                            cellsS2[n, m + sn].Formula = "ND";
+                            cellsSummary[n, m + sampleColumnOffset].Formula = "ND";
                         }
 
                         m++;
@@ -1208,75 +1194,75 @@ namespace ComponentAnalysisEditor
 
                 // Fixed buffers of 10000, indexed by Summary row, so the row count must stay below
                 // 10000.
-                string[] compoundIdList = new string[10000];
-                string[] row1 = new string[10000];
-                string[] row2 = new string[10000];
-                string[] row3 = new string[10000];
-                string[] row3_1 = new string[10000];
-                int[] row4 = new int[10000];
-                int[] row4_1 = new int[10000];
+                string[] calibrationTargetNames = new string[10000];
+                string[] istdNames = new string[10000];
+                string[] istdLookupNames = new string[10000];
+                string[] compoundNames = new string[10000];
+                string[] compoundComments = new string[10000];
+                int[] istdRows = new int[10000];
+                int[] calibrationTargetRows = new int[10000];
 
 
                 k = 1;
-                while (cellsS2[k, 0].Value != null)
+                while (cellsSummary[k, 0].Value != null)
                 {
-                    row3[k] = cellsS2[k, 0].Text.Trim();
-                    if (listbox_quan2.SelectedIndex != 0)
+                    compoundNames[k] = cellsSummary[k, 0].Text.Trim();
+                    if (listbox_regressionModel.SelectedIndex != 0)
                     {
-                        cellsCal[k + 1, 0].Formula = cellsS2[k, 0].Text;
-                        cellsCal[k + 1, 1].Formula = cellsS2[k, 1].Text;
+                        cellsCal[k + 1, 0].Formula = cellsSummary[k, 0].Text;
+                        cellsCal[k + 1, 1].Formula = cellsSummary[k, 1].Text;
                     }
 
-                    row3_1[k] = cellsS2[k, 1].Text.Trim();
-                    string rIsC = cellsS2[k, 2].Text.Trim();
-                    if (string.IsNullOrWhiteSpace(rIsC))
+                    compoundComments[k] = cellsSummary[k, 1].Text.Trim();
+                    string istdName = cellsSummary[k, 2].Text.Trim();
+                    if (string.IsNullOrWhiteSpace(istdName))
                     {
-                        rIsC = "_self_";
-                        cellsS2[k, 2].Value = rIsC;
+                        istdName = "_self_";
+                        cellsSummary[k, 2].Value = istdName;
                     }
-                    row1[k] = rIsC;
-                    compoundIdList[k] = cellsS2[k, 7].Text.Trim();
+                    istdNames[k] = istdName;
+                    calibrationTargetNames[k] = cellsSummary[k, 7].Text.Trim();
 
                     k++;
                 }
 
                 int summaryRow = 1;
 
-                string[] dev1 = { "##" };
+                string[] istdNameSeparator = { "##" };
 
 
-                while (cellsS2[summaryRow, 0].Value != null)
+                while (cellsSummary[summaryRow, 0].Value != null)
                 {
                     // For each ISTD reference, this finds the Summary row holding the ISTD
-                    // compound (row4) and the calibration target (row4_1). Both are stored 1-based
+                    // compound (istdRows) and the calibration target (calibrationTargetRows). Both are stored 1-based
                     // as summaryRow + 1.
                     for (int n = 0; n < k + 1; n++)
                     {
-                        if (row1[n] != null && row1[n] != "")
+                        if (istdNames[n] != null && istdNames[n] != "")
                         {
                             //"##"を含んでいたら左だけ得る
-                            if (row1[n].Contains("##"))
+                            if (istdNames[n].Contains("##"))
                             {
-                                row2[n] = row1[n].Split(dev1, StringSplitOptions.None)[0];
+                                istdLookupNames[n] = istdNames[n].Split(istdNameSeparator, StringSplitOptions.None)[0];
                             }
-                            else if (row1[n].Contains("_self_") && row1[n].Length > 6)
+                            else if (istdNames[n].Contains("_self_") && istdNames[n].Length > 6)
                             {
-                                row2[n] = row1[n].Substring(6).Trim();
+                                istdLookupNames[n] = istdNames[n].Substring(6).Trim();
                             }
                             else
                             {
-                                row2[n] = row1[n];// 置き換え
+                                istdLookupNames[n] = istdNames[n];// 置き換え
                             }
-                            if (row2[n].Trim() == cellsS2[summaryRow, 0].Text.Trim() || row2[n].Trim() == cellsS2[summaryRow, 1].Text.Trim())
+                            if (istdLookupNames[n].Trim() == cellsSummary[summaryRow, 0].Text.Trim() || istdLookupNames[n].Trim() == cellsSummary[summaryRow, 1].Text.Trim())
                             {
-                                row4[n] = summaryRow + 1;
+                                istdRows[n] = summaryRow + 1;
                             }
 
-                            if (!string.IsNullOrEmpty(compoundIdList[n]))
+                            if (!string.IsNullOrEmpty(calibrationTargetNames[n]))
                             {
-                                if (compoundIdList[n].Trim() == cellsS2[summaryRow, 0].Text.Trim() || compoundIdList[n].Trim() == cellsS2[summaryRow, 1].Text.Trim())
+                                if (calibrationTargetNames[n].Trim() == cellsSummary[summaryRow, 0].Text.Trim() || calibrationTargetNames[n].Trim() == cellsSummary[summaryRow, 1].Text.Trim())
                                 {
-                                    row4_1[n] = summaryRow + 1;
+                                    calibrationTargetRows[n] = summaryRow + 1;
                                 }
                             }
                         }
@@ -1285,16 +1271,16 @@ namespace ComponentAnalysisEditor
                 }
 
 
-                cellsS2[0, 0].Value = "Compound name";
-                cellsS2[0, 1].Value = "comment";
-                cellsS2[0, 2].Value = "ISTD name";
-                cellsS2[0, 3].Value = "ISTD row";
-                cellsS2[0, 4].Value = "RT";
-                cellsS2[0, 5].Value = "MRM(quan)";
-                cellsS2[0, 6].Value = "MRM(qual)";
-                cellsS2[0, 7].Value = "Calibration target name";
-                cellsS2[0, 8].Value = "Calib row";
-                int snn = 10;
+                cellsSummary[0, 0].Value = "Compound name";
+                cellsSummary[0, 1].Value = "comment";
+                cellsSummary[0, 2].Value = "ISTD name";
+                cellsSummary[0, 3].Value = "ISTD row";
+                cellsSummary[0, 4].Value = "RT";
+                cellsSummary[0, 5].Value = "MRM(quan)";
+                cellsSummary[0, 6].Value = "MRM(qual)";
+                cellsSummary[0, 7].Value = "Calibration target name";
+                cellsSummary[0, 8].Value = "Calib row";
+                int istdColumnOffset = 10;
 
 
 
@@ -1303,19 +1289,19 @@ namespace ComponentAnalysisEditor
                 m = sampleColumnEnd;
                 for (int i = 1; i < m; i++)
                 {
-                    if (cellsS2[0, sn + i].Text != "")
+                    if (cellsSummary[0, sampleColumnOffset + i].Text != "")
                     {
-                        cellsS2[0, sn + m + i].Value = cellsS2[0, sn + i].Value?.ToString() + "_ISTD";
+                        cellsSummary[0, sampleColumnOffset + m + i].Value = cellsSummary[0, sampleColumnOffset + i].Value?.ToString() + "_ISTD";
                     }
                 }
 
                 k = 1;
                 //行
-                while (cellsS2[k, 0].Text != "")
+                while (cellsSummary[k, 0].Text != "")
                 {
-                    if ((compoundIdList[k] != null) && (compoundIdList[k] != ""))
+                    if ((calibrationTargetNames[k] != null) && (calibrationTargetNames[k] != ""))
                     {
-                        cellsS2[k, 8].Value = row4_1[k];
+                        cellsSummary[k, 8].Value = calibrationTargetRows[k];
                     }
 
                     for (int i = 1; i < summaryRow; i++)
@@ -1326,37 +1312,37 @@ namespace ComponentAnalysisEditor
                         {
                             // Self-referenced rows copy their raw values into the ISTD block
                             // unchanged.
-                            if (cellsS2[k, 2].Text.Contains("_self_"))
+                            if (cellsSummary[k, 2].Text.Contains("_self_"))
                             {
-                                cellsS2[k, snn + m + j].Value = cellsS2[k, sn + j].Text;
+                                cellsSummary[k, istdColumnOffset + m + j].Value = cellsSummary[k, sampleColumnOffset + j].Text;
                             }
                         }
 
                         //ISTDの行を格納
-                        if (cellsS2[k, 0].Text.Trim() == row3[i])
+                        if (cellsSummary[k, 0].Text.Trim() == compoundNames[i])
                         {
-                            if (row1[i] != "")
+                            if (istdNames[i] != "")
                             {
-                                cellsS2[k, 3].Value = row4[i];
+                                cellsSummary[k, 3].Value = istdRows[i];
                                 for (int j2 = 1; j2 < m; j2++)
                                 {
-                                    if (cellsS2[k, sn + j2].Value != null && row4[i] != 0)
+                                    if (cellsSummary[k, sampleColumnOffset + j2].Value != null && istdRows[i] != 0)
                                     {
 
-                                        double temp;
-                                        double temp2;
+                                        double rawValue;
+                                        double istdValue;
                                         // The ratio is written as a live formula: raw divided by
                                         // the ISTD-row value times the "##" factor (1 if missing
                                         // or unreadable). It is written only when both numbers
-                                        // parse and are non-zero. row4 is 1-based, so the ISTD row
-                                        // is row4[i] - 1.
-                                        if (double.TryParse(cellsS2[k, sn + j2].Text, out temp) && double.TryParse(cellsS2[row4[i] - 1, sn + j2].Text, out temp2) && (temp2 != 0) && (temp != 0))
+                                        // parse and are non-zero. istdRows is 1-based, so the ISTD row
+                                        // is istdRows[i] - 1.
+                                        if (double.TryParse(cellsSummary[k, sampleColumnOffset + j2].Text, out rawValue) && double.TryParse(cellsSummary[istdRows[i] - 1, sampleColumnOffset + j2].Text, out istdValue) && (istdValue != 0) && (rawValue != 0))
                                         {
                                             double ratioMultiplier = 1.0;
-                                            if (row1[i].Contains("##"))
+                                            if (istdNames[i].Contains("##"))
                                             {
-                                                string[] dev2 = { "##" };
-                                                string[] ratioSplit = row1[i].Split(dev2, StringSplitOptions.None);
+                                                string[] ratioSeparator = { "##" };
+                                                string[] ratioSplit = istdNames[i].Split(ratioSeparator, StringSplitOptions.None);
                                                 try
                                                 {
                                                     ratioMultiplier = Convert.ToDouble(ratioSplit[1]);
@@ -1369,19 +1355,19 @@ namespace ComponentAnalysisEditor
 
                                             if (ratioMultiplier > 0)
                                             {
-                                                temp = temp * ratioMultiplier;
+                                                rawValue = rawValue * ratioMultiplier;
                                             }
-                                            cellsS2[k, snn + m + j2].Value = "=" + cellsS2[k, sn + j2].Address + "/" + cellsS2[row4[i] - 1, sn + j2].Address + "*" + ratioMultiplier.ToString(CultureInfo.InvariantCulture);
+                                            cellsSummary[k, istdColumnOffset + m + j2].Value = "=" + cellsSummary[k, sampleColumnOffset + j2].Address + "/" + cellsSummary[istdRows[i] - 1, sampleColumnOffset + j2].Address + "*" + ratioMultiplier.ToString(CultureInfo.InvariantCulture);
                                         }
                                         // A number here with a non-numeric ISTD gives "ISTD er".
                                         // ND here with a numeric ISTD gives "ND".
-                                        if ((double.TryParse(cellsS2[k, sn + j2].Text, out temp) && double.TryParse(cellsS2[row4[i] - 1, sn + j2].Text, out temp2) == false))
+                                        if ((double.TryParse(cellsSummary[k, sampleColumnOffset + j2].Text, out rawValue) && double.TryParse(cellsSummary[istdRows[i] - 1, sampleColumnOffset + j2].Text, out istdValue) == false))
                                         {
-                                            cellsS2[k, snn + m + j2].Value = "ISTD er";
+                                            cellsSummary[k, istdColumnOffset + m + j2].Value = "ISTD er";
                                         }
-                                        else if ((double.TryParse(cellsS2[k, sn + j2].Text, out temp) == false) && double.TryParse(cellsS2[row4[i] - 1, sn + j2].Text, out temp2))
+                                        else if ((double.TryParse(cellsSummary[k, sampleColumnOffset + j2].Text, out rawValue) == false) && double.TryParse(cellsSummary[istdRows[i] - 1, sampleColumnOffset + j2].Text, out istdValue))
                                         {
-                                            cellsS2[k, snn + m + j2].Value = "ND";
+                                            cellsSummary[k, istdColumnOffset + m + j2].Value = "ND";
                                         }
                                     }
                                 }
@@ -1391,7 +1377,7 @@ namespace ComponentAnalysisEditor
                     k++;
                 }
 
-                cellsS2["A2:ZZ2"].Columns.AutoFit();
+                cellsSummary["A2:ZZ2"].Columns.AutoFit();
                 // Stored only after a full run, so a run that throws leaves the old state, and
                 // Statistics runs Report Summary again.
                 lastReportSummaryQuantIndex = this.listbox_quan.SelectedIndex;
@@ -1399,7 +1385,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -1419,11 +1405,11 @@ namespace ComponentAnalysisEditor
             }
 
             if (this.lastReportSummaryQuantIndex != this.listbox_quan.SelectedIndex ||
-                this.lastReportSummaryDetectionLimitText != this.TextBox_update3.Text)
+                this.lastReportSummaryDetectionLimitText != this.TextBox_DetectionLimit.Text)
             {
                 Button_Lipid_Index_Click(sender, e);
                 if (this.lastReportSummaryQuantIndex != this.listbox_quan.SelectedIndex ||
-                    this.lastReportSummaryDetectionLimitText != this.TextBox_update3.Text)
+                    this.lastReportSummaryDetectionLimitText != this.TextBox_DetectionLimit.Text)
                 {
                     this.TextBox_update.Text = "Stats: Report Summary failed " + DateTime.Now.ToString();
                     return;
@@ -1437,10 +1423,10 @@ namespace ComponentAnalysisEditor
                 try
                 {
 #pragma warning disable CS0618
-                    this.wiz4.GetLock();
+                    this.workbookView.GetLock();
 #pragma warning restore CS0618
                     lockTaken = true;
-                    IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                    IWorkbook workbook = this.workbookView.ActiveWorkbook;
                     IWorksheet summaryWorksheet = workbook.Worksheets["Summary"];
                     string inputError;
                     if (!TryBuildPcaInput(summaryWorksheet, out input, out inputError))
@@ -1454,7 +1440,7 @@ namespace ComponentAnalysisEditor
                     if (lockTaken)
                     {
 #pragma warning disable CS0618
-                        this.wiz4.ReleaseLock();
+                        this.workbookView.ReleaseLock();
 #pragma warning restore CS0618
                     }
                 }
@@ -1643,10 +1629,10 @@ namespace ComponentAnalysisEditor
             try
             {
 #pragma warning disable CS0618
-                this.wiz4.GetLock();
+                this.workbookView.GetLock();
 #pragma warning restore CS0618
                 lockTaken = true;
-                IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     reportWarning = "The PCA worksheet was not updated because the report workbook is not available.";
@@ -1657,7 +1643,7 @@ namespace ComponentAnalysisEditor
                     WritePcaResult(worksheet, input, result);
                     try
                     {
-                        this.wiz4.ActiveWorksheet = worksheet;
+                        this.workbookView.ActiveWorksheet = worksheet;
                     }
                     catch
                     {
@@ -1677,7 +1663,7 @@ namespace ComponentAnalysisEditor
                     try
                     {
 #pragma warning disable CS0618
-                        this.wiz4.ReleaseLock();
+                        this.workbookView.ReleaseLock();
 #pragma warning restore CS0618
                     }
                     catch (Exception exception)
@@ -2405,12 +2391,12 @@ namespace ComponentAnalysisEditor
                     break;
                 }
 
-                double apq = matrix[p, p];
+                double app = matrix[p, p];
                 double aqq = matrix[q, q];
-                double aij = matrix[p, q];
+                double apq = matrix[p, q];
                 // This angle makes the rotated (p,q) entry zero, and Atan2 also copes with equal
                 // diagonal entries. For app = aqq the angle is ±π/4.
-                double phi = 0.5 * Math.Atan2(2.0 * aij, aqq - apq);
+                double phi = 0.5 * Math.Atan2(2.0 * apq, aqq - app);
                 double c = Math.Cos(phi);
                 double s = Math.Sin(phi);
 
@@ -2420,19 +2406,19 @@ namespace ComponentAnalysisEditor
                 {
                     if (k != p && k != q)
                     {
-                        double aik = matrix[k, p];
-                        double akj = matrix[k, q];
-                        matrix[k, p] = c * aik - s * akj;
+                        double akp = matrix[k, p];
+                        double akq = matrix[k, q];
+                        matrix[k, p] = c * akp - s * akq;
                         matrix[p, k] = matrix[k, p];
-                        matrix[k, q] = s * aik + c * akj;
+                        matrix[k, q] = s * akp + c * akq;
                         matrix[q, k] = matrix[k, q];
                     }
                 }
 
                 // The new diagonal entries are computed from app, aqq and apq saved before the
                 // loop, because the loop above overwrites row p and row q.
-                matrix[p, p] = c * c * apq - 2.0 * s * c * aij + s * s * aqq;
-                matrix[q, q] = s * s * apq + 2.0 * s * c * aij + c * c * aqq;
+                matrix[p, p] = c * c * app - 2.0 * s * c * apq + s * s * aqq;
+                matrix[q, q] = s * s * app + 2.0 * s * c * apq + c * c * aqq;
                 matrix[p, q] = 0.0;
                 matrix[q, p] = 0.0;
 
@@ -2440,10 +2426,10 @@ namespace ComponentAnalysisEditor
                 // equal to the current matrix.
                 for (int k = 0; k < n; k++)
                 {
-                    double vip = eigenVectors[k, p];
-                    double viq = eigenVectors[k, q];
-                    eigenVectors[k, p] = c * vip - s * viq;
-                    eigenVectors[k, q] = s * vip + c * viq;
+                    double vkp = eigenVectors[k, p];
+                    double vkq = eigenVectors[k, q];
+                    eigenVectors[k, p] = c * vkp - s * vkq;
+                    eigenVectors[k, q] = s * vkp + c * vkq;
                 }
             }
 
@@ -2547,10 +2533,10 @@ namespace ComponentAnalysisEditor
             try
             {
 #pragma warning disable CS0618
-                wiz4.GetLock();
+                workbookView.GetLock();
 #pragma warning restore CS0618
                 lockTaken = true;
-                IWorkbook workbook = wiz4.ActiveWorkbook;
+                IWorkbook workbook = workbookView.ActiveWorkbook;
                 IWorksheet summaryWorksheet = workbook == null ? null : workbook.Worksheets["Summary"];
                 if (summaryWorksheet == null || !TryBuildPcaInput(summaryWorksheet, out input, out error))
                 {
@@ -2571,7 +2557,7 @@ namespace ComponentAnalysisEditor
                 if (lockTaken)
                 {
 #pragma warning disable CS0618
-                    wiz4.ReleaseLock();
+                    workbookView.ReleaseLock();
 #pragma warning restore CS0618
                 }
             }
@@ -2639,10 +2625,10 @@ namespace ComponentAnalysisEditor
             try
             {
 #pragma warning disable CS0618
-                wiz4.GetLock();
+                workbookView.GetLock();
 #pragma warning restore CS0618
                 lockTaken = true;
-                IWorkbook workbook = wiz4.ActiveWorkbook;
+                IWorkbook workbook = workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     return "The report workbook is not available.";
@@ -2660,7 +2646,7 @@ namespace ComponentAnalysisEditor
                 if (lockTaken)
                 {
 #pragma warning disable CS0618
-                    wiz4.ReleaseLock();
+                    workbookView.ReleaseLock();
 #pragma warning restore CS0618
                 }
             }
@@ -2776,7 +2762,7 @@ namespace ComponentAnalysisEditor
             FinishStatisticsReport(worksheet);
             try
             {
-                wiz4.ActiveWorksheet = worksheet;
+                workbookView.ActiveWorksheet = worksheet;
             }
             catch
             {
@@ -3014,14 +3000,14 @@ namespace ComponentAnalysisEditor
                 return validationError;
             }
 
-            bool needsLock = false;
+            bool lockTaken = false;
             try
             {
 #pragma warning disable CS0618
-                wiz4.GetLock();
+                workbookView.GetLock();
 #pragma warning restore CS0618
-                needsLock = true;
-                IWorkbook workbook = wiz4.ActiveWorkbook;
+                lockTaken = true;
+                IWorkbook workbook = workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     return "The report workbook is not available.";
@@ -3032,7 +3018,7 @@ namespace ComponentAnalysisEditor
                 WriteStatisticsReportWorksheet(worksheet, report);
                 try
                 {
-                    wiz4.ActiveWorksheet = worksheet;
+                    workbookView.ActiveWorksheet = worksheet;
                 }
                 catch
                 {
@@ -3048,10 +3034,10 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                if (needsLock)
+                if (lockTaken)
                 {
 #pragma warning disable CS0618
-                    wiz4.ReleaseLock();
+                    workbookView.ReleaseLock();
 #pragma warning restore CS0618
                 }
             }
@@ -3519,11 +3505,11 @@ namespace ComponentAnalysisEditor
         {
             try
             {
-                IWorksheet worksheet = wiz4.ActiveWorkbook.Worksheets[worksheetName];
-                PropertyInfo activeWorksheetProperty = wiz4.GetType().GetProperty("ActiveWorksheet");
+                IWorksheet worksheet = workbookView.ActiveWorkbook.Worksheets[worksheetName];
+                PropertyInfo activeWorksheetProperty = workbookView.GetType().GetProperty("ActiveWorksheet");
                 if (activeWorksheetProperty != null && activeWorksheetProperty.CanWrite)
                 {
-                    activeWorksheetProperty.SetValue(wiz4, worksheet, null);
+                    activeWorksheetProperty.SetValue(workbookView, worksheet, null);
                 }
 
                 TextBox_update.Text = worksheetName + " " + DateTime.Now.ToString();
@@ -3544,7 +3530,7 @@ namespace ComponentAnalysisEditor
         {
             try
             {
-                IWorksheet worksheet = wiz4.ActiveWorkbook.Worksheets["Summary"];
+                IWorksheet worksheet = workbookView.ActiveWorkbook.Worksheets["Summary"];
                 IWorksheetWindowInfo windowInfo = worksheet.WindowInfo;
                 int sampleCount = DataManager.Instance.Samples == null ? 0 : DataManager.Instance.Samples.Count;
                 int targetColumn = Math.Max(0, sampleCount + 14);
@@ -3584,7 +3570,7 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private void Calibration_Click(object sender, RoutedEventArgs e)
         {
-            string detectionLimitText = this.TextBox_update3.Text;
+            string detectionLimitText = this.TextBox_DetectionLimit.Text;
             double detectionLimit = 0;
 
             double parsedDetectionLimit = 0;
@@ -3601,11 +3587,11 @@ namespace ComponentAnalysisEditor
             }
 
             System.Windows.Controls.ListBoxItem selectedQuantItem = this.listbox_quan.SelectedItem as System.Windows.Controls.ListBoxItem;
-            System.Windows.Controls.ListBoxItem selectedQuan2Item = this.listbox_quan2.SelectedItem as System.Windows.Controls.ListBoxItem;
+            System.Windows.Controls.ListBoxItem selectedRegressionModelItem = this.listbox_regressionModel.SelectedItem as System.Windows.Controls.ListBoxItem;
             CalibrationWeightingMode calibrationWeightingMode = GetSelectedCalibrationWeightingMode();
 
-            IWorkbook workbook = this.wiz4.ActiveWorkbook;
-            this.wiz4.GetLock();
+            IWorkbook workbook = this.workbookView.ActiveWorkbook;
+            this.workbookView.GetLock();
             try
             {
                 List<Sample> DataList = DataManager.Instance.Samples;
@@ -3618,14 +3604,14 @@ namespace ComponentAnalysisEditor
                 IRange cellsHeight = worksheetHeight.Cells;
                 IWorksheet worksheetPeakWidth = workbook.Worksheets["Peak_Width"];
                 IRange cellsPeakWidth = worksheetPeakWidth.Cells;
-                IWorksheet worksheetS2 = workbook.Worksheets["Summary"];
-                IRange cellsS2 = worksheetS2.Cells;
+                IWorksheet worksheetSummary = workbook.Worksheets["Summary"];
+                IRange cellsSummary = worksheetSummary.Cells;
                 IWorksheet worksheetCal = workbook.Worksheets["Calibration"];
                 IRange cellsCal = worksheetCal.Cells;
 
                 worksheetCal.Cells.Clear();
 
-                int sn = 10;
+                int sampleColumnOffset = 10;
 
                 int k = 1;
                 int m = 2;
@@ -3640,14 +3626,14 @@ namespace ComponentAnalysisEditor
 
 
                 ///データ用のシートを作る
-                while (cellsS2[k, 0].Value != null)
+                while (cellsSummary[k, 0].Value != null)
                 {
 
-                    cellsCal[k + 1, 0].Formula = cellsS2[k, 0].Text;
-                    cellsCal[k + 1, 1].Formula = cellsS2[k, 1].Text;
+                    cellsCal[k + 1, 0].Formula = cellsSummary[k, 0].Text;
+                    cellsCal[k + 1, 1].Formula = cellsSummary[k, 1].Text;
 
-                    cellsCal[k + 1, 2].Formula = cellsS2[k, 7].Text;
-                    cellsCal[k + 1, 3].Formula = cellsS2[k, 8].Text;
+                    cellsCal[k + 1, 2].Formula = cellsSummary[k, 7].Text;
+                    cellsCal[k + 1, 3].Formula = cellsSummary[k, 8].Text;
                     k++;
                 }
 
@@ -3664,14 +3650,14 @@ namespace ComponentAnalysisEditor
                 // which is CalibrationFirstPointColumn.
                 for (l = 1; l < m; l++)
                 {
-                    if (cellsS2[0, sn + l].Text != "")
+                    if (cellsSummary[0, sampleColumnOffset + l].Text != "")
                     {
-                        cellsCal[0, 4 + l].Value = cellsS2[0, sn + l].Value;
+                        cellsCal[0, 4 + l].Value = cellsSummary[0, sampleColumnOffset + l].Value;
 
-                        double m_6;
-                        if (TryGetCalibrationConcentration(cellsS2[0, sn + l].Text, out m_6))
+                        double headerConcentration;
+                        if (TryGetCalibrationConcentration(cellsSummary[0, sampleColumnOffset + l].Text, out headerConcentration))
                         {
-                            cellsCal[1, 4 + l].Formula = m_6.ToString(CultureInfo.InvariantCulture);
+                            cellsCal[1, 4 + l].Formula = headerConcentration.ToString(CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -3679,30 +3665,29 @@ namespace ComponentAnalysisEditor
                         }
                     }
                 }
-                // Fit columns begin at m + 6. PcaMaxComponents is 10, so its use here puts "R^2"
-                // at m + 10, between m + 9 and m + 11.
+                // Fit columns begin at m + 6.
                 cellsCal[0, m + 6].Value = "Slope (Intercept=0)";
                 cellsCal[0, m + 7].Value = "Slope";
                 cellsCal[0, m + 8].Value = "Intercept";
                 cellsCal[0, m + 9].Value = "R^2 (Intercept=0)";
-                cellsCal[0, m + PcaMaxComponents].Value = "R^2";
+                cellsCal[0, m + 10].Value = "R^2";
                 cellsCal[0, m + 11].Value = "Correl";
                 cellsCal[0, m + 12].Value = "Weighting";
 
                 k = 1;
-                while (cellsS2[k, 0].Text != "")
+                while (cellsSummary[k, 0].Text != "")
                 {
                     // The concentration and response ranges run from column 6 to 3 + m, which is
                     // the last point column for m - 2 samples.
-                    IRange cellsCurve = cellsCal.Cells[1, 6, 1, 3 + m];
-                    IRange dataCur = cellsCal.Cells[k + 1, 6, k + 1, 3 + m];
+                    IRange cellsConcentration = cellsCal.Cells[1, CalibrationFirstPointColumn, 1, 3 + m];
+                    IRange cellsResponse = cellsCal.Cells[k + 1, CalibrationFirstPointColumn, k + 1, 3 + m];
 
-                    cellsCal[k + 1, m + 6].Value = BuildZeroInterceptSlopeFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
-                    cellsCal[k + 1, m + 7].Value = BuildLinearSlopeFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
-                    cellsCal[k + 1, m + 8].Value = BuildLinearInterceptFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
-                    cellsCal[k + 1, m + 9].Value = BuildZeroInterceptRSquaredFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
-                    cellsCal[k + 1, m + PcaMaxComponents].Value = BuildLinearRSquaredFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
-                    cellsCal[k + 1, m + 11].Value = BuildLinearCorrelationFormula(cellsCurve.Address, dataCur.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 6].Value = BuildZeroInterceptSlopeFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 7].Value = BuildLinearSlopeFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 8].Value = BuildLinearInterceptFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 9].Value = BuildZeroInterceptRSquaredFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 10].Value = BuildLinearRSquaredFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
+                    cellsCal[k + 1, m + 11].Value = BuildLinearCorrelationFormula(cellsConcentration.Address, cellsResponse.Address, calibrationWeightingMode);
                     cellsCal[k + 1, m + 12].Value = CalibrationWeighting.GetDisplayName(calibrationWeightingMode);
 
                     //ISTD補正後の値を記述
@@ -3711,9 +3696,9 @@ namespace ComponentAnalysisEditor
                         // Rows without a calibration-target row use their own ISTD ratios. Rows
                         // with one take the target row's ratios for samples that have a
                         // concentration, and their own for unknowns.
-                        if (cellsS2[k, 8].Text == "")
+                        if (cellsSummary[k, 8].Text == "")
                         {
-                            cellsCal[k + 1, j + 4].Value = cellsS2[k, sn + j + m].Text;
+                            cellsCal[k + 1, j + 4].Value = cellsSummary[k, sampleColumnOffset + j + m].Text;
                         }
                         else
                         {
@@ -3721,67 +3706,67 @@ namespace ComponentAnalysisEditor
                             if (TryGetCalibrationConcentration(cellsCal[0, j + 4].Text, out targetConcentration))
                             {
                                 int calibRow;
-                                if (int.TryParse(cellsS2[k, 8].Text, out calibRow))
+                                if (int.TryParse(cellsSummary[k, 8].Text, out calibRow))
                                 {
-                                    cellsCal[k + 1, j + 4].Value = cellsS2[calibRow - 1, sn + j + m].Text;
+                                    cellsCal[k + 1, j + 4].Value = cellsSummary[calibRow - 1, sampleColumnOffset + j + m].Text;
                                 }
                             }
                             else
                             {
-                                cellsCal[k + 1, j + 4].Value = cellsS2[k, sn + j + m].Text;
+                                cellsCal[k + 1, j + 4].Value = cellsSummary[k, sampleColumnOffset + j + m].Text;
                             }
                         }
                     }
 
 
-                    double a1a = 0;
-                    double b1a = 0;
+                    double slope = 0;
+                    double intercept = 0;
                     // These values are read straight after writing formulas that may not be
                     // calculated yet, so they can come back as 0.
-                    object irv = cellsCal[k + 1, m + 7].Value;
-                    if (irv == null || !double.TryParse(irv.ToString(), out a1a))
+                    object fitValue = cellsCal[k + 1, m + 7].Value;
+                    if (fitValue == null || !double.TryParse(fitValue.ToString(), out slope))
                     {
-                        a1a = 0;
+                        slope = 0;
                     }
-                    irv = cellsCal[k + 1, m + 8].Value;
-                    if (irv == null || !double.TryParse(irv.ToString(), out b1a))
+                    fitValue = cellsCal[k + 1, m + 8].Value;
+                    if (fitValue == null || !double.TryParse(fitValue.ToString(), out intercept))
                     {
-                        b1a = 0;
+                        intercept = 0;
                     }
 
                     for (int j = 2; j < m; j++)
                     {
-                        double temp1;
-                        double temp2;
+                        double response;
+                        double concentration;
                         if (cellsCal[k + 1, j + 4].Value?.ToString() != null & cellsCal[1, 4 + j].Value?.ToString() != null)
                         {
-                            if (double.TryParse(cellsCal[k + 1, j + 4].Value.ToString(), out temp1) == false)
+                            if (double.TryParse(cellsCal[k + 1, j + 4].Value.ToString(), out response) == false)
                             {
-                                temp1 = 0;
-                                temp2 = 0;
+                                response = 0;
+                                concentration = 0;
                             }
-                            if (double.TryParse(cellsCal[1, 4 + j].Value.ToString(), out temp2) == false)
+                            if (double.TryParse(cellsCal[1, 4 + j].Value.ToString(), out concentration) == false)
                             {
-                                temp1 = 0;
-                                temp2 = 0;
+                                response = 0;
+                                concentration = 0;
                             }
                         }
                         else
                         {
-                            temp1 = 0;
-                            temp2 = 0;
+                            response = 0;
+                            concentration = 0;
                         }
 
                         // The colour bands use the back-calculated concentration: outside 50 to
                         // 150 % gives strong red, outside 80 to 120 % gives light red. Example:
                         // slope 2, intercept 0, response 10 gives 5. A true value of 4.5 is inside
                         // 80 to 120 %, and 8 is outside 50 to 150 %.
-                        if ((temp1 - b1a) / a1a * 0.5 > temp2 || (temp1 - b1a) / a1a * 1.5 < temp2)
+                        if ((response - intercept) / slope * 0.5 > concentration || (response - intercept) / slope * 1.5 < concentration)
                         {
                             cellsCal[k + 1, j + 4].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 108, 108);
 
                         }
-                        else if ((temp1 - b1a) / a1a * 0.8 > temp2 || (temp1 - b1a) / a1a * 1.2 < temp2)
+                        else if ((response - intercept) / slope * 0.8 > concentration || (response - intercept) / slope * 1.2 < concentration)
                         {
                             cellsCal[k + 1, j + 4].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
 
@@ -3793,8 +3778,8 @@ namespace ComponentAnalysisEditor
                     k++;
                 }
 
-                k = 6;
-                int d = 0;
+                k = CalibrationFirstPointColumn;
+                int unknownCount = 0;
 
                 // Each "X" column is copied past the fit block and then deleted. k-- and m-- make
                 // up for the shift, so every fit column reference stays valid.
@@ -3803,48 +3788,48 @@ namespace ComponentAnalysisEditor
                     if (cellsCal[1, k].Text == "X")
                     {
                         //Xを別箇所へ記述
-                        cellsCal[0, m + 13 + d].Value = cellsCal[0, k].Text;
-                        cellsCal[1, m + 13 + d].Value = cellsCal[1, k].Text;
+                        cellsCal[0, m + 13 + unknownCount].Value = cellsCal[0, k].Text;
+                        cellsCal[1, m + 13 + unknownCount].Value = cellsCal[1, k].Text;
                         for (l = 2; cellsCal[l, 0].Text != ""; l++)
                         {
-                            cellsCal[l, m + 13 + d].Value = cellsCal[l, k].Text;
+                            cellsCal[l, m + 13 + unknownCount].Value = cellsCal[l, k].Text;
                         }
                         cellsCal[1, k].EntireColumn.Delete();
                         k--;
                         m--;
-                        d++;
+                        unknownCount++;
                     }
                     k++;
                 }
 
-                double[] d1 = new double[10000];
-                double[] d2 = new double[10000];
-                double[] d3 = new double[10000];
+                double[] zeroInterceptSlopes = new double[10000];
+                double[] slopes = new double[10000];
+                double[] intercepts = new double[10000];
 
                 l = 2;
 
                 while (cellsCal[l, 0].Text != "")
                 {
-                    double dd = 0;
-                    if (double.TryParse(cellsCal[l, m + 9].Text, out dd))
+                    double zeroInterceptRSquared = 0;
+                    if (double.TryParse(cellsCal[l, m + 9].Text, out zeroInterceptRSquared))
                     {
-                        d1[l] = double.Parse(cellsCal[l, m + 6].Text);
-                        if (double.TryParse(cellsCal[l, m + 7].Text, out d2[l]) == false)
+                        zeroInterceptSlopes[l] = double.Parse(cellsCal[l, m + 6].Text);
+                        if (double.TryParse(cellsCal[l, m + 7].Text, out slopes[l]) == false)
                         {
-                            d2[l] = 0;
-                            d3[l] = 0;
+                            slopes[l] = 0;
+                            intercepts[l] = 0;
                         }
-                        if (double.TryParse(cellsCal[l, m + 8].Text, out d3[l]) == false)
+                        if (double.TryParse(cellsCal[l, m + 8].Text, out intercepts[l]) == false)
                         {
-                            d2[l] = 0;
-                            d3[l] = 0;
+                            slopes[l] = 0;
+                            intercepts[l] = 0;
                         }
 
-                        if (dd >= 0.99)
+                        if (zeroInterceptRSquared >= 0.99)
                         {
                             cellsCal[l, m + 9].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 255, 224);
                         }
-                        else if (dd > 0.9)
+                        else if (zeroInterceptRSquared > 0.9)
                         {
                             cellsCal[l, m + 9].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 175);
                         }
@@ -3858,35 +3843,35 @@ namespace ComponentAnalysisEditor
                         cellsCal[l, m + 9].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 224, 224);
                     }
 
-                    double e1 = 0;
-                    if (double.TryParse(cellsCal[l, m + PcaMaxComponents].Text, out e1))
+                    double rSquared = 0;
+                    if (double.TryParse(cellsCal[l, m + 10].Text, out rSquared))
                     {
-                        if (e1 >= 0.99)
+                        if (rSquared >= 0.99)
                         {
-                            cellsCal[l, m + PcaMaxComponents].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 255, 224);
+                            cellsCal[l, m + 10].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 255, 224);
                         }
-                        else if (e1 > 0.9)
+                        else if (rSquared > 0.9)
                         {
-                            cellsCal[l, m + PcaMaxComponents].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 175);
+                            cellsCal[l, m + 10].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 175);
                         }
                         else
                         {
-                            cellsCal[l, m + PcaMaxComponents].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
+                            cellsCal[l, m + 10].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
                         }
                     }
                     else
                     {
-                        cellsCal[l, m + PcaMaxComponents].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 224, 224);
+                        cellsCal[l, m + 10].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 224, 224);
                     }
 
-                    double f1 = 0;
-                    if (double.TryParse(cellsCal[l, m + 11].Text, out f1))
+                    double correl = 0;
+                    if (double.TryParse(cellsCal[l, m + 11].Text, out correl))
                     {
-                        if (f1 >= 0.99)
+                        if (correl >= 0.99)
                         {
                             cellsCal[l, m + 11].Interior.Color = SpreadsheetGear.Color.FromArgb(224, 255, 224);
                         }
-                        else if (f1 > 0.9)
+                        else if (correl > 0.9)
                         {
                             cellsCal[l, m + 11].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 175);
                         }
@@ -3903,7 +3888,7 @@ namespace ComponentAnalysisEditor
                     l++;
                 }
 
-                // The unknowns now start at m + 13. Each gets a "_calc" column d + 2 to the right,
+                // The unknowns now start at m + 13. Each gets a "_calc" column unknownCount + 2 to the right,
                 // using (y - intercept) / slope, or y / slope for the zero-intercept choice.
                 // IFERROR shows a blank on error.
                 k = m + 8 + 5;
@@ -3912,20 +3897,20 @@ namespace ComponentAnalysisEditor
                     if (cellsCal[1, k].Text == "X")
                     {
                         //Xを別箇所へ記述
-                        cellsCal[0, k + d + 2].Value = cellsCal[0, k].Text + "_calc";
-                        cellsCal[1, k + d + 2].Value = "calc";
+                        cellsCal[0, k + unknownCount + 2].Value = cellsCal[0, k].Text + "_calc";
+                        cellsCal[1, k + unknownCount + 2].Value = "calc";
                         for (l = 2; cellsCal[l, 0].Text != ""; l++)
                         {
                             double measuredValue;
                             if (double.TryParse(cellsCal[l, k].Text, out measuredValue) == true)
                             {
-                                if (listbox_quan2.SelectedIndex == 0)
+                                if (listbox_regressionModel.SelectedIndex == 0)
                                 {
-                                    cellsCal[l, k + d + 2].Value = "=IFERROR((" + measuredValue.ToString(CultureInfo.InvariantCulture) + "-" + cellsCal[l, m + 8].Address + ")/" + cellsCal[l, m + 7].Address + ",\"\")";
+                                    cellsCal[l, k + unknownCount + 2].Value = "=IFERROR((" + measuredValue.ToString(CultureInfo.InvariantCulture) + "-" + cellsCal[l, m + 8].Address + ")/" + cellsCal[l, m + 7].Address + ",\"\")";
                                 }
-                                else if (listbox_quan2.SelectedIndex == 1)
+                                else if (listbox_regressionModel.SelectedIndex == 1)
                                 {
-                                    cellsCal[l, k + d + 2].Value = "=IFERROR(" + measuredValue.ToString(CultureInfo.InvariantCulture) + "/" + cellsCal[l, m + 6].Address + ",\"\")";
+                                    cellsCal[l, k + unknownCount + 2].Value = "=IFERROR(" + measuredValue.ToString(CultureInfo.InvariantCulture) + "/" + cellsCal[l, m + 6].Address + ",\"\")";
                                 }
                             }
                         }
@@ -3939,11 +3924,11 @@ namespace ComponentAnalysisEditor
                 ApplyCalibrationQualityConditionalFormats(worksheetCal);
                 ApplyCalibrationQualityColors(worksheetCal);
 
-                cellsS2["A2:ZZ2"].Columns.AutoFit();
+                cellsSummary["A2:ZZ2"].Columns.AutoFit();
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -4465,13 +4450,13 @@ namespace ComponentAnalysisEditor
                 return;
             }
 
-            bool interceptEnabled = this.listbox_quan2 == null || this.listbox_quan2.SelectedIndex == 0;
+            bool interceptEnabled = this.listbox_regressionModel == null || this.listbox_regressionModel.SelectedIndex == 0;
             ApplyCalibrationPointQualityColors(worksheet, interceptEnabled);
 
             IRange cells = worksheet.Cells;
-            int zCol = FindCalibrationHeaderColumn(cells, "R^2 (Intercept=0)");
-            int cCol = FindCalibrationHeaderColumn(cells, "R^2");
-            int dCol = FindCalibrationHeaderColumn(cells, "Correl");
+            int zeroR2Col = FindCalibrationHeaderColumn(cells, "R^2 (Intercept=0)");
+            int r2Col = FindCalibrationHeaderColumn(cells, "R^2");
+            int correlCol = FindCalibrationHeaderColumn(cells, "Correl");
             bool foundCalibrationRow = false;
             int emptyRowCount = 0;
 
@@ -4492,9 +4477,9 @@ namespace ComponentAnalysisEditor
 
                 foundCalibrationRow = true;
                 emptyRowCount = 0;
-                ApplyCalibrationQualityColor(cells, row, zCol);
-                ApplyCalibrationQualityColor(cells, row, cCol);
-                ApplyCalibrationQualityColor(cells, row, dCol);
+                ApplyCalibrationQualityColor(cells, row, zeroR2Col);
+                ApplyCalibrationQualityColor(cells, row, r2Col);
+                ApplyCalibrationQualityColor(cells, row, correlCol);
             }
         }
 
@@ -4698,10 +4683,10 @@ namespace ComponentAnalysisEditor
             CalibrationCurveModel model = null;
             string error = "";
 
-            this.wiz4.GetLock();
+            this.workbookView.GetLock();
             try
             {
-                IWorksheet calibrationWorksheet = this.wiz4.ActiveWorkbook.Worksheets["Calibration"];
+                IWorksheet calibrationWorksheet = this.workbookView.ActiveWorkbook.Worksheets["Calibration"];
                 int selectedRow = GetSelectedCalibrationRow(calibrationWorksheet);
                 if (!TryBuildCalibrationCurveModel(calibrationWorksheet, selectedRow, out model, out error))
                 {
@@ -4711,7 +4696,7 @@ namespace ComponentAnalysisEditor
 
                 try
                 {
-                    this.wiz4.ActiveWorksheet = calibrationWorksheet;
+                    this.workbookView.ActiveWorksheet = calibrationWorksheet;
                 }
                 catch
                 {
@@ -4725,7 +4710,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
 
             var curveWindow = new CalibrationCurveWindow(model);
@@ -4745,11 +4730,11 @@ namespace ComponentAnalysisEditor
 
             try
             {
-                if (this.wiz4.ActiveWorksheet != null &&
-                    string.Equals(this.wiz4.ActiveWorksheet.Name, calibrationWorksheet.Name, StringComparison.OrdinalIgnoreCase) &&
-                    this.wiz4.ActiveCell != null)
+                if (this.workbookView.ActiveWorksheet != null &&
+                    string.Equals(this.workbookView.ActiveWorksheet.Name, calibrationWorksheet.Name, StringComparison.OrdinalIgnoreCase) &&
+                    this.workbookView.ActiveCell != null)
                 {
-                    selectedRow = this.wiz4.ActiveCell.Row;
+                    selectedRow = this.workbookView.ActiveCell.Row;
                 }
             }
             catch
@@ -4889,7 +4874,7 @@ namespace ComponentAnalysisEditor
                 return false;
             }
 
-            bool interceptEnabled = this.listbox_quan2 == null || this.listbox_quan2.SelectedIndex == 0;
+            bool interceptEnabled = this.listbox_regressionModel == null || this.listbox_regressionModel.SelectedIndex == 0;
             ApplyCalibrationPointUseStateFromSlopeFormula(cells, row, interceptEnabled, points);
 
             double slope;
@@ -4970,9 +4955,9 @@ namespace ComponentAnalysisEditor
             bool lockTaken = false;
             try
             {
-                this.wiz4.GetLock();
+                this.workbookView.GetLock();
                 lockTaken = true;
-                IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     return "workbook is not available";
@@ -5072,7 +5057,7 @@ namespace ComponentAnalysisEditor
                 // and intercept.
                 try
                 {
-                    IWorkbookSet workbookSet = this.wiz4.ActiveWorkbookSet;
+                    IWorkbookSet workbookSet = this.workbookView.ActiveWorkbookSet;
                     if (workbookSet != null)
                     {
                         workbookSet.Calculate();
@@ -5100,7 +5085,7 @@ namespace ComponentAnalysisEditor
             {
                 if (lockTaken)
                 {
-                    this.wiz4.ReleaseLock();
+                    this.workbookView.ReleaseLock();
                 }
             }
         }
@@ -5311,7 +5296,7 @@ namespace ComponentAnalysisEditor
             }
             if (raw is decimal)
             {
-                value = Convert.ToDouble((decimal)raw, CultureInfo.InvariantCulture);
+                value = Convert.ToDouble(raw, CultureInfo.InvariantCulture);
                 return true;
             }
 
@@ -5401,10 +5386,10 @@ namespace ComponentAnalysisEditor
         {
             CalibrationWeightingMode weightingMode = GetSelectedCalibrationWeightingMode();
 
-            this.wiz4.GetLock();
+            this.workbookView.GetLock();
             try
             {
-                IWorkbook workbook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 if (workbook == null)
                 {
                     this.TextBox_update.Text = "Calibration workbook is not available.";
@@ -5419,7 +5404,7 @@ namespace ComponentAnalysisEditor
                     return;
                 }
 
-                IWorkbookSet workbookSet = this.wiz4.ActiveWorkbookSet;
+                IWorkbookSet workbookSet = this.workbookView.ActiveWorkbookSet;
                 if (workbookSet != null)
                 {
                     workbookSet.Calculate();
@@ -5434,7 +5419,7 @@ namespace ComponentAnalysisEditor
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -5654,15 +5639,15 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private void Button_Data_Bar_Click(object sender, RoutedEventArgs e)
         {
-            string minText = this.TextBox_update2.Text;
-            string maxText = this.TextBox_update_welrilin.Text;
-            double minNormalized = 0;
-            double maxNormalized = 0;
-            double iir = 0;
+            string minText = this.TextBox_DataBarMin.Text;
+            string maxText = this.TextBox_DataBarMax.Text;
+            double minValue = 0;
+            double maxValue = 0;
+            double parsedValue = 0;
 
-            if (double.TryParse(minText, out iir))
+            if (double.TryParse(minText, out parsedValue))
             {
-                minNormalized = iir;
+                minValue = parsedValue;
             }
             else
             {
@@ -5672,9 +5657,9 @@ namespace ComponentAnalysisEditor
                 return;
             }
 
-            if (double.TryParse(maxText, out iir))
+            if (double.TryParse(maxText, out parsedValue))
             {
-                maxNormalized = iir;
+                maxValue = parsedValue;
             }
             else
             {
@@ -5684,10 +5669,10 @@ namespace ComponentAnalysisEditor
                 return;
             }
 
-            this.wiz4.GetLock();
+            this.workbookView.GetLock();
             try
             {
-                IFormatConditions formatConditions = wiz4.ActiveWorksheet.Cells.FormatConditions;
+                IFormatConditions formatConditions = workbookView.ActiveWorksheet.Cells.FormatConditions;
                 formatConditions.Delete();
                 IDatabar dataBarCondition = formatConditions.AddDatabar().Databar;
                 IDataBarBorder dataBarBorder = dataBarCondition.BarBorder;
@@ -5696,13 +5681,13 @@ namespace ComponentAnalysisEditor
                 dataBarBorder.Color.ThemeColor = SpreadsheetGear.Themes.ColorSchemeIndex.Accent5;
 
 
-                dataBarCondition.MinPoint.Modify(ConditionValueTypes.Number, minNormalized);
-                dataBarCondition.MaxPoint.Modify(ConditionValueTypes.Number, maxNormalized);
+                dataBarCondition.MinPoint.Modify(ConditionValueTypes.Number, minValue);
+                dataBarCondition.MaxPoint.Modify(ConditionValueTypes.Number, maxValue);
 
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
 
@@ -5714,122 +5699,122 @@ namespace ComponentAnalysisEditor
         /// </summary>
         private void Weighting_Click(object sender, RoutedEventArgs e)
         {
-            this.wiz4.GetLock();
+            this.workbookView.GetLock();
             try
             {
-                IWorkbook cellsBook = this.wiz4.ActiveWorkbook;
+                IWorkbook workbook = this.workbookView.ActiveWorkbook;
                 List<Sample> SampleList = DataManager.Instance.Samples;
-                IRange cellsActArea = cellsBook.Worksheets["Calibration"].Cells;
+                IRange cellsCal = workbook.Worksheets["Calibration"].Cells;
 
                 //まずは計算行を作る
 
-                int zc = 1;
-                int dz = 6;
-                double x;
+                int row = 1;
+                int pointColumn = CalibrationFirstPointColumn;
+                double headerConcentration;
 
-                double dd = Math.Pow(10, numberComboBox.SelectedIndex);
+                double factor = Math.Pow(10, numberComboBox.SelectedIndex);
 
 
-                cellsActArea[1, 5].Value = "On the calculation";
-                cellsActArea[2, 5].Value = "Conc.";
-                while (cellsActArea[0, dz].Text != "")
+                cellsCal[1, 5].Value = "On the calculation";
+                cellsCal[2, 5].Value = "Conc.";
+                while (cellsCal[0, pointColumn].Text != "")
                 {
-                    if (TryGetCalibrationConcentration(cellsActArea[0, dz].Text, out x))
+                    if (TryGetCalibrationConcentration(cellsCal[0, pointColumn].Text, out headerConcentration))
                     {
-                        cellsActArea[2, dz].Value = cellsActArea[1, dz].Text;
+                        cellsCal[2, pointColumn].Value = cellsCal[1, pointColumn].Text;
 
-                        if (double.Parse(cellsActArea[1, dz].Text) < dd)
+                        if (double.Parse(cellsCal[1, pointColumn].Text) < factor)
                         {
-                            zc = 3;
-                            while (cellsActArea[zc, dz].Text != "")
+                            row = 3;
+                            while (cellsCal[row, pointColumn].Text != "")
                             {
-                                if (cellsActArea[zc, dz].Text != "ND")
+                                if (cellsCal[row, pointColumn].Text != "ND")
                                 {
-                                    cellsActArea[zc, dz].Value = "=" + cellsActArea[zc, dz].Text + "*" + dd.ToString();
+                                    cellsCal[row, pointColumn].Value = "=" + cellsCal[row, pointColumn].Text + "*" + factor.ToString();
                                 }
-                                zc++;
+                                row++;
                             }
 
-                            cellsActArea[2, dz].Value = cellsActArea[1, dz].Text;
-                            cellsActArea[1, dz].Value = "=" + cellsActArea[1, dz].Text + "*" + dd.ToString();
+                            cellsCal[2, pointColumn].Value = cellsCal[1, pointColumn].Text;
+                            cellsCal[1, pointColumn].Value = "=" + cellsCal[1, pointColumn].Text + "*" + factor.ToString();
                         }
                     }
 
-                    dz++;
+                    pointColumn++;
                 }
 
-                zc = 0;
-                while (cellsActArea[zc + 3, 0].Text != "")
+                row = 0;
+                while (cellsCal[row + 3, 0].Text != "")
                 {
-                    double a2 = 0;
-                    double b2 = 0;
-                    // The column offsets from dz assume the Calibration layout after moving
-                    // unknowns. dz + 3 is read for the intercept choice, otherwise dz + 2 with
+                    double slope = 0;
+                    double intercept = 0;
+                    // The column offsets from pointColumn assume the Calibration layout after moving
+                    // unknowns. pointColumn + 3 is read for the intercept choice, otherwise pointColumn + 2 with
                     // intercept 0.
-                    object irv = cellsActArea[zc + 3, dz + 2].Value;
-                    if (listbox_quan2.SelectedIndex == 0)
+                    object fitValue = cellsCal[row + 3, pointColumn + 2].Value;
+                    if (listbox_regressionModel.SelectedIndex == 0)
                     {
-                        irv = cellsActArea[zc + 3, dz + 3].Value;
+                        fitValue = cellsCal[row + 3, pointColumn + 3].Value;
                     }
-                    if (irv == null || !double.TryParse(irv.ToString(), out a2))
+                    if (fitValue == null || !double.TryParse(fitValue.ToString(), out slope))
                     {
-                        a2 = 0;
+                        slope = 0;
                     }
-                    irv = listbox_quan2.SelectedIndex == 0 ? cellsActArea[zc + 3, dz + 4].Value : null;
-                    if (irv == null || !double.TryParse(irv.ToString(), out b2))
+                    fitValue = listbox_regressionModel.SelectedIndex == 0 ? cellsCal[row + 3, pointColumn + 4].Value : null;
+                    if (fitValue == null || !double.TryParse(fitValue.ToString(), out intercept))
                     {
-                        b2 = 0;
+                        intercept = 0;
                     }
 
-                    for (int j = 6; j < dz; j++)
+                    for (int j = CalibrationFirstPointColumn; j < pointColumn; j++)
                     {
-                        double temp1;
-                        double temp2;
-                        if (cellsActArea[zc + 3, j].Value?.ToString() != null & cellsActArea[1, j].Value?.ToString() != null)
+                        double response;
+                        double concentration;
+                        if (cellsCal[row + 3, j].Value?.ToString() != null & cellsCal[1, j].Value?.ToString() != null)
                         {
-                            if (double.TryParse(cellsActArea[zc + 3, j].Value.ToString(), out temp1) == false)
+                            if (double.TryParse(cellsCal[row + 3, j].Value.ToString(), out response) == false)
                             {
-                                temp1 = 0;
-                                temp2 = 0;
+                                response = 0;
+                                concentration = 0;
                             }
-                            if (double.TryParse(cellsActArea[1, j].Value.ToString(), out temp2) == false)
+                            if (double.TryParse(cellsCal[1, j].Value.ToString(), out concentration) == false)
                             {
-                                temp1 = 0;
-                                temp2 = 0;
+                                response = 0;
+                                concentration = 0;
                             }
                         }
                         else
                         {
-                            temp1 = 0;
-                            temp2 = 0;
+                            response = 0;
+                            concentration = 0;
                         }
 
                         // Same 50 to 150 % and 80 to 120 % bands as in the point recolouring, but
                         // cells within 80 to 120 % are set to white here.
-                        if (temp2 * 0.5 > (temp1 - b2) / a2 || temp2 * 1.5 < (temp1 - b2) / a2)
+                        if (concentration * 0.5 > (response - intercept) / slope || concentration * 1.5 < (response - intercept) / slope)
                         {
-                            cellsActArea[zc + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 108, 108);
+                            cellsCal[row + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 108, 108);
 
                         }
-                        else if (temp2 * 0.8 > (temp1 - b2) / a2 || temp2 * 1.2 < (temp1 - b2) / a2)
+                        else if (concentration * 0.8 > (response - intercept) / slope || concentration * 1.2 < (response - intercept) / slope)
                         {
-                            cellsActArea[zc + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
+                            cellsCal[row + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 208, 208);
 
                         }
                         else
                         {
-                            cellsActArea[zc + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 255);
+                            cellsCal[row + 3, j].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 255);
                         }
 
                     }
 
 
-                    zc++;
+                    row++;
                 }
             }
             finally
             {
-                this.wiz4.ReleaseLock();
+                this.workbookView.ReleaseLock();
             }
         }
     }
